@@ -1,0 +1,161 @@
+using ZalvoVo.Core.Models;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Material.Icons;
+using Material.Icons.Avalonia;
+
+namespace ZalvoVo.Desktop.Features.Admin.Attendance;
+
+public partial class AdminAttendanceView : UserControl
+{
+    private const MaterialIconKind FirstKindIcon = (MaterialIconKind)4371;
+    private const MaterialIconKind SecondKindIcon = (MaterialIconKind)4373;
+
+    public AdminAttendanceView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// The item argument is ignored. Each call builds a fresh row, and its bindings resolve against
+    /// the DataContext the items control assigns.
+    /// </summary>
+    public static IDataTemplate AttendanceRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildAttendanceRow());
+
+    private static Control BuildAttendanceRow()
+    {
+        var row = new Border
+        {
+            Padding = new Thickness(0, 12, 0, 12)
+        };
+        row.Classes.Add("tablerow");
+
+        // Columns hold the header (star width), the start time, the separator and the end time.
+        // The header stays in column 0 by default.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,110,28,110")
+        };
+        row.Child = grid;
+
+        var header = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        grid.Children.Add(header);
+
+        var kind = new Border
+        {
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        kind.Classes.Add("kind");
+        header.Children.Add(kind);
+
+        // Both icons share one cell, and only the IsFirstKind/IsSecondKind bindings decide what
+        // shows. If both flags are true they overlap; if neither is, the badge is empty.
+        var icons = new Panel();
+        kind.Child = icons;
+
+        var firstIcon = new MaterialIcon
+        {
+            Kind = FirstKindIcon,
+            Width = 16,
+            Height = 16
+        };
+        firstIcon.Bind(Visual.IsVisibleProperty, new Binding("IsFirstKind"));
+        icons.Children.Add(firstIcon);
+
+        var secondIcon = new MaterialIcon
+        {
+            Kind = SecondKindIcon,
+            Width = 16,
+            Height = 16
+        };
+        secondIcon.Bind(Visual.IsVisibleProperty, new Binding("IsSecondKind"));
+        icons.Children.Add(secondIcon);
+
+        var texts = new StackPanel
+        {
+            Margin = new Thickness(12, 0, 16, 0),
+            Spacing = 2,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(texts, 1);
+        header.Children.Add(texts);
+
+        var title = new TextBlock
+        {
+            FontWeight = FontWeight.SemiBold
+        };
+        title.Classes.Add("body");
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        texts.Children.Add(title);
+
+        var detail = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap
+        };
+        detail.Classes.Add("caption");
+        detail.Classes.Add("muted");
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        texts.Children.Add(detail);
+
+        var startBox = new TextBox
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Watermark = "HH:MM"
+        };
+        Grid.SetColumn(startBox, 1);
+        startBox.Classes.Add("time");
+        // This toggles the "invalid" style class while IsStartInvalid is true, which is what makes
+        // styles highlight the box.
+        startBox.BindClass("invalid", new Binding("IsStartInvalid"), null);
+        startBox.Bind(TextBox.TextProperty, new Binding("StartTime"));
+        startBox.Bind(TextBox.IsReadOnlyProperty, CreateReadOnlyBinding());
+        grid.Children.Add(startBox);
+
+        var separator = new TextBlock
+        {
+            Text = "–",
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        Grid.SetColumn(separator, 2);
+        separator.Classes.Add("muted");
+        grid.Children.Add(separator);
+
+        var endBox = new TextBox
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Watermark = "HH:MM"
+        };
+        Grid.SetColumn(endBox, 3);
+        endBox.Classes.Add("time");
+        endBox.BindClass("invalid", new Binding("IsEndInvalid"), null);
+        endBox.Bind(TextBox.TextProperty, new Binding("EndTime"));
+        endBox.Bind(TextBox.IsReadOnlyProperty, CreateReadOnlyBinding());
+        grid.Children.Add(endBox);
+
+        return row;
+    }
+
+    private static Binding CreateReadOnlyBinding()
+    {
+        // The row's DataContext is the attendance item, so this walks up to the nearest
+        // UserControl and reads IsReadOnly from that control's DataContext. If the row ends up
+        // inside another UserControl nested below the screen, the lookup stops there instead.
+        return new Binding("DataContext.IsReadOnly")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
+            {
+                AncestorType = typeof(UserControl)
+            }
+        };
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace ZalvoVo.Desktop.Features.Admin.Brands;
+
+public partial class AdminBrandsView : UserControl
+{
+}

@@ -1,0 +1,113 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using ZalvoVo.Desktop.Shared.Controls;
+using ZalvoVo.Desktop.Shared.Layout;
+using ZalvoVo.Domain.People;
+using Material.Icons;
+
+namespace ZalvoVo.Desktop.Features.People.List;
+
+public partial class PeopleListView : UserControl
+{
+    /// <summary>
+    /// Every binding here has no explicit source and resolves against the row's DataContext.
+    /// </summary>
+    private static Control BuildPersonCell(object? item, INameScope scope)
+    {
+        var root = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+            Margin = new Thickness(14, 0, 10, 0),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+
+        var avatarHost = new Panel
+        {
+            Width = 34,
+            Height = 34,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        root.Children.Add(avatarHost);
+
+        var avatar = new Border();
+        avatar.Classes.Add("avatar");
+        avatar.BindClass("teal", new Binding("IsTeal"), null);
+        avatar.BindClass("warn", new Binding("IsWarning"), null);
+        avatar.BindClass("role-staff", new Binding("IsStaff"), null);
+        avatar.BindClass("role-parent", new Binding("IsParent"), null);
+        avatar.BindClass("role-external", new Binding("IsExternal"), null);
+        avatar.BindClass("role-terminal", new Binding("IsTerminal"), null);
+        avatarHost.Children.Add(avatar);
+
+        var initials = new TextBlock();
+        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        avatar.Child = initials;
+
+        // A radius of 17 is half the 34 size, so with clipping on the photo shows as a circle.
+        var photoFrame = new Border
+        {
+            Width = 34,
+            Height = 34,
+            CornerRadius = new CornerRadius(17),
+            ClipToBounds = true
+        };
+        photoFrame.Bind(Visual.IsVisibleProperty, new Binding("HasPhoto"));
+        // Added after the avatar so the photo draws on top and hides the initials whenever
+        // HasPhoto is true; swapping the order would leave the initials covering the photo.
+        avatarHost.Children.Add(photoFrame);
+
+        var photo = new Image
+        {
+            Stretch = Stretch.UniformToFill
+        };
+        photo.Bind(Image.SourceProperty, new Binding("Photo"));
+        photoFrame.Child = photo;
+
+        var texts = new StackPanel
+        {
+            Margin = new Thickness(12, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Spacing = 1
+        };
+        // Column 1 is star-sized, so the texts get the width left after the avatar and trim with
+        // an ellipsis.
+        Grid.SetColumn(texts, 1);
+        root.Children.Add(texts);
+
+        var name = new TextBlock
+        {
+            FontSize = 14,
+            FontWeight = FontWeight.SemiBold,
+            TextWrapping = TextWrapping.NoWrap,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        texts.Children.Add(name);
+
+        var caption = new TextBlock
+        {
+            TextWrapping = TextWrapping.NoWrap,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        caption.Classes.Add("caption");
+        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        // Hidden when there is no subtitle, so an empty caption adds no height.
+        caption.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+        texts.Children.Add(caption);
+
+        return root;
+    }
+
+    private static Control BuildContactCell(object? item, INameScope scope)
+    {
+        var cell = new TextBlock();
+        cell.Classes.Add("cell");
+        cell.Bind(TextBlock.TextProperty, new Binding("ContactLine"));
+        cell.Bind(ToolTip.TipProperty, new Binding("ContactTooltip"));
+        return cell;
+    }
+}

@@ -1,0 +1,42 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Threading;
+
+namespace ZalvoVo.Desktop.Features.Wizards.Child;
+
+public partial class ChildGuardiansStepView : UserControl
+{
+    public ChildGuardiansStepView()
+    {
+        InitializeComponent();
+
+        // Ctrl+F foca la búsqueda de tutores.
+        KeyBindings.Add(new KeyBinding
+        {
+            Gesture = new KeyGesture(Key.F, KeyModifiers.Control),
+            Command = new CommunityToolkit.Mvvm.Input.RelayCommand(FocusSearch)
+        });
+
+        // Enter en la caja = vincular (solo si forzó una coincidencia única).
+        SearchBox.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Enter)
+                return;
+            if (DataContext is ChildGuardiansStepViewModel vm)
+                vm.PickSingleMatch();
+            // Enter is marked handled even without a view model, so the TextBox never receives it.
+            e.Handled = true;
+        };
+
+        // Autofoco al aparecer el paso.
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusSearch);
+    }
+
+    private void FocusSearch()
+    {
+        // The box sits in the panel shown only when IsReady, so focus is skipped while loading or
+        // on error.
+        if (SearchBox.IsEffectivelyVisible)
+            SearchBox.Focus();
+    }
+}

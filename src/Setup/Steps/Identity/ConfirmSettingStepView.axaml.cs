@@ -1,0 +1,34 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+
+namespace ZalvoVo.Desktop.Setup.Steps.Identity;
+
+public partial class ConfirmSettingStepView : UserControl
+{
+    private ConfirmSettingStepViewModel? _vm;
+    
+    public ConfirmSettingStepView()
+    {
+        InitializeComponent();
+    }
+
+    protected override void OnDataContextChanged(System.EventArgs e)
+    {
+        // Detach the old view model so its changes stop reaching this view.
+        if (_vm != null) _vm.PropertyChanged -= OnVmChanged;
+        _vm = DataContext as ConfirmSettingStepViewModel;
+        if (_vm != null) _vm.PropertyChanged += OnVmChanged;
+        base.OnDataContextChanged(e);
+    }
+
+    private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // Scrolataan "trouble" laatikko näkyviin, kun se avataan.
+        if (e.PropertyName == nameof(ConfirmSettingStepViewModel.ShowWrongHelp) && _vm?.ShowWrongHelp == true)
+        {
+            // Background priority runs after the layout pass, so the newly shown box has bounds to
+            // scroll to.
+            Dispatcher.UIThread.Post(() => WrongHelp.BringIntoView(), DispatcherPriority.Background);
+        }
+    }
+}
