@@ -21,9 +21,6 @@ public static class Svc
 {
     private static Avalonia.Application _app;
 
-    /// The localization runtime (live translations in screens bind against this).
-    public static Loc Loc => Loc.Instance;
-
     public static void Init(Avalonia.Application app)
     {
         // _app is set before ApplyTheme and ApplyAccessibility, because both return early while it
@@ -40,7 +37,7 @@ public static class Svc
         Auth = new AuthService(Api);
 
         // Language is applied after Settings has loaded, because it reads Settings.Language.
-        Loc.SetLanguage(Settings.Language);
+        Loc.Instance.SetLanguage(Settings.Language);
         ApplyTheme();
         ApplyAccessibility();
     }

@@ -4,9 +4,8 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZalvoVo.Desktop.ViewModels.Shell;
 using ZalvoVo.Desktop.Core.Auth;
-using ZalvoVo.Desktop.Core.Client;
+using ZalvoVo.Desktop.Views.Shell;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Network;
 using ZalvoVo.Desktop.Features.Auth;
 using ZalvoVo.Desktop.Features.Auth.SecondStep;
 using ZalvoVo.Desktop.Core.Ui;
@@ -167,7 +166,7 @@ public sealed partial class RootViewModel : ViewModelBase
                 // just ended.
                 (Current as SystemGateViewModel)?.Dispose();
                 // Launch lock takes the place of the sign-in screen while signed out.
-                if (SystemGate.Evaluate(networkSatisfied: false, _staffSignInRevealed)
+                if (SystemGate.Evaluate(signedIn: false, _staffSignInRevealed)
                     == GateKind.LaunchLock)
                 {
                     Current = new SystemGateViewModel(GateKind.LaunchLock, Route, null);
@@ -220,7 +219,7 @@ public sealed partial class RootViewModel : ViewModelBase
                 return;
             }
             // LoadIdentityAsync preserves Offline inside its own catch.
-            try { await Auth.LoadIdentityAsync(preserveOffline: true); } catch { /* stay quiet */ }
+            try { await Auth.LoadIdentityAsync(offlineIsOk: true); } catch { /* stay quiet */ }
         };
         _reconnect.Start();
     }
@@ -234,7 +233,7 @@ public sealed partial class RootViewModel : ViewModelBase
     private void OpenShellGated()
     {
         // Signed-in path: network counts as satisfied and the staff reveal does not apply.
-        var gate = SystemGate.Evaluate(networkSatisfied: true, staffSignInRevealed: false);
+        var gate = SystemGate.Evaluate(signedIn: true, staffSignInRevealed: false);
         if (gate != GateKind.None)
         {
             // Same gate already up: keep it rather than rebuild.
@@ -271,7 +270,7 @@ public sealed partial class RootViewModel : ViewModelBase
     /// </summary>
     private async void OpenShellAfterSecondStep()
     {
-        await Auth.LoadIdentityAsync(preserveOffline: true);
+        await Auth.LoadIdentityAsync(offlineIsOk: true);
         // A sign-out or reroute may have landed during the reload; open only if still signed in
         // and the host is still current.
         if (Auth.State == AuthState.SignedIn && Current is SecondStepHostViewModel)

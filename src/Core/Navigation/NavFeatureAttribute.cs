@@ -5,13 +5,13 @@ namespace ZalvoVo.Desktop.Core.Navigation;
 /// </summary>
 public enum NavSection
 {
-    Main,
-    Learners,
+    Overview,
+    Children,
+    People,
+    Communication,
     Operations,
-    Money,
-    Content,
-    Reports,
-    System,
+    Admin,
+    Account,
 }
 
 /// <summary>

@@ -47,7 +47,7 @@ public sealed partial class ReauthPromptViewModel : ObservableObject
     /// <summary>True when fresh proof was already given, so a passphrase may be created.</summary>
     internal bool ProofGiven { get; init; }
 
-    public bool IsWindows => Kind == ReauthPromptKind.Windows;
+    public bool IsWindows => Kind == ReauthPromptKind.WindowsSignIn;
     public bool IsPassphrase => Kind == ReauthPromptKind.Passphrase;
     public bool IsCreate => Kind == ReauthPromptKind.CreatePassphrase;
     public bool IsNoPassphrase => Kind == ReauthPromptKind.NoPassphrase;
@@ -71,14 +71,14 @@ public sealed partial class ReauthPromptViewModel : ObservableObject
             : T("security-reauth.title");
     public string ConfirmText => Kind switch
     {
-        ReauthPromptKind.Windows => T(ScreenLock
+        ReauthPromptKind.WindowsSignIn => T(ScreenLock
             ? "security-reauth.windows.unlock"
             : "security-reauth.windows.button"),
         ReauthPromptKind.CreatePassphrase => T("security-reauth.create.button"),
         _ => T(ScreenLock ? "security-reauth.unlock" : "security-reauth.confirm"),
     };
     public string Icon => ScreenLock ? "LockOutline"
-        : Kind == ReauthPromptKind.Windows ? "MicrosoftWindows" : "ShieldKeyOutline";
+        : Kind == ReauthPromptKind.WindowsSignIn ? "MicrosoftWindows" : "ShieldKeyOutline";
 
     [ObservableProperty] string _passphrase = "";
     [ObservableProperty] string _confirmPassphrase = "";
@@ -124,7 +124,7 @@ public sealed partial class ReauthPromptViewModel : ObservableObject
         {
             switch (Kind)
             {
-                case ReauthPromptKind.Windows: await SubmitWindowsAsync(); break;
+                case ReauthPromptKind.WindowsSignIn: await SubmitWindowsAsync(); break;
                 case ReauthPromptKind.Passphrase: await SubmitPassphraseAsync(); break;
                 case ReauthPromptKind.CreatePassphrase: await SubmitCreateAsync(); break;
             }

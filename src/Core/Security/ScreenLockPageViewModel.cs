@@ -126,9 +126,9 @@ public sealed partial class ScreenLockPageViewModel : PageViewModel
             Preview = new ReauthPromptViewModel(null,
                 Loc.T("security-reauth.preview.reason"),
                 windows ? ReauthPromptKind.WindowsSignIn
-                    : hasPassphrase ? ReauthPromptKind.EnterPassphrase
+                    : hasPassphrase ? ReauthPromptKind.Passphrase
                     : canCreate ? ReauthPromptKind.CreatePassphrase
-                    : ReauthPromptKind.Unavailable)
+                    : ReauthPromptKind.NoPassphrase, screenLock: false)
             { IsPreview = true };
         }
         finally
@@ -144,7 +144,7 @@ public sealed partial class ScreenLockPageViewModel : PageViewModel
     {
         // Design mode must never raise a real prompt or toast.
         if (DesignMode) return;
-        var ok = await Svc.Reauth.RequireAsync("security-reauth.test", Loc.T("security-reauth.test.reason"), force: true);
+        var ok = await Svc.Reauth.RequireAsync("security-reauth.test", Loc.T("security-reauth.test.reason"), alwaysRequire: true);
         Svc.Toast.Show(Loc.T(ok ? "security-reauth.test.ok" : "security-reauth.test.cancelled"),
                        ok ? Ui.ToastKind.Success : Ui.ToastKind.Info);
     }

@@ -67,4 +67,7 @@ public sealed class GoTrueFactorRow
 
     [JsonPropertyName("status")]
     public string? Status { get; set; }
+
+    public bool IsTotp => FactorType == "totp";
+    public bool IsVerified => Status == "verified";
 }

@@ -9,12 +9,11 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Auth;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Features.Auth;
 
-using Auth = ZalvoVo.Desktop.Core.Svc.Auth;
 
 /// <summary>
 /// Recuperación de cuenta en cuatro pasos dentro del login (decisión del
@@ -338,7 +337,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         Error = null;
         try
         {
-            await Auth.LoadIdentityAsync(force: false);
+            await Auth.LoadIdentityAsync(offlineIsOk: false);
             // The return still runs the finally, so IsBusy is reset before the host takes over.
             if (Auth.State == AuthState.SignedIn) { _host.NotifySignedIn(); return; }
         }

@@ -49,7 +49,7 @@ internal static class RecoveryApi
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
         {
-            return new ApiResult<bool>.Error("", IsNetwork: true);
+            return new ApiResult<bool>.Error("", Offline: true);
         }
     }
 

@@ -37,7 +37,7 @@ public sealed partial class SignInViewModel : ViewModelBase
     private void DismissNotice() => Notice = null;
 
     [RelayCommand]
-    private void OpenPrivacy() => Platform.Browser.Open("https://harborview.example/privacy");
+    private void OpenPrivacy() => Core.Platform.Browser.Open("https://harborview.example/privacy");
 
     public string VersionText { get; } =
         "Harborview Suite " + (typeof(SignInViewModel).Assembly.GetName().Version?.ToString(3) ?? "1.0.0");

@@ -1,6 +1,6 @@
 using System.Globalization;
 using ZalvoVo.Desktop.Core;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Photos;
 

@@ -15,7 +15,7 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Models;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Platform;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Photos;

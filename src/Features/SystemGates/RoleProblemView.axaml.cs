@@ -28,25 +28,12 @@ namespace ZalvoVo.Desktop.Features.SystemGates
     /// Holds no logic; its content, buttons and F5 binding come from the XAML whose x:Class names
     /// this type.
     /// </summary>
-    public class RoleProblemView : global::Avalonia.Controls.UserControl
+    public partial class RoleProblemView : global::Avalonia.Controls.UserControl
     {
         public RoleProblemView()
         {
             // Without loading the XAML, the control shows nothing and no commands are wired.
             InitializeComponent(true);
-        }
-
-        /// <summary>
-        /// Passing false skips loading and leaves the control empty.
-        /// </summary>
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.3.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

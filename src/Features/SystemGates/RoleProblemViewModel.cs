@@ -41,7 +41,7 @@ public sealed partial class RoleProblemViewModel : ViewModelBase
         StillNote = null;
         try
         {
-            await Svc.Auth.LoadIdentityAsync(refresh: true);
+            await Svc.Auth.LoadIdentityAsync(offlineIsOk: true);
             if (Svc.Auth.State == AuthState.SignedIn && SystemGate.HasUsableRole) { _onResolved?.Invoke(); return; }
             if (Svc.Auth.State == AuthState.SignedIn) StillNote = Loc.T("system-gates.role.still");
             // Identity is computed, so raise its change after the refresh to show updated email

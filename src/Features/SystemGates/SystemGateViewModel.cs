@@ -48,7 +48,7 @@ public sealed partial class SystemGateViewModel : ViewModelBase, IDisposable
 
     public bool IsLaunchLock => Kind == GateKind.LaunchLock;
     public bool IsMaintenance => Kind == GateKind.Maintenance;
-    public bool IsSignedIn => Svc.Auth?.State == Auth.AuthState.SignedIn;
+    public bool IsSignedIn => Svc.Auth?.State == Core.Auth.AuthState.SignedIn;
 
     /// The launch lock's integrated staff sign-in reveal — the design's
     /// "Staff sign-in" link. Only a launch lock carries one: a maintenance

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Platform;
 using ZalvoVo.Desktop.ViewModels;
 

@@ -32,7 +32,7 @@ public sealed partial class OfflineViewModel : ViewModelBase
     {
         IsRetrying = true;
         // The finally re-enables the button even when the identity load throws.
-        try { await Auth.LoadIdentityAsync(preserveOffline: true); }
+        try { await Auth.LoadIdentityAsync(offlineIsOk: true); }
         finally { IsRetrying = false; }
     }
 

@@ -27,7 +27,7 @@ public sealed partial class ShellViewModel : ViewModelBase, INavigator, IToastSe
     private static readonly (string Key, string Title, MaterialIconKind Icon)[] TabSpec =
     {
         ("home", "Home", MaterialIconKind.HomeOutline),
-        ("support", "Support", MaterialIconKind.LifebuoyOutline),
+        ("support", "Support", MaterialIconKind.Lifebuoy),
         ("account", "Account", MaterialIconKind.AccountCircleOutline),
     };
 

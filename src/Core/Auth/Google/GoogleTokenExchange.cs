@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using ZalvoVo.Desktop.Core.Localization;
 
 namespace ZalvoVo.Desktop.Core.Auth.Google;
 

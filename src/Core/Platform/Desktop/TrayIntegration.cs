@@ -113,11 +113,11 @@ public static class TrayIntegration
         {
             return;
         }
-        var state = Svc.Auth?.State ?? AuthState.Unknown;
+        var state = Svc.Auth?.State ?? AuthState.SignedOut;
         // Offered while the service is unreachable as well. A missing auth service counts as
         // Unknown and disables the item.
-        _signOutItem.IsEnabled = state is AuthState.Authenticated
-            or AuthState.Unreachable;
+        _signOutItem.IsEnabled = state is AuthState.SignedIn
+            or AuthState.Offline;
     }
 
     private static async Task DefaultSignOut()

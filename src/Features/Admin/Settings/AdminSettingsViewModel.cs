@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 using Material.Icons;
 

@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using static ZalvoVo.Desktop.Core.Formats;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Platform;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using Avalonia.Media.Imaging;
 
 namespace ZalvoVo.Desktop.Features.Admin.Visitors;

@@ -7,8 +7,10 @@ using System.Threading.Tasks;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Auth;
 using ZalvoVo.Desktop.Core.Http;
+using ZalvoVo.Desktop.Core.Brokers;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using ZalvoVo.Desktop.Features.Account;
+using static ZalvoVo.Desktop.Core.Svc;
 
 namespace ZalvoVo.Desktop.Features.Auth.SecondStep;
 
@@ -28,15 +30,15 @@ public static class MfaApi
     public static readonly string Issuer = "Re:Link Hub";
 
     /// <summary>Lists the user's factors (<c>GET /user → user.factors</c>).</summary>
-    internal static async Task<ApiResult<List<GoTrueFactor>>> ListFactorsAsync(
+    internal static async Task<ApiResult<List<GoTrueFactorRow>>> ListFactorsAsync(
         CancellationToken ct = default)
     {
-        var me = await Api.AuthAsync<GoTrueUser>(HttpMethod.Get, "user", ct: ct);
+        var me = await Api.AuthAsync<GoTrueUserFactors>(HttpMethod.Get, "user", ct: ct);
         return me switch
         {
-            ApiResult<GoTrueUser>.Ok o => new ApiResult<List<GoTrueFactor>>.Ok(o.Value?.Factors ?? []),
-            ApiResult<GoTrueUser>.Error e => new ApiResult<List<GoTrueFactor>>.Error(e.Message, e.Status, e.Offline),
-            _ => new ApiResult<List<GoTrueFactor>>.Error(Loc.T("auth-mfa.err.generic"))
+            ApiResult<GoTrueUserFactors>.Ok o => new ApiResult<List<GoTrueFactorRow>>.Ok(o.Value?.Factors ?? []),
+            ApiResult<GoTrueUserFactors>.Error e => new ApiResult<List<GoTrueFactorRow>>.Error(e.Message, e.Status, e.Offline),
+            _ => new ApiResult<List<GoTrueFactorRow>>.Error(Loc.T("auth-mfa.err.generic"))
         };
     }
 
@@ -46,7 +48,7 @@ public static class MfaApi
     /// </summary>
     public static async Task<bool?> HasVerifiedTotpAsync(CancellationToken ct = default)
     {
-        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactor>>.Ok ok)
+        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactorRow>>.Ok ok)
             return null;
         // An empty factor list gives false. Null means only that listing failed.
         return ok.Value.Any(f => f.IsTotp && f.IsVerified);
@@ -139,8 +141,8 @@ public static class MfaApi
     public static async Task<MfaOutcome> VerifyExistingAsync(string code, CancellationToken ct = default)
     {
         var factors = await ListFactorsAsync(ct);
-        if (factors is not ApiResult<List<GoTrueFactor>>.Ok ok)
-            return new MfaOutcome.Failed(factors is ApiResult<List<GoTrueFactor>>.Error { Offline: true }
+        if (factors is not ApiResult<List<GoTrueFactorRow>>.Ok ok)
+            return new MfaOutcome.Failed(factors is ApiResult<List<GoTrueFactorRow>>.Error { Offline: true }
                 ? Loc.T("auth-mfa.err.offline") : Loc.T("auth-mfa.err.reach"));
 
         // Only the first verified TOTP factor in list order is used. Any others are ignored.
@@ -156,7 +158,7 @@ public static class MfaApi
     {
         // If the factors can't be listed, nothing is removed. A failed delete is logged and the
         // loop goes on to the next factor.
-        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactor>>.Ok ok) return;
+        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactorRow>>.Ok ok) return;
         foreach (var f in ok.Value.Where(f => f.IsTotp && !f.IsVerified))
             if (!(await Api.AuthAsync<bool>(HttpMethod.Delete, $"factors/{Uri.EscapeDataString(f.Id)}", ct: ct)).IsOk)
                 Log.Warn("could not remove an unverified TOTP factor (ignored)");
@@ -168,7 +170,7 @@ public static class MfaApi
     /// </summary>
     public static async Task<MfaOutcome> UnenrolAllTotpAsync(CancellationToken ct = default)
     {
-        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactor>>.Ok ok)
+        if (await ListFactorsAsync(ct) is not ApiResult<List<GoTrueFactorRow>>.Ok ok)
             return new MfaOutcome.Failed(Loc.T("auth-mfa.err.unenrol"));
 
         // Deletes run in list order. Factors removed before a failed delete stay removed.
@@ -214,9 +216,9 @@ public static class MfaApi
         => People.CallAsync<OtpSentResponse>("otp.send", new { channel }, ct);
 
     /// <summary><c>otp.verify</c> — check a one-time code for the given channel.</summary>
-    internal static Task<ApiResult<OkOnlyResponse>> OtpVerifyAsync(string channel, string code,
+    internal static Task<ApiResult<OkResponse>> OtpVerifyAsync(string channel, string code,
         CancellationToken ct = default)
-        => People.CallAsync<OkOnlyResponse>("otp.verify", new { channel, code }, ct);
+        => People.CallAsync<OkResponse>("otp.verify", new { channel, code }, ct);
 
     /// <summary><c>me.set-2fa</c> — set the user's own second-factor method.</summary>
     internal static Task<ApiResult<SetTwoFactorResponse>> SetTwoFactorAsync(string method,

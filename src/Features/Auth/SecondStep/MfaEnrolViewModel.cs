@@ -5,6 +5,7 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.ViewModels;
 
+using ZalvoVo.Desktop.Features.Admin.Visitors;
 namespace ZalvoVo.Desktop.Features.Auth.SecondStep;
 
 /// <summary>
@@ -135,7 +136,7 @@ public sealed partial class MfaEnrolViewModel : ViewModelBase
             if (result is ApiResult<TotpEnrolment>.Ok ok)
             {
                 Enrolment = ok.Value;
-                Qr = QrImage.Render(ok.Value.Uri);
+                Qr = BadgeQr.Render(ok.Value.Uri);
             }
             else
                 // The user's fix is the same either way — try again.
@@ -291,13 +292,13 @@ public sealed partial class MfaEnrolViewModel : ViewModelBase
             case "done":
                 vm.Enrolment = new TotpEnrolment("design-factor", "JBNLP9EKEHLU2YDTXV5HFRTRGT0MHGYI",
                     "otpauth://totp/Eltador%20Hub:user%40example.org?secret=JBNLP9EKEHLU2YDTXV5HFRTRGT0MHGYI&issuer=Eltador%20Hub&algorithm=SHA1&digits=6&period=30");
-                vm.Qr = QrImage.Render(vm.Enrolment.Uri);
+                vm.Qr = BadgeQr.Render(vm.Enrolment.Uri);
                 vm.IsDone = true;
                 break;
             default:
                 vm.Enrolment = new TotpEnrolment("design-factor", "JBNLP9EKEHLU2YDTXV5HFRTRGT0MHGYI",
                     "otpauth://totp/Eltador%20Hub:user%40example.org?secret=JBNLP9EKEHLU2YDTXV5HFRTRGT0MHGYI&issuer=Eltador%20Hub&algorithm=SHA1&digits=6&period=30");
-                vm.Qr = QrImage.Render(vm.Enrolment.Uri);
+                vm.Qr = BadgeQr.Render(vm.Enrolment.Uri);
                 if (state == "wrong-code")
                 {
                     vm.Error = Loc.T("auth-mfa.err.wrong_code");

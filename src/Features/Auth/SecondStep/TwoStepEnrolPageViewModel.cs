@@ -17,7 +17,7 @@ public sealed class TwoStepEnrolPageViewModel : PageViewModel
 
     public TwoStepEnrolPageViewModel()
     {
-        Enrol = new MfaEnrolViewModel(initialQr: false, onEnrolled: OnEnrolled, onCancel: () => Svc.Nav.Back());
+        Enrol = new MfaEnrolViewModel(mandatory: false, onEnrolled: OnEnrolled, onCancel: () => Svc.Nav.Back());
     }
 
     protected override Task LoadAsync() => Enrol.StartAsync();

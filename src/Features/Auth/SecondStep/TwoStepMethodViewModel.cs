@@ -6,8 +6,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Account;
 using ZalvoVo.Desktop.ViewModels;
 using Material.Icons;
 
@@ -233,7 +234,7 @@ public sealed partial class TwoStepMethodViewModel : ViewModelBase
                             role, StringComparer.OrdinalIgnoreCase));
 
                     // Normalised straight away so the matching option card is selected.
-                    Current = TwoFactorMethod.Normalise(me.Profile?.Parent2faMethod);
+                    Current = TwoStepMethods.Normalise(me.Profile?.Parent2faMethod);
 
                     TotpEnrolled = me.TotpEnrolled == true;
                     Phone = me.Profile?.PhoneNumber;
@@ -346,7 +347,7 @@ public sealed partial class TwoStepMethodViewModel : ViewModelBase
                 case ApiResult<SetTwoFactorResponse>.Ok ok:
                     // The method the server echoes back wins over the requested one; the requested
                     // one is used only when the reply carries none.
-                    Current = TwoFactorMethod.Normalise(ok.Value?.Method ?? method);
+                    Current = TwoStepMethods.Normalise(ok.Value?.Method ?? method);
                     // Flashes the normalised value, so the flash lands on the card that is
                     // actually selected.
                     FlashSaved(Current);

@@ -1,7 +1,7 @@
 using System.Text.Json.Serialization;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 
 namespace ZalvoVo.Desktop.Features.Children.AboutMe;
 

@@ -1,5 +1,5 @@
 using ZalvoVo.Desktop.Core;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using SkiaSharp;
 
 namespace ZalvoVo.Desktop.Features.Children.AboutMe;

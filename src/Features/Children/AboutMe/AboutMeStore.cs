@@ -1,7 +1,7 @@
 using Avalonia.Media.Imaging;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Platform;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 using SkiaSharp;
 

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using ZalvoVo.Desktop.Core.Brokers;
 using ZalvoVo.Desktop.Core.Http;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
 
 namespace ZalvoVo.Desktop.Features.Children.List

@@ -11,7 +11,7 @@ using ZalvoVo.Desktop.Core.Brokers;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Features.Shared.Pickers;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.Core.Ui;

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using ZalvoVo.Desktop.Core.Caching;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
 
 namespace ZalvoVo.Desktop.Features.Children.Record;

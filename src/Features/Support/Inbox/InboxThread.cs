@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Brokers;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.ViewModels;
 using static ZalvoVo.Desktop.Core.Http.ApiTypes;

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Text.Json.Serialization;
 using ZalvoVo.Desktop.Core.Http;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Parent;

@@ -16,7 +16,7 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Storage;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Parent;

@@ -6,7 +6,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 
 namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Attendance;
 

@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;

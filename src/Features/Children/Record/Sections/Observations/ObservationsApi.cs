@@ -1,7 +1,7 @@
 using System.Net;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 
 namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 

@@ -14,7 +14,7 @@ using ZalvoVo.Desktop.Core.Auth;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Platform;
-using ZalvoVo.Desktop.Core.Svc;
+using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 

@@ -1,0 +1,50 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace ZalvoVo.Desktop.Models;
+
+/// <summary>One child row (the <c>children</c> table, or the children broker's reply).</summary>
+public sealed class HubChild
+{
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("first_name")] public string? FirstName { get; set; }
+    [JsonPropertyName("middle_name")] public string? MiddleName { get; set; }
+    [JsonPropertyName("last_name")] public string? LastName { get; set; }
+    [JsonPropertyName("name_mode")] public string? NameMode { get; set; }
+    [JsonPropertyName("double_name")] public string? DoubleName { get; set; }
+    [JsonPropertyName("initials")] public string? Initials { get; set; }
+    [JsonPropertyName("first_initials")] public string? FirstInitials { get; set; }
+    [JsonPropertyName("middle_initials")] public string? MiddleInitials { get; set; }
+    [JsonPropertyName("last_initials")] public string? LastInitials { get; set; }
+    [JsonPropertyName("brand_id")] public string? BrandId { get; set; }
+    [JsonPropertyName("location_id")] public string? LocationId { get; set; }
+    [JsonPropertyName("status")] public string? Status { get; set; }
+    [JsonIgnore] public bool IsActive => Status is null or "active";
+    [JsonPropertyName("schedule")] public JsonElement? Schedule { get; set; }
+    [JsonPropertyName("guardians")] public List<HubGuardian>? Guardians { get; set; }
+    [JsonPropertyName("consent_photos")] public bool? ConsentPhotos { get; set; }
+    [JsonPropertyName("photo_url")] public string? PhotoUrl { get; set; }
+    [JsonPropertyName("medication")] public string? Medication { get; set; }
+    [JsonPropertyName("allergies")] public string? Allergies { get; set; }
+    [JsonPropertyName("birth_day")] public int? BirthDay { get; set; }
+    [JsonPropertyName("birth_month")] public int? BirthMonth { get; set; }
+    [JsonPropertyName("likes")] public string? Likes { get; set; }
+    [JsonPropertyName("dislikes_triggers")] public string? DislikesTriggers { get; set; }
+    [JsonPropertyName("diagnosis")] public string? Diagnosis { get; set; }
+    [JsonPropertyName("emergency_contact_name")] public string? EmergencyContactName { get; set; }
+    [JsonPropertyName("emergency_contact_phone")] public string? EmergencyContactPhone { get; set; }
+    [JsonIgnore]
+    public bool HasCareDetails =>
+        !string.IsNullOrWhiteSpace(Allergies) || !string.IsNullOrWhiteSpace(Medication)
+        || !string.IsNullOrWhiteSpace(Diagnosis) || !string.IsNullOrWhiteSpace(Likes)
+        || !string.IsNullOrWhiteSpace(DislikesTriggers);
+}
+
+public sealed class HubGuardian
+{
+    [JsonPropertyName("user_id")] public string UserId { get; set; } = "";
+    [JsonPropertyName("relation")] public string? Relation { get; set; }
+    [JsonPropertyName("name")] public string? Name { get; set; }
+}

@@ -1,0 +1,103 @@
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Logging;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+using ZalvoVo.Backend;
+using ZalvoVo.Desktop;
+using ZalvoVo.Desktop.Core;
+
+[assembly: AvaloniaTestApplication(typeof(ZalvoVo.Tests.Harness))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalvoVo.Tests;
+
+/// <summary>
+/// One stand-in backend for the run, started in-process before anything reads the app's
+/// configuration, and a fresh settings folder; the app runs headless against it.
+/// </summary>
+public static class Harness
+{
+    public static StandIn Backend { get; private set; } = null!;
+    public static WebApplication BackendHost { get; private set; } = null!;
+    public static string Home { get; } = Path.Combine(Path.GetTempPath(), "zalvovo-tests-" + Guid.NewGuid().ToString("N")[..8]);
+
+    /// <summary>Binding errors and warnings Avalonia logged since the last <see cref="TakeBindingErrors"/>.</summary>
+    private static readonly List<string> BindingErrors = new();
+
+    [ModuleInitializer]
+    internal static void Start()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        Environment.SetEnvironmentVariable("HOME", Home);
+        StartBackend("http://127.0.0.1:0");
+        Environment.SetEnvironmentVariable("ZALVOVO_BACKEND_URL", Backend.Url);
+    }
+
+    private static void StartBackend(string urls)
+    {
+        BackendHost = BackendApp.Build(urls, dataDir: Path.Combine(Home, "backend"));
+        BackendHost.StartAsync().GetAwaiter().GetResult();
+        Backend = BackendApp.Of(BackendHost);
+    }
+
+    /// <summary>Stops the stand-in (the app sees it offline) until <see cref="RestartBackend"/>.</summary>
+    public static async Task StopBackendAsync() => await BackendHost.StopAsync();
+
+    /// <summary>Starts the stand-in again on the same address with the same data folder.</summary>
+    public static void RestartBackend()
+    {
+        var url = Backend.Url;
+        StartBackend(url);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    private static bool _init;
+
+    /// <summary>Initialises the app's services once, as App does at start.</summary>
+    public static void InitApp()
+    {
+        if (_init) return;
+        _init = true;
+        Svc.Init(Application.Current!);
+        Logger.Sink = new BindingSink();
+    }
+
+    public static List<string> TakeBindingErrors()
+    {
+        lock (BindingErrors)
+        {
+            var copy = BindingErrors.ToList();
+            BindingErrors.Clear();
+            return copy;
+        }
+    }
+
+    private sealed class BindingSink : ILogSink
+    {
+        public bool IsEnabled(LogEventLevel level, string area) =>
+            level >= LogEventLevel.Warning && area == LogArea.Binding;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, Array.Empty<object?>());
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] values)
+        {
+            if (!IsEnabled(level, area)) return;
+            var text = messageTemplate;
+            foreach (var v in values)
+            {
+                var i = text.IndexOf('{');
+                var j = i < 0 ? -1 : text.IndexOf('}', i);
+                text = j < 0 ? text : text[..i] + v + text[(j + 1)..];
+            }
+            // A null step on the path (no page yet) is not a wrong name.
+            if (text.EndsWith("Value is null.")) return;
+            lock (BindingErrors) BindingErrors.Add($"{source?.GetType().Name}: {text}");
+        }
+    }
+}
