@@ -67,6 +67,30 @@ public static class Harness
         Logger.Sink = new BindingSink();
     }
 
+    /// <summary>The seeded account of a role (see README).</summary>
+    public static (string Email, string Password) Account(string role) => ($"{role}@nursery.test", $"{role}-pass");
+
+    /// <summary>Signs in as a seeded role through the app's auth service (identity loaded).</summary>
+    public static async Task SignInAsync(string role)
+    {
+        InitApp();
+        var (email, password) = Account(role);
+        var r = await Svc.Auth.SignInWithPasswordAsync(email, password);
+        Assert.True(r.IsOk, r.ErrorMessage);
+    }
+
+    /// <summary>Waits, running the UI jobs, until the condition holds (or fails after a while).</summary>
+    public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
     public static List<string> TakeBindingErrors()
     {
         lock (BindingErrors)
