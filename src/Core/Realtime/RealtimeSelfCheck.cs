@@ -13,7 +13,7 @@ namespace ZalvoVo.Desktop.Core.Realtime;
 /// diagnostica a rede.</summary>
 public static class RealtimeSelfCheck
 {
-    private const string AnonKey = "<supabase-anon-key>";
+    private static string AnonKey => Config.BackendConfig.AnonKey;
 
     /// <summary>Executa o autoteste. Conclui sozinho (ok: entrada confirmada e
     /// sistema sem erro; falha: traz o motivo) ou aborta por timeout rígido.
