@@ -6,7 +6,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using ZalvoVo.Desktop.Features.Admin.Dashboard;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -15,7 +14,7 @@ namespace ZalvoVo.Desktop.Features.Admin.Locations;
 public partial class AdminLocationsView : UserControl
 {
     /// <summary>Plantilla de cada fila de la lista de ubicaciones.</summary>
-    private static readonly FuncDataTemplate<AdminLocationRow> FilaUbicacionTemplate =
+    private static readonly FuncDataTemplate<LocationRow> FilaUbicacionTemplate =
         new((_, _) => CrearFilaUbicacion());
 
     /// <summary>
@@ -29,7 +28,7 @@ public partial class AdminLocationsView : UserControl
         fila.BindClass("selected", new Binding("IsSelected"), null);
 
         // El comando vive en el view model de la vista; la fila se pasa como parametro.
-        fila.Bind(Button.CommandProperty, new Binding("DataContext.SelectCommand")
+        fila.Bind(Button.CommandProperty, new Binding("DataContext.OpenCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -37,7 +36,7 @@ public partial class AdminLocationsView : UserControl
             }
         });
         // An empty binding passes the DataContext itself, so the command receives this
-        // AdminLocationRow.
+        // LocationRow.
         fila.Bind(Button.CommandParameterProperty, new Binding());
         fila.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
         // Screen readers announce the same text as the tooltip.

@@ -10,6 +10,7 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Ui;
+using ZalvoVo.Desktop.Features.Children.List;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 
@@ -611,7 +612,7 @@ public sealed partial class AdminLocationsViewModel : PageViewModel
         if (!await Svc.Dialogs.ConfirmAsync(
                 Loc.T("admin-locations.delete.title", row.Name),
                 Loc.T("admin-locations.delete.body"),
-                confirmLabel: Loc.T("common.delete"),
+                confirmText: Loc.T("common.delete"),
                 destructive: true)) return;
 
         IsBusy     = true;
@@ -643,7 +644,7 @@ public sealed partial class AdminLocationsViewModel : PageViewModel
                 if (!await Svc.Dialogs.ConfirmAsync(
                         Loc.T("admin-locations.force.title", row.Name),
                         detail,
-                        confirmLabel: Loc.T("admin-locations.force.confirm"),
+                        confirmText: Loc.T("admin-locations.force.confirm"),
                         destructive: true)) return;
 
                 IsBusy  = true;

@@ -217,8 +217,8 @@ public sealed partial class SettingsLink : ObservableObject
         var meta = d.Meta;
         // An empty role list means no role restriction, and a null capability means no capability
         // gate.
-        if (meta.Roles.Length > 0 && !Auth.HasAny(meta.Roles)) return null;
-        if (meta.Capability is { } cap && !Auth.Can(cap)) return null;
+        if (meta.Roles.Length > 0 && !Core.Svc.Auth.HasAny(meta.Roles)) return null;
+        if (meta.Capability is { } cap && !Core.Svc.Auth.Can(cap)) return null;
         return d;
     }
 

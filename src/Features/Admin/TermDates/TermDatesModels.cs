@@ -59,6 +59,7 @@ public sealed partial class TermItem : ObservableObject
     public int AcademicYear { get; }
     public int TeachingDays { get; }
     public bool HasPdDays => PdDays.Count > 0;
+    public bool HasHalfTerm => HalfStart is not null && HalfEnd is not null;
 
     /// <summary>Classifies a single day relative to this term.</summary>
     public DayKind KindOf(DateOnly d)

@@ -11,19 +11,17 @@ namespace ZalvoVo.Desktop.Features.Admin.TermDates;
 
 public partial class TermDatesPageView : UserControl
 {
-    public TermDatesPageView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Each builder ignores the item, and its controls take their values through bindings on the
     /// DataContext.
     /// </summary>
-    internal static readonly IDataTemplate NameItemTemplate =
+    public static readonly IDataTemplate NameItemTemplate =
         new FuncDataTemplate<object>((_, _) => BuildNameItem());
 
-    internal static readonly IDataTemplate TermRowTemplate =
+    public static readonly IDataTemplate TermRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildTermRow());
 
-    internal static readonly IDataTemplate SwatchItemTemplate =
+    public static readonly IDataTemplate SwatchItemTemplate =
         new FuncDataTemplate<object>((_, _) => BuildSwatchItem());
 
     private static Control BuildNameItem()
@@ -87,11 +85,11 @@ public partial class TermDatesPageView : UserControl
         pill.Classes.Add("pill");
         pill.Classes.Add("teal");
         // The status label is shown only for the current term.
-        pill.Bind(Visual.IsVisibleProperty, new Binding("IsCurrent"));
+        pill.Bind(Visual.IsVisibleProperty, new Binding("IsNow"));
         header.Children.Add(pill);
 
         var pillText = new TextBlock();
-        pillText.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        pillText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         pill.Child = pillText;
 
         var caption = new TextBlock
@@ -99,7 +97,7 @@ public partial class TermDatesPageView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Detail"));
         details.Children.Add(caption);
 
         var dates = new TextBlock
@@ -108,7 +106,7 @@ public partial class TermDatesPageView : UserControl
         };
         Grid.SetColumn(dates, 1);
         dates.Classes.Add("body");
-        dates.Bind(TextBlock.TextProperty, new Binding("DateRange"));
+        dates.Bind(TextBlock.TextProperty, new Binding("DatesText"));
         grid.Children.Add(dates);
 
         var length = new TextBlock
@@ -118,7 +116,7 @@ public partial class TermDatesPageView : UserControl
         };
         Grid.SetColumn(length, 2);
         length.Classes.Add("body");
-        length.Bind(TextBlock.TextProperty, new Binding("LengthLabel"));
+        length.Bind(TextBlock.TextProperty, new Binding("WeeksText"));
         grid.Children.Add(length);
 
         return button;

@@ -12,11 +12,6 @@ namespace ZalvoVo.Desktop.Features.Admin.TermDates
 {
     public partial class TermDatesPageView : UserControl
     {
-        public TermDatesPageView()
-        {
-            this.InitializeComponent();
-        }
-
         private static Control BuildPdDayRow(IServiceProvider serviceProvider)
         {
             // The star column lets the text fill the row while the button keeps its natural width.
@@ -35,7 +30,7 @@ namespace ZalvoVo.Desktop.Features.Admin.TermDates
                 VerticalAlignment = VerticalAlignment.Center
             };
             text.Classes.Add("body");
-            text.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            text.Bind(TextBlock.TextProperty, new Binding("Text"));
             grid.Children.Add(text);
 
             var removeButton = new Button();

@@ -330,7 +330,7 @@ namespace ZalvoVo.Desktop.Features.Admin.Terminals
                 // matches nothing returns no row, and an echo of what was sent
                 // would say "saved" for a write that never happened.
                 var result = await Svc.Api.WriteAsync<List<TerminalFeaturesWire>>(
-                    HttpMethod.Patch, filter, new JsonBody<JsonObject>(patch),
+                    HttpMethod.Patch, filter, new JsonBody<JsonObject>(new JsonObject { ["features"] = patch }),
                     prefer: "return=representation");
 
                 // Only a non-empty echoed row counts as applied; its map replaces the row's state
@@ -482,7 +482,7 @@ namespace ZalvoVo.Desktop.Features.Admin.Terminals
                     Heartbeat = beatBy.GetValueOrDefault(w.Id),
                 };
                 foreach (var key in FeatureToggle.Keys)
-                    row.Features.Add(new FeatureToggle(row, key) { OnUserToggle = ToggleFeature });
+                    row.Features.Add(new FeatureToggle(row, key, false) { OnUserToggle = ToggleFeature });
                 if (featuresBy.TryGetValue(w.Id, out var saved)) row.ApplyServerFeatures(saved);
                 Terminals.Add(row);
             }

@@ -118,6 +118,8 @@ public sealed partial class TerminalRow : ObservableObject
             ? Loc.T("admin-terminals.battery.charging", b)
             : Loc.T("admin-terminals.battery.level", b);
 
+    public bool HasBattery => Heartbeat?.Battery is not null;
+
     // Shorter form for the compact badge.
     public string BatteryShort => Heartbeat?.Battery is not { } b ? ""
         : Heartbeat.Charging == true ? Loc.T("admin-terminals.battery.short_charging", b)

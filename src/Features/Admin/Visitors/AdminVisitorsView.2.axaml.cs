@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using ZalvoVo.Desktop.Core;
-using ZalvoVo.Desktop.Core.Infrastructure;
 using ZalvoVo.Desktop.Core.Localization;
 
 namespace ZalvoVo.Desktop.Features.Admin.Visitors;
@@ -15,8 +14,6 @@ namespace ZalvoVo.Desktop.Features.Admin.Visitors;
 /// </summary>
 public partial class AdminVisitorsView : UserControl
 {
-    public AdminVisitorsView() { }
-
     /// <summary>
     /// Builds one visitor row whose bindings resolve against the row's DataContext. The service
     /// provider is used only to resolve the flag tooltip text.
@@ -41,7 +38,7 @@ public partial class AdminVisitorsView : UserControl
         var avatar = new Border();
         avatarHost.Children.Add(avatar);
         avatar.Classes.Add("avatar");
-        avatar.BindClass("onsite", new Binding("IsOnSite"), null);
+        avatar.BindClass("onsite", new Binding("OnSite"), null);
 
         var initials = new TextBlock();
         avatar.Child = initials;
@@ -102,12 +99,12 @@ public partial class AdminVisitorsView : UserControl
         header.Children.Add(flag);
         Grid.SetColumn(flag, 1);
         flag.Classes.Add("pill");
-        flag.BindClass("warn", new Binding("FlagIsWarning"), null);
-        flag.BindClass("err", new Binding("FlagIsError"), null);
+        flag.BindClass("warn", new Binding("FlagWarn"), null);
+        flag.BindClass("err", new Binding("FlagBlock"), null);
         flag.Margin = new Thickness(8, 0, 0, 0);
         flag.Padding = new Thickness(7, 1, 7, 1);
         flag.VerticalAlignment = VerticalAlignment.Center;
-        flag.Bind(Visual.IsVisibleProperty, new Binding("HasFlag"));
+        flag.Bind(Visual.IsVisibleProperty, new Binding("Flagged"));
 
         var flagTip = new TExtension("admin-visitors.flag.tip").ProvideValue(serviceProvider);
         // The provided value may be a binding or a plain value. A binding has to go through Bind

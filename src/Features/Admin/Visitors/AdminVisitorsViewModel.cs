@@ -447,7 +447,7 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
         var day = Day;
         // The today flag is worked out with the same >= rule as IsToday, from the day captured
         // above, so it cannot drift if the date changes during the await.
-        var r = await VisitorsApi.DayAsync(day, isToday: day >= Today, ct);
+        var r = await VisitorsApi.DayAsync(day, includeStillOnSite: day >= Today, ct);
         // Returns null on cancel so a superseded fetch never reports an error or touches the rows.
         if (ct.IsCancellationRequested) return null;
 

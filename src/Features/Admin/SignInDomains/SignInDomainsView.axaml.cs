@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace ZalvoVo.Desktop.Features.Admin.SignInDomains;
+
+public partial class SignInDomainsView : UserControl
+{
+    public SignInDomainsView() => InitializeComponent();
+}
