@@ -194,6 +194,7 @@ public class AdminTests
 
         vm.Query = street;
         Assert.Single(vm.Groups.SelectMany(g => g.Rows));
+        Assert.True(vm.DeleteCommand.CanExecute(null));
         await vm.DeleteCommand.ExecuteAsync(null);
         Assert.Null(Store.Find("locations", "id", row.Id));
         Assert.True(vm.NoMatches);

@@ -100,6 +100,7 @@ public sealed partial class AdminLocationsViewModel : PageViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEditing), nameof(CanSave))]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
     private LocationRow? _selected;
 
     /// <summary>Street number; sent trimmed.</summary>
