@@ -16,4 +16,5 @@ public sealed class Profile
     [JsonPropertyName("phone_number")] public string? PhoneNumber { get; set; }
     [JsonPropertyName("parent_2fa_method")] public string? Parent2faMethod { get; set; }
     [JsonPropertyName("mfa_required")] public bool? MfaRequired { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
 }

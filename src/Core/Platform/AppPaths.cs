@@ -8,13 +8,13 @@ public static class AppPaths
 {
     private const string AppFolder = "ZalvoVo";
 
-    public static string ConfigDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppFolder);
+    public static string ConfigDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppFolder);
 
     public static string SettingsFile => Path.Combine(ConfigDir, "settings.json");
 
-    public static string CacheDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder, "cache");
+    public static string CacheDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppFolder, "cache");
 
-    public static string LogDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder, "logs");
+    public static string LogDir => Ensure(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), AppFolder, "logs");
 
     /// <summary>The user's Downloads folder (not created here; a save creates it).</summary>
     public static string DefaultDownloadsDir =>

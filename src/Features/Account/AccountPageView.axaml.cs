@@ -35,7 +35,7 @@ public partial class AccountPageView : UserControl
         double width = Scroller.Viewport.Width > 0 ? Scroller.Viewport.Width : Scroller.Bounds.Width;
         if (width <= 0) return;
 
-        double maxW = TryFindResource("ContentMaxWidth", out var r) && r is double d
+        double maxW = this.TryFindResource("ContentMaxWidth", out var r) && r is double d
             ? d : FallbackMaxWidth;
         // A 1000 viewport gives min(986, 1180) = 986, which is wide enough for two columns.
         double w = System.Math.Max(0, System.Math.Min(width - ScrollGutter, maxW));

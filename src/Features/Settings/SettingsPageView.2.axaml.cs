@@ -32,7 +32,7 @@ public partial class SettingsPageView : UserControl
     {
         // The text column takes the remaining width, and the control column sizes to its content.
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
-        grid.Bind(Layoutable.MarginProperty, new TemplateBinding(TemplatedControl.PaddingProperty));
+        grid[!Layoutable.MarginProperty] = new TemplateBinding(TemplatedControl.PaddingProperty);
 
         var text = new StackPanel();
         grid.Children.Add(text);
@@ -46,19 +46,19 @@ public partial class SettingsPageView : UserControl
         text.Children.Add(title);
         title.Classes.Add("body");
         title.SetValue(TextBlock.FontWeightProperty, FontWeight.SemiBold, BindingPriority.Template);
-        title.Bind(TextBlock.TextProperty, new TemplateBinding(SettingRow.TitleProperty));
+        title[!TextBlock.TextProperty] = new TemplateBinding(SettingRow.TitleProperty);
 
         var description = new TextBlock();
         text.Children.Add(description);
         description.Classes.Add("caption");
         description.SetValue(TextBlock.LineHeightProperty, 17d, BindingPriority.Template);
-        description.Bind(TextBlock.TextProperty, new TemplateBinding(SettingRow.DescriptionProperty));
+        description[!TextBlock.TextProperty] = new TemplateBinding(SettingRow.DescriptionProperty);
         // Description and detail are hidden when null or empty so they take no space in the text
         // stack.
-        description.Bind(Visual.IsVisibleProperty, new TemplateBinding(SettingRow.DescriptionProperty)
+        description[!Visual.IsVisibleProperty] = new TemplateBinding(SettingRow.DescriptionProperty)
         {
             Converter = StringConverters.IsNotNullOrEmpty
-        });
+        };
 
         var detail = new TextBlock();
         text.Children.Add(detail);
@@ -68,12 +68,12 @@ public partial class SettingsPageView : UserControl
         // once.
         detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("FaintBrush"), BindingPriority.Template);
         detail.SetValue(Layoutable.MarginProperty, new Thickness(0, 2, 0, 0), BindingPriority.Template);
-        detail.Bind(TextBlock.TextProperty, new TemplateBinding(SettingRow.DetailProperty));
+        detail[!TextBlock.TextProperty] = new TemplateBinding(SettingRow.DetailProperty);
         detail.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap, BindingPriority.Template);
-        detail.Bind(Visual.IsVisibleProperty, new TemplateBinding(SettingRow.DetailProperty)
+        detail[!Visual.IsVisibleProperty] = new TemplateBinding(SettingRow.DetailProperty)
         {
             Converter = StringConverters.IsNotNullOrEmpty
-        });
+        };
 
         var presenter = new ContentPresenter();
         grid.Children.Add(presenter);
@@ -84,8 +84,8 @@ public partial class SettingsPageView : UserControl
         presenter.SetValue(Grid.ColumnProperty, 1, BindingPriority.Template);
         presenter.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
         presenter.SetValue(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Right, BindingPriority.Template);
-        presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-        presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+        presenter[!ContentPresenter.ContentProperty] = new TemplateBinding(ContentControl.ContentProperty);
+        presenter[!ContentPresenter.ContentTemplateProperty] = new TemplateBinding(ContentControl.ContentTemplateProperty);
 
         return grid;
     }

@@ -12,12 +12,19 @@ namespace ZalvoVo.Desktop.Features.Settings;
 
 public partial class SettingsPageView : UserControl
 {
-    public SettingsPageView() => InitializeComponent();
+    public SettingsPageView()
+    {
+        // The code-built themes and templates of the other pieces, for the layout to use.
+        Resources["ChipRadio"] = CreateChipRadioTheme();
+        Resources["SettingRowTemplate"] = SettingRowTemplate;
+        Resources["NavItemTemplate"] = NavItemTemplate;
+        InitializeComponent();
+    }
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>
     /// One shared template builds a fresh row per item. The bindings resolve against each item's
-    /// Name, License, OpenCommand and Url.
+    /// Component, Licence, Open and Url.
     /// </summary>
     public static FuncDataTemplate<object> LicenceRowTemplate { get; } = new((_, _) => BuildLicenceRow());
 
@@ -41,14 +48,14 @@ public partial class SettingsPageView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         name.Classes.Add("body");
-        name[!TextBlock.TextProperty] = new Binding("Name");
+        name[!TextBlock.TextProperty] = new Binding("Component");
         grid.Children.Add(name);
 
         var licence = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(licence, 1);
         licence.Classes.Add("body");
         licence.Classes.Add("muted");
-        licence[!TextBlock.TextProperty] = new Binding("License");
+        licence[!TextBlock.TextProperty] = new Binding("Licence");
         grid.Children.Add(licence);
 
         var view = new Button
@@ -58,7 +65,7 @@ public partial class SettingsPageView : UserControl
         };
         Grid.SetColumn(view, 2);
         view.Classes.Add("link");
-        view[!Button.CommandProperty] = new Binding("OpenCommand");
+        view[!Button.CommandProperty] = new Binding("Open");
         // The extension may return either a binding or a plain value. A binding must go through
         // the indexer so the caption stays bound, while anything else is set as fixed content.
         var caption = new TExtension("settings.about.licences.view").ProvideValue(null!);

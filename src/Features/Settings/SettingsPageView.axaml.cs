@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -12,8 +13,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using ZalvoVo.Desktop.Framework.Ai;
-using ZalvoVo.Desktop.Framework.Localization;
 
 namespace ZalvoVo.Desktop.Features.Settings;
 

@@ -15,6 +15,7 @@ using ZalvoVo.Desktop.Core.Auth;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Platform;
+using Autostart = ZalvoVo.Desktop.Core.Platform.Desktop.LaunchAtLogin;
 using ZalvoVo.Desktop.Core.Settings;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.ViewModels;
@@ -1180,9 +1181,9 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         if (_suspend || DesignMode) return;
 
         // The OS login entry is changed before anything is saved. The setting is committed only
-        // when Autostart reports Applied, so the file never claims a login entry that was refused.
+        // when Autostart reports Ok, so the file never claims a login entry that was refused.
         var outcome = Autostart.Apply(value, MinimiseToTray);
-        if (outcome == Autostart.Outcome.Applied)
+        if (outcome == Autostart.Outcome.Ok)
         {
             StartupError = null;
             Commit(s => s.LaunchAtLogin = value);
@@ -1214,7 +1215,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
 
         // If the login entry is already registered, the "no window" flag has to go
         // with it the moment the setting changes — otherwise the two drift apart.
-        if (LaunchAtLogin && Autostart.Apply(true, value) != Autostart.Outcome.Applied)
+        if (LaunchAtLogin && Autostart.Apply(true, value) != Autostart.Outcome.Ok)
             StartupError = Loc.T("settings.startup.blocked");
 
         Commit(s => s.MinimiseToTray = value);
