@@ -67,6 +67,24 @@ public static class Harness
         Logger.Sink = new BindingSink();
     }
 
+    private static ZalvoVo.Desktop.ViewModels.RootViewModel? _root;
+
+    /// <summary>
+    /// A new root screen, as at a program start. The previous one stops following the session
+    /// (the tests share one set of services, where a real run has one root).
+    /// </summary>
+    public static ZalvoVo.Desktop.ViewModels.RootViewModel NewRoot()
+    {
+        InitApp();
+        if (_root is { } old)
+        {
+            Svc.Auth.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)
+                Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), old, "OnAuthChanged");
+            ZalvoVo.Desktop.Features.SystemGates.SystemGate.Changed -= (Action)Delegate.CreateDelegate(typeof(Action), old, "Route");
+        }
+        return _root = new ZalvoVo.Desktop.ViewModels.RootViewModel();
+    }
+
     /// <summary>The seeded account of a role (see README).</summary>
     public static (string Email, string Password) Account(string role) => ($"{role}@nursery.test", $"{role}-pass");
 

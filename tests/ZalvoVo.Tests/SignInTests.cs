@@ -19,7 +19,7 @@ public class SignInTests
     {
         Harness.InitApp();
         await Svc.Auth.SignOutAsync();
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         await root.StartAsync();
         return (root, Assert.IsType<SignInViewModel>(root.Current));
     }
@@ -88,12 +88,12 @@ public class SignInTests
     public async Task A_stored_session_is_restored_at_start_and_a_revoked_one_lands_on_sign_in()
     {
         await Harness.SignInAsync("parent");
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         await root.StartAsync();
         await Harness.WaitUntil(() => root.Current is ShellViewModel);
 
         Harness.Backend.Auth.RevokeAll(Svc.Auth.UserId!);
-        root = new RootViewModel();
+        root = Harness.NewRoot();
         await root.StartAsync();
         await Harness.WaitUntil(() => root.Current is SignInViewModel);
     }
@@ -106,7 +106,7 @@ public class SignInTests
         RootViewModel root;
         try
         {
-            root = new RootViewModel();
+            root = Harness.NewRoot();
             await root.StartAsync();
             await Harness.WaitUntil(() => root.Current is OfflineViewModel);
         }

@@ -18,7 +18,7 @@ public class StartTests
     {
         Harness.InitApp();
         await Svc.Auth.SignOutAsync();
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         await root.StartAsync();
         Assert.Equal(AuthState.SignedOut, Svc.Auth.State);
         Assert.IsType<SignInViewModel>(root.Current);
