@@ -28,6 +28,12 @@ public partial class SetupWizardView : UserControl
     public SetupWizardView()
     {
         InitializeComponent();
+        // Enter continues and Escape goes back (or closes a re-run) when the wizard takes the key.
+        KeyDown += (_, e) =>
+        {
+            if (DataContext is SetupWizardViewModel vm)
+                e.Handled = e.Key switch { Key.Enter => vm.HandleEnter(), Key.Escape => vm.HandleEscape(), _ => false };
+        };
     }
 
     /// <summary>
@@ -55,6 +61,8 @@ public partial class SetupWizardView : UserControl
 
     private void AddStyles()
     {
+        // The setup classes the steps share (section, option, radio, badge...).
+        Styles.Add(new Avalonia.Markup.Xaml.Styling.StyleInclude(new Uri("avares://ZalvoVo/")) { Source = new Uri("avares://ZalvoVo/Setup/SetupStyles.axaml") });
         // Height and MinHeight are both 5 so a larger theme minimum cannot stretch the bar.
         // MinWidth 0 lets it shrink to whatever the star column leaves beside the text.
         Styles.Add(new Style(x => x.OfType<ProgressBar>().Class("rail"))
@@ -426,10 +434,10 @@ public partial class SetupWizardView : UserControl
         var header = new StackPanel { Margin = new Thickness(2, 24, 8, 18), Spacing = 6 };
         Grid.SetRow(header, 1);
         var title = new TextBlock { Classes = { "h3" }, FontSize = 19 };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("RailTitle"));
         header.Children.Add(title);
         var subtitle = new TextBlock { Classes = { "caption" }, FontSize = 12.5, LineHeight = 18 };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("RailSubtitle"));
         header.Children.Add(subtitle);
 
         var progressRow = new Grid
@@ -438,7 +446,7 @@ public partial class SetupWizardView : UserControl
             Margin = new Thickness(0, 12, 0, 0),
         };
         // The progress row shows only while the guide is active and hides once it completes.
-        progressRow.Bind(IsVisibleProperty, new Binding("IsActive"));
+        progressRow.Bind(IsVisibleProperty, new Binding("HasSteps"));
         var progressBar = new ProgressBar
         {
             Classes = { "rail" },
@@ -458,7 +466,7 @@ public partial class SetupWizardView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(progressText, 1);
-        progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+        progressText.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
         progressRow.Children.Add(progressText);
         header.Children.Add(progressRow);
         content.Children.Add(header);
@@ -475,8 +483,10 @@ public partial class SetupWizardView : UserControl
         // Registered under the same name it carries, so it can be found by name through this
         // view's scope.
         nameScope.Register("RailScroller", railScroller);
+        // The wizard collapses the phase groups when they overflow this height.
+        railScroller.SizeChanged += (_, e) => (DataContext as SetupWizardViewModel)?.SetRailViewportHeight(e.NewSize.Height);
         var groups = new ItemsControl();
-        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Groups"));
+        groups.Bind(ItemsControl.ItemsSourceProperty, new Binding("Phases"));
         // The template ignores the item and scope arguments. Each row it builds gets its
         // SetupPhaseGroup as data context through the items control.
         groups.ItemTemplate = new FuncDataTemplate<SetupPhaseGroup>((_, _) => BuildPhaseGroupRow());
@@ -485,11 +495,86 @@ public partial class SetupWizardView : UserControl
 
         var footer = new TextBlock { Classes = { "faint" }, FontSize = 11, Margin = new Thickness(2, 12, 0, 0) };
         Grid.SetRow(footer, 3);
-        footer.Bind(TextBlock.TextProperty, new Binding("FooterText"));
+        footer.Bind(TextBlock.TextProperty, new Binding("VersionLabel"));
         content.Children.Add(footer);
 
         return rail;
     }
+
+    /// <summary>One phase of the rail: its header (title and, when collapsed, the summary pill)
+    /// over its step rows.</summary>
+    private Control BuildPhaseGroupRow()
+    {
+        var root = new StackPanel { Margin = new Thickness(0, 0, 6, 4) };
+        root.Bind(IsVisibleProperty, new Binding("HasSteps"));
+
+        var header = new Grid { Height = 34, ColumnDefinitions = new ColumnDefinitions("*,Auto"), Margin = new Thickness(6, 0, 0, 0) };
+        var title = new TextBlock { Classes = { "section" }, VerticalAlignment = VerticalAlignment.Center };
+        title.BindClass("accent", new Binding("IsCurrent"), null!);
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        header.Children.Add(title);
+        var pill = new Border { Classes = { "pill" }, Padding = new Thickness(8, 1, 8, 1), VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(pill, 1);
+        pill.BindClass("ok", new Binding("IsComplete"), null!);
+        pill.Bind(IsVisibleProperty, new Binding("ShowSummary"));
+        var summary = new TextBlock { FontSize = 10.5 };
+        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        pill.Child = summary;
+        header.Children.Add(pill);
+        root.Children.Add(header);
+
+        var steps = new ItemsControl();
+        steps.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
+        steps.Bind(IsVisibleProperty, new Binding("IsExpanded"));
+        steps.ItemTemplate = new FuncDataTemplate<SetupStepEntry>((_, _) => BuildStepRow());
+        root.Children.Add(steps);
+        return root;
+    }
+
+    /// <summary>One step of the rail: the node between its connector lines, and its title. A
+    /// visited row jumps back to its step when clicked.</summary>
+    private Control BuildStepRow()
+    {
+        var row = new Border { Classes = { "railrow" } };
+        row.BindClass("current", new Binding("IsCurrentStep"), null!);
+        row.BindClass("done", new Binding("IsDone"), null!);
+        row.BindClass("skipped", new Binding("IsSkipped"), null!);
+        row.BindClass("clickable", new Binding("IsClickable"), null!);
+        row.Bind(AutomationProperties.NameProperty, new Binding("Title"));
+        row.Tapped += (_, _) => (DataContext as SetupWizardViewModel)?.JumpToCommand.Execute(row.DataContext);
+
+        var topLine = new Border { Classes = { "line" } };
+        topLine.BindClass("lit", new Binding("TopLineActive"), null!);
+        topLine.Bind(OpacityProperty, new Binding("IsFirstInGroup") { Converter = HiddenWhenTrue });
+        var node = new Border
+        {
+            Classes = { "node" },
+            Child = new Panel
+            {
+                Children =
+                {
+                    new Ellipse { Classes = { "dot" }, Width = 8, Height = 8, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
+                    new MaterialIcon { Classes = { "tick" }, Kind = MaterialIconKind.Check, Width = 13, Height = 13 },
+                    new MaterialIcon { Classes = { "dash" }, Kind = MaterialIconKind.Minus, Width = 13, Height = 13 },
+                },
+            },
+        };
+        var bottomLine = new Border { Classes = { "line" } };
+        bottomLine.BindClass("lit", new Binding("BottomLineActive"), null!);
+        bottomLine.Bind(OpacityProperty, new Binding("IsLastInGroup") { Converter = HiddenWhenTrue });
+        var track = new StackPanel { Width = 20, VerticalAlignment = VerticalAlignment.Center, Children = { topLine, node, bottomLine } };
+
+        var text = new TextBlock { Classes = { "railtext" }, Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        Grid.SetColumn(text, 1);
+        text.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        row.Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), Children = { track, text } };
+        return row;
+    }
+
+    /// <summary>A connector line at the open end of a group keeps its space but is not drawn.</summary>
+    private static readonly Avalonia.Data.Converters.IValueConverter HiddenWhenTrue =
+        new Avalonia.Data.Converters.FuncValueConverter<bool, double>(hide => hide ? 0 : 1);
 
     private Control BuildMain()
     {
@@ -500,12 +585,12 @@ public partial class SetupWizardView : UserControl
         // IsActive and IsComplete.
         var stage = new TransitioningContentControl();
         Grid.SetRow(stage, 0);
-        stage.Bind(ContentControl.ContentProperty, new Binding("CurrentStep"));
+        stage.Bind(ContentControl.ContentProperty, new Binding("Frame"));
         // The transition and its direction come from the data context, so going back can play the
         // same transition reversed.
-        stage.Bind(TransitioningContentControl.PageTransitionProperty, new Binding("PageTransition"));
-        stage.Bind(TransitioningContentControl.IsTransitionReversedProperty, new Binding("IsTransitionReversed"));
-        stage.Bind(IsVisibleProperty, new Binding("IsActive"));
+        stage.Bind(TransitioningContentControl.PageTransitionProperty, new Binding("StepTransition"));
+        stage.Bind(TransitioningContentControl.IsTransitionReversedProperty, new Binding("IsGoingBack"));
+        stage.Bind(IsVisibleProperty, new Binding("HasSteps"));
         main.Children.Add(stage);
 
         var completion = new StackPanel
@@ -516,7 +601,7 @@ public partial class SetupWizardView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetRow(completion, 0);
-        completion.Bind(IsVisibleProperty, new Binding("IsComplete"));
+        completion.Bind(IsVisibleProperty, new Binding("IsEmpty"));
         // A radius of 36, half the 72-pixel size, makes the badge round.
         var badge = new Border
         {
@@ -537,7 +622,7 @@ public partial class SetupWizardView : UserControl
             TextAlignment = TextAlignment.Center,
             Margin = new Thickness(0, 8, 0, 0),
         };
-        completionTitle.Bind(TextBlock.TextProperty, new Binding("CompleteTitle"));
+        completionTitle.Bind(TextBlock.TextProperty, new Binding("EmptyTitle"));
         completion.Children.Add(completionTitle);
         var completionBody = new TextBlock
         {
@@ -545,7 +630,7 @@ public partial class SetupWizardView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             TextAlignment = TextAlignment.Center,
         };
-        completionBody.Bind(TextBlock.TextProperty, new Binding("CompleteBody"));
+        completionBody.Bind(TextBlock.TextProperty, new Binding("EmptyBody"));
         completion.Children.Add(completionBody);
         main.Children.Add(completion);
 
@@ -639,7 +724,7 @@ public partial class SetupWizardView : UserControl
         Grid.SetColumn(keyHints, 1);
         // The hint strip as a whole follows ShowKeyHints. Within it, the Esc hint and its label
         // also follow CanGoBack, so they hide together with the back button.
-        keyHints.Bind(IsVisibleProperty, new Binding("ShowKeyHints"));
+        keyHints.Bind(IsVisibleProperty, new Binding("ShowKeyHint"));
 
         var enterKeyText = new TextBlock();
         Localize(enterKeyText, TextBlock.TextProperty, "setup-engine.keys.enter");
@@ -683,10 +768,10 @@ public partial class SetupWizardView : UserControl
 
         var primary = new Button { Classes = { "primary", "cta" }, MinWidth = 148 };
         Grid.SetColumn(primary, 3);
-        primary.Bind(Button.CommandProperty, new Binding("PrimaryCommand"));
+        primary.Bind(Button.CommandProperty, new Binding("ContinueCommand"));
         // The same PrimaryLabel feeds the automation name and the visible text, so both always
         // read the same.
-        primary.Bind(AutomationProperties.NameProperty, new Binding("PrimaryLabel"));
+        primary.Bind(AutomationProperties.NameProperty, new Binding("ContinueLabel"));
         var primaryContent = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -709,7 +794,7 @@ public partial class SetupWizardView : UserControl
         spinner.Bind(IsVisibleProperty, new Binding("IsBusy"));
         primaryContent.Children.Add(spinner);
         var primaryText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        primaryText.Bind(TextBlock.TextProperty, new Binding("PrimaryLabel"));
+        primaryText.Bind(TextBlock.TextProperty, new Binding("ContinueLabel"));
         primaryContent.Children.Add(primaryText);
         var primaryIcon = new MaterialIcon { Kind = MaterialIconKind.ArrowRight, Width = 17, Height = 17 };
         primaryIcon.Bind(IsVisibleProperty, new Binding("!IsBusy"));

@@ -162,7 +162,7 @@ public sealed partial class SetupWizardViewModel : ViewModelBase, ISetupWizardHo
     /// (done or skipped, not the one you're on) over steps shown.</summary>
     public double Progress => _visible.Count == 0
         ? 1d
-        : Math.Clamp(_visible.Count(e => !e.IsCurrent && e.Outcome != SetupStepOutcome.Pending)
+        : Math.Clamp(_visible.Count(e => !e.IsCurrent && e.Outcome != SetupStepOutcome.None)
                      / (double)_visible.Count, 0.02, 1d);
 
     public string EmptyTitle => Loc.T("setup-engine.empty.title");
@@ -512,7 +512,7 @@ public sealed partial class SetupWizardViewModel : ViewModelBase, ISetupWizardHo
             }
             group.IsCurrent = _current is not null && _current.Phase == group.Phase;
             // As with Progress, the step you are on is never counted as finished.
-            group.FinishedCount = groupSteps.Count(e => !e.IsCurrent && e.Outcome != SetupStepOutcome.Pending);
+            group.FinishedCount = groupSteps.Count(e => !e.IsCurrent && e.Outcome != SetupStepOutcome.None);
             group.NotifyStepsChanged();
         }
         UpdateGroupExpansion();

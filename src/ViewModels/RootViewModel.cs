@@ -11,6 +11,7 @@ using ZalvoVo.Desktop.Features.Auth.SecondStep;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Core.Config;
 using ZalvoVo.Desktop.Features.SystemGates;
+using ZalvoVo.Desktop.Setup;
 using static ZalvoVo.Desktop.Core.Svc;
 
 namespace ZalvoVo.Desktop.ViewModels;
@@ -71,14 +72,13 @@ public sealed partial class RootViewModel : ViewModelBase
         SystemGate.StartWatching();
         SystemGate.Changed += Route;
 
-        // Settle the first-run marker (an existing stamp is kept), then restore the session
-        // and route.
-        if (!Settings.SetupCompleted)
+        // First run (or a setup older than this release's): the setup wizard comes first; its
+        // Finish stamps the first-run marker. Then restore the session and route.
+        if (!Settings.SetupCompleted || Settings.SetupVersion < SetupWizardViewModel.CurrentSetupVersion)
         {
-            Settings.SetupCompleted = true;
-            // ??= keeps an existing stamp.
-            Settings.SetupCompletedAt ??= DateTimeOffset.Now;
-            Settings.Save();
+            var finished = new TaskCompletionSource();
+            Current = new SetupWizardViewModel(() => { Current = new SplashViewModel(); finished.TrySetResult(); });
+            await finished.Task;
         }
 
         await Auth.RestoreAsync();
@@ -100,6 +100,8 @@ public sealed partial class RootViewModel : ViewModelBase
         // Captured before any await; a later RouteAsync bumps it and this run then abandons its
         // result.
         var gen = ++_routeGen;
+        // The setup wizard signs in inside its own step; routing waits until it has finished.
+        if (Current is SetupWizardViewModel) return;
         switch (Auth.State)
         {
             case AuthState.SignedIn:

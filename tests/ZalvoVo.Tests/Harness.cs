@@ -65,6 +65,9 @@ public static class Harness
         _init = true;
         Svc.Init(Application.Current!);
         Logger.Sink = new BindingSink();
+        // The run starts past the first-run setup wizard (SetupTests walks it itself).
+        Svc.Settings.SetupCompleted = true;
+        Svc.Settings.SetupVersion = ZalvoVo.Desktop.Setup.SetupWizardViewModel.CurrentSetupVersion;
     }
 
     /// <summary>The seeded account of a role (see README).</summary>

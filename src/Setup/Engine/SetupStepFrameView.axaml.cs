@@ -9,11 +9,8 @@ namespace ZalvoVo.Desktop.Setup.Engine;
 /// supplies the icon, the eyebrow, the title and the optional description above it,
 /// capped in width so text never stretches across a full-screen window.
 /// </summary>
-public class SetupStepFrameView : UserControl
+public partial class SetupStepFrameView : UserControl
 {
-    internal ScrollViewer Scroller;
-    internal StackPanel Column;
-
     public SetupStepFrameView()
     {
         InitializeComponent();
@@ -29,14 +26,5 @@ public class SetupStepFrameView : UserControl
             Column.Margin = narrow ? new Avalonia.Thickness(32, 32, 32, 24)
                                    : new Avalonia.Thickness(52, 44, 52, 28);
         };
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
-        var nameScope = this.FindNameScope();
-        Scroller = nameScope?.Find<ScrollViewer>("Scroller");
-        Column = nameScope?.Find<StackPanel>("Column");
     }
 }

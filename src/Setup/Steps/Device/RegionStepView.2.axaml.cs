@@ -20,11 +20,6 @@ namespace ZalvoVo.Desktop.Setup.Steps.Device;
 /// <summary>Device step - region: searchable time-zone list, date format, clock and week start.</summary>
 public partial class RegionStepView : UserControl
 {
-    public RegionStepView()
-    {
-        InitializeLayout();
-    }
-
     private void InitializeLayout()
     {
         // Without XAML there is no name scope, so one is built here; every name registered below
@@ -33,7 +28,7 @@ public partial class RegionStepView : UserControl
 
         // The class is toggled by the DataContext's UseRtlFallback; the null! argument leaves the
         // binding without an explicit anchor.
-        this.BindClass("rtlfallback", new Binding("UseRtlFallback"), null!);
+        this.BindClass("rtlfallback", new Binding("IsRtlFallback"), null!);
         // The source is set to Loc.Instance so the direction follows the active language rather
         // than the DataContext.
         this.Bind(FlowDirectionProperty, new Binding("IsRightToLeft")
@@ -114,8 +109,8 @@ public partial class RegionStepView : UserControl
             Children =
             {
                 LocalizedText("setup-device.region.zone_label", "caption", "faint"),
-                BoundText("ZoneDisplayName", "h3"),
-                BoundText("ZoneDetail", "caption"),
+                BoundText("ZoneTitle", "h3"),
+                BoundText("ZoneSubtitle", "caption"),
             }
         };
         Grid.SetColumn(zoneSummary, 1);
@@ -167,16 +162,16 @@ public partial class RegionStepView : UserControl
         // The registered name must match the Name property, or lookups through the scope and the
         // control disagree.
         names.Register("ZoneSearch", zoneSearch);
-        zoneSearch.Bind(TextBox.TextProperty, new Binding("ZoneSearchText"));
+        zoneSearch.Bind(TextBox.TextProperty, new Binding("ZoneQuery"));
         Localize(zoneSearch, TextBox.WatermarkProperty, "setup-device.region.zone_search");
         Localize(zoneSearch, AutomationProperties.NameProperty, "setup-device.region.zone_search");
         var applyMatch = new KeyBinding { Gesture = KeyGesture.Parse("Enter") };
-        // A KeyBinding is not in the visual tree and has no DataContext; anchoring to the text box
-        // makes the path resolve against its DataContext.
-        applyMatch.Bind(KeyBinding.CommandProperty, new Binding("ApplyZoneMatchCommand"), zoneSearch);
+        // A KeyBinding is not in the visual tree and has no DataContext; the path goes through the
+        // text box's DataContext.
+        applyMatch.Bind(KeyBinding.CommandProperty, new Binding("DataContext.PickFirstZoneCommand") { Source = zoneSearch });
         zoneSearch.KeyBindings.Add(applyMatch);
         var clearSearch = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        clearSearch.Bind(KeyBinding.CommandProperty, new Binding("ClearZoneSearchCommand"), zoneSearch);
+        clearSearch.Bind(KeyBinding.CommandProperty, new Binding("DataContext.EscapeZoneSearchCommand") { Source = zoneSearch });
         zoneSearch.KeyBindings.Add(clearSearch);
 
         var zoneList = new ListBox
@@ -186,8 +181,8 @@ public partial class RegionStepView : UserControl
         };
         // SelectedItem binds two-way by default, so clicking a row writes SelectedZone; a
         // SelectedZone not in FilteredZones shows no selection.
-        zoneList.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredZones"));
-        zoneList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedZone"));
+        zoneList.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleZones"));
+        zoneList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedZoneRow"));
         Localize(zoneList, AutomationProperties.NameProperty, "setup-device.region.zone_label");
         // MaxHeight caps the list at 260 so a long zone list scrolls inside its frame instead of
         // stretching the card.
@@ -203,13 +198,13 @@ public partial class RegionStepView : UserControl
         zoneListFrame.Bind(Border.CornerRadiusProperty, Resource("RadiusMd"));
 
         var noMatches = LocalizedText("setup-device.region.zone_none", "caption", "faint");
-        noMatches.Bind(IsVisibleProperty, new Binding("HasNoZoneMatches"));
+        noMatches.Bind(IsVisibleProperty, new Binding("NoZoneMatches"));
 
         var useSystem = new Button { Classes = { "link" }, FontSize = 13 };
         // The link is hidden while the system zone is already in use, since pressing it would
         // change nothing.
-        useSystem.Bind(IsVisibleProperty, new Binding("!IsUsingSystemZone"));
-        useSystem.Bind(Button.CommandProperty, new Binding("UseSystemZoneCommand"));
+        useSystem.Bind(IsVisibleProperty, new Binding("!FollowsSystem"));
+        useSystem.Bind(Button.CommandProperty, new Binding("FollowSystemZoneCommand"));
         Localize(useSystem, ContentControl.ContentProperty, "setup-device.region.zone_use_system");
 
         var zonePicker = new StackPanel
@@ -250,8 +245,8 @@ public partial class RegionStepView : UserControl
             ItemTemplate = DateFormatTemplate(),
         };
         names.Register("DateList", dateList);
-        dateList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DateFormats"));
-        dateList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDateFormat"));
+        dateList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DateOptions"));
+        dateList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedDate"));
         Localize(dateList, AutomationProperties.NameProperty, "setup-device.region.date_title");
 
         var dateCard = new Border
@@ -293,7 +288,7 @@ public partial class RegionStepView : UserControl
             Children =
             {
                 IconHeading(MaterialIconKind.CalendarWeek, "setup-device.region.week_title"),
-                SegmentedList("WeekStartOptions", "SelectedWeekStart", "setup-device.region.week_title", WeekStartTemplate()),
+                SegmentedList("WeekOptions", "SelectedWeek", "setup-device.region.week_title", WeekStartTemplate()),
                 LocalizedText("setup-device.region.week_body", "caption"),
             }
         };
@@ -339,7 +334,7 @@ public partial class RegionStepView : UserControl
             Margin = new Thickness(24, 0, 0, 0),
             Spacing = 2,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { PreviewDate(18), BoundText("PreviewDayLine", "body", "muted"), stripZone }
+            Children = { PreviewDate(18), BoundText("PreviewLong", "body", "muted"), stripZone }
         };
         Grid.SetColumn(stripDetails, 1);
 
@@ -365,12 +360,12 @@ public partial class RegionStepView : UserControl
         var weekDays = new ItemsControl
         {
             Margin = new Thickness(0, 6, 0, 0),
-            ItemsPanel = WeekDayPanel(),
-            ItemTemplate = WeekDayTemplate(),
+            ItemsPanel = SingleRowPanelTemplate,
+            ItemTemplate = DayCellTemplate,
         };
         // Each item is rendered as a "day" Border by WeekDayTemplate and styled by the rules at
         // the top.
-        weekDays.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewWeekDays"));
+        weekDays.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewWeek"));
 
         var zoneIcon = Icon(MaterialIconKind.Earth, 15, "FaintBrush");
         zoneIcon.Margin = new Thickness(0, 1, 8, 0);
@@ -398,7 +393,7 @@ public partial class RegionStepView : UserControl
                     new StackPanel
                     {
                         Spacing = 2,
-                        Children = { PreviewDate(20), BoundText("PreviewDayLine", "body", "muted") }
+                        Children = { PreviewDate(20), BoundText("PreviewLong", "body", "muted") }
                     },
                     weekDays,
                     new Border { Classes = { "divider" }, Margin = new Thickness(0, 4, 0, 0) },

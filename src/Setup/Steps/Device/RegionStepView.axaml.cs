@@ -21,9 +21,12 @@ public partial class RegionStepView : UserControl
 
     private RegionStepViewModel? _vm;
 
+    private TextBox? ZoneSearch => this.FindControl<TextBox>("ZoneSearch");
+    private ListBox? DateList => this.FindControl<ListBox>("DateList");
+
     public RegionStepView()
     {
-        InitializeComponent();
+        InitializeLayout();
         SizeChanged += (_, e) => Relayout(e.NewSize.Width);
         Loaded += (_, _) => Relayout(Bounds.Width);
         DataContextChanged += (_, _) => Watch(DataContext as RegionStepViewModel);

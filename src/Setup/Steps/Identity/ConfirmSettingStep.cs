@@ -116,7 +116,7 @@ public sealed partial class ConfirmSettingStepViewModel : ViewModelBase, ISetupS
         {
             // The discarded task never faults, because RunAsync catches everything. Unknown joins
             // the shared first restore instead of starting its own, and other states reload.
-            _ = RunAsync(Svc.Auth.State == AuthState.Unknown ? IdentityFlow.EnsureRestoredAsync : IdentityFlow.ReloadAsync);
+            _ = RunAsync(Svc.Auth.State == AuthState.RestoringSession ? IdentityFlow.EnsureRestoredAsync : IdentityFlow.ReloadAsync);
         }
 
         return Task.CompletedTask;
@@ -364,7 +364,7 @@ internal static class IdentityFlow
     /// waits on that same task instead of starting another.
     /// </summary>
     public static Task EnsureRestoredAsync() =>
-        Svc.Auth.State == AuthState.Unknown ? RestoreAsync() : Task.CompletedTask;
+        Svc.Auth.State == AuthState.RestoringSession ? RestoreAsync() : Task.CompletedTask;
 
     /// <summary>
     /// Loads the signed-in account's identity again. Signed out does nothing; any other
@@ -487,7 +487,7 @@ public sealed partial class BrandBadge : ObservableObject
 
     private async Task LoadLogoAsync(string url)
     {
-        if (await LogoCache.GetAsync(url) is { } bmp)
+        if (await RemoteImages.LoadAsync(url) is { } bmp)
         {
             // The await may resume off the UI thread, so the bound property is set through the
             // dispatcher.

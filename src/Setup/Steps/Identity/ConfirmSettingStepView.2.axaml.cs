@@ -76,7 +76,7 @@ public partial class ConfirmSettingStepView : UserControl
         });
 
         // A Panel draws every child in the same cell, so the IsVisible bindings alone keep the
-        // four states apart. At most one of IsLoading, IsReady, IsOffline and IsSignedOut should
+        // four states apart. At most one of IsLoading, HasIdentity, IsOffline and IsSignedOut should
         // be true at a time.
         var root = new Panel { Margin = new Thickness(0, 8, 14, 24) };
         root.Children.Add(BuildLoadingState(services));
@@ -187,7 +187,7 @@ public partial class ConfirmSettingStepView : UserControl
     private static StackPanel BuildLoadedState(IServiceProvider services, INameScope nameScope)
     {
         var state = new StackPanel { Spacing = 18, MaxWidth = 760, HorizontalAlignment = HorizontalAlignment.Stretch };
-        state.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+        state.Bind(Visual.IsVisibleProperty, new Binding("HasIdentity"));
 
         var completeHeader = new StackPanel
         {
@@ -198,9 +198,9 @@ public partial class ConfirmSettingStepView : UserControl
                 Localized(services, "setup-identity.confirm.subtitle", "body", "muted"),
             },
         };
-        // IsComplete and IsIncomplete choose the header and footer inside the ready state. Only
-        // one of them should be true while IsReady is.
-        completeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsComplete"));
+        // IsReady and IsIncomplete choose the header and footer inside the loaded state. Only
+        // one of them should be true while HasIdentity is.
+        completeHeader.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
         state.Children.Add(completeHeader);
 
         var incompleteHeader = new StackPanel
@@ -262,8 +262,8 @@ public partial class ConfirmSettingStepView : UserControl
         var logo = new Image { Width = 32, Height = 32, Stretch = Stretch.Uniform };
         // The fallback values cover a missing Organisation: nothing is drawn, and the found row is
         // hidden anyway while HasOrganisation is false.
-        logo.Bind(Image.SourceProperty, new Binding("Organisation.Logo") { FallbackValue = null });
-        logo.Bind(Visual.IsVisibleProperty, new Binding("Organisation.HasLogo") { FallbackValue = false });
+        logo.Bind(Image.SourceProperty, new Binding("Brand.Logo") { FallbackValue = null });
+        logo.Bind(Visual.IsVisibleProperty, new Binding("Brand.HasLogo") { FallbackValue = false });
 
         var initials = new TextBlock
         {
@@ -272,15 +272,15 @@ public partial class ConfirmSettingStepView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        initials.Bind(TextBlock.TextProperty, new Binding("Organisation.Initials") { FallbackValue = "" });
-        initials.Bind(Visual.IsVisibleProperty, new Binding("Organisation.ShowInitials") { FallbackValue = false });
-        initials.Bind(TextBlock.ForegroundProperty, new Binding("Organisation.InitialsBrush") { FallbackValue = null });
+        initials.Bind(TextBlock.TextProperty, new Binding("Brand.Initial") { FallbackValue = "" });
+        initials.Bind(Visual.IsVisibleProperty, new Binding("Brand.ShowInitial") { FallbackValue = false });
+        initials.Bind(TextBlock.ForegroundProperty, new Binding("Brand.Ink") { FallbackValue = null });
         BindResource(initials, TextBlock.FontFamilyProperty, "HeadingFont");
 
         // ClipToBounds keeps a logo or initials larger than the badge inside its bounds.
         var badge = new Border { ClipToBounds = true, Child = new Panel { Children = { logo, initials } } };
         badge.Classes.Add("badge");
-        badge.Bind(Border.BackgroundProperty, new Binding("Organisation.BadgeBrush") { FallbackValue = null });
+        badge.Bind(Border.BackgroundProperty, new Binding("Brand.Swatch") { FallbackValue = null });
 
         var name = new TextBlock
         {
@@ -290,17 +290,17 @@ public partial class ConfirmSettingStepView : UserControl
         };
         name.Classes.Add("h3");
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("Organisation.Name") { FallbackValue = "" });
+        name.Bind(TextBlock.TextProperty, new Binding("Brand.Name") { FallbackValue = "" });
 
         var found = IconRow();
         // This row and the NotSetRow below bind to HasOrganisation and its negation, so exactly
         // one of them shows.
-        found.Bind(Visual.IsVisibleProperty, new Binding("HasOrganisation"));
+        found.Bind(Visual.IsVisibleProperty, new Binding("HasBrand"));
         found.Children.Add(badge);
         found.Children.Add(name);
         column.Children.Add(found);
 
-        column.Children.Add(NotSetRow(services, "!HasOrganisation", "setup-identity.confirm.not_set_brand"));
+        column.Children.Add(NotSetRow(services, "!HasBrand", "setup-identity.confirm.not_set_brand"));
         return column;
     }
 
@@ -348,7 +348,7 @@ public partial class ConfirmSettingStepView : UserControl
     private static StackPanel BuildCompleteFooter(IServiceProvider services, INameScope nameScope)
     {
         var footer = new StackPanel { Spacing = 14 };
-        footer.Bind(Visual.IsVisibleProperty, new Binding("IsComplete"));
+        footer.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
 
         var adminIcon = new MaterialIcon
         {
@@ -388,7 +388,7 @@ public partial class ConfirmSettingStepView : UserControl
         var wrongTitle = Localized(services, "setup-identity.confirm.wrong_title", "body");
         wrongTitle.FontWeight = FontWeight.SemiBold;
 
-        var emailButton = CommandButton("secondary", "EmailSupportCommand", new Thickness(0, 0, 10, 6));
+        var emailButton = CommandButton("secondary", "ContactSupportCommand", new Thickness(0, 0, 10, 6));
         // The tooltip shows the localized support address, so the user can read it even if no mail
         // client opens.
         SetLocalized(services, emailButton, ToolTip.TipProperty, "setup-identity.support.address");
@@ -423,7 +423,7 @@ public partial class ConfirmSettingStepView : UserControl
         };
         nameScope.Register("WrongHelp", wrongHelp);
         wrongHelp.Classes.AddRange(new[] { "banner", "warn" });
-        wrongHelp.Bind(Visual.IsVisibleProperty, new Binding("IsWrongHelpOpen"));
+        wrongHelp.Bind(Visual.IsVisibleProperty, new Binding("ShowWrongHelp"));
         footer.Children.Add(wrongHelp);
 
         var continueIcon = new MaterialIcon
@@ -449,7 +449,7 @@ public partial class ConfirmSettingStepView : UserControl
             },
         };
         continueHint.Classes.Add("banner");
-        continueHint.Bind(Visual.IsVisibleProperty, new Binding("!IsWrongHelpOpen"));
+        continueHint.Bind(Visual.IsVisibleProperty, new Binding("!ShowWrongHelp"));
         footer.Children.Add(continueHint);
 
         return footer;
@@ -488,13 +488,13 @@ public partial class ConfirmSettingStepView : UserControl
         hint.Classes.AddRange(new[] { "banner", "warn" });
         footer.Children.Add(hint);
 
-        var retryButton = CommandButton("primary", "RetryCommand", new Thickness(0, 0, 10, 8));
+        var retryButton = CommandButton("primary", "TryAgainCommand", new Thickness(0, 0, 10, 8));
         SetLocalized(services, retryButton, ContentControl.ContentProperty, "common.retry");
 
         var switchButton = CommandButton("secondary", "UseDifferentAccountCommand", new Thickness(0, 0, 10, 8));
         switchButton.Content = ButtonContent(services, SwitchAccountIcon, "setup-identity.common.use_different_account");
 
-        var contactButton = CommandButton("ghost", "EmailSupportCommand", new Thickness(0, 0, 10, 8));
+        var contactButton = CommandButton("ghost", "ContactSupportCommand", new Thickness(0, 0, 10, 8));
         SetLocalized(services, contactButton, ToolTip.TipProperty, "setup-identity.support.address");
         contactButton.Content = ButtonContent(services, EmailIcon, "setup-identity.common.contact_support");
 
@@ -503,7 +503,7 @@ public partial class ConfirmSettingStepView : UserControl
         var checking = Localized(services, "setup-identity.common.checking", "caption");
         checking.VerticalAlignment = VerticalAlignment.Center;
         checking.Margin = new Thickness(4, 0, 0, 8);
-        checking.Bind(Visual.IsVisibleProperty, new Binding("IsChecking"));
+        checking.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
 
         footer.Children.Add(new WrapPanel { Children = { retryButton, switchButton, contactButton, checking } });
         return footer;
@@ -523,7 +523,7 @@ public partial class ConfirmSettingStepView : UserControl
         };
         BindResource(icon, TemplatedControl.ForegroundProperty, "WarnBrush");
 
-        var retryButton = CommandButton("primary", "RetryCommand", new Thickness(0, 0, 10, 8));
+        var retryButton = CommandButton("primary", "TryAgainCommand", new Thickness(0, 0, 10, 8));
         SetLocalized(services, retryButton, ContentControl.ContentProperty, "common.retry");
 
         var switchButton = CommandButton("secondary", "UseDifferentAccountCommand", new Thickness(0, 0, 10, 8));

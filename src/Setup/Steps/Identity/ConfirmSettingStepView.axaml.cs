@@ -7,9 +7,12 @@ public partial class ConfirmSettingStepView : UserControl
 {
     private ConfirmSettingStepViewModel? _vm;
     
+    private Control WrongHelp => this.FindControl<Control>("WrongHelp")!;
+
     public ConfirmSettingStepView()
     {
-        InitializeComponent();
+        // The layout is built in code (ConfirmSettingStepView.2).
+        BuildLayout(null!, this);
     }
 
     protected override void OnDataContextChanged(System.EventArgs e)

@@ -74,7 +74,7 @@ public sealed partial class SignInStepViewModel : ViewModelBase, ISetupStep, ISe
         // Fresh install has no stored session: put the form in front of the staff
         // member. A re-run over an existing session stays signed in — "Use a
         // different account" is the deliberate sign-out.
-        if (Svc.Auth.State == AuthState.Unknown)
+        if (Svc.Auth.State == AuthState.RestoringSession)
         {
             // Not awaited, so the step shows at once in Checking mode while the session is
             // restored.

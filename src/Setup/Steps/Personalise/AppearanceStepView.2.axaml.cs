@@ -6,10 +6,11 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Layout;
+using ZalvoVo.Desktop.Controls;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -31,7 +32,7 @@ namespace ZalvoVo.Desktop.Setup.Steps.Personalise
                     new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(10)),
                     new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
                     new Setter(TemplatedControl.TemplateProperty,
-                        new FuncControlTemplate<ContentControl>((_, _) => BuildMockPreview())),
+                        new FuncControlTemplate<ContentControl>((_, _) => BuildLayoutPreview())),
                 }
             });
             Styles.Add(new Style(x => x.OfType<Border>().Class("drow"))
@@ -92,6 +93,10 @@ namespace ZalvoVo.Desktop.Setup.Steps.Personalise
             NameScope.SetNameScope(this, new NameScope());
         }
 
+        /// <summary>The wizard's shared step styles (radio, tile, step icon).</summary>
+        private static IStyle LoadSharedStyles() =>
+            new StyleInclude(new Uri("avares://ZalvoVo/")) { Source = new Uri("avares://ZalvoVo/Setup/SetupStyles.axaml") };
+
         private static Control BuildHeader()
         {
             var icon = new Border { Child = new MaterialIcon { Kind = MaterialIconKind.Palette } };
@@ -124,11 +129,11 @@ namespace ZalvoVo.Desktop.Setup.Steps.Personalise
         private static Control BuildThemeSection()
         {
             var tiles = new AutoGrid { MinItemWidth = 210, MaxColumns = 3, ColumnSpacing = 14, RowSpacing = 14 };
-            tiles.Children.Add(BuildTile("personalise-theme", "IsDarkTheme", "setup-personalise.appearance.theme.dark",
+            tiles.Children.Add(BuildTile("personalise-theme", "IsDark", "setup-personalise.appearance.theme.dark",
                 BuildThemeContent(BuildThemePreview(ThemeVariant.Dark), "setup-personalise.appearance.theme.dark")));
-            tiles.Children.Add(BuildTile("personalise-theme", "IsLightTheme", "setup-personalise.appearance.theme.light",
+            tiles.Children.Add(BuildTile("personalise-theme", "IsLight", "setup-personalise.appearance.theme.light",
                 BuildThemeContent(BuildThemePreview(ThemeVariant.Light), "setup-personalise.appearance.theme.light")));
-            tiles.Children.Add(BuildTile("personalise-theme", "IsSystemTheme", "setup-personalise.appearance.theme.system",
+            tiles.Children.Add(BuildTile("personalise-theme", "IsSystem", "setup-personalise.appearance.theme.system",
                 BuildThemeContent(BuildSplitPreview(), "setup-personalise.appearance.theme.system")));
 
             return BuildSection("setup-personalise.appearance.theme.section", tiles);
@@ -139,9 +144,9 @@ namespace ZalvoVo.Desktop.Setup.Steps.Personalise
             var tiles = new AutoGrid { MinItemWidth = 260, MaxColumns = 2, ColumnSpacing = 14, RowSpacing = 14 };
             // Compact shows more rows (6 against 4) so both previews fill roughly the same 96 px
             // height with a different row pitch.
-            tiles.Children.Add(BuildTile("personalise-density", "IsStandardDensity", "setup-personalise.appearance.density.standard",
+            tiles.Children.Add(BuildTile("personalise-density", "IsStandard", "setup-personalise.appearance.density.standard",
                 BuildDensityContent("setup-personalise.appearance.density.standard", 4, false)));
-            tiles.Children.Add(BuildTile("personalise-density", "IsCompactDensity", "setup-personalise.appearance.density.compact",
+            tiles.Children.Add(BuildTile("personalise-density", "IsCompact", "setup-personalise.appearance.density.compact",
                 BuildDensityContent("setup-personalise.appearance.density.compact", 6, true)));
 
             return BuildSection("setup-personalise.appearance.density.section", tiles);

@@ -9,13 +9,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 namespace ZalvoVo.Desktop.Setup.Steps.Personalise {
     public partial class AppearanceStepView : UserControl {
         /// <summary>
-        /// InitializeComponent loads the markup. Named controls are only available after it runs.
-        /// </summary>
-        public AppearanceStepView () {
-            InitializeComponent ();
-        }
-
-        /// <summary>
         /// Builds the preview in code rather than markup. Every colour is a
         /// DynamicResourceExtension, so the preview repaints when the theme's brushes are swapped,
         /// without being rebuilt.

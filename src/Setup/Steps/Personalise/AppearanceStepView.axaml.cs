@@ -7,7 +7,7 @@ public partial class AppearanceStepView : UserControl
 {
     public AppearanceStepView()
     {
-        // Loads the paired AXAML layout; without this call the control stays empty.
-        InitializeComponent();
+        // Builds the layout in code (AppearanceStepView.2).
+        BuildLayout();
     }
 }

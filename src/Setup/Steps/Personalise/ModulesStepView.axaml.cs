@@ -2,8 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Services;
-using ZalvoVo.Desktop.Services.Ioa;
 
 namespace ZalvoVo.Desktop.Setup.Steps.Personalise;
 

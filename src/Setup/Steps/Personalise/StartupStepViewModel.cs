@@ -83,7 +83,7 @@ public sealed partial class StartupStepViewModel : PersonaliseStepBase
         if (LaunchAtLogin != settings.LaunchAtLogin || (LaunchAtLogin && effectiveMinimise != settings.MinimiseToTray))
         {
             var enabling = LaunchAtLogin;
-            var outcome = AutostartRegistrar.Apply(enabling: enabling, startMinimised: effectiveMinimise);
+            var outcome = AutostartRegistrar.Apply(enabled: enabling, minimised: effectiveMinimise);
             if (!outcome.Ok)
             {
                 // Revert the toggle before setting the message: this change fires
