@@ -12,5 +12,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Settings' "Check for updates" asks the update service.
         SettingsHooks.CheckForUpdates = Svc.Updates.CheckAndDescribeAsync;
+        // Settings -> "Run setup again" opens the wizard in rerun mode over this window.
+        SettingsHooks.RunSetupAgain = () => Setup.SetupWizardViewModel.RunAgainAsync(this);
     }
 }
