@@ -8,7 +8,9 @@ public sealed class HubChild
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
-    [JsonPropertyName("name")] public string? Name { get; set; }
+    /// <summary>The name to show: the reply's <c>name</c>, else the display name.</summary>
+    [JsonPropertyName("name")] public string? Name { get => _name ?? DisplayName; set => _name = value; }
+    private string? _name;
     [JsonPropertyName("first_name")] public string? FirstName { get; set; }
     [JsonPropertyName("middle_name")] public string? MiddleName { get; set; }
     [JsonPropertyName("last_name")] public string? LastName { get; set; }

@@ -9,7 +9,9 @@ public sealed class HubPerson
     [JsonPropertyName("user_id")] public string UserId { get; set; } = "";
     [JsonPropertyName("roles")] public List<string> Roles { get; set; } = new();
     [JsonPropertyName("email")] public string? Email { get; set; }
-    [JsonPropertyName("name")] public string? Name { get; set; }
+    /// <summary>The name to show: the reply's <c>name</c>, else the full name.</summary>
+    [JsonPropertyName("name")] public string? Name { get => _name ?? FullName; set => _name = value; }
+    private string? _name;
     [JsonPropertyName("full_name")] public string? FullName { get; set; }
     [JsonPropertyName("brand_id")] public string? BrandId { get; set; }
     [JsonPropertyName("location_id")] public string? LocationId { get; set; }

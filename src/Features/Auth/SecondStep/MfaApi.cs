@@ -213,27 +213,27 @@ public static class MfaApi
     /// <summary><c>otp.send</c> — send a one-time code to the given channel.</summary>
     internal static Task<ApiResult<OtpSentResponse>> OtpSendAsync(string channel,
         CancellationToken ct = default)
-        => People.CallAsync<OtpSentResponse>("otp.send", new { channel }, ct);
+        => Core.Svc.People.CallAsync<OtpSentResponse>("otp.send", new { channel }, ct);
 
     /// <summary><c>otp.verify</c> — check a one-time code for the given channel.</summary>
     internal static Task<ApiResult<OkResponse>> OtpVerifyAsync(string channel, string code,
         CancellationToken ct = default)
-        => People.CallAsync<OkResponse>("otp.verify", new { channel, code }, ct);
+        => Core.Svc.People.CallAsync<OkResponse>("otp.verify", new { channel, code }, ct);
 
     /// <summary><c>me.set-2fa</c> — set the user's own second-factor method.</summary>
     internal static Task<ApiResult<SetTwoFactorResponse>> SetTwoFactorAsync(string method,
         CancellationToken ct = default)
-        => People.CallAsync<SetTwoFactorResponse>("me.set-2fa", new { method }, ct);
+        => Core.Svc.People.CallAsync<SetTwoFactorResponse>("me.set-2fa", new { method }, ct);
 
     /// <summary><c>mfa.reset-request</c> — request a recovery link for the given address.</summary>
     internal static Task<ApiResult<MfaResetRequested>> ResetRequestAsync(string email,
         CancellationToken ct = default)
-        => People.CallAsync<MfaResetRequested>("mfa.reset-request", new { email }, ct);
+        => Core.Svc.People.CallAsync<MfaResetRequested>("mfa.reset-request", new { email }, ct);
 
     /// <summary>
     /// <c>mfa.reset-confirm</c> — confirms the recovery code (from <see cref="ResetRequestAsync"/>).
     /// </summary>
     internal static Task<ApiResult<MfaResetConfirmed>> ResetConfirmAsync(string email, string code,
         CancellationToken ct = default)
-        => People.CallAsync<MfaResetConfirmed>("mfa.reset-confirm", new { email, code }, ct);
+        => Core.Svc.People.CallAsync<MfaResetConfirmed>("mfa.reset-confirm", new { email, code }, ct);
 }

@@ -24,7 +24,7 @@ namespace ZalvoVo.Desktop.Features.Children.List
         /// <c>List&lt;HubChild&gt;</c>; a missing list becomes an empty one.</summary>
         public static async Task<ApiResult<List<HubChild>>> Children()
         {
-            var r = await People.CallAsync<ChildrenListResponse>("children.list");
+            var r = await Core.Svc.People.CallAsync<ChildrenListResponse>("children.list");
             // A response without the "children" key leaves the property null. Callers therefore
             // get an empty list, never null, on success.
             return r.Map(w => w.Children ?? new List<HubChild>());
@@ -33,14 +33,14 @@ namespace ZalvoVo.Desktop.Features.Children.List
         /// <summary>Brands lookup list (<c>brands.list</c>), unwrapped to the bare list.</summary>
         public static async Task<ApiResult<List<HubBrand>>> Brands()
         {
-            var r = await People.CallAsync<BrandsListResponse>("brands.list");
+            var r = await Core.Svc.People.CallAsync<BrandsListResponse>("brands.list");
             return r.Map(w => w.Brands ?? new List<HubBrand>());
         }
 
         /// <summary>Locations lookup list (<c>locations.list</c>), unwrapped to the bare list.</summary>
         public static async Task<ApiResult<List<HubLocation>>> Locations()
         {
-            var r = await People.CallAsync<LocationsListResponse>("locations.list");
+            var r = await Core.Svc.People.CallAsync<LocationsListResponse>("locations.list");
             // Error results pass through Map unchanged, so the fallback to an empty list only
             // applies to a successful call.
             return r.Map(w => w.Locations ?? new List<HubLocation>());
@@ -49,7 +49,7 @@ namespace ZalvoVo.Desktop.Features.Children.List
         /// <summary>Delete a child (<c>children.delete</c>). Returns the standard
         /// { ok } envelope.</summary>
         public static Task<ApiResult<OkResponse>> Delete(string childId)
-            => People.CallAsync<OkResponse>("children.delete", new { childId });
+            => Core.Svc.People.CallAsync<OkResponse>("children.delete", new { childId });
     }
 
     /// <summary>

@@ -4,9 +4,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using ZalvoVo.Desktop.Shared.Controls;
-using ZalvoVo.Desktop.Shared.Layout;
-using ZalvoVo.Domain.People;
 using Material.Icons;
 
 namespace ZalvoVo.Desktop.Features.People.List;
@@ -35,12 +32,12 @@ public partial class PeopleListView : UserControl
 
         var avatar = new Border();
         avatar.Classes.Add("avatar");
-        avatar.BindClass("teal", new Binding("IsTeal"), null);
-        avatar.BindClass("warn", new Binding("IsWarning"), null);
-        avatar.BindClass("role-staff", new Binding("IsStaff"), null);
-        avatar.BindClass("role-parent", new Binding("IsParent"), null);
-        avatar.BindClass("role-external", new Binding("IsExternal"), null);
-        avatar.BindClass("role-terminal", new Binding("IsTerminal"), null);
+        avatar.BindClass("teal", new Binding("ToneTeam"), null);
+        avatar.BindClass("warn", new Binding("ToneHr"), null);
+        avatar.BindClass("role-staff", new Binding("ToneStaff"), null);
+        avatar.BindClass("role-parent", new Binding("ToneParent"), null);
+        avatar.BindClass("role-external", new Binding("ToneExternal"), null);
+        avatar.BindClass("role-terminal", new Binding("ToneTerminal"), null);
         avatarHost.Children.Add(avatar);
 
         var initials = new TextBlock();
@@ -55,7 +52,7 @@ public partial class PeopleListView : UserControl
             CornerRadius = new CornerRadius(17),
             ClipToBounds = true
         };
-        photoFrame.Bind(Visual.IsVisibleProperty, new Binding("HasPhoto"));
+        photoFrame.Bind(Visual.IsVisibleProperty, new Binding("HasAvatar"));
         // Added after the avatar so the photo draws on top and hides the initials whenever
         // HasPhoto is true; swapping the order would leave the initials covering the photo.
         avatarHost.Children.Add(photoFrame);
@@ -64,7 +61,7 @@ public partial class PeopleListView : UserControl
         {
             Stretch = Stretch.UniformToFill
         };
-        photo.Bind(Image.SourceProperty, new Binding("Photo"));
+        photo.Bind(Image.SourceProperty, new Binding("Avatar"));
         photoFrame.Child = photo;
 
         var texts = new StackPanel
@@ -85,7 +82,7 @@ public partial class PeopleListView : UserControl
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         texts.Children.Add(name);
 
         var caption = new TextBlock
@@ -94,9 +91,9 @@ public partial class PeopleListView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("SecondaryText"));
         // Hidden when there is no subtitle, so an empty caption adds no height.
-        caption.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+        caption.Bind(Visual.IsVisibleProperty, new Binding("HasSecondary"));
         texts.Children.Add(caption);
 
         return root;
@@ -106,8 +103,8 @@ public partial class PeopleListView : UserControl
     {
         var cell = new TextBlock();
         cell.Classes.Add("cell");
-        cell.Bind(TextBlock.TextProperty, new Binding("ContactLine"));
-        cell.Bind(ToolTip.TipProperty, new Binding("ContactTooltip"));
+        cell.Bind(TextBlock.TextProperty, new Binding("EmailText"));
+        cell.Bind(ToolTip.TipProperty, new Binding("Email"));
         return cell;
     }
 }

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Layout;
 using Material.Icons;
 using Material.Icons.Avalonia;
-using Ic = ZalvoVo.Desktop.Core.Theming.IconGeometry;
 
 namespace ZalvoVo.Desktop.Features.People.List;
 
@@ -29,8 +28,8 @@ public partial class PeopleListView : UserControl
         var pill = new Border();
         pill.Classes.Add("pill");
         pill.Classes.Add("fixed");
-        pill.BindClass("ok", new Binding("StatusIsOk"), null!);
-        pill.BindClass("warn", new Binding("StatusIsWarning"), null!);
+        pill.BindClass("ok", new Binding("StatusActive"), null!);
+        pill.BindClass("warn", new Binding("StatusPending"), null!);
         pill.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
 
         var label = new TextBlock();

@@ -18,9 +18,6 @@ public partial class PeopleListView : UserControl
     private const MaterialIconKind PendingIconKind = (MaterialIconKind)1583;
     private const MaterialIconKind IdleIconKind = (MaterialIconKind)6021;
 
-    public PeopleListView()
-        => AvaloniaXamlLoader.Load(this);
-
     /// <summary>Status cell: a stacked state icon followed by the status label.</summary>
     internal static Control BuildStatusCell()
     {
@@ -31,14 +28,14 @@ public partial class PeopleListView : UserControl
             Margin = new Thickness(14, 0, 6, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        panel.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        panel.Bind(ToolTip.TipProperty, new Binding("TwoFactorTooltip"));
 
         // The three icons overlap in one fixed 16x16 slot, and each is shown only while its own
         // flag is true, so the label keeps the same position whatever the state.
         var icons = new Panel { Width = 16, Height = 16 };
-        icons.Children.Add(BuildStatusIcon(OkIconKind, "OkBrush", "IsOk"));
-        icons.Children.Add(BuildStatusIcon(PendingIconKind, "TealBrightBrush", "IsPending"));
-        icons.Children.Add(BuildStatusIcon(IdleIconKind, "FaintBrush", "IsIdle"));
+        icons.Children.Add(BuildStatusIcon(OkIconKind, "OkBrush", "TwoFactorStrong"));
+        icons.Children.Add(BuildStatusIcon(PendingIconKind, "TealBrightBrush", "TwoFactorCode"));
+        icons.Children.Add(BuildStatusIcon(IdleIconKind, "FaintBrush", "TwoFactorWeak"));
         panel.Children.Add(icons);
 
         var label = new TextBlock
@@ -49,9 +46,9 @@ public partial class PeopleListView : UserControl
         };
         // Both classes are bound to IsIdle and its negation, so exactly one of them applies at any
         // time.
-        label.BindClass("muted", new Binding("!IsIdle"), null);
-        label.BindClass("faint", new Binding("IsIdle"), null);
-        label.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        label.BindClass("muted", new Binding("!TwoFactorWeak"), null);
+        label.BindClass("faint", new Binding("TwoFactorWeak"), null);
+        label.Bind(TextBlock.TextProperty, new Binding("TwoFactorLabel"));
         panel.Children.Add(label);
 
         return panel;

@@ -9,7 +9,14 @@ namespace ZalvoVo.Desktop.Features.People.List;
 public partial class PeopleListView : UserControl
 {
     /// <summary>
-    /// Loads the layout from PeopleListView.axaml; without it nothing renders.
+    /// Builds the layout in code (PopulateLayout); a double-click on a row opens that person.
     /// </summary>
-    public PeopleListView() { InitializeComponent(); }
+    public PeopleListView()
+    {
+        PopulateLayout(null!, this);
+        this.FindControl<DataGrid>("PeopleGrid")!.DoubleTapped += (_, e) =>
+        {
+            if ((e.Source as Avalonia.StyledElement)?.DataContext is PersonRow row) Vm?.OpenCommand.Execute(row);
+        };
+    }
 }

@@ -26,7 +26,6 @@ public partial class PeopleListView : UserControl
     {
         var nameScope = new NameScope();
 
-        view.Styles.Add((IStyle)CompiledAvaloniaXaml.ayx.aduf(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(serviceProvider)));
         view.Resources.Add("DataGridSortIconMinWidth", 20d);
 
         // The rows are header, role chips, warning, error, content (star) and footer. The grid
@@ -57,12 +56,12 @@ public partial class PeopleListView : UserControl
         // Uses the same key as the tooltip, so assistive tools announce the tip text as the box's
         // name.
         SetLocalized(searchBox, AutomationProperties.NameProperty, "people-list.search.tip", serviceProvider);
-        searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
+        searchBox.Bind(TextBox.TextProperty, new Binding("Query"));
         SetLocalized(searchBox, TextBox.WatermarkProperty, "people-list.search.watermark", serviceProvider);
         SetLocalized(searchBox, ToolTip.TipProperty, "people-list.search.tip", serviceProvider);
-        // The search box, role chips and footer all follow IsReady, so none of the filters can be
-        // used before the view model reports ready.
-        searchBox.Bind(InputElement.IsEnabledProperty, new Binding("IsReady"));
+        // The search box, role chips and footer all follow HasRows, so none of the filters can be
+        // used before the list has people in it.
+        searchBox.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
         header.Children.Add(searchBox);
 
         var searchIcon = CreateIcon((MaterialIconKind)4389, 18);
@@ -77,7 +76,7 @@ public partial class PeopleListView : UserControl
         };
         clearSearchButton.Classes.Add("icon");
         // Appears only while there is search text to clear.
-        clearSearchButton.Bind(Visual.IsVisibleProperty, new Binding("HasSearchText"));
+        clearSearchButton.Bind(Visual.IsVisibleProperty, new Binding("HasQuery"));
         clearSearchButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
         SetLocalized(clearSearchButton, ToolTip.TipProperty, "people-list.search.clear", serviceProvider);
         SetLocalized(clearSearchButton, AutomationProperties.NameProperty, "people-list.search.clear", serviceProvider);
@@ -120,7 +119,7 @@ public partial class PeopleListView : UserControl
         var addMainContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         addMainContent.Children.Add(CreateIcon((MaterialIconKind)105, 18));
         var addMainLabel = new TextBlock();
-        addMainLabel.Bind(TextBlock.TextProperty, new Binding("AddMainLabel"));
+        addMainLabel.Bind(TextBlock.TextProperty, new Binding("PrimaryAddLabel"));
         addMainContent.Children.Add(addMainLabel);
         addMainButton.Content = addMainContent;
         addPanel.Children.Add(addMainButton);
@@ -152,7 +151,7 @@ public partial class PeopleListView : UserControl
         var roleFilters = new ItemsControl { Margin = new Thickness(0, 0, 0, 6) };
         Grid.SetRow(roleFilters, 1);
         roleFilters.Bind(ItemsControl.ItemsSourceProperty, new Binding("RoleFilters"));
-        roleFilters.Bind(InputElement.IsEnabledProperty, new Binding("IsReady"));
+        roleFilters.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
         roleFilters.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_54.Build_2(serviceProvider));
         roleFilters.ItemTemplate = new FuncDataTemplate<RoleFilterChip>((_, _) => (Control)XamlClosure_54.Build_3(serviceProvider));
         root.Children.Add(roleFilters);
@@ -162,9 +161,9 @@ public partial class PeopleListView : UserControl
         Grid.SetRow(warningBanner, 2);
         warningBanner.Classes.Add("banner");
         warningBanner.Classes.Add("warn");
-        warningBanner.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        warningBanner.Bind(Visual.IsVisibleProperty, new Binding("IsStale"));
         // The retry buttons in both banners use the same RetryCommand.
-        warningBanner.Child = CreateBannerContent((MaterialIconKind)1939, "WarnBrush", new Binding("WarningMessage"), serviceProvider);
+        warningBanner.Child = CreateBannerContent((MaterialIconKind)1939, "WarnBrush", new Binding("StaleMessage"), serviceProvider);
         root.Children.Add(warningBanner);
 
         // Error banner
@@ -181,7 +180,7 @@ public partial class PeopleListView : UserControl
         var gridCard = new Border { Padding = new Thickness(0), ClipToBounds = true };
         Grid.SetRow(gridCard, 4);
         gridCard.Classes.Add("card");
-        gridCard.Bind(Visual.IsVisibleProperty, new Binding("ShowGrid"));
+        gridCard.Bind(Visual.IsVisibleProperty, new Binding("ShowTable"));
         root.Children.Add(gridCard);
 
         // A Panel puts every child in the same area, and later children draw over earlier ones:
@@ -193,8 +192,8 @@ public partial class PeopleListView : UserControl
         var peopleGrid = new DataGrid { Name = "PeopleGrid" };
         nameScope.Register("PeopleGrid", peopleGrid);
         peopleGrid.Classes.Add("people");
-        peopleGrid.Bind(DataGrid.ItemsSourceProperty, new Binding("People"));
-        peopleGrid.Bind(DataGrid.SelectedItemProperty, new Binding("SelectedPerson"));
+        peopleGrid.Bind(DataGrid.ItemsSourceProperty, new Binding("Rows"));
+        peopleGrid.Bind(DataGrid.SelectedItemProperty, new Binding("SelectedRow"));
 
         var contextMenu = new ContextMenu();
         contextMenu.Items.Add(CreateContextItem("people-list.ctx.open", (MaterialIconKind)5038, view.OnContextOpen, serviceProvider));
@@ -265,7 +264,7 @@ public partial class PeopleListView : UserControl
         gridHost.Children.Add(skeletonRows);
 
         var noMatchPanel = new StackPanel();
-        noMatchPanel.Bind(Visual.IsVisibleProperty, new Binding("ShowNoMatches"));
+        noMatchPanel.Bind(Visual.IsVisibleProperty, new Binding("NoMatches"));
         noMatchPanel.HorizontalAlignment = HorizontalAlignment.Center;
         noMatchPanel.VerticalAlignment = VerticalAlignment.Center;
         noMatchPanel.Margin = new Thickness(24, 60, 24, 24);
@@ -312,7 +311,7 @@ public partial class PeopleListView : UserControl
         // later. Top alignment keeps it from stretching to fill the star row.
         Grid.SetRow(emptyCard, 4);
         emptyCard.Classes.Add("card");
-        emptyCard.Bind(Visual.IsVisibleProperty, new Binding("ShowEmptyState"));
+        emptyCard.Bind(Visual.IsVisibleProperty, new Binding("IsEmpty"));
         emptyCard.VerticalAlignment = VerticalAlignment.Top;
         emptyCard.Padding = new Thickness(40, 48, 40, 48);
         root.Children.Add(emptyCard);
@@ -346,13 +345,13 @@ public partial class PeopleListView : UserControl
         var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         Grid.SetRow(footer, 5);
         footer.Margin = new Thickness(4, 10, 4, 0);
-        // Hidden until ready, like the search box and role chips.
-        footer.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+        // Hidden until there are rows, like the search box and role chips.
+        footer.Bind(Visual.IsVisibleProperty, new Binding("HasRows"));
         root.Children.Add(footer);
 
         var summaryText = new TextBlock();
         summaryText.Classes.Add("caption");
-        summaryText.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("ResultSummary"));
         // NoWrap keeps the footer one line high. A long summary is cut off at its column edge
         // instead of making the row taller.
         summaryText.TextWrapping = TextWrapping.NoWrap;
@@ -414,7 +413,7 @@ public partial class PeopleListView : UserControl
         var retryButton = new Button();
         Grid.SetColumn(retryButton, 2);
         retryButton.Classes.Add("secondary");
-        retryButton.Bind(Button.CommandProperty, new Binding("RetryCommand"));
+        retryButton.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
         SetLocalized(retryButton, ContentControl.ContentProperty, "common.retry", serviceProvider);
         grid.Children.Add(retryButton);
 

@@ -141,12 +141,12 @@ internal static class ChildWizardApi
         .Then(r => r.Brands ?? new List<HubBrand>());
 
     /// <summary>
-    /// A brand's locations. Passes p_brand_id only for an admin.
+    /// A brand's locations. Passes brandId only for an admin.
     /// </summary>
     public static async Task<ApiResult<List<HubLocation>>> Locations(string brandId) =>
         (await Svc.People.CallAsync<LocationsListResponse>(
             "locations.list",
-            (Svc.Auth.IsAdmin && !string.IsNullOrEmpty(brandId)) ? new { p_brand_id = brandId } : null))
+            (Svc.Auth.IsAdmin && !string.IsNullOrEmpty(brandId)) ? new { brandId } : null))
         .Then(r => r.Locations ?? new List<HubLocation>());
 
     /// <summary>
@@ -157,8 +157,8 @@ internal static class ChildWizardApi
             "people.list",
             new
             {
-                p_role = role,
-                p_brand_id = Svc.Auth.IsAdmin && !string.IsNullOrEmpty(brandId) ? brandId : null
+                scope = role,
+                brandId = Svc.Auth.IsAdmin && !string.IsNullOrEmpty(brandId) ? brandId : null
             })).Then(r => r.People ?? new List<HubPerson>());
 
     public static Task<ApiResult<ChildCreatedResponse>> Create(ChildCreateRequest request) =>

@@ -24,9 +24,9 @@ public partial class AddExternalView : UserControl
         var button = new Button();
         button.Classes.Add("railstep");
         // Every binding here resolves against the button's DataContext.
-        button.BindClass("jump", new Binding("IsJumpable"), null);
+        button.BindClass("jump", new Binding("CanJump"), null);
         button.Bind(Button.CommandProperty, new Binding("JumpCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        button.Bind(ToolTip.TipProperty, new Binding("JumpTip"));
 
         var grid = new Grid
         {
@@ -69,8 +69,8 @@ public partial class AddExternalView : UserControl
         Grid.SetRow(line, 1);
         line.Classes.Add("railline");
         line.BindClass("done", new Binding("IsDone"), null);
-        // HasNext is false on the last step, so that step draws no trailing line.
-        line.Bind(Visual.IsVisibleProperty, new Binding("HasNext"));
+        // HasLine is false on the last step, so that step draws no trailing line.
+        line.Bind(Visual.IsVisibleProperty, new Binding("HasLine"));
         line.Margin = new Thickness(0, 4, 0, 0);
         line.VerticalAlignment = VerticalAlignment.Stretch;
 
@@ -96,8 +96,8 @@ public partial class AddExternalView : UserControl
         texts.Children.Add(subtitle);
         subtitle.Classes.Add("caption");
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
-        subtitle.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Value"));
+        subtitle.Bind(Visual.IsVisibleProperty, new Binding("HasValue"));
         // Keeping the caption on one trimmed line stops long captions from making a step taller.
         subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
         subtitle.TextWrapping = TextWrapping.NoWrap;

@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using ZalvoVo.Desktop.Features.Wizards.Components;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -13,15 +12,10 @@ namespace ZalvoVo.Desktop.Features.Wizards.External;
 
 public partial class AddExternalView : UserControl
 {
-    public AddExternalView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one row. The bindings set no source, so they resolve against the row's inherited
-    /// DataContext, which is expected to offer IsSelected, ToggleCommand, Description, Initials,
-    /// Name and Subtitle.
+    /// DataContext, which is expected to offer IsSelected, ToggleCommand, ToggleTip, Initials,
+    /// Name and LocationName.
     /// </summary>
     internal static Control BuildPickButton()
     {
@@ -29,7 +23,7 @@ public partial class AddExternalView : UserControl
         button.Classes.Add("pick");
         button.BindClass("on", new Binding("IsSelected"), null);
         button.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Description"));
+        button.Bind(ToolTip.TipProperty, new Binding("ToggleTip"));
 
         // Only the name column stretches. In a row 500 px wide the name gets about 500 - 26 - 40 -
         // 180 = 254 px, less the button's padding, and trims with an ellipsis.
@@ -82,7 +76,7 @@ public partial class AddExternalView : UserControl
         Grid.SetColumn(caption, 3);
         caption.Classes.Add("caption");
         caption.Classes.Add("muted");
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("LocationName"));
         caption.VerticalAlignment = VerticalAlignment.Center;
         caption.TextTrimming = TextTrimming.CharacterEllipsis;
         grid.Children.Add(caption);

@@ -8,7 +8,7 @@ public partial class AddExternalView : UserControl
 {
     private void FocusElement(string what)
     {
-        if (PageViewModelDesign) return;
+        if (Design.IsDesignMode) return;
 
         // Posted to the UI thread, not run inline, so work already queued there, such as creating
         // list item containers, can finish first.

@@ -12,6 +12,7 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
+using ZalvoVo.Desktop.Features.Children.List;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 using Material.Icons;
@@ -198,7 +199,7 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     public string BrandName => SelectedBrand?.Name ?? Loc.T("wizard-external.none");
 
     /// <summary>Whether the brands page is there to open from a dead end here.</summary>
-    public bool CanOpenBrands => FeatureCatalog.Find("brands") is not null;
+    public bool CanOpenBrands => FeatureCatalog.Find("admin-brands") is not null;
 
     private void SelectBrand(BrandOption option)
     {
@@ -798,7 +799,7 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     [RelayCommand]
     private void OpenBrands()
     {
-        if (CanOpenBrands) Svc.Nav.GoTo("brands");
+        if (CanOpenBrands) Svc.Nav.GoTo("admin-brands");
     }
 
     // ---------------- shell wiring ----------------

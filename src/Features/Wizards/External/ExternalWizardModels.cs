@@ -17,13 +17,14 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Children.List;
 using System;
 using System.Text.RegularExpressions;
 
 namespace ZalvoVo.Desktop.Features.Wizards.External;
 
 /// <summary>
-/// Thin wrappers over People.CallAsync. Every brand id goes through AdminOnly, so a caller may
+/// Thin wrappers over Core.Svc.People.CallAsync. Every brand id goes through AdminOnly, so a caller may
 /// always pass the selected brand.
 /// </summary>
 internal static class ExternalWizardApi
@@ -31,17 +32,17 @@ internal static class ExternalWizardApi
     public const int SearchLimit = 25;
 
     public static Task<ApiResult<BrandsListResponse>> Brands(CancellationToken ct = default)
-        => People.CallAsync<BrandsListResponse>("brands.list", null, ct);
+        => Core.Svc.People.CallAsync<BrandsListResponse>("brands.list", null, ct);
 
     public static Task<ApiResult<LocationsListResponse>> Locations(string brandId, CancellationToken ct = default)
-        => People.CallAsync<LocationsListResponse>("locations.list", new { brandId = AdminOnly(brandId) }, ct);
+        => Core.Svc.People.CallAsync<LocationsListResponse>("locations.list", new { brandId = AdminOnly(brandId) }, ct);
 
     /// <summary>
     /// A blank or whitespace-only query is sent as null, not as an empty string. Anything else is
     /// trimmed.
     /// </summary>
     public static Task<ApiResult<ChildrenListResponse>> SearchChildren(string query, string brandId, CancellationToken ct = default)
-        => People.CallAsync<ChildrenListResponse>(
+        => Core.Svc.People.CallAsync<ChildrenListResponse>(
             "children.search",
             new { query = string.IsNullOrWhiteSpace(query) ? null : query.Trim(), brandId = AdminOnly(brandId) },
             ct);
@@ -52,7 +53,7 @@ internal static class ExternalWizardApi
     /// </summary>
     public static Task<ApiResult<ExternalCreated>> Create(
         string name, string email, string brandId, IReadOnlyList<string> childIds)
-        => People.CallAsync<ExternalCreated>(
+        => Core.Svc.People.CallAsync<ExternalCreated>(
             "externals.create",
             new
             {
@@ -66,7 +67,7 @@ internal static class ExternalWizardApi
     // Only an admin may pick a brand; for anyone else no brand id is sent
     // and the server decides.
     private static string? AdminOnly(string? brandId)
-        => !Auth.IsAdmin || string.IsNullOrEmpty(brandId) ? null : brandId;
+        => !Core.Svc.Auth.IsAdmin || string.IsNullOrEmpty(brandId) ? null : brandId;
 }
 
 public sealed class ExternalCreated

@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 using ZalvoVo.Desktop.Core.Http;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Children.List;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 
@@ -20,7 +21,7 @@ public static class ParentWizardApi
     {
         // brands.list takes no arguments, and a missing Brands list becomes an empty list rather
         // than null.
-        var result = await People.CallAsync<BrandsListResponse>("brands.list", null, ct);
+        var result = await Core.Svc.People.CallAsync<BrandsListResponse>("brands.list", null, ct);
         // Only Ok and Error are expected; any other result throws. Names are sorted ignoring case
         // under the current culture.
         return result switch
@@ -42,7 +43,7 @@ public static class ParentWizardApi
     {
         // A query of only whitespace, such as "  ", counts as blank and is sent as null.
         var q = string.IsNullOrWhiteSpace(query) ? null : query.Trim();
-        var result = await People.CallAsync<ChildrenListResponse>("children.search", new { q }, ct);
+        var result = await Core.Svc.People.CallAsync<ChildrenListResponse>("children.search", new { query = q }, ct);
         // A missing Children list becomes an empty list; errors keep their message, status and
         // offline flag.
         return result switch
@@ -57,7 +58,7 @@ public static class ParentWizardApi
     /// Creates the parent. The child ids go across only when some are linked.
     /// </summary>
     public static Task<ApiResult<ParentCreated>> CreateParent(string name, string email, string? phone, string? brandId, IReadOnlyList<string> childIds)
-        => People.CallAsync<ParentCreated>("parents.create", new
+        => Core.Svc.People.CallAsync<ParentCreated>("parents.create", new
         {
             name,
             email,

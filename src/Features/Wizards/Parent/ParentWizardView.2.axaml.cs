@@ -3,6 +3,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -24,6 +25,7 @@ public partial class ParentWizardView : UserControl
     public ParentWizardView()
     {
         InitializeComponent();
+        Wire();
     }
 
     private static Control BuildStepRailItem()
@@ -41,8 +43,8 @@ public partial class ParentWizardView : UserControl
         stepButton.Classes.Add("pw-rail");
         // Styles target the "current" class, which is toggled by IsCurrent.
         stepButton.BindClass("current", new Binding("IsCurrent"), null);
-        stepButton.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-        stepButton.Bind(InputElement.IsEnabledProperty, new Binding("CanNavigate"));
+        stepButton.Bind(Button.CommandProperty, new Binding("GoCommand"));
+        stepButton.Bind(InputElement.IsEnabledProperty, new Binding("IsReachable"));
 
         var content = new StackPanel
         {

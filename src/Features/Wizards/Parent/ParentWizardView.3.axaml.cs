@@ -11,7 +11,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 public partial class ParentWizardView : UserControl
 {
     /// <summary>
-    /// Builds an unbound chip. Initials, DisplayName, Subtitle and RemoveToolTip resolve against
+    /// Builds an unbound chip. Initials, Name, BrandName and UnlinkTip resolve against
     /// whatever member item becomes its DataContext.
     /// </summary>
     private static Control BuildMemberChip()
@@ -37,22 +37,22 @@ public partial class ParentWizardView : UserControl
         var name = new TextBlock { FontWeight = FontWeight.SemiBold };
         name.Classes.Add("body");
         text.Children.Add(name);
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var caption = new TextBlock();
         caption.Classes.Add("caption");
         caption.Classes.Add("faint");
         text.Children.Add(caption);
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("BrandName"));
 
         var remove = new Button();
         row.Children.Add(remove);
-        remove.Bind(ToolTip.TipProperty, new Binding("RemoveToolTip"));
+        remove.Bind(ToolTip.TipProperty, new Binding("UnlinkTip"));
         remove.VerticalAlignment = VerticalAlignment.Center;
         // The chip's own DataContext is a member, so the command is taken from the nearest
         // UserControl ancestor's DataContext. A UserControl nested between the chip and the wizard
         // would be found first.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMemberCommand")
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.UnlinkCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
         });

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using ZalvoVo.Desktop.Services;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using System.Net.Http;
@@ -18,9 +17,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent
 {
     public partial class ParentWizardView : UserControl
     {
-        public ParentWizardView() => AvaloniaXamlLoader.Load(this);
-
-        private static class ItemTemplates
+        private static partial class ItemTemplates
         {
             public static Control BuildPersonRow()
             {
@@ -29,10 +26,10 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent
                 // Toggles the "selected" style class to follow the item's IsSelected, so styles
                 // can mark the chosen row.
                 row.BindClass("selected", new Binding("IsSelected"), null);
-                row.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+                row.Bind(ToolTip.TipProperty, new Binding("ToggleTip"));
                 // The row's DataContext is the person item, so the command is looked up on the
                 // enclosing UserControl's DataContext instead.
-                row.Bind(Button.CommandProperty, new Binding("DataContext.SelectPersonCommand")
+                row.Bind(Button.CommandProperty, new Binding("DataContext.ToggleChildCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
@@ -77,7 +74,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent
                 Grid.SetColumn(details, 2);
                 details.Classes.Add("body");
                 details.Classes.Add("muted");
-                details.Bind(TextBlock.TextProperty, new Binding("Details"));
+                details.Bind(TextBlock.TextProperty, new Binding("BrandName"));
                 grid.Children.Add(details);
 
                 var check = new MaterialIcon

@@ -39,7 +39,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
 
                 var swatch = new Border();
                 swatch.Classes.Add("pw-swatch");
-                swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
+                swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
                 // The swatch and avatar share column 0, and HasSwatch and its negation keep
                 // exactly one of them visible.
                 swatch.Bind(Visual.IsVisibleProperty, new Binding("HasSwatch"));
@@ -49,7 +49,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
                 avatar.Classes.Add("pw-avatar");
                 avatar.Bind(Visual.IsVisibleProperty, new Binding("!HasSwatch"));
                 var initials = new TextBlock();
-                initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+                initials.Bind(TextBlock.TextProperty, new Binding("Initial"));
                 avatar.Child = initials;
                 grid.Children.Add(avatar);
 
@@ -87,9 +87,9 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
                 var value = new TextBlock();
                 Grid.SetColumn(value, 1);
                 value.Classes.Add("pw-sumvalue");
-                // The muted class is applied while IsEmpty is true, so empty values are dimmed
+                // The muted class is applied while IsMuted is true, so empty values are dimmed
                 // without changing their text.
-                value.BindClass("muted", new Binding("IsEmpty"), null);
+                value.BindClass("muted", new Binding("IsMuted"), null);
                 value.TextWrapping = TextWrapping.Wrap;
                 value.Bind(TextBlock.TextProperty, new Binding("Value"));
                 grid.Children.Add(value);

@@ -7,12 +7,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 
 public partial class ParentWizardView : UserControl
 {
-    public ParentWizardView()
-    {
-        InitializeComponent();
-    }
-
-    private static class ItemTemplates
+    private static partial class ItemTemplates
     {
         public static Control BuildStepRow()
         {
@@ -65,9 +60,9 @@ public partial class ParentWizardView : UserControl
 
             var value = new TextBlock();
             value.Classes.Add("pw-sumvalue");
-            // Adds the "muted" class while IsEmpty is true and removes it otherwise, so missing
+            // Adds the "muted" class while IsMuted is true and removes it otherwise, so missing
             // answers get the dimmed style.
-            value.BindClass("muted", new Binding("IsEmpty"), null);
+            value.BindClass("muted", new Binding("IsMuted"), null);
             value.TextWrapping = TextWrapping.Wrap;
             value.Bind(TextBlock.TextProperty, new Binding("Value"));
             panel.Children.Add(value);

@@ -11,11 +11,10 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
-using ZalvoVo.Desktop.Core.Formats;
+using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
-using ZalvoVo.Desktop.Core.Storage;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.ViewModels;
 
@@ -232,7 +231,7 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
         Loc.T("wizard-parent.discard.body"),
         Loc.T("wizard-parent.discard.confirm"),
         Loc.T("wizard-parent.discard.keep"),
-        danger: true);
+        destructive: true);
 
     /// <summary>
     /// Children present when the wizard opened, and the brand they preselected, do not count as

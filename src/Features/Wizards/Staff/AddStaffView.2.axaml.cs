@@ -35,9 +35,9 @@ public partial class AddStaffView : UserControl
         // target them.
         button.BindClass("current", new Binding("IsCurrent"), null!);
         button.BindClass("done", new Binding("IsDone"), null!);
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("GoCommand"));
         // Unreachable steps are disabled so they can't be clicked, whatever their command allows.
-        button.Bind(InputElement.IsEnabledProperty, new Binding("CanNavigate"));
+        button.Bind(InputElement.IsEnabledProperty, new Binding("IsReachable"));
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         button.Content = grid;
@@ -48,7 +48,7 @@ public partial class AddStaffView : UserControl
         grid.Children.Add(dot);
 
         // Number and check share one Panel cell so they draw in the same spot; ShowNumber and
-        // ShowCheck choose which one is visible.
+        // ShowTick choose which one is visible.
         var dotPanel = new Panel();
         dot.Child = dotPanel;
 
@@ -67,7 +67,7 @@ public partial class AddStaffView : UserControl
         };
         // A dynamic resource lets the check's brush follow resource changes at runtime.
         check.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("OkBrush"));
-        check.Bind(Visual.IsVisibleProperty, new Binding("ShowCheck"));
+        check.Bind(Visual.IsVisibleProperty, new Binding("ShowTick"));
         dotPanel.Children.Add(check);
 
         var text = new StackPanel
@@ -96,8 +96,8 @@ public partial class AddStaffView : UserControl
     {
         var chip = new Button();
         chip.Classes.Add("chip");
-        chip.Bind(ContentControl.ContentProperty, new Binding("Label"));
-        chip.Bind(Button.CommandProperty, new Binding("Command"));
+        chip.Bind(ContentControl.ContentProperty, new Binding("Text"));
+        chip.Bind(Button.CommandProperty, new Binding("PickCommand"));
         return chip;
     }
 

@@ -7,13 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Platform;
-using ZalvoVo.Desktop.Features.Shell;
-using ZalvoVo.Desktop.Features.Tablets;
-using ZalvoVo.Desktop.Features.Wizards.Debtors;
-using ZalvoVo.Desktop.Features.Wizards.Email;
-using ZalvoVo.Desktop.Features.Wizards.Window;
-using ZalvoVo.Desktop.Services;
-using ZalvoVo.Desktop.Services.Backup;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -24,11 +17,6 @@ public partial class AddStaffView : UserControl
     private const MaterialIconKind BrandBadgeIcon = (MaterialIconKind)2486;
     private const MaterialIconKind SelectedTickIcon = (MaterialIconKind)1686;
 
-    public AddStaffView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static Control BuildBrandOption(IServiceProvider serviceProvider)
     {
         var root = new Grid
@@ -38,7 +26,7 @@ public partial class AddStaffView : UserControl
 
         var swatch = new Border { VerticalAlignment = VerticalAlignment.Center };
         swatch.Classes.Add("swatch");
-        swatch.Bind(Border.BackgroundProperty, new Binding("SwatchBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("Swatch"));
         swatch.Bind(Visual.IsVisibleProperty, new Binding("HasSwatch"));
         root.Children.Add(swatch);
 
@@ -68,7 +56,7 @@ public partial class AddStaffView : UserControl
         Grid.SetColumn(pill, 2);
         pill.Classes.Add("pill");
         pill.Classes.Add("teal");
-        pill.Bind(Visual.IsVisibleProperty, new Binding("IsOwnBrand"));
+        pill.Bind(Visual.IsVisibleProperty, new Binding("IsMine"));
         var pillText = new TextBlock();
         // The markup extension may return either a binding, which keeps the text following the
         // active language, or a plain string. Any other result leaves the text null.

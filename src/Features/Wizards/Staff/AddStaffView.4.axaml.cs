@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
@@ -22,15 +23,15 @@ public partial class AddStaffView : UserControl
 
         var badge = new Border { VerticalAlignment = VerticalAlignment.Center };
         badge.Classes.Add("iconbadge");
-        badge.BindClass("neutral", new Binding("IsRemote"), null!);
+        badge.BindClass("neutral", new Binding("IsNone"), null!);
 
         var badgeIcons = new Panel();
         var onSiteIcon = new MaterialIcon { Kind = MaterialIconKind.OfficeBuilding };
-        // Exactly one of the two icons is visible, chosen by IsRemote.
-        onSiteIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsRemote"));
+        // Exactly one of the two icons is visible, chosen by IsNone.
+        onSiteIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsNone"));
         badgeIcons.Children.Add(onSiteIcon);
         var remoteIcon = new MaterialIcon { Kind = MaterialIconKind.Laptop };
-        remoteIcon.Bind(Visual.IsVisibleProperty, new Binding("IsRemote"));
+        remoteIcon.Bind(Visual.IsVisibleProperty, new Binding("IsNone"));
         badgeIcons.Children.Add(remoteIcon);
         badge.Child = badgeIcons;
         row.Children.Add(badge);
@@ -52,7 +53,7 @@ public partial class AddStaffView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         address.Classes.Add("caption");
-        address.Bind(TextBlock.TextProperty, new Binding("Address"));
+        address.Bind(TextBlock.TextProperty, new Binding("Detail"));
         texts.Children.Add(address);
         row.Children.Add(texts);
 

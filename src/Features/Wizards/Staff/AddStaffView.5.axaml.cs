@@ -62,10 +62,10 @@ public partial class AddStaffView : UserControl
         {
             [Grid.ColumnProperty] = 1,
             Classes = { "sumvalue" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Avalonia.Data.Binding("StaffTypeLabel")
+            [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Value")
         };
-        // Adds "muted" while IsMuted is true and removes it when false.
-        valueText.BindClass("muted", new Avalonia.Data.Binding("IsMuted"), null);
+        // Adds "muted" while Muted is true and removes it when false.
+        valueText.BindClass("muted", new Avalonia.Data.Binding("Muted"), null);
 
         // The label sets no column, so it sits in the fixed 120-wide column 0. The value takes the
         // rest.

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -23,6 +24,15 @@ public partial class AddStaffView : UserControl
     public AddStaffView()
     {
         InitializeComponent();
+        // The rail, chips, option rows and summary lines are built by the templates of this view's
+        // other pieces.
+        Rail.ItemTemplate = StepRailItemTemplate;
+        JobChips.ItemsPanel = ChipPanelTemplate;
+        JobChips.ItemTemplate = ChipTemplate;
+        BrandList.ItemTemplate = new FuncDataTemplate<BrandOption>((_, _) => BuildBrandOption(null!));
+        LocationList.ItemTemplate = new FuncDataTemplate<LocationOption>((_, _) => BuildLocationRow());
+        LocationList.ItemsPanel = new FuncTemplate<Panel?>(BuildLocationsPanel);
+        SummaryList.ItemTemplate = new FuncDataTemplate<SummaryRow>((_, _) => BuildSummary());
         // Rebinds on every DataContext change; null or a non-wizard object only detaches.
         DataContextChanged += (_, _) => Bind(DataContext as AddStaffViewModel);
         SizeChanged += (_, e) => ApplyLayout(e.NewSize.Width);

@@ -11,6 +11,7 @@ using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Platform;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
+using ZalvoVo.Desktop.Features.Children.List;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 
@@ -958,7 +959,7 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
 
         // Scoped to the brand; inactive rooms are listed last.
         var result = await People.CallAsync<LocationsListResponse>(
-            "locations.list", new { brand_id = brandId });
+            "locations.list", new { brandId });
 
         // Committed only if this is still the latest request and the brand is still the
         // one in focus.
