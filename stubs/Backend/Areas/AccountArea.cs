@@ -17,8 +17,6 @@ public sealed class AccountArea : IArea
     {
         r.Action("hub-people", "me.photo", MePhoto);
         r.Action("hub-people", "me.set-2fa", SetTwoFactor);
-        r.Routes.MapGet("/storage/v1/object/public/avatars/{**path}", (string path) =>
-            Resolve(r.Stand, path) is { } file && File.Exists(file) ? Results.File(file, "image/jpeg") : Results.NotFound());
 
         r.UserShape((user, row) => user["factors"] = new JsonArray(r.Store
             .Where("auth_factors", f => Store.Text(f["user_id"]) == Store.Text(row["id"]))
@@ -34,13 +32,6 @@ public sealed class AccountArea : IArea
         r.Routes.MapDelete("/auth/v1/factors/{id}", (HttpContext h, string id) => Signed(r, h, (c, _) => Unenrol(c, id)));
     }
 
-    private static string? Resolve(StandIn s, string path)
-    {
-        var root = Path.GetFullPath(Path.Combine(s.DataFolder, "storage", "avatars"));
-        var full = Path.GetFullPath(Path.Combine(root, path));
-        return full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? full : null;
-    }
-
     /// <summary><c>{image: base64 JPEG, mime}</c> → <c>{ok, avatarUrl}</c>; the profile's <c>avatar_url</c> points at it.</summary>
     private static object MePhoto(Ctx c)
     {
@@ -48,12 +39,7 @@ public sealed class AccountArea : IArea
         try { bytes = Convert.FromBase64String(c.Str("image") ?? ""); }
         catch (FormatException) { return c.Fail("The photo wasn't readable."); }
         if (bytes.Length == 0) return c.Fail("No photo was sent.");
-        var name = $"{c.UserId}/{Store.NewId()}.jpg";
-        var file = Resolve(c.Stand, name)!;
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllBytes(file, bytes);
-        var req = c.Http.Request;
-        var url = $"{req.Scheme}://{req.Host}/storage/v1/object/public/avatars/{name}";
+        var url = AdminArea.PutObject(c, "avatars", $"{c.UserId}/{Store.NewId()}.jpg", bytes, "image/jpeg");
         c.Store.Update("profiles", p => Store.Text(p["user_id"]) == c.UserId, new JsonObject { ["avatar_url"] = url });
         return c.Ok(new { avatarUrl = url });
     }
