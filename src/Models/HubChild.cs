@@ -8,13 +8,29 @@ public sealed class HubChild
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
-    [JsonPropertyName("name")] public string? Name { get; set; }
+    /// <summary>The broker's name, else the display name, else first and last name.</summary>
+    [JsonPropertyName("name")]
+    public string? Name
+    {
+        get => _name ?? (!string.IsNullOrWhiteSpace(DisplayName) ? DisplayName
+            : string.Join(' ', new[] { FirstName, LastName }.Where(n => !string.IsNullOrWhiteSpace(n))));
+        set => _name = value;
+    }
+    private string? _name;
     [JsonPropertyName("first_name")] public string? FirstName { get; set; }
     [JsonPropertyName("middle_name")] public string? MiddleName { get; set; }
     [JsonPropertyName("last_name")] public string? LastName { get; set; }
     [JsonPropertyName("name_mode")] public string? NameMode { get; set; }
     [JsonPropertyName("double_name")] public string? DoubleName { get; set; }
-    [JsonPropertyName("initials")] public string? Initials { get; set; }
+    /// <summary>The stored initials, else the first letters of the first and last word of the name.</summary>
+    [JsonPropertyName("initials")]
+    public string? Initials
+    {
+        get => _initials ?? (Name!.Split(' ', StringSplitOptions.RemoveEmptyEntries) is { Length: > 0 } w
+            ? (w[0][..1] + (w.Length > 1 ? w[^1][..1] : "")).ToUpperInvariant() : null);
+        set => _initials = value;
+    }
+    private string? _initials;
     [JsonPropertyName("first_initials")] public string? FirstInitials { get; set; }
     [JsonPropertyName("middle_initials")] public string? MiddleInitials { get; set; }
     [JsonPropertyName("last_initials")] public string? LastInitials { get; set; }

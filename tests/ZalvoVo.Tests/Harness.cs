@@ -32,6 +32,10 @@ public static class Harness
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         Environment.SetEnvironmentVariable("HOME", Home);
+        // GetFolderPath answers "" for a folder that does not exist yet, and the app's cache and
+        // logs would then land in the working directory.
+        Directory.CreateDirectory(Path.Combine(Home, "config"));
+        Directory.CreateDirectory(Path.Combine(Home, "data"));
         StartBackend("http://127.0.0.1:0");
         Environment.SetEnvironmentVariable("ZALVOVO_BACKEND_URL", Backend.Url);
     }

@@ -41,10 +41,15 @@ public static class FeatureCatalog
     public static IReadOnlyList<FeatureDescriptor> All { get; } = Discover();
 
     /// <summary>
-    /// The first match wins. Keys differing only in case shadow later entries in sorted order.
+    /// The first match the signed-in user can see wins, else the first match: one key can serve
+    /// different roles with different pages (<c>home</c>). Keys differing only in case shadow later
+    /// entries in sorted order.
     /// </summary>
-    public static FeatureDescriptor? Find(string key) =>
-        All.FirstOrDefault(f => string.Equals(f.Meta.Key, key, StringComparison.OrdinalIgnoreCase));
+    public static FeatureDescriptor? Find(string key)
+    {
+        var matches = All.Where(f => string.Equals(f.Meta.Key, key, StringComparison.OrdinalIgnoreCase)).ToList();
+        return matches.FirstOrDefault(f => Svc.Auth is { } auth && f.IsVisibleTo(auth)) ?? matches.FirstOrDefault();
+    }
 
     public static IEnumerable<FeatureDescriptor> VisibleTo(Auth.AuthService auth) =>
         All.Where(f => f.IsVisibleTo(auth));

@@ -516,13 +516,13 @@ public sealed class RealtimeService
     /// </summary>
     internal static Uri SocketUri(string url = null, string anonKey = null)
     {
-        var http = new Uri(url ?? "https://backend.example");
+        var http = new Uri(url ?? Config.BackendConfig.Url);
         // Plain http maps to ws; every other scheme maps to wss.
         var scheme = http.Scheme == "http" ? "ws" : "wss";
 
         return new Uri(
             $"{scheme}://{http.Authority}/realtime/v1/websocket" +
-            $"?apikey={Uri.EscapeDataString(anonKey ?? "SUPABASE_ANON_KEY_PLACEHOLDER")}&vsn=1.0.0");
+            $"?apikey={Uri.EscapeDataString(anonKey ?? Config.BackendConfig.AnonKey)}&vsn=1.0.0");
     }
 
     // ----- plumbing ------------------------------------------------------------

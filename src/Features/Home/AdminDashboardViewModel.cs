@@ -7,9 +7,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Shell;
 using ZalvoVo.Desktop.Models;
 using Material.Icons;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
 
 namespace ZalvoVo.Desktop.Features.Home
 {
@@ -31,7 +31,7 @@ namespace ZalvoVo.Desktop.Features.Home
 
         public AttentionCardViewModel Attention { get; } = new(
             title: Loc.T("home.attention.title"),
-            allClear: Loc.T("home.attention.all_clear"));
+            allClearText: Loc.T("home.attention.all_clear"));
 
         /// <summary>Open parent threads, unread floated to the top. Max 5 rows,
         /// then the underlined "See all".</summary>
@@ -50,7 +50,7 @@ namespace ZalvoVo.Desktop.Features.Home
             OpenInbox = new RelayCommand(inbox.Go, () => inbox.IsAvailable);
         }
 
-        protected override async Task<(AdminSnapshot? Data, FetchError? Error)> FetchAsync()
+        protected override async Task<(AdminSnapshot? Snapshot, FetchError? Error)> FetchAsync()
         {
             var date = HomeToday.Iso;
             var statsT = HomeApi.AdminStats();
@@ -151,13 +151,13 @@ namespace ZalvoVo.Desktop.Features.Home
             var pct = expected is > 0 && inCount is { } got ? (double)got / expected.Value : (double?)null;
             HomeDashboard.Fill(Tiles, new[]
             {
-                new StatTile(Loc.T("home.tile.children"), s.Stats.Totals.Children.ToString(), MaterialIconKind.Baby, Tone.Teal, route: HomeRoutes.Children)
+                new StatTile(Loc.T("home.tile.children"), s.Stats.Totals.Children.ToString(), MaterialIconKind.Baby, Tone.Teal, target: HomeRoutes.Children)
                 {
                     Caption = closed is null
                         ? (expected is { } exp ? Loc.T("home.tile.children.expected", exp) : unavailable)
                         : Loc.T(closed),
                 },
-                new StatTile(Loc.T("home.tile.attendance"), pct is { } p ? Loc.T("home.value.percent", Math.Round(p * 100)) : Loc.T("home.value.none"), MaterialIconKind.CalendarCheckOutline, pct is { } x ? (x >= 0.9 ? Tone.Good : Tone.Warn) : Tone.Neutral, route: HomeRoutes.Register)
+                new StatTile(Loc.T("home.tile.attendance"), pct is { } p ? Loc.T("home.value.percent", Math.Round(p * 100)) : Loc.T("home.value.none"), MaterialIconKind.CalendarCheckOutline, pct is { } x ? (x >= 0.9 ? Tone.Ok : Tone.Warn) : Tone.Neutral, target: HomeRoutes.Register)
                 {
                     // expected is 0 on a closed day with no marks. That case gets its own caption
                     // instead of "0 of 0". inCount is always set together with expected, so the !
@@ -170,19 +170,19 @@ namespace ZalvoVo.Desktop.Features.Home
                     Progress = pct,
                     Tooltip = Loc.T("home.tile.attendance.tip"),
                 },
-                new StatTile(Loc.T("home.tile.staff_in"), staffIn?.ToString() ?? Loc.T("home.value.none"), MaterialIconKind.ClockOutline, Tone.Teal, route: HomeRoutes.StaffAttendance)
+                new StatTile(Loc.T("home.tile.staff_in"), staffIn?.ToString() ?? Loc.T("home.value.none"), MaterialIconKind.ClockOutline, Tone.Teal, target: HomeRoutes.StaffAttendance)
                 {
                     Caption = staffIn is null
                         ? unavailable
                         : (lateStaff > 0 ? Loc.T("home.tile.staff_in.late", lateStaff) : Loc.T("home.tile.staff_in.caption")),
                     Tooltip = Loc.T("home.tile.staff_in.tip"),
                 },
-                new StatTile(Loc.T("home.tile.support"), ticketsOpen.ToString(), MaterialIconKind.MessageTextOutline, Tone.Teal, route: HomeRoutes.SupportInbox)
+                new StatTile(Loc.T("home.tile.support"), ticketsOpen.ToString(), MaterialIconKind.MessageTextOutline, Tone.Teal, target: HomeRoutes.SupportInbox)
                 {
                     Caption = ticketsOpen == 0 ? Loc.T("home.tile.support.none") : Loc.T("home.tile.support.caption"),
                     Pill = ticketsUnread > 0 ? new Pill(Loc.T("home.pill.new", ticketsUnread), Tone.Warn) : null,
                 },
-                new StatTile(Loc.T("home.tile.consent"), waitingOnForms?.ToString() ?? Loc.T("home.value.none"), MaterialIconKind.FormatListChecks, waitingOnForms is > 0 ? Tone.Warn : Tone.Good, route: HomeRoutes.ConsentAdmin)
+                new StatTile(Loc.T("home.tile.consent"), waitingOnForms?.ToString() ?? Loc.T("home.value.none"), MaterialIconKind.FormatListChecks, waitingOnForms is > 0 ? Tone.Warn : Tone.Ok, target: HomeRoutes.ConsentAdmin)
                 {
                     Caption = openForms is null
                         ? unavailable
@@ -190,7 +190,7 @@ namespace ZalvoVo.Desktop.Features.Home
                             : Loc.T(openForms.Count == 1 ? "home.tile.consent.caption_one" : "home.tile.consent.caption", openForms.Count)),
                     Tooltip = Loc.T("home.tile.consent.tip"),
                 },
-                new StatTile(Loc.T("home.tile.people"), s.Stats.Totals.People.ToString(), MaterialIconKind.AccountGroupOutline, Tone.Teal, route: HomeRoutes.People)
+                new StatTile(Loc.T("home.tile.people"), s.Stats.Totals.People.ToString(), MaterialIconKind.AccountGroupOutline, Tone.Teal, target: HomeRoutes.People)
                 {
                     Caption = s.Stats.Totals.Pending > 0
                         ? Loc.T("home.tile.people.pending", s.Stats.Totals.Pending)
@@ -209,7 +209,7 @@ namespace ZalvoVo.Desktop.Features.Home
                     HomeRoutes.SupportInbox) { Detail = Loc.T("home.attention.unread.detail"), Rank = 10 });
 
             if (s.PendingAbsence is { Count: > 0 } ab)
-                items.Add(new AttentionItem(Tone.Warn, MaterialIconKind.BeachUmbrella,
+                items.Add(new AttentionItem(Tone.Warn, MaterialIconKind.UmbrellaBeach,
                     Loc.T(ab.Count == 1 ? "home.attention.absence_one" : "home.attention.absence", ab.Count),
                     HomeRoutes.AbsenceApprovals) { Detail = Loc.T("home.attention.absence.detail"), Rank = 20 });
 
@@ -239,7 +239,7 @@ namespace ZalvoVo.Desktop.Features.Home
             // The unmarked nudge waits until 10:00 and only fires when the snapshot is for today.
             // A past day's snapshot never nags about registers.
             if (absent > 0 && HomeToday.Now.Hour >= 10 && today == HomeToday.Date)
-                items.Add(new AttentionItem(Tone.Teal, MaterialIconKind.AlphaANone,
+                items.Add(new AttentionItem(Tone.Teal, MaterialIconKind.AlphaA,
                     Loc.T(absent == 1 ? "home.attention.unmarked_one" : "home.attention.unmarked", absent),
                     HomeRoutes.Register) { Detail = Loc.T("home.attention.unmarked.detail"), Rank = 30 });
 
@@ -253,7 +253,7 @@ namespace ZalvoVo.Desktop.Features.Home
             var optional = new[] { s.Support == null, s.Consent == null, s.PendingAbsence == null }.Count(x => x);
             // Only support, consent and absence count as optional sources here. Failed children,
             // marks or staff marks show as unavailable on the tiles instead.
-            Attention.Set(items, failure: items.Count == 0 && optional > 0 ? Loc.T("home.attention.partial") : null);
+            Attention.Set(items, unavailable: items.Count == 0 && optional > 0 ? Loc.T("home.attention.partial") : null);
 
             // ── the support strip ────────────────────────────────────────────
             SupportUnavailable = s.Support is null;
@@ -297,7 +297,7 @@ namespace ZalvoVo.Desktop.Features.Home
             }).ToList();
             // The first 22 children get an am mark: c4 is absent, c7 and c15 are late, and the
             // rest are present.
-            var marks = kids.Take(empty ? 0 : 22).Select((c, i) => new HomeAttendanceMark
+            var marks = kids.Take(empty ? 0 : 22).Select((c, i) => new MyChildMark
             {
                 ChildId = c.Id,
                 Status = i == 4 ? "absent" : i is 7 or 15 ? "late" : "present",

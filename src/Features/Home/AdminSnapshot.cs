@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -15,7 +16,7 @@ public sealed class AdminSnapshot : HomeSnapshot
 
     public List<HubChild> Children { get; set; }
 
-    public List<HomeAttendanceMark> Marks { get; set; }
+    public List<MyChildMark> Marks { get; set; }
 
     public List<HomeStaffMark> StaffMarks { get; set; }
 

@@ -1,5 +1,6 @@
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -17,7 +18,7 @@ public sealed class ChildDay
     /// <summary>True when the child is counted as present (in or late).</summary>
     public bool IsHere => State is DayState.In or DayState.Late;
 
-    public static ChildDay Of(HubChild child, IEnumerable<HomeAttendanceMark> marks, DateOnly day, bool closed)
+    public static ChildDay Of(HubChild child, IEnumerable<MyChildMark> marks, DateOnly day, bool closed)
     {
         var (am, pm) = HomeToday.Sessions(child.Schedule, HomeToday.WeekdayKey(day));
         var mine = marks.Where(m => m.ChildId == child.Id).ToList();

@@ -7,13 +7,15 @@ using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
+using ZalvoVo.Desktop.Features.Consent.Mine;
 
 /// <summary>Everything the family home shows: the children, today's marks, term dates, forms and setting names.</summary>
 public sealed class FamilySnapshot : HomeSnapshot
 {
-    public List<HomeAttendanceMark>? Marks { get; set; }
+    public List<MyChildMark>? Marks { get; set; }
     public List<HomeTermDate>? Terms { get; set; }
-    public List<HomeMyForm>? Forms { get; set; }
+    public List<MyConsentForm>? Forms { get; set; }
     public List<HubChild> Children { get; set; } = [];
     public Dictionary<string, string> Locations { get; set; } = [];
     public Dictionary<string, string> Brands { get; set; } = [];
@@ -115,7 +117,7 @@ public sealed partial class FamilyDashboardViewModel(bool external) : HomeDashbo
         SessionNote = closedKey is null ? null : Loc.T(closedKey);
 
         // The day argument is null on the external build or when the marks read failed.
-        Children.Fill(s.Children.Select(child => new FamilyChildCard(
+        HomeDashboard.Fill(Children, s.Children.Select(child => new FamilyChildCard(
             child,
             IsExternal || s.Marks is null ? null : ChildDay.Of(child, s.Marks, today, closedKey is not null),
             child.LocationId is { } loc && s.Locations.TryGetValue(loc, out var name) ? name : null,

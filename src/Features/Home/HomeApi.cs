@@ -4,6 +4,9 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Brokers;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Models;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
+using ZalvoVo.Desktop.Features.Consent.Mine;
+using ZalvoVo.Desktop.Features.Admin.StaffAttendance;
 
 /// <summary>
 /// Every read this module makes, named once — the projections only shape what came back.
@@ -37,8 +40,8 @@ public static class HomeApi
         => HrActions.CallAsync<HomeAbsenceList>("list-absence-history", null);
 
     /// <summary><c>hr-actions list-staff</c>: the staff roster.</summary>
-    public static Task<ApiResult<HomeStaffList>> StaffList()
-        => HrActions.CallAsync<HomeStaffList>("list-staff", null);
+    public static Task<ApiResult<StaffAttendanceStaffList>> StaffList()
+        => HrActions.CallAsync<StaffAttendanceStaffList>("list-staff", null);
 
     /// <summary>The staff register for one day.</summary>
     public static Task<ApiResult<List<HomeStaffMark>>> StaffMarks(string day)
@@ -62,7 +65,7 @@ public static class HomeApi
         => Svc.Api.GetAsync<List<HomeGuardianLink>>($"child_guardians?select=child_id,child:child_id(id,display_name,status,photo_url,brand_id,location_id,schedule)&user_id=eq.{Esc(userId)}");
 
     /// <summary>One day's attendance marks, optionally narrowed to the given children.</summary>
-    public static Task<ApiResult<List<HomeAttendanceMark>>> Marks(
+    public static Task<ApiResult<List<MyChildMark>>> Marks(
         string day,
         IEnumerable<string>? childIds = null)
     {
@@ -72,7 +75,7 @@ public static class HomeApi
         // For ids "a" and "b" this gives "&child_id=in.(a,b)"; each id is escaped, the separating
         // commas are not.
         var scope = ids is { Count: > 0 } ? $"&child_id=in.({string.Join(',', ids.Select(Esc))})" : "";
-        return Svc.Api.GetAsync<List<HomeAttendanceMark>>($"attendance?select=child_id,status,time_slot,arrived_at&date=eq.{day}{scope}");
+        return Svc.Api.GetAsync<List<MyChildMark>>($"attendance?select=child_id,status,time_slot,arrived_at&date=eq.{day}{scope}");
     }
 
     public static Task<ApiResult<List<HomeTermDate>>> TermDates()
@@ -88,8 +91,8 @@ public static class HomeApi
     public static Task<ApiResult<List<HomeNamedRow>>> Brands(IEnumerable<string> ids)
         => Svc.Api.GetAsync<List<HomeNamedRow>>($"brands?select=id,name&id=in.({string.Join(',', ids.Distinct().Select(Esc))})");
 
-    public static Task<ApiResult<HomeMyForms>> MyForms()
-        => Svc.Manage.CallAsync<HomeMyForms>("consent.mine", null);
+    public static Task<ApiResult<ConsentMineResponse>> MyForms()
+        => Svc.Manage.CallAsync<ConsentMineResponse>("consent.mine", null);
 
     /// <summary>
     /// Percent-encodes a value so a comma or ampersand inside it can't split the filter; e.g. "a,b"

@@ -47,13 +47,13 @@ public static class HomeRoutes
     /// Keys are listed in fallback order, and the first one that resolves for the user is opened.
     /// </summary>
     public static HomeTarget Children => HomeTarget.Page("children", "my-children");
-    public static HomeTarget People => HomeTarget.Page("people", "users");
+    public static HomeTarget People => HomeTarget.Page("people");
     public static HomeTarget SupportInbox => HomeTarget.Page("support-inbox", "support");
-    public static HomeTarget ConsentAdmin => HomeTarget.Page("consent", "consent-forms");
+    public static HomeTarget ConsentAdmin => HomeTarget.Page("consent-admin");
     public static HomeTarget MyForms => HomeTarget.Page("forms", "my-forms", "consent-mine");
     public static HomeTarget AbsenceApprovals => HomeTarget.Page("absence-approvals", "hr-absence", "absence-records");
-    public static HomeTarget StaffAttendance => HomeTarget.Page("staff-attendance", "attendance");
-    public static HomeTarget Register => HomeTarget.Page("attendance", "register", "children");
-    public static HomeTarget Panics => HomeTarget.Page("panic", "panic-history");
+    public static HomeTarget StaffAttendance => HomeTarget.Page("admin-staff-attendance");
+    public static HomeTarget Register => HomeTarget.Page("admin-attendance", "children", "my-children");
+    public static HomeTarget Panics => HomeTarget.Page("panic-history");
     public static HomeTarget ChildRecord(string childId) => HomeTarget.Detail("child-record", childId);
 }

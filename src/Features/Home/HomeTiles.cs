@@ -52,10 +52,7 @@ public sealed class HomeTarget
     private HomeTarget(object? parameter, params string[] keys) { _keys = keys; _parameter = parameter; }
 
     public static HomeTarget Page(params string[] keys) => new(null, keys);
-    /// <summary>
-    /// ResolvedKey accepts a hidden feature only when a parameter is set, so only Detail targets
-    /// can reach one.
-    /// </summary>
+    /// <summary>A detail page opened with its parameter (a child's record).</summary>
     public static HomeTarget Detail(string key, object parameter) => new(parameter, key);
 
     /// <summary>
@@ -64,10 +61,15 @@ public sealed class HomeTarget
     /// </summary>
     public static bool AssumeAvailable { get; set; }
 
-    /// <summary>The first key that resolves here: the tile's link does the same.</summary>
+    /// <summary>
+    /// The first key that resolves here: the tile's link does the same. A hidden page (a detail,
+    /// or one reached only from a hub) resolves when the account's roles and capability admit it.
+    /// </summary>
     public string? ResolvedKey => _keys.FirstOrDefault(k =>
-        FeatureCatalog.Find(k) is { } f && (f.Meta.Hidden ? _parameter is not null
-                                                          : f.IsVisibleTo(Svc.Auth)));
+        FeatureCatalog.Find(k) is { } f && (f.Meta.Hidden ? Admits(f.Meta) : f.IsVisibleTo(Svc.Auth)));
+
+    private static bool Admits(NavFeatureAttribute m) =>
+        (m.Roles.Length == 0 || Svc.Auth.HasAny(m.Roles)) && (m.Capability is null || Svc.Auth.Can(m.Capability));
 
     /// <summary>
     /// Whether anything will open. False colours the tile down so it reads as informational.
@@ -79,7 +81,8 @@ public sealed class HomeTarget
         // ResolvedKey is recomputed on each read, so the click resolves again. When no key
         // resolves, the click does nothing.
         if (ResolvedKey is not { } key) return;
-        if (_parameter is null) Svc.Nav.GoTo(key);
+        // A hidden page is opened over home (Back returns); a visible one is gone to.
+        if (_parameter is null && FeatureCatalog.Find(key)?.Meta.Hidden != true) Svc.Nav.GoTo(key);
         else Svc.Nav.Open(key, _parameter);
     }
 }

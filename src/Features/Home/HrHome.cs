@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Localization;
+using ZalvoVo.Desktop.Features.Admin.StaffAttendance;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -17,7 +18,7 @@ public sealed class HrSnapshot : HomeSnapshot
     /// <summary>Decided leave; the Home counts the approved requests that cover today.</summary>
     public List<HomeAbsenceRequest>? History { get; set; }
 
-    public List<HomeStaffMember>? Staff { get; set; }
+    public List<StaffAttendanceStaffMember>? Staff { get; set; }
 
     /// <summary>Today's staff arrivals — each carries its attendance <c>status</c>.</summary>
     public List<HomeStaffMark>? StaffMarks { get; set; }
@@ -54,7 +55,7 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
         OpenApprovals = new RelayCommand(approvals.Go, () => approvals.IsAvailable);
     }
 
-    protected override async Task<(HrSnapshot? Data, FetchError? Error)> FetchAsync()
+    protected override async Task<(HrSnapshot? Snapshot, FetchError? Error)> FetchAsync()
     {
         var pending = HomeApi.PendingAbsence();
         var history = HomeApi.AbsenceHistory();
@@ -105,10 +106,11 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
         var staffTotal = s.Staff?.Count;
         var off = Loc.T("home.unavailable.short");
 
-        HomeDashboard.Fill(Tiles,
+        HomeDashboard.Fill(Tiles, new[]
+        {
             new StatTile(Loc.T("home.tile.absence_waiting"),
                          s.Pending.Count.ToString(), Material.Icons.MaterialIconKind.Bell,
-                         s.Pending.Count > 0 ? Tone.Warn : Tone.Good, HomeRoutes.AbsenceApprovals)
+                         s.Pending.Count > 0 ? Tone.Warn : Tone.Ok, HomeRoutes.AbsenceApprovals)
             {
                 Caption = s.Pending.Count == 0 ? Loc.T("home.tile.absence_waiting.none")
                                                : Loc.T("home.tile.absence_waiting.oldest", HomeToday.Ago(Oldest(s.Pending))),
@@ -135,7 +137,8 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
                          Material.Icons.MaterialIconKind.CalendarMonth, Tone.Neutral, HomeRoutes.AbsenceApprovals)
             {
                 Caption = offToday == null ? off : Loc.T("home.tile.staff_off.caption"),
-            });
+            },
+        });
 
         // The ones waiting longest lead, so a thin list reads as "nothing is waiting long".
         var requests = s.Pending.OrderBy(Oldest).ToList();
@@ -181,7 +184,7 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
         var s = new HrSnapshot
         {
             Staff = Enumerable.Range(0, 14)
-                              .Select(i => new HomeStaffMember { UserId = $"s{i}", Name = $"Staff {i}" }).ToList(),
+                              .Select(i => new StaffAttendanceStaffMember { UserId = $"s{i}", Name = $"Staff {i}" }).ToList(),
             StaffMarks = Enumerable.Range(0, 11).Select(i => new HomeStaffMark
             {
                 StaffId    = $"s{i}",

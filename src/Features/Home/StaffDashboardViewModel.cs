@@ -8,6 +8,8 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Models;
 using Material.Icons;
+using ZalvoVo.Desktop.Features.Staff.MyChildren;
+using ZalvoVo.Desktop.Features.Consent.Mine;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -18,9 +20,9 @@ public sealed class StaffSnapshot : HomeSnapshot
     public bool NoBrand { get; set; }
 
     public List<HubChild> Children { get; set; } = [];
-    public List<HomeAttendanceMark>? Marks { get; set; }
+    public List<MyChildMark>? Marks { get; set; }
     public List<HomeTermDate>? Terms { get; set; }
-    public List<HomeMyForm>? Forms { get; set; }
+    public List<MyConsentForm>? Forms { get; set; }
 }
 
 /// <summary>
@@ -129,11 +131,11 @@ public sealed partial class StaffDashboardViewModel : HomeDashboard<StaffSnapsho
         var marks = s.Marks ?? [];
         _all = s.Children.Select(c => new RegisterRow(c, ChildDay.Of(c, marks, today, closedKey is not null))).ToList();
         var closed = closedKey is not null;
-        // Present and Left always count as expected. Other scheduled children count only on an
+        // In and Late always count as expected. Other scheduled children count only on an
         // open day. For example, on a closed day with 3 present and 5 scheduled, expected is 3.
         // This figure is also the progress bar's divisor: 6 here of 8 expected gives 0.75, and an
         // expected of 0 gives no bar.
-        var expected = _all.Count(r => r.Day.State is DayState.Present or DayState.Left || !closed && r.Day.IsExpected);
+        var expected = _all.Count(r => r.Day.State is DayState.In or DayState.Late || !closed && r.Day.IsExpected);
         var here = _all.Count(r => r.Day.IsHere);
         var late = _all.Count(r => r.Day.State == DayState.Late);
         var absent = _all.Count(r => r.Day.State == DayState.Absent);
@@ -152,11 +154,11 @@ public sealed partial class StaffDashboardViewModel : HomeDashboard<StaffSnapsho
                 Caption = MarksUnavailable ? Loc.T("home.unavailable.short") : late > 0 ? Loc.T("home.tile.here.late", late) : Loc.T("home.tile.here.caption"),
                 Progress = MarksUnavailable || expected <= 0 ? null : (double)here / expected,
             },
-            new StatTile(Loc.T("home.tile.waiting"), MarksUnavailable ? Loc.T("home.value.none") : waiting.ToString(), MaterialIconKind.ClockOutline, waiting > 0 ? Tone.Warn : Tone.Quiet, HomeRoutes.Register)
+            new StatTile(Loc.T("home.tile.waiting"), MarksUnavailable ? Loc.T("home.value.none") : waiting.ToString(), MaterialIconKind.ClockOutline, waiting > 0 ? Tone.Warn : Tone.Neutral, HomeRoutes.Register)
             {
                 Caption = MarksUnavailable ? Loc.T("home.unavailable.short") : Loc.T("home.tile.waiting.caption"),
             },
-            new StatTile(Loc.T("home.tile.absent"), MarksUnavailable ? Loc.T("home.value.none") : absent.ToString(), MaterialIconKind.AccountOff, absent > 0 ? Tone.Err : Tone.Quiet, HomeRoutes.Register)
+            new StatTile(Loc.T("home.tile.absent"), MarksUnavailable ? Loc.T("home.value.none") : absent.ToString(), MaterialIconKind.AccountOff, absent > 0 ? Tone.Err : Tone.Neutral, HomeRoutes.Register)
             {
                 Caption = MarksUnavailable ? Loc.T("home.unavailable.short") : Loc.T("home.tile.absent.caption"),
             },
@@ -223,7 +225,7 @@ public sealed partial class StaffDashboardViewModel : HomeDashboard<StaffSnapsho
 
         // Every sample mark is for the morning slot, with arrival written as round-trip text at a
         // +01:00 offset.
-        HomeAttendanceMark Mark(int i, string status, DateTime? arrived) => new()
+        MyChildMark Mark(int i, string status, DateTime? arrived) => new()
         {
             ChildId = $"design-child-{i}",
             Status = status,
@@ -247,7 +249,7 @@ public sealed partial class StaffDashboardViewModel : HomeDashboard<StaffSnapsho
         ];
         snap.Forms =
         [
-            new HomeMyForm { FormId = "f1", Title = "Autumn outing to Ferndale Farm", ChildName = null, Deadline = HomeToday.Date.AddDays(2).ToString("yyyy-MM-dd"), Status = "open" },
+            new MyConsentForm { FormId = "f1", Title = "Autumn outing to Ferndale Farm", ChildName = null, Deadline = HomeToday.Date.AddDays(2).ToString("yyyy-MM-dd"), Status = "open" },
         ];
 
         if (state == "closed")
@@ -292,7 +294,7 @@ public static class HomeForms
 {
     /// <summary>The "needs your attention" list of forms — a named child changes the detail line; overdue and
     /// soon-due forms get a louder colour and a pill.</summary>
-    public static IEnumerable<AttentionItem> Items(IEnumerable<HomeMyForm> forms, DateOnly today) => forms.Select(f =>
+    public static IEnumerable<AttentionItem> Items(IEnumerable<MyConsentForm> forms, DateOnly today) => forms.Select(f =>
     {
         // A deadline that does not parse is neither overdue nor due soon, so it stays teal with no
         // pill and rank 2.

@@ -3,6 +3,7 @@ using ZalvoVo.Desktop.Core;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Photos;
+using ChildPhotoRow = ZalvoVo.Desktop.Features.Children.Record.Sections.Photos.ChildPhotoRow;
 
 namespace ZalvoVo.Desktop.Features.ParentHome;
 

@@ -12,7 +12,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using ZalvoVo.Desktop.Core;
-using ZalvoVo.Desktop.Core.Models;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Platform;
 using static ZalvoVo.Desktop.Core.Svc;
@@ -24,7 +23,7 @@ using ZalvoVo.Desktop.Views.Shell;
 
 namespace ZalvoVo.Desktop.Features.ParentHome;
 
-[NavFeature("home", TitleKey = "home.nav", Icon = "HomeOutline", Section = NavSection.Overview, Order = 0)]
+[NavFeature("home", TitleKey = "home.nav", Icon = "HomeOutline", Section = NavSection.Overview, Order = 0, Roles = ["parent"])]
 public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHeader
 {
     public override string Title => "Home";
@@ -431,6 +430,10 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
     [RelayCommand]
     private void ContactSupport() => OpenSupport();
 
+    /// <summary>Opens the cards of every linked child.</summary>
+    [RelayCommand]
+    private void OpenChildren() => Nav.Open("parent-children");
+
     // ---- Attendance ----
 
     private AttendanceTile? BuildAttendance(PChild child, PChildStore store)
@@ -664,7 +667,7 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
             if (latest is null) return null;
             day = PChildStore.DayKeyOf(latest);
             var fd = store.FoodAndDrink(day);
-            foods = fd.Foods; drinks = fd.Drinks;
+            foods = fd.Food; drinks = fd.Drink;
         }
         return new FoodTile
         {

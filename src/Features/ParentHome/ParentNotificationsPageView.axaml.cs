@@ -6,21 +6,10 @@ namespace ZalvoVo.Desktop.Features.ParentHome;
 /// <summary>
 /// Bindings expect a ParentNotificationsVm DataContext.
 /// </summary>
-public class ParentNotificationsPageView : UserControl
+public partial class ParentNotificationsPageView : UserControl
 {
     public ParentNotificationsPageView()
     {
         this.InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips loading the paired .axaml markup.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

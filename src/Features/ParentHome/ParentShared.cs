@@ -84,7 +84,7 @@ public abstract class PTile : ObservableObject
     public bool IsButton => OpenCommand is not null;
 
     /// <summary>How a screen-reader user hears the whole tile.</summary>
-    public string Spoken { get; init; } = "";
+    public string Spoken { get; set; } = "";
 }
 
 public sealed partial class TodayTile : PTile

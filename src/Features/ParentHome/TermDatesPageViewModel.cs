@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZalvoVo.Desktop.MockData;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.ViewModels;
 using ZalvoVo.Desktop.Views.Shell;
@@ -139,7 +138,7 @@ public sealed partial class TermDatesPageViewModel(PChildStore? store = null) : 
     private static MaterialIconKind IconFor(string kind) => kind switch
     {
         "term" => MaterialIconKind.SchoolOutline,
-        "half_term" => MaterialIconKind.BeachUmbrellaOutline,
+        "half_term" => MaterialIconKind.UmbrellaBeachOutline,
         "pd_day" => MaterialIconKind.UsersGroup,
         "break" => MaterialIconKind.GiftOutline,
         _ => MaterialIconKind.CalendarOutline,

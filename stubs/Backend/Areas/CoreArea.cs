@@ -114,7 +114,8 @@ public sealed class CoreArea : IArea
         perms = perms.Distinct().ToList();
         return new JsonObject
         {
-            ["isAdmin"] = admin,
+            // The hub's admin-type roles: the home picks the admin or HR dashboard by role among them.
+            ["isAdmin"] = c.Has("admin", "support", "hr"),
             ["canManageChildren"] = perms.Contains(ManageChildren),
             ["canManagePeople"] = perms.Contains(ManagePeople),
             ["canManageAboutMe"] = perms.Contains(ManageAboutMe),

@@ -104,6 +104,8 @@ namespace ZalvoVo.Desktop.Features.Admin.StaffAttendance
         public bool OnSite { get; init; }
         public TimeSpan? Worked { get; init; }
         public string Slots { get; init; } = "";
+        /// <summary>Signed in at some time of the day.</summary>
+        public bool SignedIn => FirstIn is not null;
 
         public string ArrivedText => SignedIn ? StaffAttendanceTime.Time(FirstIn) : "—";
         public string DepartedText => OnSite ? Loc.T("admin-staff-attendance.still_here") : LastOut is DateTimeOffset d ? StaffAttendanceTime.Time(d) : "—";
