@@ -46,9 +46,11 @@ public class HomeTests
             var page = await LoadedHome("admin");
             var admin = Assert.IsType<AdminDashboardViewModel>(page.Dashboard);
             Assert.Equal(6, admin.Tiles.Count);
-            Assert.Equal("5", Tile(admin, "Children").Value);
-            Assert.Equal("7", Tile(admin, "People").Value);
-            Assert.Equal("1 pending", Tile(admin, "People").Pill!.Text);
+            var active = Db.Where("children", c => (Store.Text(c["status"]) ?? "active") == "active").Count;
+            var notSetUp = Db.Where("profiles", p => Store.Text(p["has_completed_setup"]) == "false").Count;
+            Assert.Equal(active.ToString(), Tile(admin, "Children").Value);
+            Assert.Equal(Db.All("profiles").Count.ToString(), Tile(admin, "People").Value);
+            Assert.Equal($"{notSetUp} pending", Tile(admin, "People").Pill!.Text);
             Assert.Equal("2", Tile(admin, "Open support").Value);
             Assert.Equal("2 new", Tile(admin, "Open support").Pill!.Text);
             Assert.Equal("5", Tile(admin, "Consent").Value);
@@ -61,7 +63,7 @@ public class HomeTests
             Assert.Equal("2 unread support messages", items[1].Title);
             Assert.Equal("Forest School trip", items[2].Title);
             Assert.Equal("3 absence requests to decide", items[3].Title);
-            Assert.Equal("1 account not set up yet", items[^1].Title);
+            Assert.Equal(notSetUp == 1 ? "1 account not set up yet" : $"{notSetUp} accounts not set up yet", items[^1].Title);
             Assert.Equal(items.Select(i => i.Rank).Order(), items.Select(i => i.Rank));
 
             var row = Assert.Single(admin.Panics);
@@ -91,7 +93,9 @@ public class HomeTests
             Assert.Equal("Sky Staff", hr.Requests[0].Name);
             Assert.Equal(pending.ToString(), Tile(hr, "Absence requests").Value);
             Assert.Equal("2", Tile(hr, "Staff in").Value);
-            Assert.Equal("of 2 staff", Tile(hr, "Staff in").Caption);
+            var staff = Db.Where("profiles", p => CoreArea.RolesOf(p).Any(r => r is "staff" or "hr")
+                                                  && (Store.Text(p["status"]) ?? "active") == "active").Count;
+            Assert.Equal($"of {staff} staff", Tile(hr, "Staff in").Caption);
             Assert.Equal("1", Tile(hr, "Staff late").Value);
         }
         finally { Db.Delete("absence_requests", r => Store.Text(r["reason"]) == "hr-overflow-test"); }
