@@ -76,6 +76,7 @@ public sealed class Registry
     internal sealed record Fn(AsyncHandler Handler, bool Anonymous);
 
     internal readonly Dictionary<string, Dictionary<string, AsyncHandler>> Brokers = new(StringComparer.Ordinal);
+    internal readonly HashSet<(string Function, string Action)> AnonActions = [];
     internal readonly Dictionary<string, Fn> Functions = new(StringComparer.Ordinal);
     internal readonly Dictionary<string, Fn> Rpcs = new(StringComparer.Ordinal);
     internal readonly HashSet<string> AnonTables = new(StringComparer.Ordinal);
@@ -96,11 +97,12 @@ public sealed class Registry
     /// <summary>For routes of their own (storage, the Google stand-in): map them here.</summary>
     public IEndpointRouteBuilder Routes { get; }
 
-    /// <summary>A broker action: <c>POST /functions/v1/&lt;function&gt;</c> with <c>{"action": action, ...}</c>. Needs a user.</summary>
-    public void Action(string function, string action, Handler h) => ActionAsync(function, action, c => Task.FromResult(h(c)));
+    /// <summary>A broker action: <c>POST /functions/v1/&lt;function&gt;</c> with <c>{"action": action, ...}</c>. Needs a user unless <paramref name="anonymous"/>.</summary>
+    public void Action(string function, string action, Handler h, bool anonymous = false) => ActionAsync(function, action, c => Task.FromResult(h(c)), anonymous);
 
-    public void ActionAsync(string function, string action, AsyncHandler h)
+    public void ActionAsync(string function, string action, AsyncHandler h, bool anonymous = false)
     {
+        if (anonymous) AnonActions.Add((function, action));
         if (!Brokers.TryGetValue(function, out var actions)) Brokers[function] = actions = new(StringComparer.Ordinal);
         if (!actions.TryAdd(action, h)) throw new InvalidOperationException($"{function} {action} mapped twice");
     }

@@ -101,7 +101,7 @@ internal sealed class Routes(StandIn stand)
 
         var (caller, error) = stand.Authenticate(http);
         if (caller is null) return Unauthorised(error!);
-        if (caller.IsAnon && plain?.Anonymous != true) return Unauthorised("sign in first");
+        if (caller.IsAnon && plain is { Anonymous: false }) return Unauthorised("sign in first");
 
         if (await Json.ReadBody(http.Request) is not JsonObject body) return Json.Result(new { error = "invalid JSON body" }, 400);
         var c = new Ctx(stand, http, caller, body);
@@ -110,6 +110,7 @@ internal sealed class Routes(StandIn stand)
         var action = Store.Text(body["action"]);
         if (action is null || !broker!.TryGetValue(action, out var handler))
             return Json.Result(new { error = "unknown action" }, 400);
+        if (caller.IsAnon && !reg.AnonActions.Contains((name, action))) return Unauthorised("sign in first");
         return await stand.Run(handler, c);
     }
 }
