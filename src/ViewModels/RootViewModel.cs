@@ -169,7 +169,7 @@ public sealed partial class RootViewModel : ViewModelBase
                 if (SystemGate.Evaluate(signedIn: false, _staffSignInRevealed)
                     == GateKind.LaunchLock)
                 {
-                    Current = new SystemGateViewModel(GateKind.LaunchLock, Route, null);
+                    Current = new SystemGateViewModel(GateKind.LaunchLock, Route, () => { _staffSignInRevealed = true; Route(); });
                     break;
                 }
                 if (Current is SignInViewModel signIn)

@@ -34,6 +34,8 @@ public static class Harness
         Environment.SetEnvironmentVariable("HOME", Home);
         StartBackend("http://127.0.0.1:0");
         Environment.SetEnvironmentVariable("ZALVOVO_BACKEND_URL", Backend.Url);
+        Environment.SetEnvironmentVariable("ZALVOVO_GOOGLE_AUTHORIZE_URL", Backend.Url + "/google/authorize");
+        Environment.SetEnvironmentVariable("ZALVOVO_GOOGLE_TOKEN_URL", Backend.Url + "/google/token");
     }
 
     private static void StartBackend(string urls)

@@ -17,9 +17,9 @@ internal static class RecoveryApi
     {
         var client = new HttpClient
         {
-            BaseAddress = new Uri("https://project-ref.supabase.example"),
+            BaseAddress = new Uri(Core.Config.BackendConfig.Url),
             Timeout = TimeSpan.FromSeconds(30),
-            DefaultRequestHeaders = { { "apikey", "SUPABASE_ANON_KEY_PLACEHOLDER" } },
+            DefaultRequestHeaders = { { "apikey", Core.Config.BackendConfig.AnonKey } },
         };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("ZalvoVo-Desktop/" + typeof(RecoveryApi).Assembly.GetName().Version);
         return client;

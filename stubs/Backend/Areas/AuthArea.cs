@@ -69,11 +69,11 @@ public sealed class AuthArea : IArea
 
     // ----- one-time codes ------------------------------------------------------------------
 
-    /// <summary>A new code for a user and purpose; earlier unused ones of the same purpose stop working.</summary>
-    public static string NewCode(Store store, string userId, string purpose, TimeSpan life, int digits = 6)
+    /// <summary>A new code for a user and purpose; with <paramref name="replace"/>, earlier unused ones of the purpose stop working.</summary>
+    public static string NewCode(Store store, string userId, string purpose, TimeSpan life, bool replace = true)
     {
-        var code = string.Concat(Enumerable.Range(0, digits).Select(_ => (char)('0' + RandomNumberGenerator.GetInt32(10))));
-        store.Delete("auth_codes", x => Store.Text(x["user_id"]) == userId && Store.Text(x["purpose"]) == purpose && x["used_at"] is null);
+        var code = string.Concat(Enumerable.Range(0, 6).Select(_ => (char)('0' + RandomNumberGenerator.GetInt32(10))));
+        if (replace) store.Delete("auth_codes", x => Store.Text(x["user_id"]) == userId && Store.Text(x["purpose"]) == purpose && x["used_at"] is null);
         store.Insert("auth_codes", new JsonObject
         {
             ["user_id"] = userId, ["purpose"] = purpose, ["code"] = code,
@@ -252,7 +252,7 @@ public sealed class AuthArea : IArea
         var channel = c.Str("channel") == "sms" ? "sms" : "email";
         var to = Store.Text(c.Profile?[channel == "sms" ? "phone_number" : "email"]);
         if (string.IsNullOrWhiteSpace(to)) return c.Fail(channel == "sms" ? "There's no phone number on this account." : "There's no email address on this account.");
-        var code = NewCode(c.Store, c.UserId!, "otp:" + channel, TimeSpan.FromMinutes(10));
+        var code = NewCode(c.Store, c.UserId!, "otp:" + channel, TimeSpan.FromMinutes(10), replace: false);
         c.Outbox.Send(channel, to, $"Your sign-in code is {code}. It works for 10 minutes.");
         return c.Ok();
     }

@@ -25,9 +25,9 @@ public sealed class GoogleSignInFlow
     public int LoopbackPort { get; init; }
 
     public string TokenEndpoint { get; init; } = GoogleEndpoints.Token;
-    public string SupabaseUrl { get; init; } = "https://hub-project.example";
+    public string SupabaseUrl { get; init; } = Config.BackendConfig.Url;
     public string AnonKey { get; init; } =
-        "<SUPABASE_ANON_KEY>";
+        Config.BackendConfig.AnonKey;
 
     public Func<bool> IsNetworkAvailable { get; init; } =
         NetworkInterface.GetIsNetworkAvailable;

@@ -9,10 +9,10 @@ public sealed class GoogleTokenExchange
     private readonly HttpClient _http;
     private readonly string _endpoint;
 
-    public GoogleTokenExchange(HttpClient http, string endpoint = GoogleEndpoints.Token)
+    public GoogleTokenExchange(HttpClient http, string? endpoint = null)
     {
         _http = http;
-        _endpoint = endpoint;
+        _endpoint = endpoint ?? GoogleEndpoints.Token;
     }
 
     // Returns the id_token, or a GoogleSignInResult describing why there isn't one. Nullable-tuple shape so the caller never

@@ -72,12 +72,12 @@ public sealed class StaffLoginResolver
 
     public StaffLoginResolver(
         HttpClient http,
-        string baseUrl = "https://staff-project.example",
-        string anonKey = "<SUPABASE_ANON_KEY>")
+        string? baseUrl = null,
+        string? anonKey = null)
     {
         _http = http;
-        _url = baseUrl.TrimEnd('/') + "/functions/v1/" + Function;
-        _anonKey = anonKey;
+        _url = (baseUrl ?? Config.BackendConfig.Url).TrimEnd('/') + "/functions/v1/" + Function;
+        _anonKey = anonKey ?? Config.BackendConfig.AnonKey;
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public sealed class TwoStepEnrolPageViewModel : PageViewModel
         Svc.Auth.TotpEnrolled = true;
         // A failed server update is ignored, so the local flag stays set and the user still gets
         // the toast and goes back.
-        try { await Svc.People.CallAsync<OkResponse>("me.set-2fa", new { mode = "totp" }); } catch { /* keep local state */ }
+        try { await Svc.People.CallAsync<OkResponse>("me.set-2fa", new { method = "totp" }); } catch { /* keep local state */ }
         Svc.Toast.Show(Loc.T("auth-mfa.enrol.done_toast"), ToastKind.Success);
         Svc.Nav.Back();
     }
