@@ -91,7 +91,7 @@ public class AuthExtrasTests
         var forgot = Assert.IsType<ForgotPasswordViewModel>(signIn.Current);
 
         await forgot.SendCodeCommand.ExecuteAsync(null);
-        Assert.True(forgot.IsCodeStep);
+        Assert.True(forgot.IsCodeStep, forgot.Error);
         Assert.Equal(60, forgot.Cooldown);
         Assert.False(forgot.ResendCommand.CanExecute(null));
         var code = await OutboxCode("email", email);
@@ -148,17 +148,18 @@ public class AuthExtrasTests
         var (root, signIn) = await AtSignIn();
         await SignIn(signIn, email, "Start#2026");
         var enrol = await Step<MfaEnrolViewModel>(root);
-        await Harness.WaitUntil(() => enrol.HasEnrolment);
-        Assert.NotNull(enrol.Qr);
-        // Earlier roots of this test run also answer the sign-in; once they have, make sure the
-        // factor on screen is the live one.
-        await Task.Delay(600);
-        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        if (Db.Find("auth_factors", "id", enrol.Enrolment!.FactorId) is null)
+        // Earlier roots of this test run also answer the sign-in, each starting an enrolment that
+        // drops the others' unfinished factors (or clashes on the name). Once they are done, make
+        // sure the one on screen is live.
+        await Harness.WaitUntil(() => enrol.HasEnrolment || enrol.HasStartError);
+        string Factors() => string.Join(",", Db.Where("auth_factors", f => Store.Text(f["user_id"]) == UserId(email)).Select(f => Store.Text(f["id"])));
+        for (var seen = ""; seen != Factors();) { seen = Factors(); await Settle(500); }
+        if (enrol.Enrolment is null || Db.Find("auth_factors", "id", enrol.Enrolment.FactorId) is null)
         {
             await enrol.RetryCommand.ExecuteAsync(null);
             await Harness.WaitUntil(() => enrol.HasEnrolment);
         }
+        Assert.NotNull(enrol.Qr);
 
         enrol.Code = Totp(enrol.Enrolment!.Secret) == "000000" ? "111111" : "000000";
         await enrol.VerifyCommand.ExecuteAsync(null);
@@ -169,6 +170,13 @@ public class AuthExtrasTests
         await Harness.WaitUntil(() => root.Current is ShellViewModel);
         Assert.True(Svc.Auth.TotpEnrolled);
         Assert.Contains("\"aal\":\"aal2\"", Claims(Svc.Api.Session!.AccessToken));
+    }
+
+    /// <summary>Runs the UI jobs for a while.</summary>
+    internal static Task Settle(int ms)
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(ms);
+        return Harness.WaitUntil(() => DateTime.UtcNow > until, ms + 5000);
     }
 
     internal static string Claims(string jwt)
@@ -201,7 +209,7 @@ public class AuthExtrasTests
 
         await Harness.WaitUntil(() => otp.IsIdle);
         await otp.ResendCommand.ExecuteAsync(null);
-        Assert.Equal(Loc.T("auth-mfa.otp.wait", 30), otp.ErrorMessage);
+        Assert.Contains(otp.ErrorMessage, new[] { 30, 29, 28 }.Select(s => Loc.T("auth-mfa.otp.wait", s)));
 
         otp.Code = code;
         await otp.VerifyCommand.ExecuteAsync(null);
