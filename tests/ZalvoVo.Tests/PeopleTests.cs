@@ -143,7 +143,7 @@ public class PeopleTests
         Assert.True(p.HasPassword);
         Assert.False(p.IsStaffType);
         await p.SendPasswordResetCommand.ExecuteAsync(null);
-        var code = Harness.Backend.Store.Where("setup_codes", s => Store.Text(s["user_id"]) == NewParent && s["used_at"] is null).Single();
+        var code = Harness.Backend.Store.Where("auth_codes", s => Store.Text(s["user_id"]) == NewParent && Store.Text(s["purpose"]) == "setup" && s["used_at"] is null).Single();
         Assert.Contains(Store.Text(code["code"])!, Harness.Backend.Outbox.Last("email", "newparent@nursery.test")!.Text);
     }
 
@@ -226,7 +226,7 @@ public class PeopleTests
         Assert.Equal("+447700900555", Store.Text(profile["phone_number"]));
         Assert.Single(Harness.Backend.Store.Where("child_guardians", g => Store.Text(g["user_id"]) == userId
             && Store.Text(g["child_id"]) == "40000000-0000-4000-8000-000000000003"));
-        var code = Harness.Backend.Store.Where("setup_codes", s => Store.Text(s["user_id"]) == userId).Single();
+        var code = Harness.Backend.Store.Where("auth_codes", s => Store.Text(s["user_id"]) == userId && Store.Text(s["purpose"]) == "setup").Single();
         Assert.Equal(w.SetupCode, Store.Text(code["code"]));
 
         // a taken email is refused and sent back to the details

@@ -11,9 +11,8 @@ namespace ZalvoVo.Backend.Areas;
 /// face status); <c>admin-config</c> (allowed staff domains); the badge verify page and the
 /// avatar images.
 ///
-/// New parents and externals get a one-time setup code in <c>setup_codes</c>
-/// (user_id, code, purpose "relink" — what the sign-in screen's setup flow sends —, created_at,
-/// expires_at, used_at), texted or mailed to the outbox.
+/// New parents and externals get a one-time setup code (an <c>auth_codes</c> row of purpose
+/// "setup", as the sign-in screen's setup flow checks it), texted or mailed to the outbox.
 /// </summary>
 public sealed class PeopleArea : IArea
 {
@@ -247,10 +246,10 @@ public sealed class PeopleArea : IArea
     {
         var code = new string(Enumerable.Range(0, 8).Select(_ => SetupCodeAlphabet[RandomNumberGenerator.GetInt32(SetupCodeAlphabet.Length)]).ToArray());
         var now = DateTimeOffset.UtcNow;
-        store.Update("setup_codes", s => Is(s, "user_id", userId) && s["used_at"] is null, new JsonObject { ["used_at"] = Store.Now() });
-        store.Insert("setup_codes", new JsonObject
+        store.Delete("auth_codes", s => Is(s, "user_id", userId) && Is(s, "purpose", "setup") && s["used_at"] is null);
+        store.Insert("auth_codes", new JsonObject
         {
-            ["user_id"] = userId, ["code"] = code, ["purpose"] = "relink",
+            ["user_id"] = userId, ["code"] = code, ["purpose"] = "setup",
             ["expires_at"] = now.AddDays(SetupCodeDays).ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'"), ["used_at"] = null,
         });
         return code;
