@@ -249,4 +249,38 @@ public partial class ChildrenListView : UserControl
         }
         catch (Exception ex) { Log.Warn($"children-list: copy failed: {ex.Message}"); }
     }
+
+    // Merged from the .3 piece: the bounds observers that drive the column and toolbar layout.
+    private sealed class ToolbarObserver : System.IObserver<Avalonia.Rect>
+    {
+        private readonly ChildrenListView _view;
+        public ToolbarObserver(ChildrenListView view) { _view = view; }
+        public void OnNext(Avalonia.Rect r) => _view.UpdateToolbar(r.Width);
+        /// <summary>
+        /// Errors and completion from the bounds stream are dropped.
+        /// </summary>
+        public void OnError(System.Exception error) { }
+        public void OnCompleted() { }
+    }
+
+    private sealed class BoundsObserver : System.IObserver<Avalonia.Rect>
+    {
+        private readonly ChildrenListView _view;
+        private double _last;
+
+        public BoundsObserver(ChildrenListView view) { _view = view; _last = -1; }
+
+        public void OnNext(Avalonia.Rect r)
+        {
+            // Width changes under half a pixel are ignored, so repeated layout passes at the
+            // same width don't re-run UpdateColumns. Because _last starts at -1, the first
+            // report always gets through, even a width of 0.
+            if (System.Math.Abs(r.Width - _last) < 0.5) return;
+            _last = r.Width;
+            _view.UpdateColumns();
+        }
+
+        public void OnError(System.Exception error) { }
+        public void OnCompleted() { }
+    }
 }

@@ -12,7 +12,6 @@ using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using static ZalvoVo.Desktop.Core.Svc;
-using ZalvoVo.Desktop.Features.Shared.Pickers;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.ViewModels;
@@ -446,7 +445,7 @@ public sealed partial class ChildrenListViewModel : PageViewModel
             return;
         // Hard delete is the one action that needs a live proof of presence.
         if (!await Reauth.RequireAsync("children.delete",
-                Loc.T("children-list.delete.reauth"), strict: true)) return;
+                Loc.T("children-list.delete.reauth"), alwaysRequire: true)) return;
 
         // IsBusy disables this row's delete and blocks a second run while the request is pending.
         // It is cleared before the outcome is handled.

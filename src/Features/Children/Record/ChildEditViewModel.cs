@@ -408,22 +408,22 @@ namespace ZalvoVo.Desktop.Features.Children.Record
                 var sendGuardians = GuardiansDirty && !sendName && !StatusDirty && !ScheduleDirty && !BrandDirty && !LocationDirty;
 
                 // Each field stays null unless its part changed. When only guardians changed,
-                // Status carries the stored value, because StatusDirty is false. Guardians are
+                // status carries the stored value, because StatusDirty is false. Guardians are
                 // left null without the canManageChildren permission, even when the set changed.
                 var r = await ChildRecordApi.UpdateAsync(new
                 {
-                    Id = _child.Id,
-                    Name = sendName ? NameMode : null,
-                    FirstName = Part(FirstName), MiddleName = Part(MiddleName), LastName = Part(LastName),
-                    DoubleName = Part(DoubleName), FirstInitials = Part(FirstInitials), MiddleInitials = Part(MiddleInitials), LastInitials = Part(LastInitials),
-                    Status = StatusDirty || sendGuardians ? (IsActive ? "active" : "inactive") : null,
-                    Schedule = ScheduleDirty ? CurrentSchedule().ToWire() : null,
-                    BrandId = BrandDirty && Auth.IsAdmin ? SelectedBrand!.Id : null,
+                    childId = _child.Id,
+                    nameMode = sendName ? NameMode : null,
+                    firstName = Part(FirstName), middleName = Part(MiddleName), lastName = Part(LastName),
+                    doubleName = Part(DoubleName), firstInitials = Part(FirstInitials), middleInitials = Part(MiddleInitials), lastInitials = Part(LastInitials),
+                    status = StatusDirty || sendGuardians ? (IsActive ? "active" : "inactive") : null,
+                    schedule = ScheduleDirty ? CurrentSchedule().ToWire() : null,
+                    brandId = BrandDirty && Auth.IsAdmin ? SelectedBrand!.Id : null,
                     // Location only moves when the user changed it.
-                    LocationId = LocationDirty && Auth.IsAdmin ? (SelectedLocation?.Id ?? "") : null,
+                    locationId = LocationDirty && Auth.IsAdmin ? (SelectedLocation?.Id ?? "") : null,
                     // Sent only when the set changed AND is known - saving unchanged details must never be
                     // told that zero guardians is what the user wants.
-                    Guardians = GuardiansKnown && GuardiansDirty && Auth.Can("canManageChildren") ? Selected.Select(s => s.UserId).ToList() : null,
+                    guardianUserIds = GuardiansKnown && GuardiansDirty && Auth.Can("canManageChildren") ? Selected.Select(s => s.UserId).ToList() : null,
                 });
 
                 // The dialog closes only on success. Otherwise it stays open with the error, and

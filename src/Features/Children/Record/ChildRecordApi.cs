@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ZalvoVo.Desktop.Core.Caching;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using static ZalvoVo.Desktop.Core.Svc;
@@ -33,7 +32,7 @@ internal static class ChildRecordApi
     {
         // Managers read through the detail call, which can carry guardians. Everyone else reads
         // the table directly and is branch-scoped below.
-        if (Auth.Can("canManageAboutMe"))
+        if (Core.Svc.Auth.Can("canManageAboutMe"))
         {
             ApiResult<ChildDetailResponse> admin
                 = await Manage.CallAsync<ChildDetailResponse>(
@@ -62,14 +61,14 @@ internal static class ChildRecordApi
         HubChild? child = ok.Value.FirstOrDefault();
         // Only staff are scoped. Parents, external professionals and admins get whatever row the
         // query returned.
-        bool staff = !Auth.IsParent && !Auth.IsExternal && !Auth.IsAdmin;
+        bool staff = !Core.Svc.Auth.IsParent && !Core.Svc.Auth.IsExternal && !Core.Svc.Auth.IsAdmin;
         // A missing brand on either the profile or the child counts as out of scope, so nothing is
         // shown when branch membership can't be shown to match.
         bool outOfScope = staff
             && child is not null
-            && (string.IsNullOrEmpty(Auth.Profile?.BrandId)
+            && (string.IsNullOrEmpty(Core.Svc.Auth.Profile?.BrandId)
                 || string.IsNullOrEmpty(child.BrandId)
-                || !string.Equals(Auth.Profile?.BrandId, child.BrandId, StringComparison.OrdinalIgnoreCase));
+                || !string.Equals(Core.Svc.Auth.Profile?.BrandId, child.BrandId, StringComparison.OrdinalIgnoreCase));
         // Out-of-scope rows are reported as NotFound, not Forbidden, so the caller sees the same
         // result as for a child that does not exist.
         return child is null || outOfScope
@@ -149,11 +148,11 @@ internal static class ChildRecordApi
         => Manage.CallAsync<ChildUpdateResponse>("children.update", fields);
 
     /// <summary>
-    /// The image goes as base64 with its MIME type under "type". Removal uses the same endpoint
+    /// The image goes as base64 with its MIME type under "mime". Removal uses the same endpoint
     /// with a remove flag.
     /// </summary>
     public static Task<ApiResult<ChildPhotoResponse>> SetPhotoAsync(string childId, string base64, string mime)
-        => Manage.CallAsync<ChildPhotoResponse>("children.photo", new { childId, base64, type = mime });
+        => Manage.CallAsync<ChildPhotoResponse>("children.photo", new { childId, base64, mime });
 
     public static Task<ApiResult<ChildPhotoResponse>> RemovePhotoAsync(string childId)
         => Manage.CallAsync<ChildPhotoResponse>("children.photo", new { childId, remove = true });

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Services;
 
 namespace ZalvoVo.Desktop.Features.Children.Record;
 

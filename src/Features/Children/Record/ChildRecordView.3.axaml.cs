@@ -14,8 +14,8 @@ public partial class ChildRecordView : UserControl
     private partial class XamlClosure_20
     {
         /// <summary>
-        /// Builds one day cell from an item exposing DayLabel, IsMorning and IsAfternoon: the day
-        /// label, then the morning slot above the afternoon slot.
+        /// Builds one day cell from a DaySlots item (Label, Am, Pm): the day label, then the
+        /// morning slot above the afternoon slot.
         /// </summary>
         public static object Build_4(IServiceProvider serviceProvider)
         {
@@ -31,12 +31,18 @@ public partial class ChildRecordView : UserControl
             };
             stackPanel.Children.Add(dayText);
             dayText.Classes.Add("caption");
-            dayText.Bind(TextBlock.TextProperty, new Binding("DayLabel"));
+            dayText.Bind(TextBlock.TextProperty, new Binding("Label"));
 
-            stackPanel.Children.Add(CreateSlot(serviceProvider, "IsMorning", "child-record.slot.am_short", "child-record.slot.am"));
-            stackPanel.Children.Add(CreateSlot(serviceProvider, "IsAfternoon", "child-record.slot.pm_short", "child-record.slot.pm"));
+            stackPanel.Children.Add(CreateSlot(serviceProvider, "Am", "child-record.slot.am_short", "child-record.slot.am"));
+            stackPanel.Children.Add(CreateSlot(serviceProvider, "Pm", "child-record.slot.pm_short", "child-record.slot.pm"));
 
             return stackPanel;
+        }
+
+        /// <summary>The days of the week the child attends, side by side.</summary>
+        public static object Build_3(IServiceProvider serviceProvider)
+        {
+            return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         }
 
         public static object Build_5(IServiceProvider serviceProvider)
@@ -81,7 +87,7 @@ public partial class ChildRecordView : UserControl
             var captionText = new TextBlock();
             infoPanel.Children.Add(captionText);
             captionText.Classes.Add("caption");
-            captionText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            captionText.Bind(TextBlock.TextProperty, new Binding("RelationLabel"));
 
             return grid;
         }
@@ -136,8 +142,8 @@ public partial class ChildRecordView : UserControl
             // A pathless binding passes the whole item, not one property, to the SlotCard
             // template.
             host.Bind(ContentControl.ContentProperty, new Binding());
-            // The "SlotCard" resource must be reachable from where this template is built.
-            SetOrBind(host, ContentControl.ContentTemplateProperty, new StaticResourceExtension("SlotCard").ProvideValue(serviceProvider));
+            // The "SlotCard" resource is looked up from where the host sits in the view.
+            SetOrBind(host, ContentControl.ContentTemplateProperty, new DynamicResourceExtension("SlotCard"));
             return host;
         }
 

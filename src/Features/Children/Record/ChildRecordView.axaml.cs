@@ -20,6 +20,13 @@ namespace ZalvoVo.Desktop.Features.Children.Record;
 
 public partial class ChildRecordView : UserControl
 {
+    public ChildRecordView()
+    {
+        // The markup holds the styles and the "SlotCard" template; the screen itself is built in code.
+        InitializeComponent();
+        Populate(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), this);
+    }
+
     /// <summary>
     /// Builds the whole screen once. Every state panel (error, locked, not found, loading, record,
     /// sections, no sections) always exists, and its IsVisible binding picks what shows. The order
@@ -27,9 +34,6 @@ public partial class ChildRecordView : UserControl
     /// </summary>
     private static void Populate(IServiceProvider services, ChildRecordView view)
     {
-        view.Styles.Add((IStyle)CompiledAvaloniaXaml.ayx.adtn(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(services)));
-        ((ResourceDictionary)view.Resources).AddDeferred("SlotCard", provider => XamlClosure_20.Build_1(provider ?? services));
-
         // These gestures bind against the view's DataContext. F5 and Ctrl+R both run RetryCommand,
         // the same command as the banner's retry and the locked card's unlock button.
         view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+E"), [!KeyBinding.CommandProperty] = new Binding("EditCommand") });
@@ -41,7 +45,8 @@ public partial class ChildRecordView : UserControl
         // width inside the scroll viewer.
         var cappedWidth = new CappedWidth { Margin = new Thickness(0, 4, 14, 12), Child = content };
         WithResource(cappedWidth, CappedWidth.CapProperty, "ContentMaxWidth");
-        view.Content = new ScrollViewer { Content = cappedWidth };
+        // The edit dialog lies over the record while the view model has an editor open.
+        view.Content = new Panel { Children = { new ScrollViewer { Content = cappedWidth }, EditorOverlay() } };
 
         content.Children.Add(ErrorBanner(services));
         content.Children.Add(LockedCard(services));
@@ -57,6 +62,24 @@ public partial class ChildRecordView : UserControl
         var nameScope = new NameScope();
         NameScope.SetNameScope(view, nameScope);
         nameScope.Complete();
+    }
+
+    private static Control EditorOverlay()
+    {
+        var dialog = new Border
+        {
+            Classes = { "card" },
+            MaxWidth = 760,
+            Margin = new Thickness(24),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new ContentControl { [!ContentControl.ContentProperty] = new Binding("Editor") }
+        };
+        return WithResource(new Grid
+        {
+            [!Visual.IsVisibleProperty] = new Binding("IsEditing"),
+            Children = { dialog }
+        }, Panel.BackgroundProperty, "ScrimBrush");
     }
 
     private static Control ErrorBanner(IServiceProvider services)

@@ -9,13 +9,11 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
-using ZalvoVo.Desktop.Core.Imaging;
 using ZalvoVo.Desktop.Core.Localization;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Features.Auth;
 using ZalvoVo.Desktop.Models;
-using ZalvoVo.Desktop.Shell;
 
 namespace ZalvoVo.Desktop.Features.Children.Record;
 

@@ -61,7 +61,7 @@ public static class AttendanceApi
     public static async Task<string?> SetDay(string childId, DateOnly date, IReadOnlyList<string> slots, string? status, string? note)
     {
         var day = AttendanceClock.Iso(date);
-        var staffId = Auth.UserId; // records which member of staff saved the day
+        var staffId = Core.Svc.Auth.UserId; // records which member of staff saved the day
         // A note that is empty or only whitespace is sent as null, not as an empty string.
         var trimmed = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
         // With no slots given, one "am" row is saved. Distinct keeps one request from carrying two

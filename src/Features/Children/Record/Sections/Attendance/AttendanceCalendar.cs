@@ -159,13 +159,13 @@ public sealed class AttendanceCalendar
             marks ??= [];
             var hasMarks = marks.Count > 0;
             // The order matters. Outside-term wins even over marks. Marks override PD and
-            // half-term. A past unmarked school day falls through to Weather.
-            var kind = d < term.Start || d > term.End ? DayKind.OutsideTerm
-                : hasMarks ? DayKind.Weather
-                : t.IsPdDay(d) ? DayKind.Pd
+            // half-term. A past unmarked school day falls through to Session.
+            var kind = d < term.Start || d > term.End ? DayKind.Blank
+                : hasMarks ? DayKind.Session
+                : t.IsPdDay(d) ? DayKind.PdDay
                 : t.IsHalfTerm(d) ? DayKind.HalfTerm
                 : d > today ? DayKind.Future
-                : DayKind.Weather;
+                : DayKind.Session;
 
             // The slots the child's standing timetable expects on this day.
             var scheduled = AttendanceClock.Slots(schedule, d);

@@ -34,7 +34,7 @@ public partial class AttendanceSectionView : UserControl
         public void OnNext(Rect value) => this.handler(value);
     }
 
-    private static class Templates
+    private static partial class Templates
     {
         /// <summary>
         /// Kept to one line with an ellipsis, so long labels trim instead of growing the row.
@@ -88,7 +88,7 @@ public partial class AttendanceSectionView : UserControl
             chip.Classes.Add("att-chip");
             chip.BindClass("ok", new Binding("IsOk"), null);
             chip.BindClass("warn", new Binding("IsWarn"), null);
-            chip.BindClass("err", new Binding("IsError"), null);
+            chip.BindClass("err", new Binding("IsErr"), null);
             chip.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
 
             var row = new StackPanel

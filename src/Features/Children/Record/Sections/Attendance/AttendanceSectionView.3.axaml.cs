@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
@@ -8,18 +9,6 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Attendance;
 
 public partial class AttendanceSectionView : UserControl
 {
-    public AttendanceSectionView()
-    {
-        InitializeComponent();
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is AttendanceSectionViewModel vm) vm.EnsureLoaded();
-        };
-        // The handler only sees later changes, so a DataContext set before it was attached is
-        // handled here; EnsureLoaded can therefore run more than once.
-        if (DataContext is AttendanceSectionViewModel vm) vm.EnsureLoaded();
-    }
-
     /// <summary>
     /// Every binding here resolves against the row's own data item (Label, ShortLabel, WeekNumber,
     /// IsCurrent, Days).

@@ -14,14 +14,14 @@ using Material.Icons.Avalonia;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ZalvoVo.Desktop.Kernel.Frontend;
-using ZalvoVo.Desktop.Shared.Components;
-using ZalvoVo.Shared.Features.Children.Sections.Attendance;
 
 namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Attendance;
 
 public partial class AttendanceSectionView : UserControl
 {
+    /// <summary>One day of a week row (see BuildWeekRow).</summary>
+    private static Control BuildDayCell() => (Control)XamlClosure_22.Build_10(null!);
+
     private partial class XamlClosure_22
     {
         private const MaterialIconKind WarningFlagKind = (MaterialIconKind)2717;
@@ -38,8 +38,8 @@ public partial class AttendanceSectionView : UserControl
             // Only selectable days take keyboard focus, so tab order skips the rest.
             button.Bind(InputElement.FocusableProperty, new Binding("IsSelectable"));
             // Screen readers get the same text as the tooltip.
-            button.Bind(AutomationProperties.NameProperty, new Binding("ToolTipText"));
-            button.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+            button.Bind(AutomationProperties.NameProperty, new Binding("Tooltip"));
+            button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
             // Keeps the tooltip working when the button is disabled, for instance when
             // SelectCommand cannot execute.
             ToolTip.SetShowOnDisabled(button, true);
@@ -78,7 +78,7 @@ public partial class AttendanceSectionView : UserControl
             // Without a column set, the day number sits in column 0.
             header.Children.Add(dayNumber);
             dayNumber.Classes.Add("att-dnum");
-            dayNumber.Bind(TextBlock.TextProperty, new Binding("DayText"));
+            dayNumber.Bind(TextBlock.TextProperty, new Binding("DayNumber"));
             dayNumber.VerticalAlignment = VerticalAlignment.Center;
 
             var todayDot = new Ellipse();
@@ -103,7 +103,7 @@ public partial class AttendanceSectionView : UserControl
             warningFlag.Classes.Add("att-flag");
             warningFlag.Classes.Add("warn");
             warningFlag.Kind = WarningFlagKind;
-            warningFlag.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+            warningFlag.Bind(Visual.IsVisibleProperty, new Binding("LeftEarly"));
 
             var noteFlag = new MaterialIcon();
             flags.Children.Add(noteFlag);
@@ -114,9 +114,9 @@ public partial class AttendanceSectionView : UserControl
             var glyph = new MaterialIcon();
             flags.Children.Add(glyph);
             glyph.Classes.Add("att-glyph");
-            glyph.Bind(MaterialIcon.KindProperty, new Binding("GlyphKind"));
-            // Visibility comes from HasGlyph, not from GlyphKind, so a stale kind stays hidden.
-            glyph.Bind(Visual.IsVisibleProperty, new Binding("HasGlyph"));
+            glyph.Bind(MaterialIcon.KindProperty, new Binding("Glyph"));
+            // Visibility comes from ShowGlyph, not from Glyph, so a stale kind stays hidden.
+            glyph.Bind(Visual.IsVisibleProperty, new Binding("ShowGlyph"));
 
             // Both labels are always built; the full and short classes let styles treat them
             // separately.
@@ -124,13 +124,13 @@ public partial class AttendanceSectionView : UserControl
             body.Children.Add(fullLine);
             fullLine.Classes.Add("att-line");
             fullLine.Classes.Add("full");
-            fullLine.Bind(TextBlock.TextProperty, new Binding("FullLabel"));
+            fullLine.Bind(TextBlock.TextProperty, new Binding("Line"));
 
             var shortLine = new TextBlock();
             body.Children.Add(shortLine);
             shortLine.Classes.Add("att-line");
             shortLine.Classes.Add("short");
-            shortLine.Bind(TextBlock.TextProperty, new Binding("ShortLabel"));
+            shortLine.Bind(TextBlock.TextProperty, new Binding("ShortLine"));
 
             return button;
         }

@@ -11,16 +11,7 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Attendance;
 
 public partial class AttendanceSectionView : UserControl
 {
-    public AttendanceSectionView()
-    {
-        this.InitializeComponent();
-    }
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private static class Templates
+    private static partial class Templates
     {
         /// <summary>
         /// Both builders use the same Auto,* grid with an "att-wkcol" border first, so a note lines
@@ -67,7 +58,7 @@ public partial class AttendanceSectionView : UserControl
             row.Children.Add(subtitle);
             subtitle.Classes.Add("caption");
             subtitle.Classes.Add("faint");
-            subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitle.Bind(TextBlock.TextProperty, new Binding("Range"));
             subtitle.VerticalAlignment = VerticalAlignment.Center;
 
             return grid;

@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -26,8 +27,20 @@ public partial class AttendanceSectionView : UserControl
     {
         InitializeComponent();
 
+        // The rows, cells, dots and chips come from the code-built templates of the other pieces.
+        Weeks.DataTemplates.Add(new FuncDataTemplate<WeekRow>((_, _) => BuildWeekRow()));
+        Weeks.DataTemplates.Add(new FuncDataTemplate<BandRow>((_, _) => Templates.BuildWeekBand()));
+        Weeks.DataTemplates.Add(new FuncDataTemplate<FooterRow>((_, _) => Templates.BuildWeekNote()));
+        Headers.ItemsPanel = Templates.HeaderColumnsPanel;
+        Headers.ItemTemplate = Templates.ColumnHeader;
+        WeekDotsList.ItemsPanel = Templates.DayColumnsPanel;
+        WeekDotsList.ItemTemplate = Templates.Dot;
+        TermChipsList.ItemsPanel = Templates.ChipsPanel;
+        TermChipsList.ItemTemplate = Templates.Chip;
+        TermPicker.ItemTemplate = Templates.CellText;
+
         // The layout follows the measured width of the section.
-        GetObservable(BoundsProperty).Subscribe(new BoundsObserver(b => Reflow(b.Width)));
+        this.GetObservable(BoundsProperty).Subscribe(new BoundsObserver(b => Reflow(b.Width)));
 
         // Arrow keys reach the calendar on their way down to the cells and move the selected day.
         Weeks.AddHandler(KeyDownEvent, OnCalendarKey, RoutingStrategies.Tunnel);

@@ -93,7 +93,7 @@ public sealed partial class FoodDrinkSectionViewModel : ViewModelBase, IChildRec
         if (quiet) IsReloading = true;
         try
         {
-            if (await CareApi.FoodDrinkAsync(_childId, pageSize: 60) is ApiResult<List<FoodDrinkRow>>.Ok ok)
+            if (await CareApi.FoodDrinkAsync(_childId, limit: 60) is ApiResult<List<FoodDrinkRow>>.Ok ok)
             {
                 Take(ok.Value);
                 LoadError = null;

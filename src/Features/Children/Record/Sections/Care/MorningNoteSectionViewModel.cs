@@ -24,6 +24,7 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Care;
 ///
 /// <para>The read-only note's chips are <c>sleep</c>, <c>mood</c> and <c>breakfast</c> only.</para>
 /// </summary>
+[ChildRecordSection("morning-note", Order = 49)]
 public sealed partial class MorningNoteSectionViewModel : ViewModelBase, IChildRecordSection, ICollapsibleSection, IDisposable
 {
     /// <summary>"child-sec-care.morning.title": the card heading in either view.</summary>
@@ -281,9 +282,9 @@ public sealed partial class MorningNoteSectionViewModel : ViewModelBase, IChildR
         {
             static string K(string k) => Loc.T("child-sec-care.morning." + k);
             // An unknown sleep or mood value gives no chip rather than a broken key.
-            if (n.Sleep is "well" or "ok" or "poorly") Chips.Add(new NoteChip(K("sleep." + n.Sleep), isConcern: n.Sleep == "poorly"));
-            if (n.Mood is "happy" or "ok" or "unsettled") Chips.Add(new NoteChip(K("mood." + n.Mood), isConcern: n.Mood == "unsettled"));
-            if (n.Breakfast is { } b) Chips.Add(new NoteChip(K(b ? "read.had_breakfast" : "read.no_breakfast"), isConcern: !b));
+            if (n.Sleep is "well" or "ok" or "poorly") Chips.Add(new NoteChip(K("sleep." + n.Sleep), IsWarn: n.Sleep == "poorly", IsOk: n.Sleep != "poorly"));
+            if (n.Mood is "happy" or "ok" or "unsettled") Chips.Add(new NoteChip(K("mood." + n.Mood), IsWarn: n.Mood == "unsettled", IsOk: n.Mood != "unsettled"));
+            if (n.Breakfast is { } b) Chips.Add(new NoteChip(K(b ? "read.had_breakfast" : "read.no_breakfast"), IsWarn: !b, IsOk: b));
         }
         // These all derive from _saved, so they are raised after every rebuild, including when
         // _saved is null.

@@ -100,6 +100,9 @@ public sealed partial class DailyRecordSectionViewModel : ObservationSectionBase
     /// <summary>Disabled while today is already shown.</summary>
     private bool CanToday() => !IsToday;
 
+    private bool CanPrevious() => PreviousActive is not null;
+    private bool CanNext() => NextActive is not null;
+
     [RelayCommand(CanExecute = nameof(CanPrevious))]
     private Task PreviousDay() => PreviousActive is { } d ? ShowDayAsync(d) : Task.CompletedTask;
 

@@ -207,7 +207,7 @@ public sealed partial class ObservationDetailPageViewModel : PageViewModel
         // The id is kept because the refetched list may be reordered, so the same note has to be
         // found again by id.
         var keep = Current.Id;
-        var data = await ObservationStore.GetAsync(_child.Id, refresh: true);
+        var data = await ObservationStore.GetAsync(_child.Id, force: true);
         if (data.Error is { } failed) { ErrorMessage = failed; return; }
 
         _data = data;

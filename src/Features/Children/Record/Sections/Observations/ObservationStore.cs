@@ -215,7 +215,7 @@ internal static class ObservationStore
         List<string> childIds;
         lock (Gate)
         {
-            Listeners.RemoveAll(l => !l.Section.TryGetTarget(out _));
+            Listeners.RemoveAll(l => !l.Section.TryGetTarget(out var _));
             // Distinct, so each child gets one forced fetch however many sections show it. No
             // origin is passed, so every section receives the result.
             childIds = Listeners.Select(l => l.ChildId).Distinct().ToList();

@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Auth;
+using ZalvoVo.Desktop.Core.Config;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Platform;
@@ -101,7 +102,7 @@ internal sealed class PublicChildPhotoUrls : IChildPhotoUrlSource
         // A recorded URL is used only when allowed; otherwise the URL is built from the path.
         if (ChildPhotoUrls.IsOurs(row.ImageUrl)) return row.ImageUrl;
         var path = ChildPhotoUrls.CleanPath(row.ImagePath);
-        return path is null ? null : $"https://project.example/storage/v1/object/public/{ChildPhotosApi.Bucket}/{path}";
+        return path is null ? null : $"{BackendConfig.Url}/storage/v1/object/public/{ChildPhotosApi.Bucket}/{path}";
     }
 }
 
@@ -140,7 +141,7 @@ internal sealed class SignedChildPhotoUrls : IChildPhotoUrlSource
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, "/storage/v1/object/sign/" + ChildPhotosApi.Bucket + "/" + path);
             req.Content = JsonContent.Create(new { expiresIn = LifetimeSeconds });
-            req.Headers.Add("apikey", "<SUPABASE_ANON_KEY>");
+            req.Headers.Add("apikey", BackendConfig.AnonKey);
             req.Headers.Authorization = new("Bearer", token);
             using var resp = await Http.SendAsync(req, ct);
             if (!resp.IsSuccessStatusCode) { Log.Warn($"{"child-sec-photos"}: signing refused ({(int)resp.StatusCode})"); return null; }
@@ -148,7 +149,7 @@ internal sealed class SignedChildPhotoUrls : IChildPhotoUrlSource
             if (string.IsNullOrEmpty(signed?.SignedUrl)) return null;
             // The endpoint returns a path relative to the storage root, so the host is put in
             // front of it.
-            var url = "https://project.example/storage/v1/" + signed.SignedUrl.TrimStart('/');
+            var url = BackendConfig.Url + "/storage/v1/" + signed.SignedUrl.TrimStart('/');
             // Expiry is counted from when the reply arrived, a little after the server signed it;
             // the one-minute margin above covers that gap.
             _signed[path] = (url, DateTimeOffset.UtcNow.AddSeconds(LifetimeSeconds));
@@ -163,5 +164,5 @@ internal sealed class SignedChildPhotoUrls : IChildPhotoUrlSource
     }
 
     /// <summary>The client for the sign endpoint, shared by every request.</summary>
-    private static readonly HttpClient Http = new() { BaseAddress = new Uri("https://project.example"), Timeout = TimeSpan.FromSeconds(20) };
+    private static readonly HttpClient Http = new() { BaseAddress = new Uri(BackendConfig.Url), Timeout = TimeSpan.FromSeconds(20) };
 }
