@@ -183,12 +183,14 @@ public sealed class ChildrenArea : IArea
 
     private static bool MayManage(Ctx c) => c.Has("admin") || Can(c, "canManageChildren") || Can(c, "canManageAboutMe");
 
-    /// <summary><c>{childId|p_child_id}</c> → <c>{ok, child}</c>; a child out of reach or gone comes back without <c>child</c>.</summary>
+    /// <summary><c>{childId|p_child_id}</c> → <c>{ok, child}</c>; a child that is gone comes back without
+    /// <c>child</c>, one of another brand is a 403.</summary>
     private static object ChildDetail(Ctx c)
     {
         if (!MayManage(c)) return c.Error(403, "You can't open this child's details.");
         var child = c.Store.Find("children", "id", ChildId(c));
-        return child is not null && InReach(c, child) ? c.Ok(new { child = ChildOut(c.Store, child) }) : c.Ok();
+        if (child is null) return c.Ok();
+        return InReach(c, child) ? c.Ok(new { child = ChildOut(c.Store, child) }) : c.Error(403, "This child belongs to another setting.");
     }
 
     /// <summary>camelCase request keys → columns; absent keys are left alone.</summary>

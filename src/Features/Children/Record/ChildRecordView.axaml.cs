@@ -34,11 +34,12 @@ public partial class ChildRecordView : UserControl
     /// </summary>
     private static void Populate(IServiceProvider services, ChildRecordView view)
     {
-        // These gestures bind against the view's DataContext. F5 and Ctrl+R both run RetryCommand,
+        // These gestures bind against the view's DataContext (a key binding has none of its own, so
+        // the view is the binding's source). F5 and Ctrl+R both run RetryCommand,
         // the same command as the banner's retry and the locked card's unlock button.
-        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+E"), [!KeyBinding.CommandProperty] = new Binding("EditCommand") });
-        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("F5"), [!KeyBinding.CommandProperty] = new Binding("RetryCommand") });
-        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+R"), [!KeyBinding.CommandProperty] = new Binding("RetryCommand") });
+        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+E"), [!KeyBinding.CommandProperty] = new Binding("DataContext.EditCommand") { Source = view } });
+        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("F5"), [!KeyBinding.CommandProperty] = new Binding("DataContext.RetryCommand") { Source = view } });
+        view.KeyBindings.Add(new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+R"), [!KeyBinding.CommandProperty] = new Binding("DataContext.RetryCommand") { Source = view } });
 
         var content = new StackPanel { Spacing = 16 };
         // Its cap follows the ContentMaxWidth resource, so all state panels share one maximum

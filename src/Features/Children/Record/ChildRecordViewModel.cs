@@ -223,8 +223,11 @@ public sealed partial class ChildRecordViewModel : PageViewModel, IDisposable
             {
                 var all = ok.Value.Children ?? [];
                 child.Guardians ??= all.FirstOrDefault(c => c.Id == child.Id)?.Guardians;
-                var mine = (child.Guardians ?? []).Select(g => g.UserId).ToHashSet();
-                siblings = all.Where(c => c.Id != child.Id && (c.Guardians ?? []).Any(g => mine.Contains(g.UserId))).ToList();
+                // Brothers and sisters share a parent; a professional linked to several children doesn't make them so.
+                static IEnumerable<string> Parents(HubChild c) => (c.Guardians ?? [])
+                    .Where(g => !string.Equals(g.Relation, "external", StringComparison.OrdinalIgnoreCase)).Select(g => g.UserId);
+                var mine = Parents(child).ToHashSet();
+                siblings = all.Where(c => c.Id != child.Id && Parents(c).Any(mine.Contains)).ToList();
             }
         }
         else if (Auth.IsParent)
