@@ -18,8 +18,18 @@ using ZalvoVo.Desktop.Views.Shell;
 
 namespace ZalvoVo.Tests;
 
-public class ChildrenTests
+public class ChildrenTests : IDisposable
 {
+    /// <summary>Children made by this test, removed with their rows when it ends.</summary>
+    private readonly List<string> _made = [];
+
+    public void Dispose()
+    {
+        foreach (var id in _made)
+            foreach (var table in new[] { "children", "child_guardians", "attendance", "observations", "child_consents", "morning_notes" })
+                Harness.Backend.Store.Delete(table, r => Store.Text(r[table == "children" ? "id" : "child_id"]) == id);
+    }
+
     private const string Ava = "40000000-0000-4000-8000-000000000001";
     private const string Noah = "40000000-0000-4000-8000-000000000004";
     private const string Brand1 = "10000000-0000-4000-8000-000000000001";
@@ -420,9 +430,10 @@ public class ChildrenTests
     }
 
     /// <summary>A child of brand 1 with a weekday timetable, made for one test.</summary>
-    private static string NewChild(string name)
+    private string NewChild(string name)
     {
         var id = Guid.NewGuid().ToString();
+        _made.Add(id);
         var parts = name.Split(' ');
         var day = new JsonObject { ["am"] = true, ["pm"] = true };
         Harness.Backend.Store.Insert("children", new JsonObject
