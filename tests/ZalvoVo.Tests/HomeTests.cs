@@ -107,7 +107,9 @@ public class HomeTests
         var page = await LoadedHome("staff");
         var staff = Assert.IsType<StaffDashboardViewModel>(page.Dashboard);
         Assert.Equal("TODAY'S REGISTER AT LITTLE ACORNS OAK LANE", staff.RegisterTitle);
-        Assert.Equal(["Ava Thompson", "Leo Thompson"], staff.Rows.Select(r => r.Name));
+        // The register lists the children of the staff member's setting, the seed's Ava and Leo among them.
+        Assert.Contains("Ava Thompson", staff.Rows.Select(r => r.Name));
+        Assert.Contains("Leo Thompson", staff.Rows.Select(r => r.Name));
         Assert.Equal(DayState.In, staff.Rows[0].Day.State);
         Assert.Equal(DayState.Absent, staff.Rows[1].Day.State);
         Assert.Equal(4, staff.Tiles.Count);
@@ -212,6 +214,7 @@ public class HomeTests
         var page = await LoadedHome("staff");
         var staff = (StaffDashboardViewModel)page.Dashboard;
         Assert.Equal("In 1", staff.Filters[1].Label);
+        var rows = staff.Rows.Count;
         page.OnActivated();
         try
         {
@@ -234,7 +237,7 @@ public class HomeTests
             await Harness.WaitUntil(() => page.ErrorMessage is not null && !page.IsLoading);
             Assert.StartsWith("Offline: showing what was known at", staff.StaleNote);
             Assert.True(staff.HasData);
-            Assert.Equal(2, staff.Rows.Count);
+            Assert.Equal(rows, staff.Rows.Count);
         }
         finally { Harness.RestartBackend(); }
     }

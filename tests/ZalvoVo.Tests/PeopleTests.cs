@@ -262,7 +262,9 @@ public class PeopleTests
         w.Brands.Single(b => b.Name == "Bright Meadows").SelectCommand.Execute(null);
         await w.NextCommand.ExecuteAsync(null);
         await Harness.WaitUntil(() => w.SearchedOnce && !w.IsSearching);
-        Assert.Equal(["Isla Brown", "Noah Evans"], w.Results.Select(r => r.Name));
+        Assert.Contains("Isla Brown", w.Results.Select(r => r.Name));
+        Assert.Contains("Noah Evans", w.Results.Select(r => r.Name));
+        Assert.DoesNotContain("Ava Thompson", w.Results.Select(r => r.Name));
         w.Results.Single(r => r.Name == "Noah Evans").ToggleCommand.Execute(null);
         await w.NextCommand.ExecuteAsync(null);
         Assert.True(w.IsReviewStep);

@@ -4,11 +4,9 @@ namespace ZalvoVo.Backend.Areas;
 
 /// <summary>
 /// Children: the list with guardians, a child's detail, update, photo and delete (brokers
-/// <c>hub-people</c> / <c>hub-manage</c>); the lookups the children pages read (<c>brands.list</c>,
-/// <c>locations.list</c>, <c>people.list</c>); the child-record tables (attendance, consents,
-/// morning notes, observations) with their upsert keys, scoped for families to their own
-/// children; and public storage (<c>/storage/v1/object/public/&lt;bucket&gt;/&lt;path&gt;</c>),
-/// kept under the data folder.
+/// <c>hub-people</c> / <c>hub-manage</c>; the photo goes to the public storage of AdminArea); the
+/// child-record tables (attendance, consents, morning notes, observations) with their upsert keys,
+/// scoped for families to their own children.
 /// </summary>
 public sealed class ChildrenArea : IArea
 {

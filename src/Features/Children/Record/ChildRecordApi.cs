@@ -92,7 +92,7 @@ internal static class ChildRecordApi
     {
         // Loads the whole list to pick one child. On failure Guardians stays null. If the child is
         // absent from the list it becomes an empty list.
-        var gone = await People.CallAsync<ChildrenListResponse>("children.list", null);
+        var gone = await Core.Svc.People.CallAsync<ChildrenListResponse>("children.list", null);
         if (gone is ApiResult<ChildrenListResponse>.Ok cg)
             child.Guardians = cg.Value.Children.FirstOrDefault(c => c.Id == child.Id)?.Guardians ?? new List<HubGuardian>();
     }
@@ -115,8 +115,8 @@ internal static class ChildRecordApi
     /// <summary>Every adult eligible to be named a guardian: parents and non-invasive stakeholders.</summary>
     public static async Task<ApiResult<List<HubPerson>>> LoadGuardianCandidatesAsync()
     {
-        var parents = People.CallAsync<PeopleListResponse>("people.list", new { scope = "parent" });
-        var external = People.CallAsync<PeopleListResponse>("people.list", new { scope = "external" });
+        var parents = Core.Svc.People.CallAsync<PeopleListResponse>("people.list", new { scope = "parent" });
+        var external = Core.Svc.People.CallAsync<PeopleListResponse>("people.list", new { scope = "external" });
         await Task.WhenAll(parents, external);
 
         // Keyed by user id, so someone returned by both scopes appears once, and the external
