@@ -11,9 +11,7 @@ namespace ZalvoVo.Desktop.Features.DataRights;
 
 public partial class DataRightsPageView : UserControl
 {
-    public DataRightsPageView() => AvaloniaXamlLoader.Load(this);
-
-    private static Control BuildRequestRow()
+    internal static Control BuildRequestRow()
     {
         // The 3-pixel first column holds the selection bar, and everything else sits in column 1
         // beside it.
@@ -50,7 +48,7 @@ public partial class DataRightsPageView : UserControl
         };
         // Binding paths are plain strings resolved against the inherited DataContext, so renaming
         // a view-model property breaks them without a compile error.
-        icon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
+        icon.Bind(MaterialIcon.KindProperty, new Binding("Icon"));
         icon.Bind(MaterialIcon.ForegroundProperty, icon.GetResourceObservable("TealBrightBrush"));
         heading.Children.Add(icon);
 
@@ -92,7 +90,7 @@ public partial class DataRightsPageView : UserControl
             TextWrapping = TextWrapping.NoWrap
         };
         Grid.SetColumn(category, 1);
-        category.Bind(TextBlock.TextProperty, new Binding("Category"));
+        category.Bind(TextBlock.TextProperty, new Binding("Legal"));
         columns.Children.Add(category);
 
         var dueStack = new StackPanel
@@ -108,7 +106,7 @@ public partial class DataRightsPageView : UserControl
             FontSize = 13,
             TextWrapping = TextWrapping.NoWrap
         };
-        dueDate.Bind(TextBlock.TextProperty, new Binding("DueDate"));
+        dueDate.Bind(TextBlock.TextProperty, new Binding("DueShort"));
         dueStack.Children.Add(dueDate);
 
         var dueCaption = new TextBlock
@@ -117,7 +115,7 @@ public partial class DataRightsPageView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         dueCaption.Classes.Add("caption");
-        dueCaption.Bind(TextBlock.TextProperty, new Binding("DueCaption"));
+        dueCaption.Bind(TextBlock.TextProperty, new Binding("DueHint"));
         dueStack.Children.Add(dueCaption);
 
         var pill = new Border { VerticalAlignment = VerticalAlignment.Center };
@@ -128,11 +126,11 @@ public partial class DataRightsPageView : UserControl
         pill.BindClass("teal", new Binding("IsTeal"), null);
         pill.BindClass("ok", new Binding("IsOk"), null);
         pill.BindClass("warn", new Binding("IsWarn"), null);
-        pill.BindClass("err", new Binding("IsError"), null);
+        pill.BindClass("err", new Binding("IsErr"), null);
         columns.Children.Add(pill);
 
         var status = new TextBlock { TextWrapping = TextWrapping.NoWrap };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         pill.Child = status;
 
         return row;

@@ -20,15 +20,10 @@ public partial class DataRightsPageView : UserControl
 {
 	private const double ScrollGutter = 16;
 
-	public DataRightsPageView()
-	{
-		InitializeComponent();
-	}
-
 	/// <summary>
 	/// Builds the detail card for the selected request.
 	/// </summary>
-	private Control BuildRequestDetail(IServiceProvider services)
+	internal Control BuildRequestDetail(IServiceProvider services)
 	{
 		var card = new Border { Padding = new Thickness(20) };
 		card.Classes.Add("card");
@@ -71,7 +66,7 @@ public partial class DataRightsPageView : UserControl
 
 		var subtitle = new TextBlock();
 		subtitle.Classes.Add("caption");
-		subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+		subtitle.Bind(TextBlock.TextProperty, new Binding("Legal"));
 		headings.Children.Add(subtitle);
 
 		// Status pill.
@@ -79,10 +74,10 @@ public partial class DataRightsPageView : UserControl
 		pill.Classes.Add("pill");
 		// Each status flag adds or removes only its own class. The pill's colour comes from
 		// whichever of these classes' styles apply.
-		pill.BindClass("teal", new Binding("IsStatusOpen"), null);
-		pill.BindClass("ok", new Binding("IsStatusDone"), null);
-		pill.BindClass("warn", new Binding("IsStatusWaiting"), null);
-		pill.BindClass("err", new Binding("IsStatusOverdue"), null);
+		pill.BindClass("teal", new Binding("IsTeal"), null);
+		pill.BindClass("ok", new Binding("IsOk"), null);
+		pill.BindClass("warn", new Binding("IsWarn"), null);
+		pill.BindClass("err", new Binding("IsErr"), null);
 		body.Children.Add(pill);
 
 		var pillText = new TextBlock();
@@ -117,7 +112,7 @@ public partial class DataRightsPageView : UserControl
 		reference.FontSize = 13;
 		reference.VerticalAlignment = VerticalAlignment.Center;
 		reference.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("BrightBrush"));
-		reference.Bind(TextBlock.TextProperty, new Binding("ReferenceDisplay"));
+		reference.Bind(TextBlock.TextProperty, new Binding("ReferenceText"));
 		reference.TextWrapping = TextWrapping.Wrap;
 		referenceRow.Children.Add(reference);
 
@@ -127,7 +122,7 @@ public partial class DataRightsPageView : UserControl
 			VerticalAlignment = VerticalAlignment.Center,
 		};
 		copyButton.Classes.Add("icon");
-		copyButton.Click += CopyReference_Click;
+		copyButton.Click += CopyRef_Click;
 		// Tag holds the raw Reference, while the text block shows ReferenceDisplay.
 		copyButton.Bind(Control.TagProperty, new Binding("Reference"));
 		// The copy button is hidden whenever the request has no reference.
@@ -150,7 +145,7 @@ public partial class DataRightsPageView : UserControl
 		};
 		Grid.SetRow(sent, 1);
 		Grid.SetColumn(sent, 1);
-		sent.Bind(TextBlock.TextProperty, new Binding("SentText"));
+		sent.Bind(TextBlock.TextProperty, new Binding("SentLong"));
 		facts.Children.Add(sent);
 
 		facts.Children.Add(CreateFactLabel("data-rights.detail.due", 2, services));
@@ -165,15 +160,15 @@ public partial class DataRightsPageView : UserControl
 		facts.Children.Add(dueStack);
 
 		var due = new TextBlock { FontSize = 13 };
-		due.Bind(TextBlock.TextProperty, new Binding("DueText"));
+		due.Bind(TextBlock.TextProperty, new Binding("DueLong"));
 		dueStack.Children.Add(due);
 
 		var dueCaption = new TextBlock();
 		dueCaption.Classes.Add("caption");
-		dueCaption.Bind(TextBlock.TextProperty, new Binding("DueCaption"));
+		dueCaption.Bind(TextBlock.TextProperty, new Binding("DueHint"));
 		// The caption line only appears when HasDueCaption is true, so an empty caption takes no
 		// space.
-		dueCaption.Bind(Visual.IsVisibleProperty, new Binding("HasDueCaption"));
+		dueCaption.Bind(Visual.IsVisibleProperty, new Binding("ShowCountdown"));
 		dueStack.Children.Add(dueCaption);
 
 		facts.Children.Add(CreateFactLabel("data-rights.detail.reply", 3, services));
@@ -202,13 +197,13 @@ public partial class DataRightsPageView : UserControl
 			TextWrapping = TextWrapping.Wrap,
 		};
 		message.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("DimBrush"));
-		message.Bind(TextBlock.TextProperty, new Binding("Message"));
+		message.Bind(TextBlock.TextProperty, new Binding("Details"));
 		sentSection.Children.Add(message);
 
 		// Latest reply.
 		var replySection = new StackPanel { Spacing = 6 };
 		// The whole reply block, label included, is hidden while there is no latest reply.
-		replySection.Bind(Visual.IsVisibleProperty, new Binding("HasLatestReply"));
+		replySection.Bind(Visual.IsVisibleProperty, new Binding("HasReply"));
 		body.Children.Add(replySection);
 
 		var replyLabel = new TextBlock();
@@ -229,16 +224,10 @@ public partial class DataRightsPageView : UserControl
 			TextWrapping = TextWrapping.Wrap,
 		};
 		latestReply.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("BrightBrush"));
-		latestReply.Bind(TextBlock.TextProperty, new Binding("LatestReply"));
+		latestReply.Bind(TextBlock.TextProperty, new Binding("ReplyPreview"));
 		replyBox.Child = latestReply;
 
 		// Notes.
-		var extensionNote = new TextBlock();
-		extensionNote.Classes.Add("caption");
-		extensionNote.Bind(Visual.IsVisibleProperty, new Binding("IsExtended"));
-		SetLocalized(extensionNote, TextBlock.TextProperty, "data-rights.detail.extension_note", services);
-		body.Children.Add(extensionNote);
-
 		var closedNote = new TextBlock();
 		closedNote.Classes.Add("caption");
 		closedNote.Bind(Visual.IsVisibleProperty, new Binding("IsClosed"));

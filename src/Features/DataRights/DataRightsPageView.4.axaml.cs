@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using ZalvoVo.Desktop.UI.Adaptive;
 
 namespace ZalvoVo.Desktop.Features.DataRights;
 
@@ -18,11 +17,5 @@ public partial class DataRightsPageView : UserControl
     {
         get => GetValue(RightsColumnsProperty);
         set => SetValue(RightsColumnsProperty, value);
-    }
-
-    public DataRightsPageView()
-    {
-        InitializeComponent();
-        GridLayout.Attach(this);
     }
 }

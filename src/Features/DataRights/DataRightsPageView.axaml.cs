@@ -12,9 +12,13 @@ namespace ZalvoVo.Desktop.Features.DataRights
 {
     public partial class DataRightsPageView : UserControl
     {
+        private DataRightsPageViewModel? _vm => DataContext as DataRightsPageViewModel;
+
         public DataRightsPageView()
         {
             InitializeComponent();
+            RequestList.ItemTemplate = new FuncDataTemplate<RequestRow>((_, _) => BuildRequestRow());
+            Detail.ContentTemplate = new FuncDataTemplate<RequestRow>((_, _) => BuildRequestDetail(null!));
         }
 
         // Копирование текста из Tag кнопки в буфер обмена.

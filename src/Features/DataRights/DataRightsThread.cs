@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Net;
 using Material.Icons;
 
 namespace ZalvoVo.Desktop.Features.DataRights;

@@ -226,7 +226,8 @@ public sealed partial class ShellViewModel : ViewModelBase, INavigator, IToastSe
 
     private void GoToNow(string featureKey)
     {
-        var feature = FeatureCatalog.Find(featureKey);
+        // The Support tab is the person's own conversation; staff-type accounts get the inbox there.
+        var feature = FeatureCatalog.Find(featureKey == "support" && Svc.Auth.IsStaffish ? "support-inbox" : featureKey);
         if (feature is null) return;
         // Hidden features skip the visibility check, so they can be reached by key even though
         // they never appear in the sidebar.

@@ -14,7 +14,7 @@ public partial class ConsentAdminNewView : UserControl
     private static Control BuildOptionLabel()
     {
         var text = new TextBlock();
-        text.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        text.Bind(TextBlock.TextProperty, new Binding("Name"));
         text.TextTrimming = TextTrimming.CharacterEllipsis;
         text.TextWrapping = TextWrapping.NoWrap;
         return text;
@@ -22,14 +22,14 @@ public partial class ConsentAdminNewView : UserControl
 
     /// <summary>
     /// Builds one entry in the people list. Its data context must provide IsSelected,
-    /// SelectCommand, Initials, Name, Subtitle and Badge.
+    /// ToggleCommand, Initials, Name, SecondLine and RoleShort.
     /// </summary>
     private static Control BuildPickButton()
     {
         var button = new Button();
         button.Classes.Add("pick");
         button.BindClass("on", new Binding("IsSelected"), null);
-        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        button.Bind(Button.CommandProperty, new Binding("ToggleCommand"));
         button.Margin = new Thickness(0, 0, 0, 2);
 
         // Columns are check, avatar, text and pill. Only the text column is star-sized, so long
@@ -82,7 +82,7 @@ public partial class ConsentAdminNewView : UserControl
         texts.Children.Add(name);
         var caption = new TextBlock();
         caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        caption.Bind(TextBlock.TextProperty, new Binding("SecondLine"));
         caption.TextWrapping = TextWrapping.NoWrap;
         caption.TextTrimming = TextTrimming.CharacterEllipsis;
         texts.Children.Add(caption);
@@ -94,7 +94,7 @@ public partial class ConsentAdminNewView : UserControl
         pill.Margin = new Thickness(8, 0, 0, 0);
         pill.VerticalAlignment = VerticalAlignment.Center;
         var badge = new TextBlock();
-        badge.Bind(TextBlock.TextProperty, new Binding("Badge"));
+        badge.Bind(TextBlock.TextProperty, new Binding("RoleShort"));
         pill.Child = badge;
         grid.Children.Add(pill);
 

@@ -65,7 +65,7 @@ public partial class ConsentAdminNewView : UserControl
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         text.Children.Add(name);
 
         var detail = new TextBlock
@@ -74,7 +74,7 @@ public partial class ConsentAdminNewView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         detail.Classes.Add("caption");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Email"));
         text.Children.Add(detail);
         grid.Children.Add(text);
 
@@ -123,10 +123,10 @@ public partial class ConsentAdminNewView : UserControl
             MinHeight = 32,
             Padding = new Thickness(10, 4, 10, 4),
             FontSize = 13,
-            ItemTemplate = new FuncDataTemplate<ChildOption>((_, _) => BuildChildOptionItem()),
+            ItemTemplate = new FuncDataTemplate<ChildOption>((_, _) => BuildOptionLabel()),
         };
         Grid.SetColumn(childPicker, 1);
-        childPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("Children"));
+        childPicker.Bind(ItemsControl.ItemsSourceProperty, new Binding("ChildOptions"));
         childPicker.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChild"));
         // The picker and the note share column 1; binding one to HasChildren and the other to its
         // negation keeps exactly one of them visible.

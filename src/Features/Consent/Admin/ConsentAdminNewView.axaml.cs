@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 
@@ -14,6 +15,8 @@ public partial class ConsentAdminNewView : UserControl
     public ConsentAdminNewView()
     {
         InitializeComponent();
+        PeopleList.ItemTemplate = new FuncDataTemplate<RecipientCandidate>((_, _) => BuildPickButton());
+        SelectedList.ItemTemplate = new FuncDataTemplate<RecipientCandidate>((_, _) => BuildRecipientRow());
     }
 
     protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)

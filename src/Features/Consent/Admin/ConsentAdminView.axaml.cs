@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -13,6 +14,7 @@ public partial class ConsentAdminView : UserControl
     public ConsentAdminView()
     {
         AvaloniaXamlLoader.Load(this);
+        this.FindControl<ListBox>("FormsList")!.ItemTemplate = new FuncDataTemplate<ConsentFormRow>((_, _) => BuildRequestRow());
     }
 
     /// <summary>
@@ -58,7 +60,7 @@ public partial class ConsentAdminView : UserControl
 
         var status = new TextBlock();
         pill.Child = status;
-        status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
+        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
 
         var counts = new ConsentCountsBar();
         stack.Children.Add(counts);
@@ -77,7 +79,7 @@ public partial class ConsentAdminView : UserControl
         // A dynamic resource so the brush follows theme changes.
         due.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("BrightBrush"));
         due.FontWeight = FontWeight.SemiBold;
-        due.Bind(TextBlock.TextProperty, new Binding("DueLabel"));
+        due.Bind(TextBlock.TextProperty, new Binding("MetaRight"));
         due.TextWrapping = TextWrapping.NoWrap;
 
         var overdue = new TextBlock();
@@ -86,8 +88,8 @@ public partial class ConsentAdminView : UserControl
         overdue.Classes.Add("caption");
         overdue.Margin = new Thickness(6, 0, 8, 0);
         overdue.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ErrBrush"));
-        overdue.Bind(TextBlock.TextProperty, new Binding("OverdueLabel"));
-        overdue.Bind(Visual.IsVisibleProperty, new Binding("HasOverdueLabel"));
+        overdue.Bind(TextBlock.TextProperty, new Binding("DeclinedText"));
+        overdue.Bind(Visual.IsVisibleProperty, new Binding("HasDeclined"));
         overdue.TextWrapping = TextWrapping.NoWrap;
         overdue.TextTrimming = TextTrimming.CharacterEllipsis;
 
@@ -96,7 +98,7 @@ public partial class ConsentAdminView : UserControl
         Grid.SetColumn(progress, 2);
         progress.Classes.Add("caption");
         progress.BindClass("error", new Binding("IsOverdue"), null);
-        progress.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
+        progress.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
         progress.TextWrapping = TextWrapping.NoWrap;
 
         return row;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -10,10 +11,16 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
 {
     public partial class MyFormsView : UserControl
     {
+        public MyFormsView()
+        {
+            InitializeComponent();
+            FormsList.ItemTemplate = new FuncDataTemplate<MyFormItem>((_, _) => BuildFormItem());
+        }
+
         /// <summary>
         /// Builds one list item in code. Every binding reads a property of the item's DataContext,
-        /// so that object must expose Title, Status, IsLive, IsComplete, IsFailed, CompletionText,
-        /// WhenIcon and WhenText.
+        /// so that object must expose Title, StateLabel, PillTeal, PillOk, PillErr, ChildLine,
+        /// HasChild, WhenIcon and WhenLine.
         /// </summary>
         internal static Control BuildFormItem()
         {
@@ -67,13 +74,13 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
             pill.Margin = new Thickness(10, 0, 0, 0);
             pill.VerticalAlignment = VerticalAlignment.Top;
             pill.Classes.Add("pill");
-            pill.BindClass("teal", new Binding("IsLive"), null);
-            pill.BindClass("ok", new Binding("IsComplete"), null);
-            pill.BindClass("err", new Binding("IsFailed"), null);
+            pill.BindClass("teal", new Binding("PillTeal"), null);
+            pill.BindClass("ok", new Binding("PillOk"), null);
+            pill.BindClass("err", new Binding("PillErr"), null);
 
             var status = new TextBlock();
             pill.Child = status;
-            status.Bind(TextBlock.TextProperty, new Binding("Status"));
+            status.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
 
             var completion = new TextBlock();
             content.Children.Add(completion);
@@ -83,10 +90,10 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
             completion.FontSize = 12;
             completion.FontWeight = FontWeight.SemiBold;
             completion.Margin = new Thickness(0, 3, 0, 0);
-            completion.Bind(TextBlock.TextProperty, new Binding("CompletionText"));
+            completion.Bind(TextBlock.TextProperty, new Binding("ChildLine"));
             // When hidden, the Auto-height row 1 collapses, so items that are not live carry no
             // empty gap.
-            completion.Bind(Visual.IsVisibleProperty, new Binding("IsLive"));
+            completion.Bind(Visual.IsVisibleProperty, new Binding("HasChild"));
             completion.TextTrimming = TextTrimming.CharacterEllipsis;
             completion.TextWrapping = TextWrapping.NoWrap;
 
@@ -106,7 +113,7 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
             whenIcon.VerticalAlignment = VerticalAlignment.Center;
             // The icon takes its colour from the text beside it, so when the "error" class
             // recolours the text, the icon follows.
-            whenIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("Foreground") { ElementName = "WhenText" });
+            whenIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("Foreground") { ElementName = "WhenText", NameScope = new WeakReference<INameScope?>(nameScope) });
 
             var whenText = new TextBlock();
             whenRow.Children.Add(whenText);
@@ -114,9 +121,9 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
             // Must be registered in nameScope for the icon's ElementName binding to resolve.
             nameScope.Register("WhenText", whenText);
             whenText.Classes.Add("caption");
-            whenText.BindClass("error", new Binding("IsFailed"), null);
+            whenText.BindClass("error", new Binding("PillErr"), null);
             whenText.VerticalAlignment = VerticalAlignment.Center;
-            whenText.Bind(TextBlock.TextProperty, new Binding("WhenText"));
+            whenText.Bind(TextBlock.TextProperty, new Binding("WhenLine"));
             whenText.TextWrapping = TextWrapping.NoWrap;
             whenText.TextTrimming = TextTrimming.CharacterEllipsis;
 

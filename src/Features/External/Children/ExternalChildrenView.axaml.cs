@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -12,6 +13,16 @@ namespace ZalvoVo.Desktop.Features.External.Children;
 public partial class ExternalChildrenView : UserControl
 {
     private static void InitializeComponent(ExternalChildrenView a) { AvaloniaXamlLoader.Load(a); }
+
+    public ExternalChildrenView()
+    {
+        InitializeComponent(this);
+        var grid = this.FindControl<DataGrid>("ChildGrid")!;
+        ((DataGridTemplateColumn)grid.Columns[0]).CellTemplate = new FuncDataTemplate<ExternalChildRow>((_, _) => BuildChildNameCell());
+        ((DataGridTemplateColumn)grid.Columns[1]).CellTemplate = new FuncDataTemplate<ExternalChildRow>((_, _) => BuildValueCell());
+        ((DataGridTemplateColumn)grid.Columns[2]).CellTemplate = new FuncDataTemplate<ExternalChildRow>((_, _) => BuildTagCell());
+        ((DataGridTemplateColumn)grid.Columns[3]).CellTemplate = new FuncDataTemplate<ExternalChildRow>((_, _) => BuildStatusCell());
+    }
 
     private static Control BuildChildNameCell()
     {

@@ -12,7 +12,6 @@ using ZalvoVo.Desktop.Core.Localization;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.ViewModels;
-using static ZalvoVo.Desktop.Core.Http.ApiTypes;
 
 namespace ZalvoVo.Desktop.Features.Support.Inbox;
 
@@ -297,7 +296,7 @@ public sealed partial class InboxThread : ObservableObject
         if (IsClosed || IsClosing || PageViewModel.DesignMode) return;
         if (!await Dialogs.ConfirmAsync(Loc.T("support-inbox.close.title"),
                 Loc.T("support-inbox.close.body", FirstName),
-                Loc.T("support-inbox.close.confirm"), Loc.T("support-inbox.close.cancel"), danger: true))
+                Loc.T("support-inbox.close.confirm"), Loc.T("support-inbox.close.cancel"), destructive: true))
             return;
 
         // Asked about now: the confirmation may come back after the pane was shut.
