@@ -8,6 +8,12 @@ public partial class SupportInboxView : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>A transcript that grew (opened, polled, replied) shows its newest message.</summary>
+    private void OnTranscriptScrollChanged(object? sender, ScrollChangedEventArgs e)
+    {
+        if (e.ExtentDelta.Y > 0 && sender is ScrollViewer sv) sv.ScrollToEnd();
+    }
 }
 
 /// <summary>Staff messages sit on the right of the transcript, the person's on the left.</summary>

@@ -75,11 +75,11 @@ public sealed partial class SupportMineViewModel : PageViewModel
         var list = ok.Value.Messages.Where(m => !string.IsNullOrWhiteSpace(m.Body))
             .OrderBy(m => DataRightsThread.ParseTime(m.CreatedAt) ?? DateTimeOffset.MinValue)
             .Select(m => new SupportChatMessage(m)).ToList();
+        IsEmpty = list.Count == 0;
         // An unchanged thread leaves the shown messages alone.
         if (list.Select(m => m.Key).SequenceEqual(Messages.Select(m => m.Key))) return;
         Messages.Clear();
         foreach (var m in list) Messages.Add(m);
-        IsEmpty = Messages.Count == 0;
         ScrollToEndRequested?.Invoke(false);
     }
 
