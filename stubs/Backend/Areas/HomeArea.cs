@@ -6,10 +6,8 @@ namespace ZalvoVo.Backend.Areas;
 
 /// <summary>
 /// What the home screens read: <c>admin-stats</c>; <c>hr-actions</c> <c>list-absence</c>,
-/// <c>list-absence-history</c> and <c>list-staff</c>; <c>hub-manage</c> <c>support.list</c>,
-/// <c>consent.list</c> and <c>consent.mine</c>; the RPCs <c>admin_open_panics</c>,
-/// <c>child_attendance_overview</c> and <c>term_calendar</c>; and, when no other area serves it,
-/// <c>hub-people children.list</c>. Seed rows of seed.d/home.json may name dates relative to the
+/// <c>list-absence-history</c> and <c>list-staff</c>; the RPCs <c>admin_open_panics</c>,
+/// <c>child_attendance_overview</c> and <c>term_calendar</c>. Seed rows of seed.d/home.json may name dates relative to the
 /// day the stand-in starts: <c>@today</c>, <c>@today-3</c>, <c>@today+2 09:15</c> (London time),
 /// <c>@now-40m</c>, <c>@now-2h</c>, <c>@now-1d</c>.
 /// </summary>
@@ -27,20 +25,9 @@ public sealed class HomeArea : IArea
         r.Action("hr-actions", "list-absence", c => Absence(c, pending: true));
         r.Action("hr-actions", "list-absence-history", c => Absence(c, pending: false));
         r.Action("hr-actions", "list-staff", ListStaff);
-        r.Action("hub-manage", "support.list", SupportList);
-        r.Action("hub-manage", "consent.list", ConsentList);
-        r.Action("hub-manage", "consent.mine", ConsentMine);
         r.Rpc("admin_open_panics", OpenPanics);
         r.Rpc("child_attendance_overview", AttendanceOverview);
         r.Rpc("term_calendar", TermCalendar);
-
-        // children.list belongs to the children and people areas; the home reads it too, so it is
-        // served here only when, once every area has mapped, none of them does.
-        r.Stand.App.Lifetime.ApplicationStarted.Register(() =>
-        {
-            if (!r.Brokers.TryGetValue("hub-people", out var people) || !people.ContainsKey("children.list"))
-                r.Action("hub-people", "children.list", ChildrenList);
-        });
     }
 
     // ----- dates ---------------------------------------------------------------------------
@@ -198,115 +185,9 @@ public sealed class HomeArea : IArea
         => store.Where("support_messages", m => Store.Text(m["conversation_id"]) == conversationId
                                                && Store.Text(m["from_staff"]) != "true" && m["read_at"] is null).Count;
 
-    /// <summary><c>{conversations}</c>, newest first; <c>filter</c> open (default), closed or all.</summary>
-    private static object SupportList(Ctx c)
-    {
-        if (!c.Has(StaffTypes)) return c.Error(403, "staff only");
-        var filter = c.Str("filter") ?? "open";
-        var rows = c.Store.Where("support_conversations", s => filter switch
-        {
-            "all" => true,
-            "closed" => Store.Text(s["status"]) == "closed",
-            _ => Store.Text(s["status"]) != "closed",
-        });
-        var list = rows.Select(s =>
-        {
-            var id = Store.Text(s["id"]);
-            var last = c.Store.Where("support_messages", m => Store.Text(m["conversation_id"]) == id)
-                .OrderBy(m => Store.Text(m["created_at"]), StringComparer.Ordinal).LastOrDefault();
-            var guest = Store.Text(s["is_guest"]) == "true";
-            return new JsonObject
-            {
-                ["id"] = id,
-                ["name"] = guest ? Store.Text(s["guest_name"]) ?? Store.Text(s["guest_email"]) : NameOf(c.Store, Store.Text(s["user_id"])),
-                ["lastMessage"] = last?["body"]?.DeepClone(),
-                ["isGuest"] = guest,
-                ["status"] = s["status"]?.DeepClone(),
-                ["unread"] = Unread(c.Store, id),
-                ["lastMessageAt"] = (last?["created_at"] ?? s["created_at"])?.DeepClone(),
-            };
-        }).OrderByDescending(o => Store.Text(o["lastMessageAt"]), StringComparer.Ordinal);
-        return new JsonObject { ["conversations"] = Array(list) };
-    }
-
     // ----- consent -------------------------------------------------------------------------
 
-    /// <summary><c>{forms}</c> with their answer counts, for the admin-type roles.</summary>
-    private static object ConsentList(Ctx c)
-    {
-        if (!c.Has("admin", "support", "hr")) return c.Error(403, "admins only");
-        var forms = c.Store.All("consent_forms").OrderByDescending(f => Store.Text(f["created_at"]), StringComparer.Ordinal);
-        return new JsonObject
-        {
-            ["forms"] = Array(forms.Select(f =>
-            {
-                var id = Store.Text(f["id"]);
-                var to = c.Store.Where("consent_form_recipients", x => Store.Text(x["form_id"]) == id);
-                int signed = to.Count(x => x["signed_at"] is not null), declined = to.Count(x => x["signed_at"] is null && x["declined_at"] is not null);
-                var o = Store.Copy(f);
-                o["counts"] = new JsonObject
-                {
-                    ["total"] = to.Count,
-                    ["signed"] = signed,
-                    ["declined"] = declined,
-                    ["waiting"] = to.Count - signed - declined,
-                };
-                return (JsonNode)o;
-            })),
-        };
-    }
-
-    /// <summary><c>{forms}</c>: every form sent to the caller, with what came of it.</summary>
-    private static object ConsentMine(Ctx c)
-    {
-        var mine = c.Store.Where("consent_form_recipients", x => Store.Text(x["user_id"]) == c.UserId);
-        var forms = mine.Select(x =>
-        {
-            var f = c.Store.Find("consent_forms", "id", Store.Text(x["form_id"]));
-            if (f is null) return null;
-            var child = c.Store.Find("children", "id", Store.Text(x["child_id"]));
-            return (JsonNode)new JsonObject
-            {
-                ["recipientId"] = x["id"]?.DeepClone(),
-                ["formId"] = f["id"]?.DeepClone(),
-                ["title"] = f["title"]?.DeepClone(),
-                ["body"] = f["body"]?.DeepClone(),
-                ["signedAt"] = x["signed_at"]?.DeepClone(),
-                ["declinedAt"] = x["declined_at"]?.DeepClone(),
-                ["childName"] = child?["display_name"]?.DeepClone(),
-                ["deadline"] = f["deadline"]?.DeepClone(),
-                ["requires_signature"] = f["requires_signature"]?.DeepClone() ?? false,
-                ["status"] = f["status"]?.DeepClone(),
-                ["created_at"] = f["created_at"]?.DeepClone(),
-                ["signature_name"] = x["signature_name"]?.DeepClone(),
-                ["decline_reason"] = x["decline_reason"]?.DeepClone(),
-            };
-        }).OfType<JsonNode>().OrderByDescending(o => Store.Text(o["created_at"]), StringComparer.Ordinal);
-        return new JsonObject { ["forms"] = Array(forms) };
-    }
-
     // ----- children ------------------------------------------------------------------------
-
-    /// <summary><c>{children}</c> with their guardians: every child for staff, the linked ones for a family.</summary>
-    private static object ChildrenList(Ctx c)
-    {
-        var rows = c.Store.All("children").Where(ch => !IsFamily(c) || LinkedTo(c, Store.Text(ch["id"])))
-            .OrderBy(ch => Store.Text(ch["display_name"]), StringComparer.OrdinalIgnoreCase);
-        return new JsonObject
-        {
-            ["children"] = Array(rows.Select(ch =>
-            {
-                var id = Store.Text(ch["id"]);
-                ch["guardians"] = Array(c.Store.Where("child_guardians", g => Store.Text(g["child_id"]) == id).Select(g => (JsonNode)new JsonObject
-                {
-                    ["user_id"] = g["user_id"]?.DeepClone(),
-                    ["relation"] = g["relation"]?.DeepClone(),
-                    ["name"] = NameOf(c.Store, Store.Text(g["user_id"])),
-                }));
-                return (JsonNode)ch;
-            })),
-        };
-    }
 
     // ----- the parent's calendar -----------------------------------------------------------
 
