@@ -80,7 +80,7 @@ public class AdminTests
 
         var links = hub.Groups.SelectMany(g => g.Items).ToList();
         Assert.True(links.Single(l => l.FeatureKey == "admin-terminals").IsAvailable);
-        Assert.False(links.Single(l => l.FeatureKey == "support-inbox").IsAvailable);   // comes with its issue
+        Assert.True(links.Single(l => l.FeatureKey == "support-inbox").IsAvailable);
 
         hub.Filter = "domains";
         var only = Assert.Single(hub.Groups.SelectMany(g => g.Items));

@@ -5,6 +5,7 @@ using Xunit;
 using ZalvoVo.Backend;
 using ZalvoVo.Backend.Areas;
 using ZalvoVo.Desktop.Core;
+using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Features.Home;
 using ZalvoVo.Desktop.Features.Parent.Children;
@@ -51,16 +52,21 @@ public class HomeTests
             Assert.Equal(active.ToString(), Tile(admin, "Children").Value);
             Assert.Equal(Db.All("profiles").Count.ToString(), Tile(admin, "People").Value);
             Assert.Equal($"{notSetUp} pending", Tile(admin, "People").Pill!.Text);
-            Assert.Equal("2", Tile(admin, "Open support").Value);
-            Assert.Equal("2 new", Tile(admin, "Open support").Pill!.Text);
-            Assert.Equal("5", Tile(admin, "Consent").Value);
+            var open = Db.Where("support_conversations", v => Store.Text(v["status"]) != "closed");
+            var unread = open.Sum(v => Db.Where("support_messages", m => Store.Text(m["conversation_id"]) == Store.Text(v["id"])
+                && Store.Text(m["from_staff"]) != "true" && m["read_at"] is null).Count);
+            var waiting = Db.Where("consent_forms", f => Store.Text(f["status"]) != "closed").Sum(f => Db.Where("consent_form_recipients",
+                r => Store.Text(r["form_id"]) == Store.Text(f["id"]) && r["signed_at"] is null && r["declined_at"] is null).Count);
+            Assert.Equal(open.Count.ToString(), Tile(admin, "Open support").Value);
+            Assert.Equal($"{unread} new", Tile(admin, "Open support").Pill!.Text);
+            Assert.Equal(waiting.ToString(), Tile(admin, "Consent").Value);
             Assert.Equal("2", Tile(admin, "Staff in").Value);
 
             // Ranked: the overdue form, unread support, the form due soon, absences ... pending people last.
             var items = admin.Attention.Items;
             Assert.Equal("Photo permissions for the new term", items[0].Title);
             Assert.Equal("Overdue", items[0].Pill!.Text);
-            Assert.Equal("2 unread support messages", items[1].Title);
+            Assert.Equal(Loc.T(unread == 1 ? "home.attention.unread_one" : "home.attention.unread", unread), items[1].Title);
             Assert.Equal("Forest School trip", items[2].Title);
             Assert.Equal("3 absence requests to decide", items[3].Title);
             Assert.Equal(notSetUp == 1 ? "1 account not set up yet" : $"{notSetUp} accounts not set up yet", items[^1].Title);
@@ -69,7 +75,7 @@ public class HomeTests
             var row = Assert.Single(admin.Panics);
             Assert.Equal("Panic alarm raised by Sky Staff", row.Title);
             Assert.Equal("Need a second adult in the garden", row.Note);
-            Assert.Equal(2, admin.Threads.Count);
+            Assert.Equal(Math.Min(5, open.Count), admin.Threads.Count);
         }
         finally { Db.Delete("panic_alerts", r => Store.Text(r["id"]) == Store.Text(panic["id"])); }
     }
@@ -133,8 +139,7 @@ public class HomeTests
         Assert.Equal(["Little Acorns", "Bright Meadows"], family.Children.Select(c => c.Brand));
         Assert.Equal(["Oak Lane", "Riverside"], family.Children.Select(c => c.DetailLine));
         Assert.All(family.Children, c => Assert.False(c.HasWeek));
-        var form = Assert.Single(family.Forms.Items);
-        Assert.Equal("Information sharing agreement", form.Title);
+        var form = Assert.Single(family.Forms.Items, f => f.Title == "Information sharing agreement");
         Assert.StartsWith("For Noah Evans", form.Detail);
     }
 
