@@ -55,7 +55,7 @@ public class AuthExtrasTests
     {
         Harness.InitApp();
         await Svc.Auth.SignOutAsync();
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         await root.StartAsync();
         await Harness.WaitUntil(() => root.Current is SignInViewModel);
         return (root, (SignInViewModel)root.Current);

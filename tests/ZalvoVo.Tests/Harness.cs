@@ -85,6 +85,7 @@ public static class Harness
     public static ZalvoVo.Desktop.ViewModels.RootViewModel NewRoot()
     {
         InitApp();
+        ReleasePrompts();
         if (_root is { } old)
         {
             Svc.Auth.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)
@@ -97,10 +98,24 @@ public static class Harness
     /// <summary>The seeded account of a role (see README).</summary>
     public static (string Email, string Password) Account(string role) => ($"{role}@nursery.test", $"{role}-pass");
 
+    /// <summary>
+    /// Cancels a re-auth prompt an earlier test left open (a root screen's passphrase offer on a
+    /// window since closed): it would hold the one-prompt-at-a-time gate for the rest of the run.
+    /// </summary>
+    public static void ReleasePrompts()
+    {
+        var open = typeof(ZalvoVo.Desktop.Core.Security.ReauthService)
+            .GetField("_open", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(Svc.Reauth) as ZalvoVo.Desktop.Core.Security.ReauthPromptViewModel;
+        if (open is { ScreenLock: false }) open.CancelCommand.Execute(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+    }
+
     /// <summary>Signs in as a seeded role through the app's auth service (identity loaded).</summary>
     public static async Task SignInAsync(string role)
     {
         InitApp();
+        ReleasePrompts();
         var (email, password) = Account(role);
         var r = await Svc.Auth.SignInWithPasswordAsync(email, password);
         Assert.True(r.IsOk, r.ErrorMessage);

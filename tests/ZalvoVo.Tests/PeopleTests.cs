@@ -84,6 +84,21 @@ public class PeopleTests
     [AvaloniaFact]
     public async Task Person_detail_shows_the_person_and_runs_its_actions()
     {
+        // The seeded staff account is shared with other tests: put it back as it was afterwards.
+        var db = Harness.Backend.Store;
+        var before = Store.Copy(Profile("staff@nursery.test"));
+        var factors = db.Where("auth_factors", f => Store.Text(f["user_id"]) == Staff).Select(Store.Copy).ToList();
+        try { await PersonDetailRunsItsActions(); }
+        finally
+        {
+            db.Update("profiles", p => Store.Text(p["user_id"]) == Staff, before);
+            db.Delete("auth_factors", f => Store.Text(f["user_id"]) == Staff);
+            foreach (var f in factors) db.Insert("auth_factors", f);
+        }
+    }
+
+    private async Task PersonDetailRunsItsActions()
+    {
         var (shell, list) = await PeopleAsync();
         list.OpenCommand.Execute(Visible(list).Single(r => r.UserId == Staff));
         var d = await PageAsync<PersonDetailViewModel>(shell);

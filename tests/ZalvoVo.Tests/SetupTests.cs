@@ -61,7 +61,7 @@ public class SetupTests
     {
         await Svc.Auth.SignOutAsync();
         Svc.Settings.SetupCompleted = false;
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         var start = root.StartAsync();
         await Harness.WaitUntil(() => root.Current is SetupWizardViewModel);
         var w = (SetupWizardViewModel)root.Current;
@@ -126,7 +126,7 @@ public class SetupTests
         Assert.True(json.GetProperty("LaunchAtLogin").GetBoolean());
 
         // A second start goes straight to the shell.
-        var again = new RootViewModel();
+        var again = Harness.NewRoot();
         await again.StartAsync();
         await Harness.WaitUntil(() => again.Current is ShellViewModel);
     });
@@ -224,7 +224,7 @@ public class SetupTests
     public Task An_older_setup_version_runs_the_wizard_again_at_start() => KeepingSettings(async () =>
     {
         Svc.Settings.SetupVersion = SetupWizardViewModel.CurrentSetupVersion - 1;
-        var root = new RootViewModel();
+        var root = Harness.NewRoot();
         _ = root.StartAsync();
         await Harness.WaitUntil(() => root.Current is SetupWizardViewModel);
     });
