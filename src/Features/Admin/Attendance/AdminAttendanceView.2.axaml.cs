@@ -17,8 +17,6 @@ namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 /// Admin attendance: live ratios (clocked / on shift, per brand) and an editor for the attendance windows.
 public partial class AdminAttendanceView : UserControl
 {
-    public AdminAttendanceView() => InitializeComponent();
-
     /// <summary>
     /// The whole view tree is built in code here, styles first, so the selectors added in AddStyles
     /// are in place before any control that uses these classes.
@@ -149,8 +147,8 @@ public partial class AdminAttendanceView : UserControl
         }, "label"), TextBlock.TextProperty, "admin-attendance.ratios.col_setting"));
         var dayHeaders = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => CreateDayHeadersPanel()),
-            ItemTemplate = new FuncDataTemplate<DayHeader>((_, _) => CreateDayHeaderView()),
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_5(null!)),
+            ItemTemplate = new FuncDataTemplate<DayHeader>((_, _) => (Control)XamlClosure_3.Build_3(null!)),
         };
         Grid.SetColumn(dayHeaders, 1);
         dayHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("DayHeaders"));
@@ -159,7 +157,7 @@ public partial class AdminAttendanceView : UserControl
 
         table.Children.Add(Bound(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<BrandRatioRow>((_, _) => CreateBrandRatioRowView()),
+            ItemTemplate = new FuncDataTemplate<BrandRatioRow>((_, _) => (Control)XamlClosure_3.Build_4(null!)),
         }, ItemsControl.ItemsSourceProperty, new Binding("BrandRows")));
 
         var legend = new WrapPanel();
@@ -221,7 +219,7 @@ public partial class AdminAttendanceView : UserControl
         windows.Children.Add(columns);
         windows.Children.Add(Bound(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<WindowRow>((_, _) => CreateWindowRowView()),
+            ItemTemplate = new FuncDataTemplate<WindowRow>((_, _) => BuildAttendanceRow()),
         }, ItemsControl.ItemsSourceProperty, new Binding("WindowRows")));
         body.Children.Add(windows);
 

@@ -112,17 +112,17 @@ public partial class AdminAttendanceView : UserControl
                     Classes = { "body" },
                     FontWeight = FontWeight.SemiBold,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                    [!TextBlock.TextProperty] = new Binding("DisplayName"),
-                    [!ToolTip.TipProperty] = new Binding("DisplayName")
+                    [!TextBlock.TextProperty] = new Binding("Name"),
+                    [!ToolTip.TipProperty] = new Binding("Name")
                 });
             stackPanel.Children.Add(new Border
                 {
                     Classes = { "pill", "err" },
                     HorizontalAlignment = HorizontalAlignment.Left,
-                    [!Visual.IsVisibleProperty] = new Binding("HasError"),
+                    [!Visual.IsVisibleProperty] = new Binding("HasBreach"),
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("ErrorText"),
+                        [!TextBlock.TextProperty] = new Binding("BreachText"),
                         TextWrapping = TextWrapping.NoWrap
                     }
                 });
@@ -131,7 +131,7 @@ public partial class AdminAttendanceView : UserControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Days"),
                 ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_5(serviceProvider)),
-                ItemTemplate = new FuncDataTemplate<RatioDay>((_, _) => (Control)Build_6(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<RatioDay>((_, _) => BuildDayCell())
             };
             Grid.SetColumn(itemsControl, 1);
             grid.Children.Add(itemsControl);

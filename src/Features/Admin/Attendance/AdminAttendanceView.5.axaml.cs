@@ -1,7 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Material.Icons;
+using Material.Icons.Avalonia;
 
 namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 
@@ -29,7 +33,7 @@ public partial class AdminAttendanceView : UserControl
         {
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        dayContent.Bind(ContentControl.ContentProperty, new Binding("DayNumber"));
+        dayContent.Bind(ContentControl.ContentProperty, new Binding("Am"));
         grid.Children.Add(dayContent);
 
         var statusContent = new ContentControl
@@ -38,10 +42,37 @@ public partial class AdminAttendanceView : UserControl
         };
         // The right half; dayContent stays in column 0 by default.
         Grid.SetColumn(statusContent, 1);
-        statusContent.Bind(ContentControl.ContentProperty, new Binding("Status"));
+        statusContent.Bind(ContentControl.ContentProperty, new Binding("Pm"));
         grid.Children.Add(statusContent);
 
         cell.Child = grid;
         return cell;
+    }
+
+    /// <summary>
+    /// One AM or PM cell: its text (the ratio, or closed / no staff / no children) with the
+    /// legend's icon for the two slots that lack someone, and its tooltip.
+    /// </summary>
+    private static Control CreateRatioCellView()
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3, HorizontalAlignment = HorizontalAlignment.Center };
+        panel.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+
+        var noStaff = new MaterialIcon { Kind = MaterialIconKind.AlertOutline, Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
+        noStaff.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("ErrBrush"));
+        noStaff.Bind(Visual.IsVisibleProperty, new Binding("IsBreach"));
+        panel.Children.Add(noStaff);
+
+        var noChildren = new MaterialIcon { Kind = MaterialIconKind.AccountOff, Width = 14, Height = 14, VerticalAlignment = VerticalAlignment.Center };
+        noChildren.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FaintBrush"));
+        noChildren.Bind(Visual.IsVisibleProperty, new Binding("IsNoChildren"));
+        panel.Children.Add(noChildren);
+
+        var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        text.Classes.Add("caption");
+        text.BindClass("faint", new Binding("!IsNormal"), null);
+        text.Bind(TextBlock.TextProperty, new Binding("Display"));
+        panel.Children.Add(text);
+        return panel;
     }
 }

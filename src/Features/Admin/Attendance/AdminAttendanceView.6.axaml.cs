@@ -1,4 +1,3 @@
-using ZalvoVo.Core.Models;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
@@ -14,11 +13,6 @@ public partial class AdminAttendanceView : UserControl
 {
     private const MaterialIconKind FirstKindIcon = (MaterialIconKind)4371;
     private const MaterialIconKind SecondKindIcon = (MaterialIconKind)4373;
-
-    public AdminAttendanceView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// The item argument is ignored. Each call builds a fresh row, and its bindings resolve against
@@ -68,7 +62,7 @@ public partial class AdminAttendanceView : UserControl
             Width = 16,
             Height = 16
         };
-        firstIcon.Bind(Visual.IsVisibleProperty, new Binding("IsFirstKind"));
+        firstIcon.Bind(Visual.IsVisibleProperty, new Binding("IsArrival"));
         icons.Children.Add(firstIcon);
 
         var secondIcon = new MaterialIcon
@@ -77,7 +71,7 @@ public partial class AdminAttendanceView : UserControl
             Width = 16,
             Height = 16
         };
-        secondIcon.Bind(Visual.IsVisibleProperty, new Binding("IsSecondKind"));
+        secondIcon.Bind(Visual.IsVisibleProperty, new Binding("IsDeparture"));
         icons.Children.Add(secondIcon);
 
         var texts = new StackPanel
@@ -103,7 +97,7 @@ public partial class AdminAttendanceView : UserControl
         };
         detail.Classes.Add("caption");
         detail.Classes.Add("muted");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Hint"));
         texts.Children.Add(detail);
 
         var startBox = new TextBox
@@ -115,8 +109,8 @@ public partial class AdminAttendanceView : UserControl
         startBox.Classes.Add("time");
         // This toggles the "invalid" style class while IsStartInvalid is true, which is what makes
         // styles highlight the box.
-        startBox.BindClass("invalid", new Binding("IsStartInvalid"), null);
-        startBox.Bind(TextBox.TextProperty, new Binding("StartTime"));
+        startBox.BindClass("invalid", new Binding("StartInvalid"), null);
+        startBox.Bind(TextBox.TextProperty, new Binding("Start"));
         startBox.Bind(TextBox.IsReadOnlyProperty, CreateReadOnlyBinding());
         grid.Children.Add(startBox);
 
@@ -137,8 +131,8 @@ public partial class AdminAttendanceView : UserControl
         };
         Grid.SetColumn(endBox, 3);
         endBox.Classes.Add("time");
-        endBox.BindClass("invalid", new Binding("IsEndInvalid"), null);
-        endBox.Bind(TextBox.TextProperty, new Binding("EndTime"));
+        endBox.BindClass("invalid", new Binding("EndInvalid"), null);
+        endBox.Bind(TextBox.TextProperty, new Binding("End"));
         endBox.Bind(TextBox.IsReadOnlyProperty, CreateReadOnlyBinding());
         grid.Children.Add(endBox);
 

@@ -53,6 +53,12 @@ namespace ZalvoVo.Desktop.Features.Admin.StaffAttendance
         [JsonPropertyName("staff")] public List<StaffAttendanceStaffMember> Staff { get; set; } = new();
     }
 
+    /// <summary><c>people.list</c>: the names an admin can see (wire key <c>people</c>).</summary>
+    internal sealed class PeopleListResponse
+    {
+        [JsonPropertyName("people")] public List<ZalvoVo.Desktop.Models.HubPerson> People { get; set; } = new();
+    }
+
     public sealed class StaffAttendanceStaffMember
     {
         [JsonPropertyName("userId")] public string UserId { get; set; } = "";
@@ -100,6 +106,8 @@ namespace ZalvoVo.Desktop.Features.Admin.StaffAttendance
         public string SortName => Name.ToLowerInvariant();
         public DateTimeOffset? FirstIn { get; init; }
         public DateTimeOffset? LastOut { get; init; }
+        /// <summary>Marked in at some time that day.</summary>
+        public bool SignedIn => FirstIn is not null;
         public bool IsLate { get; init; }
         public bool OnSite { get; init; }
         public TimeSpan? Worked { get; init; }

@@ -8,16 +8,6 @@ namespace ZalvoVo.Desktop.Features.Hr.Pay;
 
 public partial class HrPayView : UserControl
 {
-    public HrPayView()
-    {
-        InitializeComponent();
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is HrPayViewModel vm)
-                vm.PropertyChanged += OnViewModelChanged;
-        };
-    }
-
     private void OnGridLoaded(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not HrPayViewModel vm) return;

@@ -77,15 +77,15 @@ public sealed class AbsenceRequest
 // What this screen writes — the request, with the day count riding along for sickness.
 public sealed class AbsenceInsert
 {
-    public string StaffId { get; set; } = "";
+    [JsonPropertyName("staff_id")] public string StaffId { get; set; } = "";
     /// <summary>
     /// Dates go out as `yyyy-MM-dd` strings, the only form AbsenceRow.Parse reads back.
     /// </summary>
-    public string StartDate { get; set; } = "";
-    public string EndDate { get; set; } = "";
-    public string Type { get; set; } = "";
-    public string? Reason { get; set; }
-    public int? SickDays { get; set; }
+    [JsonPropertyName("start_date")] public string StartDate { get; set; } = "";
+    [JsonPropertyName("end_date")] public string EndDate { get; set; } = "";
+    [JsonPropertyName("type")] public string Type { get; set; } = "";
+    [JsonPropertyName("reason")] public string? Reason { get; set; }
+    [JsonPropertyName("sick_days")] public int? SickDays { get; set; }
 }
 
 public sealed class HrTargets

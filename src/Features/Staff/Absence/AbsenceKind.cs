@@ -26,7 +26,7 @@ public sealed record AbsenceKind(string Key,
     /// <summary>
     /// Reason minimums rank Holiday 100, Other 75 and FamilyEmergency 25. Sickness needs none.
     /// </summary>
-    public static readonly AbsenceKind Holiday           = new("holiday",           MaterialIconKind.BeachUmbrella,   MinReason: 100, IsSickness: false);
+    public static readonly AbsenceKind Holiday           = new("holiday",           MaterialIconKind.UmbrellaBeach,   MinReason: 100, IsSickness: false);
     public static readonly AbsenceKind FamilyEmergency   = new("family_emergency",  MaterialIconKind.HumanMaleFemaleChild, MinReason: 25, IsSickness: false);
     public static readonly AbsenceKind Other             = new("other",             MaterialIconKind.DotsHorizontal,  MinReason: 75, IsSickness: false);
 

@@ -36,7 +36,7 @@ public partial class MyAbsenceView : UserControl
 
         // Kind icon
         var kindIcon = new MaterialIcon { Width = 18, Height = 18 };
-        kindIcon.Bind(MaterialIcon.KindProperty, new Binding("IconKind"));
+        kindIcon.Bind(MaterialIcon.KindProperty, new Binding("Icon"));
         // A dynamic resource lets the brush follow theme changes after the row is built.
         kindIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("TealBrightBrush"));
         var iconBox = new Border
@@ -56,7 +56,7 @@ public partial class MyAbsenceView : UserControl
         // rather than each part.
         var title = new TextBlock { Classes = { "rowtitle" }, TextTrimming = TextTrimming.CharacterEllipsis };
         var titleRun = new Run();
-        titleRun.Bind(Run.TextProperty, new Binding("Title"));
+        titleRun.Bind(Run.TextProperty, new Binding("Dates"));
         title.Inlines!.Add(titleRun);
         title.Inlines.Add(" ");
         var separator = new Run { Text = "  ·  " };
@@ -70,7 +70,7 @@ public partial class MyAbsenceView : UserControl
         details.Children.Add(title);
 
         var period = new TextBlock { Classes = { "body" } };
-        period.Bind(TextBlock.TextProperty, new Binding("PeriodText"));
+        period.Bind(TextBlock.TextProperty, new Binding("Length"));
         details.Children.Add(period);
 
         var comment = new TextBlock
@@ -80,10 +80,10 @@ public partial class MyAbsenceView : UserControl
             MaxLines = 2,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        comment.Bind(Visual.IsVisibleProperty, new Binding("HasComment"));
-        comment.Bind(TextBlock.TextProperty, new Binding("Comment"));
+        comment.Bind(Visual.IsVisibleProperty, new Binding("HasReason"));
+        comment.Bind(TextBlock.TextProperty, new Binding("Reason"));
         // The tooltip repeats the comment because MaxLines = 2 can cut it off.
-        comment.Bind(ToolTip.TipProperty, new Binding("Comment"));
+        comment.Bind(ToolTip.TipProperty, new Binding("Reason"));
         details.Children.Add(comment);
 
         // HR note banner
@@ -93,7 +93,7 @@ public partial class MyAbsenceView : UserControl
             Padding = new Thickness(10, 6, 10, 6),
             Margin = new Thickness(0, 4, 0, 0)
         };
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasHrNote"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasGuidance"));
         var bannerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         banner.Child = bannerGrid;
 
@@ -115,12 +115,12 @@ public partial class MyAbsenceView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(bannerText, 1);
-        bannerText.Bind(TextBlock.TextProperty, new Binding("HrNote"));
+        bannerText.Bind(TextBlock.TextProperty, new Binding("Guidance"));
         bannerGrid.Children.Add(bannerText);
         details.Children.Add(banner);
 
         var submitted = new TextBlock { Classes = { "caption", "faint" } };
-        submitted.Bind(TextBlock.TextProperty, new Binding("SubmittedText"));
+        submitted.Bind(TextBlock.TextProperty, new Binding("Meta"));
         details.Children.Add(submitted);
 
         // Status and actions
@@ -133,7 +133,7 @@ public partial class MyAbsenceView : UserControl
         // the base "pill" style, while StatusLabel still supplies the text.
         pill.BindClass("warn", new Binding("IsPending"), null);
         pill.BindClass("ok", new Binding("IsApproved"), null);
-        pill.BindClass("err", new Binding("IsRejected"), null);
+        pill.BindClass("err", new Binding("IsDenied"), null);
         var status = new TextBlock();
         status.Bind(TextBlock.TextProperty, new Binding("StatusLabel"));
         pill.Child = status;
@@ -143,7 +143,7 @@ public partial class MyAbsenceView : UserControl
         // CanCancel and MustAskHr are bound separately. Nothing here keeps them exclusive, so the
         // view model decides whether the button, the hint, both or neither appear.
         cancel.Bind(Visual.IsVisibleProperty, new Binding("CanCancel"));
-        cancel.Bind(Button.CommandProperty, new Binding("CancelCommand"));
+        cancel.Bind(Button.CommandProperty, new Binding("Cancel"));
         BindLocalized(cancel, ContentControl.ContentProperty, "staff-absence.cancel.button");
         BindLocalized(cancel, ToolTip.TipProperty, "staff-absence.cancel.tip");
         actions.Children.Add(cancel);
@@ -157,7 +157,7 @@ public partial class MyAbsenceView : UserControl
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 160
         };
-        askHr.Bind(Visual.IsVisibleProperty, new Binding("MustAskHr"));
+        askHr.Bind(Visual.IsVisibleProperty, new Binding("ShowAskHr"));
         BindLocalized(askHr, TextBlock.TextProperty, "staff-absence.cancel.ask_hr");
         actions.Children.Add(askHr);
 

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ZalvoVo.Desktop.Core.Services;
 
 namespace ZalvoVo.Desktop.Features.Staff.Absence;
 
@@ -10,5 +9,10 @@ public partial class MyAbsenceView : UserControl
     {
         // Builds the XAML-defined controls; named controls stay null until this runs.
         InitializeComponent();
+        KindList.ItemsPanel = KindItemsPanel;
+        KindList.ItemTemplate = KindItemTemplate;
+        SickDayList.ItemsPanel = ChipItemsPanel;
+        SickDayList.ItemTemplate = ChipItemTemplate;
+        RequestList.ItemTemplate = AbsenceRowTemplate;
     }
 }

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -23,7 +24,7 @@ public partial class MyAbsenceView : UserControl
         // "kind" draw the highlight.
         kindButton.BindClass("active", new Binding("IsSelected"), null!);
         // Selection runs only through the item's command; the view has no click handler.
-        kindButton.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        kindButton.Bind(Button.CommandProperty, new Binding("Select"));
 
         var kindPanel = new StackPanel
         {
@@ -59,7 +60,7 @@ public partial class MyAbsenceView : UserControl
     {
         var chipButton = new Button { Classes = { "chip" } };
         chipButton.BindClass("active", new Binding("IsSelected"), null!);
-        chipButton.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        chipButton.Bind(Button.CommandProperty, new Binding("Select"));
 
         // Chips show the label alone, without an icon.
         chipButton.Bind(ContentControl.ContentProperty, new Binding("Label"));

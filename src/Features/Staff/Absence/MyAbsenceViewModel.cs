@@ -361,7 +361,7 @@ public sealed partial class MyAbsenceViewModel : PageViewModel
         if (!row.CanCancel) return;
         if (!await Dialogs.ConfirmAsync(Loc.T("staff-absence.cancel.title"),
             Loc.T("staff-absence.cancel.body", row.KindLabel, row.Dates),
-            Loc.T("staff-absence.cancel.confirm"), Loc.T("staff-absence.cancel.keep"), danger: true)) return;
+            Loc.T("staff-absence.cancel.confirm"), Loc.T("staff-absence.cancel.keep"), destructive: true)) return;
         // Read before the request is launched, so a sign-out landing mid-flight can't change whose request it is.
         string? actorId = DesignMode ? null : Auth.UserId;
         // Design mode yields a null actor and stops here, so a demo row is never cancelled. A

@@ -14,9 +14,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using ZalvoVo.Desktop.Core.Domain;
-using ZalvoVo.Desktop.Core.Domain.Attendance;
-using ZalvoVo.Desktop.Core.Domain.Shared;
 using ZalvoVo.Desktop.Core.Localization;
 using Material.Icons;
 using Material.Icons.Avalonia;
@@ -29,14 +26,14 @@ public partial class MyChildrenView : UserControl
     {
         var card = new Button();
         card.Classes.Add("childcard");
-        card.Bind(Button.CommandProperty, new Binding("OpenCommand"));
+        card.Bind(Button.CommandProperty, new Binding("Open"));
         // An empty binding passes the card's own data context, the child item, to OpenCommand as
         // its parameter.
         card.Bind(Button.CommandParameterProperty, new Binding());
-        card.Bind(ToolTip.TipProperty, new Binding("OpenTooltip"));
+        card.Bind(ToolTip.TipProperty, new Binding("OpenTip"));
         // The button's content is a composite layout, so the child's full name gives it an
         // accessible name.
-        card.Bind(AutomationProperties.NameProperty, new Binding("FullName"));
+        card.Bind(AutomationProperties.NameProperty, new Binding("Name"));
 
         var frame = new Border();
         frame.Classes.Add("kidcard");
@@ -82,7 +79,7 @@ public partial class MyChildrenView : UserControl
 
         var name = new TextBlock();
         name.Classes.Add("kidname");
-        name.Bind(TextBlock.TextProperty, new Binding("FullName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         info.Children.Add(name);
 
         var locationRow = new StackPanel
@@ -139,12 +136,12 @@ public partial class MyChildrenView : UserControl
         statusPill.Classes.Add("pill");
         // Each colour class follows its own flag. When no flag is true, the pill keeps only the
         // base "pill" class.
-        statusPill.BindClass("ok", new Binding("StatusIsOk"), null);
-        statusPill.BindClass("warn", new Binding("StatusIsWarn"), null);
-        statusPill.BindClass("err", new Binding("StatusIsErr"), null);
-        statusPill.BindClass("teal", new Binding("StatusIsTeal"), null);
+        statusPill.BindClass("ok", new Binding("IsOk"), null);
+        statusPill.BindClass("warn", new Binding("IsWarn"), null);
+        statusPill.BindClass("err", new Binding("IsErr"), null);
+        statusPill.BindClass("teal", new Binding("IsTeal"), null);
         statusPill.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
-        statusPill.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        statusPill.Bind(ToolTip.TipProperty, new Binding("StatusTip"));
         pills.Children.Add(statusPill);
 
         var statusText = new TextBlock();
@@ -156,8 +153,8 @@ public partial class MyChildrenView : UserControl
         // The allergy pill always uses the "err" colour, unlike the status pill, whose colour is
         // data-driven.
         allergyPill.Classes.Add("err");
-        allergyPill.Bind(Visual.IsVisibleProperty, new Binding("HasAllergy"));
-        allergyPill.Bind(ToolTip.TipProperty, new Binding("AllergyTooltip"));
+        allergyPill.Bind(Visual.IsVisibleProperty, new Binding("HasAllergies"));
+        allergyPill.Bind(ToolTip.TipProperty, new Binding("AllergyTip"));
         pills.Children.Add(allergyPill);
 
         var allergyText = new TextBlock();
@@ -168,7 +165,7 @@ public partial class MyChildrenView : UserControl
         medicationPill.Classes.Add("pill");
         medicationPill.Classes.Add("warn");
         medicationPill.Bind(Visual.IsVisibleProperty, new Binding("HasMedication"));
-        medicationPill.Bind(ToolTip.TipProperty, new Binding("MedicationTooltip"));
+        medicationPill.Bind(ToolTip.TipProperty, new Binding("MedicationTip"));
         pills.Children.Add(medicationPill);
 
         var medicationText = new TextBlock();

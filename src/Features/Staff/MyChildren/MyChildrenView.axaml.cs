@@ -12,6 +12,7 @@ public partial class MyChildrenView : UserControl
     public MyChildrenView()
     {
         InitializeComponent();
+        Cards.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<MyChildCard>((_, _) => BuildChildCard(null!));
         Cards.LayoutUpdated += (_, _) => FitColumns();      // layout changed → recompute columns
         Cards.PropertyChanged += (_, e) =>                  // resized → recompute columns
         {

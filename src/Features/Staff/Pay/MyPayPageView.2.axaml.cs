@@ -16,7 +16,11 @@ namespace ZalvoVo.Desktop.Features.Staff.Pay;
 
 public partial class MyPayPageView : UserControl
 {
-    public MyPayPageView() => InitializeComponent();
+    public MyPayPageView()
+    {
+        InitializeComponent();
+        Scroller.SizeChanged += (_, e) => ApplyLayout(e.NewSize.Width);
+    }
 
     /// <summary>
     /// The tree is built in code rather than loaded from markup. Every name is registered on one
@@ -37,6 +41,7 @@ public partial class MyPayPageView : UserControl
             Margin = new Thickness(0, 0, 0, 12),
         };
         names.Register("Root", root);
+        Root = root;
         root.Bind(MaxWidthProperty, Resource("ContentMaxWidth"));
 
         root.Children.Add(Banner("err", MaterialIconKind.AlertCircleOutline, "ErrBrush", "ErrorMessage"));
@@ -46,6 +51,7 @@ public partial class MyPayPageView : UserControl
 
         var scroller = new ScrollViewer { Name = "Scroller", Content = root };
         names.Register("Scroller", scroller);
+        Scroller = scroller;
         Content = scroller;
 
         NameScope.SetNameScope(this, names);
@@ -244,11 +250,11 @@ public partial class MyPayPageView : UserControl
     private StackPanel BuildPayContent(NameScope names)
     {
         var content = new StackPanel { Spacing = 20 };
-        content.Bind(IsVisibleProperty, new Binding("HasPayData"));
+        content.Bind(IsVisibleProperty, new Binding("ShowContent"));
 
         // The warning banner and empty card sit inside the pay content, so they show only while
         // HasPayData is true.
-        content.Children.Add(Banner("warn", MaterialIconKind.AlertOutline, "WarnBrush", "WarningMessage"));
+        content.Children.Add(Banner("warn", MaterialIconKind.AlertOutline, "WarnBrush", "PartialNote"));
         content.Children.Add(BuildEmpty());
 
         var tiles = new UniformGrid
@@ -257,13 +263,14 @@ public partial class MyPayPageView : UserControl
             Columns = 4,
             Children =
             {
-                Tile("staff-pay.tile.basis", MaterialIconKind.BriefcaseOutline, "BasisValue", "BasisCaption"),
-                Tile("staff-pay.tile.rate", MaterialIconKind.Cash, "RateValue", "RateCaption"),
-                Tile("staff-pay.tile.payday", MaterialIconKind.CalendarMonth, "PaydayValue", "PaydayCaption"),
-                Tile("staff-pay.tile.estimate", MaterialIconKind.Calculator, "EstimateValue", "EstimateCaption"),
+                Tile("staff-pay.tile.basis", MaterialIconKind.BriefcaseOutline, "BasisText", "BasisCaption"),
+                Tile("staff-pay.tile.rate", MaterialIconKind.Cash, "RateText", "RateCaption"),
+                Tile("staff-pay.tile.payday", MaterialIconKind.CalendarMonth, "PaydayText", "PaydayCaption"),
+                Tile("staff-pay.tile.estimate", MaterialIconKind.Calculator, "EstimateText", "EstimateCaption"),
             }
         };
         names.Register("Tiles", tiles);
+        Tiles = tiles;
         content.Children.Add(tiles);
 
         content.Children.Add(BuildPair(names));
@@ -317,7 +324,7 @@ public partial class MyPayPageView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<PayDetailRow>((_, _) => BuildSettingsRow()),
         };
-        settingsRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("SettingsRows"));
+        settingsRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Details"));
 
         var settingsCard = new Border
         {
@@ -355,8 +362,8 @@ public partial class MyPayPageView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<PayBreakdownLine>((_, _) => BuildBreakdownLine()),
         };
-        breakdown.Bind(ItemsControl.ItemsSourceProperty, new Binding("BreakdownLines"));
-        breakdown.Bind(IsVisibleProperty, new Binding("HasBreakdown"));
+        breakdown.Bind(ItemsControl.ItemsSourceProperty, new Binding("Breakdown"));
+        breakdown.Bind(IsVisibleProperty, new Binding("HasEstimate"));
 
         var noBreakdownText = Text("body", "muted");
         noBreakdownText.TextWrapping = TextWrapping.Wrap;
@@ -368,7 +375,7 @@ public partial class MyPayPageView : UserControl
         noBreakdown.Classes.Add("trow");
         // The "!" negation makes this fallback the exact complement of the breakdown list, so only
         // one of them is ever visible. The note shows only alongside the list.
-        noBreakdown.Bind(IsVisibleProperty, new Binding("!HasBreakdown"));
+        noBreakdown.Bind(IsVisibleProperty, new Binding("!HasEstimate"));
 
         var noteIcon = new MaterialIcon
         {
@@ -391,7 +398,7 @@ public partial class MyPayPageView : UserControl
             Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), Children = { noteIcon, noteText } },
         };
         note.Bind(Border.BackgroundProperty, Resource("Canvas3Brush"));
-        note.Bind(IsVisibleProperty, new Binding("HasBreakdown"));
+        note.Bind(IsVisibleProperty, new Binding("HasEstimate"));
 
         var estimateCard = new Border
         {
@@ -417,6 +424,7 @@ public partial class MyPayPageView : UserControl
             },
         };
         names.Register("EstimateCard", estimateCard);
+        EstimateCard = estimateCard;
         Grid.SetColumn(estimateCard, 1);
         estimateCard.Classes.Add("card");
 
@@ -429,6 +437,7 @@ public partial class MyPayPageView : UserControl
             Children = { settingsCard, estimateCard },
         };
         names.Register("Pair", pair);
+        Pair = pair;
         return pair;
     }
 
@@ -473,7 +482,7 @@ public partial class MyPayPageView : UserControl
 
         var rows = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<PayAdjustmentItem>((_, _) => BuildAdjustmentRow()),
+            ItemTemplate = new FuncDataTemplate<PayAdjustmentItem>((_, _) => BuildAdjustmentRow(null!)),
         };
         rows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Adjustments"));
 
@@ -543,7 +552,7 @@ public partial class MyPayPageView : UserControl
         Grid.SetColumn(retry, 2);
         retry.Classes.Add("secondary");
         // Both the error and warning banners bind the same RetryCommand.
-        retry.Bind(Button.CommandProperty, new Binding("RetryCommand"));
+        retry.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
         Localize(retry, ContentControl.ContentProperty, "common.retry");
 
         var banner = new Border

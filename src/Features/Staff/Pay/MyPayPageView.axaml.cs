@@ -9,11 +9,12 @@ public partial class MyPayPageView : UserControl
     private const double TilesWideFrom = 700;
     private const double PairWideFrom = 820;
 
-    public MyPayPageView()
-    {
-        InitializeComponent();
-        Scroller.SizeChanged += (_, e) => ApplyLayout(e.NewSize.Width);
-    }
+    // The named parts of the code-built tree that the layout pass resizes.
+    private StackPanel Root = null!;
+    private ScrollViewer Scroller = null!;
+    private Avalonia.Controls.Primitives.UniformGrid Tiles = null!;
+    private Grid Pair = null!;
+    private Border EstimateCard = null!;
 
     private void ApplyLayout(double width)
     {

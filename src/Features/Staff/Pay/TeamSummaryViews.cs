@@ -91,6 +91,44 @@ public partial class MyPayPageView : UserControl
 
         return row;
     }
+
+    /// <summary>One line of the pay settings card: a <see cref="PayDetailRow"/>'s label and value.</summary>
+    private static Control BuildSettingsRow()
+    {
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        label.Classes.Add("body");
+        label.Classes.Add("muted");
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(PayDetailRow.Label)));
+
+        var value = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(value, 1);
+        value.Classes.Add("amount");
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(PayDetailRow.Value)));
+
+        var row = new Border { Child = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { label, value } } };
+        row.Classes.Add("trow");
+        return row;
+    }
+
+    /// <summary>One line of this month's estimate; the total line is set in bold, a deduction in red.</summary>
+    private static Control BuildBreakdownLine()
+    {
+        var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 12, 0) };
+        label.Classes.Add("bline");
+        label.BindClass("total", new Binding(nameof(PayBreakdownLine.IsTotal)), null);
+        label.Bind(TextBlock.TextProperty, new Binding(nameof(PayBreakdownLine.Label)));
+
+        var value = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(value, 1);
+        value.Classes.Add("amount");
+        value.BindClass("total", new Binding(nameof(PayBreakdownLine.IsTotal)), null);
+        value.BindClass("debit", new Binding(nameof(PayBreakdownLine.IsNegative)), null);
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(PayBreakdownLine.Value)));
+
+        var row = new Border { Child = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Children = { label, value } } };
+        row.Classes.Add("trow");
+        return row;
+    }
 }
 
 public sealed record PayDetailRow(string Label, string Value);
