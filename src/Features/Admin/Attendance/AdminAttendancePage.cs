@@ -72,7 +72,7 @@ public sealed partial class AdminAttendanceViewModel : PageViewModel
     [ObservableProperty] private string? _windowsError;
     [ObservableProperty] private bool _usingDefaults;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand), nameof(ResetCommand))] private bool _isSaving;
-    [ObservableProperty] private string? _validationError;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand))] private string? _validationError;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand), nameof(ResetCommand))] private bool _isDirty;
 
     public bool CanEditWindows => Auth.IsAdmin;

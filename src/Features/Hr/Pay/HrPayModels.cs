@@ -36,7 +36,8 @@ public sealed partial class HrPayRow : ObservableObject
     private HrPaySettings? _settings;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(BasisLabel), nameof(RateLabel), nameof(IsNotSetUp),
-        nameof(IsSetUp), nameof(SspLabel), nameof(IsPending), nameof(IsFailed))]
+        nameof(IsSetUp), nameof(SspLabel), nameof(IsPending), nameof(IsFailed),
+        nameof(IsMonthly), nameof(IsHourly), nameof(IsDaily), nameof(HoursLabel), nameof(DailyLabel))]
     private bool _loaded;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(BasisLabel), nameof(RateLabel), nameof(IsFailed),

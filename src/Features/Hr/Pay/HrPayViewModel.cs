@@ -375,6 +375,8 @@ public sealed partial class HrPayViewModel : PageViewModel
         }));
         // One final summary pass keeps the count in step with the (now loaded) settings.
         if (gen == _loadGeneration) UpdateSummary();
+        // The selected row's settings have arrived, so Edit may now be allowed.
+        EditCommand.NotifyCanExecuteChanged();
     }
 
     private void Clear()
