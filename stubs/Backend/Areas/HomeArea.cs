@@ -5,8 +5,7 @@ using System.Text.RegularExpressions;
 namespace ZalvoVo.Backend.Areas;
 
 /// <summary>
-/// What the home screens read: <c>admin-stats</c>; <c>hr-actions</c> <c>list-absence</c>,
-/// <c>list-absence-history</c> and <c>list-staff</c>; the RPCs <c>admin_open_panics</c>,
+/// What the home screens read: <c>admin-stats</c>; the RPCs <c>admin_open_panics</c>,
 /// <c>child_attendance_overview</c> and <c>term_calendar</c>. Seed rows of seed.d/home.json may name dates relative to the
 /// day the stand-in starts: <c>@today</c>, <c>@today-3</c>, <c>@today+2 09:15</c> (London time),
 /// <c>@now-40m</c>, <c>@now-2h</c>, <c>@now-1d</c>.
@@ -22,9 +21,6 @@ public sealed class HomeArea : IArea
         ResolveRelativeDates(r.Store);
 
         r.Function("admin-stats", AdminStats);
-        r.Action("hr-actions", "list-absence", c => Absence(c, pending: true));
-        r.Action("hr-actions", "list-absence-history", c => Absence(c, pending: false));
-        r.Action("hr-actions", "list-staff", ListStaff);
         r.Rpc("admin_open_panics", OpenPanics);
         r.Rpc("child_attendance_overview", AttendanceOverview);
         r.Rpc("term_calendar", TermCalendar);
@@ -130,52 +126,6 @@ public sealed class HomeArea : IArea
                 ["location_lat"] = p["location_lat"]?.DeepClone(),
                 ["location_lng"] = p["location_lng"]?.DeepClone(),
             }));
-    }
-
-    // ----- hr ------------------------------------------------------------------------------
-
-    /// <summary><c>{requests}</c>: the pending absence requests, or the decided ones.</summary>
-    private static object Absence(Ctx c, bool pending)
-    {
-        if (!c.Has("admin", "support", "hr")) return c.Error(403, "HR only");
-        var rows = c.Store.Where("absence_requests", a => (Store.Text(a["status"]) == "pending") == pending)
-            .OrderByDescending(a => Store.Text(a["created_at"]), StringComparer.Ordinal);
-        return new JsonObject
-        {
-            ["requests"] = Array(rows.Select(a => (JsonNode)new JsonObject
-            {
-                ["id"] = a["id"]?.DeepClone(),
-                ["staffId"] = a["staff_id"]?.DeepClone(),
-                ["staffName"] = NameOf(c.Store, Store.Text(a["staff_id"])),
-                ["type"] = a["type"]?.DeepClone(),
-                ["status"] = a["status"]?.DeepClone(),
-                ["startDate"] = a["start_date"]?.DeepClone(),
-                ["endDate"] = a["end_date"]?.DeepClone(),
-                ["sickDays"] = a["sick_days"]?.DeepClone(),
-                ["reason"] = a["reason"]?.DeepClone(),
-                ["guidanceNote"] = a["guidance_note"]?.DeepClone(),
-                ["createdAt"] = a["created_at"]?.DeepClone(),
-                ["decidedAt"] = a["decided_at"]?.DeepClone(),
-            })),
-        };
-    }
-
-    /// <summary><c>{staff:[{userId,name,brandId}]}</c>: the accounts that work in a setting (staff and HR).</summary>
-    private static object ListStaff(Ctx c)
-    {
-        if (!c.Has("admin", "support", "hr")) return c.Error(403, "HR only");
-        var staff = c.Store.Where("profiles", p => CoreArea.RolesOf(p).Any(role => role is "staff" or "hr")
-                                                  && (Store.Text(p["status"]) ?? "active") == "active")
-            .OrderBy(p => Store.Text(p["full_name"]), StringComparer.OrdinalIgnoreCase);
-        return new JsonObject
-        {
-            ["staff"] = Array(staff.Select(p => (JsonNode)new JsonObject
-            {
-                ["userId"] = p["user_id"]?.DeepClone(),
-                ["name"] = Store.Text(p["full_name"]) ?? Store.Text(p["display_name"]),
-                ["brandId"] = p["brand_id"]?.DeepClone(),
-            })),
-        };
     }
 
     // ----- support -------------------------------------------------------------------------

@@ -53,6 +53,12 @@ namespace ZalvoVo.Desktop.Features.Admin.StaffAttendance
         [JsonPropertyName("staff")] public List<StaffAttendanceStaffMember> Staff { get; set; } = new();
     }
 
+    /// <summary><c>people.list</c>: the names an admin can see (wire key <c>people</c>).</summary>
+    internal sealed class PeopleListResponse
+    {
+        [JsonPropertyName("people")] public List<ZalvoVo.Desktop.Models.HubPerson> People { get; set; } = new();
+    }
+
     public sealed class StaffAttendanceStaffMember
     {
         [JsonPropertyName("userId")] public string UserId { get; set; } = "";
