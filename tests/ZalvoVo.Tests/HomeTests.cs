@@ -68,7 +68,8 @@ public class HomeTests
             Assert.Equal("Overdue", items[0].Pill!.Text);
             Assert.Equal(Loc.T(unread == 1 ? "home.attention.unread_one" : "home.attention.unread", unread), items[1].Title);
             Assert.Equal("Forest School trip", items[2].Title);
-            Assert.Equal("3 absence requests to decide", items[3].Title);
+            var toDecide = Db.Where("absence_requests", r => Store.Text(r["status"]) == "pending").Count;
+            Assert.Equal($"{toDecide} absence requests to decide", items[3].Title);
             Assert.Equal(notSetUp == 1 ? "1 account not set up yet" : $"{notSetUp} accounts not set up yet", items[^1].Title);
             Assert.Equal(items.Select(i => i.Rank).Order(), items.Select(i => i.Rank));
 
@@ -99,7 +100,7 @@ public class HomeTests
             Assert.Equal("Sky Staff", hr.Requests[0].Name);
             Assert.Equal(pending.ToString(), Tile(hr, "Absence requests").Value);
             Assert.Equal("2", Tile(hr, "Staff in").Value);
-            var staff = Db.Where("profiles", p => CoreArea.RolesOf(p).Any(r => r is "staff" or "hr")
+            var staff = Db.Where("profiles", p => CoreArea.RolesOf(p).Any(r => r is "admin" or "support" or "hr" or "staff")
                                                   && (Store.Text(p["status"]) ?? "active") == "active").Count;
             Assert.Equal($"of {staff} staff", Tile(hr, "Staff in").Caption);
             Assert.Equal("1", Tile(hr, "Staff late").Value);

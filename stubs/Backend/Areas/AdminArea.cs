@@ -68,10 +68,10 @@ public sealed class AdminArea : IArea
         });
 
         // ----- brands ---------------------------------------------------------------------
-        // Admins and support see every brand and site; anyone else those of their own brand.
+        // The admin-type roles see every brand and site; anyone else those of their own brand.
         r.Action("hub-people", "brands.list", c => new JsonObject
         {
-            ["brands"] = Array(c.Store.Where("brands", b => c.Has("admin", "support") || Store.Text(b["id"]) == Store.Text(c.Profile?["brand_id"]))
+            ["brands"] = Array(c.Store.Where("brands", b => c.Has("admin", "support", "hr") || Store.Text(b["id"]) == Store.Text(c.Profile?["brand_id"]))
                 .OrderBy(b => Store.Text(b["name"]), StringComparer.OrdinalIgnoreCase).Select(Brand)),
         });
         r.Action("hub-people", "brands.create", CreateBrand);
@@ -81,7 +81,7 @@ public sealed class AdminArea : IArea
         // ----- locations ------------------------------------------------------------------
         r.Action("hub-people", "locations.list", c =>
         {
-            var brand = c.Has("admin", "support") ? c.Str("brandId") ?? c.Str("brand_id") ?? c.Str("p_brand_id") : Store.Text(c.Profile?["brand_id"]);
+            var brand = c.Has("admin", "support", "hr") ? c.Str("brandId") ?? c.Str("brand_id") ?? c.Str("p_brand_id") : Store.Text(c.Profile?["brand_id"]);
             return new JsonObject
             {
                 ["locations"] = Array(c.Store.Where("locations", l => brand is null || Store.Text(l["brand_id"]) == brand)
