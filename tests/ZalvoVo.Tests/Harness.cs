@@ -85,6 +85,7 @@ public static class Harness
     public static ZalvoVo.Desktop.ViewModels.RootViewModel NewRoot()
     {
         InitApp();
+        RefusePrompts();
         if (_root is { } old)
         {
             Svc.Auth.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)
@@ -101,10 +102,18 @@ public static class Harness
     public static async Task SignInAsync(string role)
     {
         InitApp();
+        RefusePrompts();
         var (email, password) = Account(role);
         var r = await Svc.Auth.SignInWithPasswordAsync(email, password);
         Assert.True(r.IsOk, r.ErrorMessage);
     }
+
+    /// <summary>
+    /// Points the re-authentication prompts at a window never shown, so a sign-in's passphrase
+    /// offer (from root screens of earlier tests) is refused at once instead of waiting forever on
+    /// a window an earlier test closed. A test that answers prompts attaches its own window after.
+    /// </summary>
+    private static void RefusePrompts() => Svc.Reauth.AttachTo(new Avalonia.Controls.Window());
 
     /// <summary>Waits, running the UI jobs, until the condition holds (or fails after a while).</summary>
     public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)

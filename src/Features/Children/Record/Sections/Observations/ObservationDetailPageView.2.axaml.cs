@@ -27,6 +27,7 @@ public partial class ObservationDetailPageView : UserControl
     public ObservationDetailPageView()
     {
         InitializeComponent();
+        KeyDown += OnKeyDown;
     }
 
     /// <summary>
@@ -76,7 +77,7 @@ public partial class ObservationDetailPageView : UserControl
         names.Register("Body", body);
         page.Children.Add(body);
 
-        var mainColumn = new StackPanel { Name = "MainColumn", Spacing = 16 };
+        var mainColumn = MainColumn = new StackPanel { Name = "MainColumn", Spacing = 16 };
         names.Register("MainColumn", mainColumn);
         Grid.SetColumn(mainColumn, 0);
         Grid.SetRow(mainColumn, 0);
@@ -84,7 +85,7 @@ public partial class ObservationDetailPageView : UserControl
         mainColumn.Children.Add(CreatePhotosCard());
         body.Children.Add(mainColumn);
 
-        var sideColumn = new StackPanel { Name = "SideColumn", Spacing = 16, Margin = new Thickness(16, 0, 0, 0) };
+        var sideColumn = SideColumn = new StackPanel { Name = "SideColumn", Spacing = 16, Margin = new Thickness(16, 0, 0, 0) };
         names.Register("SideColumn", sideColumn);
         Grid.SetColumn(sideColumn, 1);
         Grid.SetRow(sideColumn, 0);
@@ -127,7 +128,7 @@ public partial class ObservationDetailPageView : UserControl
 
         var retry = new Button { Classes = { "secondary" } };
         Grid.SetColumn(retry, 2);
-        retry.Bind(Button.CommandProperty, new Binding("RetryCommand"));
+        retry.Bind(Button.CommandProperty, new Binding("RefreshCommand"));
         Localize(retry, ContentControl.ContentProperty, "common.retry");
         grid.Children.Add(retry);
 
@@ -137,7 +138,7 @@ public partial class ObservationDetailPageView : UserControl
     private static Control CreateGoneBanner()
     {
         var banner = new Border { Classes = { "banner", "warn" } };
-        BindVisible(banner, "IsGone");
+        BindVisible(banner, "IsEmpty");
         // Shows fixed localized text, not a bound message.
         banner.Child = LocalizedText("child-sec-observations.detail.gone", "body");
         return banner;
@@ -146,9 +147,6 @@ public partial class ObservationDetailPageView : UserControl
     private static Control CreateReadOnlyBar()
     {
         var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
-        // The whole bar, including the position text and the newer and older buttons, is shown
-        // only while IsReadOnly is true.
-        BindVisible(bar, "IsReadOnly");
 
         var notice = new StackPanel
         {
@@ -229,20 +227,20 @@ public partial class ObservationDetailPageView : UserControl
         var pills = new WrapPanel { Orientation = Orientation.Horizontal };
         content.Children.Add(pills);
 
-        var statusPill = Pill("HasStatus", "StatusLabel");
-        BindTone(statusPill, "Status");
+        var statusPill = Pill("HasMood", "MoodPill");
+        BindTone(statusPill, "Mood");
         pills.Children.Add(statusPill);
 
         var zonePill = Pill("HasZone", "ZoneLabel");
         BindTone(zonePill, "Zone");
         pills.Children.Add(zonePill);
 
-        pills.Children.Add(Pill("HasKind", "KindLabel"));
+        pills.Children.Add(Pill("HasArea", "Area"));
 
         var objective = new StackPanel { Spacing = 4 };
         BindVisible(objective, "HasObjective");
         objective.Children.Add(LocalizedText("child-sec-observations.detail.objective", "section"));
-        objective.Children.Add(BoundText("ObjectiveText", "strong"));
+        objective.Children.Add(BoundText("Objective", "strong"));
         content.Children.Add(objective);
 
         var story = new StackPanel { Spacing = 6 };
@@ -255,13 +253,13 @@ public partial class ObservationDetailPageView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         // The narrative is bound to Source rather than to a Text property.
-        text.Bind(ObservationTextBlock.SourceProperty, new Binding("Text"));
-        BindVisible(text, "HasText");
+        text.Bind(ObservationTextBlock.SourceProperty, new Binding("Content"));
+        BindVisible(text, "HasContent");
         story.Children.Add(text);
 
         var noText = LocalizedText("child-sec-observations.no_text", "body", "muted");
         // The negated path makes the text and this placeholder mutually exclusive.
-        BindVisible(noText, "!HasText");
+        BindVisible(noText, "!HasContent");
         story.Children.Add(noText);
 
         content.Children.Add(story);
@@ -276,7 +274,7 @@ public partial class ObservationDetailPageView : UserControl
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
         content.Children.Add(header);
 
-        var title = BoundText("PhotosHeader", "h3");
+        var title = BoundText("PhotosHeading", "h3");
         title.VerticalAlignment = VerticalAlignment.Center;
         header.Children.Add(title);
 
@@ -321,16 +319,16 @@ public partial class ObservationDetailPageView : UserControl
 
         var date = Fact("child-sec-observations.detail.date");
         date.Children.Add(BoundText("DateText", "strong"));
-        date.Children.Add(BoundText("DateRelativeText", "caption"));
+        date.Children.Add(BoundText("WeekdayText", "caption"));
         facts.Children.Add(date);
 
         var author = Fact("child-sec-observations.detail.written_by");
-        author.Children.Add(BoundText("AuthorName", "strong"));
-        author.Children.Add(BoundText("AuthorRole", "caption"));
+        author.Children.Add(BoundText("Author", "strong"));
+        author.Children.Add(BoundText("WrittenAt", "caption"));
         facts.Children.Add(author);
 
         var area = Fact("child-sec-observations.detail.area");
-        area.Children.Add(BoundText("AreaName", "strong"));
+        area.Children.Add(BoundText("AreaText", "strong"));
         facts.Children.Add(area);
 
         var zone = Fact("child-sec-observations.detail.zone");
@@ -339,7 +337,7 @@ public partial class ObservationDetailPageView : UserControl
         BindVisible(dot, "HasZone");
         BindTone(dot, "Zone");
         zoneValue.Children.Add(dot);
-        zoneValue.Children.Add(BoundText("ZoneName", "strong"));
+        zoneValue.Children.Add(BoundText("ZoneText", "strong"));
         zone.Children.Add(zoneValue);
         facts.Children.Add(zone);
 
@@ -354,8 +352,8 @@ public partial class ObservationDetailPageView : UserControl
     {
         var content = new StackPanel { Spacing = 14 };
         content.Children.Add(LocalizedText("child-sec-observations.detail.food_drink", "h3"));
-        content.Children.Add(Intake("HasFood", MaterialIconKind.SilverwareForkKnife, "child-sec-observations.detail.food", "FoodText"));
-        content.Children.Add(Intake("HasDrink", MaterialIconKind.CupWater, "child-sec-observations.detail.drink", "DrinkText"));
+        content.Children.Add(Intake("HasFood", MaterialIconKind.SilverwareForkKnife, "child-sec-observations.detail.food", "Food"));
+        content.Children.Add(Intake("HasDrink", MaterialIconKind.CupWater, "child-sec-observations.detail.drink", "Drink"));
 
         var card = new Border { Classes = { "card" }, Child = content };
         // The whole card hides when there is neither food nor drink; each row also hides on its
@@ -375,7 +373,7 @@ public partial class ObservationDetailPageView : UserControl
         // The viewer is shown only while IsViewerOpen is true, covering the page rather than
         // replacing it.
         BindVisible(viewer, "IsViewerOpen");
-        viewer.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CanvasSolidBrush"));
+        viewer.Bind(Border.BackgroundProperty, new DynamicResourceExtension("CanvasBrush"));
         viewer.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("EdgeSoftBrush"));
         viewer.Bind(Border.CornerRadiusProperty, new DynamicResourceExtension("RadiusLg"));
 
@@ -390,8 +388,8 @@ public partial class ObservationDetailPageView : UserControl
         layout.Children.Add(header);
 
         var titles = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
-        titles.Children.Add(BoundText("ViewerTitle", "strong"));
-        titles.Children.Add(BoundText("ViewerSubtitle", "caption"));
+        titles.Children.Add(BoundText("ViewerCaption", "strong"));
+        titles.Children.Add(BoundText("ViewerPosition", "caption"));
         header.Children.Add(titles);
 
         var save = new Button { Classes = { "secondary" }, Margin = new Thickness(0, 0, 8, 0) };
@@ -466,7 +464,7 @@ public partial class ObservationDetailPageView : UserControl
             Margin = new Thickness(0, 0, 0, 8),
         };
         Grid.SetColumn(loading, 1);
-        BindVisible(loading, "IsViewerLoading");
+        BindVisible(loading, "ViewerLoading");
         stage.Children.Add(loading);
 
         var next = new Button

@@ -1,5 +1,11 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
+using Avalonia.Styling;
 using ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 
 
@@ -8,6 +14,9 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Observations;
 public partial class ObservationDetailPageView : UserControl
 {
     private const double StackBelow = 700;
+
+    /// <summary>The two columns of the body, set as the page is built.</summary>
+    private StackPanel MainColumn = null!, SideColumn = null!;
 
     protected override void OnSizeChanged(SizeChangedEventArgs e)
     {
@@ -43,5 +52,40 @@ public partial class ObservationDetailPageView : UserControl
                 e.Handled = true;
                 break;
         }
+    }
+
+    /// <summary>The observation screens' shared classes (zone dot, reading text, meta icons).</summary>
+    private static IStyle CreatePageStyles() =>
+        new StyleInclude(new Uri("avares://ZalvoVo/"))
+        {
+            Source = new Uri("avares://ZalvoVo/Features/Children/Record/Sections/Observations/ObservationStyles.axaml"),
+        };
+
+    /// <summary>The photo strip wraps its thumbs.</summary>
+    private static Panel? CreatePhotoPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
+
+    /// <summary>One thumb of the day's photos: the picture (or a placeholder) opening the viewer.</summary>
+    private static Control CreatePhotoThumb()
+    {
+        var image = new Image { Stretch = Stretch.UniformToFill };
+        image.Bind(Image.SourceProperty, new Binding("Image"));
+        var button = new Button
+        {
+            Width = 168,
+            Height = 126,
+            Padding = new Avalonia.Thickness(0),
+            Margin = new Avalonia.Thickness(0, 0, 10, 10),
+            ClipToBounds = true,
+            Content = image,
+        };
+        button.Classes.Add("thumb");
+        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        // The thumb's own context is the photo; the command is the page's, with the photo as its parameter.
+        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenPhotoCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ObservationDetailPageView) },
+        });
+        button.Bind(Button.CommandParameterProperty, new Binding());
+        return button;
     }
 }

@@ -191,7 +191,7 @@ public sealed partial class ObservationsSectionViewModel : ObservationSectionBas
         {
             // A refused or cancelled re-authentication returns without opening anything.
             if (!PageViewModel.DesignMode
-                && !await Reauth.RequireAsync("observation", Loc.T("child-sec-observations.reauth"), jit: true)) return;
+                && !await Reauth.RequireAsync("observation", Loc.T("child-sec-observations.reauth"), alwaysRequire: true)) return;
 
             // Newest first over the whole log, regardless of the current
             // filter — that is what the swipe continues through.

@@ -270,18 +270,24 @@ public sealed partial class PhotosSectionViewModel : ViewModelBase, IChildRecord
 
         var picked = await Svc.Files.PickImageAsync();
         if (picked is null) return;
+        await SetMainPhotoAsync(picked.Value.Item2);
+    }
+
+    /// <summary>Encodes a picked image (<see cref="ChildPhoto.Encode"/>) and stores it as the child's main photo.</summary>
+    public async Task SetMainPhotoAsync(byte[] bytes)
+    {
+        if (_child is null || !CanAdd) return;
         IsUploading = true;
         try
         {
-            var bytes = picked.Value.Item2;
             // Encode for upload on a background thread.
-            var encoded = await Task.Run(() => PhotoCodec.EncodeForUpload(bytes, 512, 85));
+            var encoded = await Task.Run(() => ChildPhoto.Encode(bytes));
             if (encoded is null)
             {
                 Svc.Toast.Show(Loc.T("child-sec-photos.add.unreadable"), ToastKind.Error);
                 return;
             }
-            var res = await ChildPhotosApi.SetMainPhotoAsync(_child.Id, encoded.Value.Item1, encoded.Value.Item2);
+            var res = await ChildPhotosApi.SetMainPhotoAsync(_child.Id, encoded.Base64, encoded.Mime);
             // A success without a photo URL is treated as a failure.
             if (res is ApiResult<ChildMainPhotoResponse>.Ok done && !string.IsNullOrWhiteSpace(done.Value?.PhotoUrl))
             {

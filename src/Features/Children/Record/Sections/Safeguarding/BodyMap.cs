@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Media;
 
 namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Safeguarding;

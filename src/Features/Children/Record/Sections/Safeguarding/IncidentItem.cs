@@ -40,6 +40,7 @@ public sealed partial class IncidentItem : ObservableObject
     public string KindLabel => Loc.T(P + (IsIncident ? "incidents.kind.incident" : "incidents.kind.accident"));
     /// <summary>"#108" when there is a ref, else "".</summary>
     public string RefLabel => Row.Ref is { } r ? Loc.T("child-sec-safeguarding.incidents.ref", r) : "";
+    public bool HasRef => Row.Ref is not null;
     /// <summary>"Accident · #112", or just "Accident" without a ref.</summary>
     public string Heading => HasRef ? Loc.T("child-sec-safeguarding.incidents.heading", KindLabel, RefLabel) : KindLabel;
     public string When => SafeguardingText.When(Row.HappenedAt);
@@ -109,6 +110,9 @@ public sealed partial class IncidentItem : ObservableObject
     // --- Parent informed / acknowledged — the stamps ----------------------------
 
     private static bool ParentView => SafeguardingViewer.IsParentView;
+
+    /// <summary>A parent has seen it.</summary>
+    public bool IsAcknowledged => Row.ParentAckAt is not null;
 
     /// <summary>"Informed by telephone at 2:30 pm" — the footer line on the body map card.</summary>
     public string InformedText

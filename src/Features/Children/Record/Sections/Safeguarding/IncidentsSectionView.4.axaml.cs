@@ -7,8 +7,6 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Safeguarding;
 
 public partial class IncidentsSectionView : UserControl
 {
-    public IncidentsSectionView() => InitializeComponent();
-
     /// <summary>One error-toned tag around a single line of text.</summary>
     internal static readonly IDataTemplate ErrorTagTemplate = new FuncDataTemplate<string>((_, _) =>
     {

@@ -171,8 +171,10 @@ public sealed partial class MedicationItem(
 
     /// The route and the reason, for the detail line.
     public string Detail { get; } = SafeguardingText.Join(
+    [
         (string.IsNullOrWhiteSpace(row.Route) ? null : SafeguardingText.Route(row.Route)) ?? "",
-        row.Reason?.Trim() ?? "");
+        row.Reason?.Trim() ?? "",
+    ]);
 
     public bool HasDetail => Detail.Length > 0;
 

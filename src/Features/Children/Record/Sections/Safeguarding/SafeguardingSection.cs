@@ -180,13 +180,13 @@ public abstract partial class SafeguardingSection : ViewModelBase, IChildRecordS
 internal static class SafeguardingViewer
 {
     /// <summary>A parent or carer who is not also staff.</summary>
-    public static bool IsParentView => Auth.IsParent && !Auth.IsStaffish;
+    public static bool IsParentView => Svc.Auth.IsParent && !Svc.Auth.IsStaffish;
 
     /// <summary>Only a parent view can acknowledge.</summary>
     public static bool CanAcknowledge => IsParentView;
 
     /// <summary>Parent and external viewers who are not staff do not see tiles that hold nothing.</summary>
-    public static bool HidesEmpty => (Auth.IsParent || Auth.IsExternal) && !Auth.IsStaffish;
+    public static bool HidesEmpty => (Svc.Auth.IsParent || Svc.Auth.IsExternal) && !Svc.Auth.IsStaffish;
 
     /// <summary>
     /// Staff who also hold a parent or external login count as staff here.
