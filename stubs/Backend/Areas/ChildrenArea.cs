@@ -57,7 +57,7 @@ public sealed class ChildrenArea : IArea
     // ----- replies -----------------------------------------------------------------------
 
     /// <summary>A child as the brokers answer it: every column, its <c>name</c> and its guardians.</summary>
-    private static JsonObject ChildOut(Store store, JsonObject child)
+    internal static JsonObject ChildOut(Store store, JsonObject child)
     {
         var o = Store.Copy(child);
         o["name"] = Store.Text(child["display_name"]);
@@ -220,7 +220,7 @@ public sealed class ChildrenArea : IArea
 
     // ----- names (as the app composes them) -----------------------------------------------
 
-    private static string DisplayName(JsonObject ch)
+    internal static string DisplayName(JsonObject ch)
     {
         string P(string k) => (Store.Text(ch[k]) ?? "").Trim();
         static string Join(string sep, params string[] parts) => string.Join(sep, parts.Where(p => p.Length > 0));
@@ -232,7 +232,7 @@ public sealed class ChildrenArea : IArea
         };
     }
 
-    private static string Initials(string name)
+    internal static string Initials(string name)
     {
         var words = name.Split([' ', '-'], StringSplitOptions.RemoveEmptyEntries);
         return words.Length switch

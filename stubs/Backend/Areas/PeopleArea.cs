@@ -156,7 +156,7 @@ public sealed class PeopleArea : IArea
     }
 
     /// <summary>Adds the auth user and the profile of a new account; returns the user id.</summary>
-    private static string AddAccount(Ctx c, string name, string email, string? phone, string role, JsonObject extra)
+    internal static string AddAccount(Ctx c, string name, string email, string? phone, string role, JsonObject extra)
     {
         var id = Store.NewId();
         var now = Store.Now();

@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Features.Wizards.Shared;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -29,7 +28,7 @@ public partial class AddChildView : UserControl
         // is a full avares path.
         Styles.Add(new StyleInclude(new Uri("avares://ZalvoVo/"))
         {
-            Source = new Uri("avares://ZalvoVo/Features/Wizards/Shared/WizardStyles.axaml")
+            Source = new Uri("avares://ZalvoVo/Features/Wizards/WizardStyles.axaml")
         });
         // The selector matches a Border with class "rail" anywhere inside a Border that has both
         // "wiz" and "narrow".
@@ -38,11 +37,10 @@ public partial class AddChildView : UserControl
             Setters = { new Setter(IsVisibleProperty, false) }
         });
 
-        // Enter runs ContinueCommand, while the continue button below runs NextCommand. Each path
-        // is resolved on its own.
+        // Enter and the continue button both run ContinueCommand.
         KeyBindings.Add(CreateKeyBinding("Enter", "ContinueCommand"));
         KeyBindings.Add(CreateKeyBinding("Escape", "CancelCommand"));
-        KeyBindings.Add(CreateKeyBinding("Alt+Left", "BackCommand"));
+        KeyBindings.Add(CreateKeyBinding("Alt+Left", "BackStepCommand"));
 
         // Its visibility is the opposite of the frame's, which binds to !IsBlocked. Both sit in
         // the same Panel, so exactly one of them shows at a time.
@@ -91,12 +89,12 @@ public partial class AddChildView : UserControl
             }
         };
 
-        // The rail and the question grid both bind to ShowQuestions, so they appear and disappear
+        // The rail and the question grid both bind to IsWorking, so they appear and disappear
         // together.
         var rail = new Border
         {
             Classes = { "rail" },
-            [!IsVisibleProperty] = new Binding("ShowQuestions"),
+            [!IsVisibleProperty] = new Binding("IsWorking"),
             Child = new DockPanel
             {
                 Children =
@@ -125,9 +123,9 @@ public partial class AddChildView : UserControl
                     {
                         Content = new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("RailItems"),
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("Rail"),
                             Margin = new Thickness(12, 0, 12, 12),
-                            ItemTemplate = new FuncDataTemplate<RailItem>((item, _) => BuildRailItem(item))
+                            ItemTemplate = new FuncDataTemplate<RailItem>((_, _) => BuildRailItem())
                         }
                     }
                 }
@@ -139,7 +137,7 @@ public partial class AddChildView : UserControl
         var errorBanner = new Border
         {
             Classes = { "banner", "err" },
-            [!IsVisibleProperty] = new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull },
+            [!IsVisibleProperty] = new Binding("CreateError") { Converter = ObjectConverters.IsNotNull },
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -152,7 +150,7 @@ public partial class AddChildView : UserControl
                         Height = 18,
                         VerticalAlignment = VerticalAlignment.Top,
                         Margin = new Thickness(0, 1, 0, 0),
-                        [!IsVisibleProperty] = new Binding("!IsWarning")
+                        [!IsVisibleProperty] = new Binding("!CreateErrorIsNotice")
                     }, "ErrBrush"),
                     WithResourceForeground(new MaterialIcon
                     {
@@ -161,22 +159,22 @@ public partial class AddChildView : UserControl
                         Height = 18,
                         VerticalAlignment = VerticalAlignment.Top,
                         Margin = new Thickness(0, 1, 0, 0),
-                        [!IsVisibleProperty] = new Binding("IsWarning")
+                        [!IsVisibleProperty] = new Binding("CreateErrorIsNotice")
                     }, "WarnBrush"),
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 1,
                         Classes = { "body" },
                         Margin = new Thickness(12, 0, 0, 0),
-                        [!TextBlock.TextProperty] = new Binding("ErrorMessage")
+                        [!TextBlock.TextProperty] = new Binding("CreateError")
                     }
                 }
             }
         };
-        // The "err" class stays on the banner, so while IsWarning is true the banner carries both
+        // The "err" class stays on the banner, so while CreateErrorIsNotice is true the banner carries both
         // "err" and "warn". The binding is anchored on this view so it resolves against the view's
         // DataContext.
-        errorBanner.BindClass("warn", new Binding("IsWarning"), this);
+        errorBanner.BindClass("warn", new Binding("CreateErrorIsNotice"), this);
 
         var cancelButton = new Button
         {
@@ -193,8 +191,8 @@ public partial class AddChildView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             Classes = { "secondary" },
-            [!Button.CommandProperty] = new Binding("PreviousCommand"),
-            [!IsVisibleProperty] = new Binding("!IsFirstQuestion"),
+            [!Button.CommandProperty] = new Binding("BackStepCommand"),
+            [!IsVisibleProperty] = new Binding("!IsFirstStep"),
             [!IsEnabledProperty] = new Binding("!IsBusy"),
             Content = new StackPanel
             {
@@ -217,7 +215,7 @@ public partial class AddChildView : UserControl
             Classes = { "primary" },
             Margin = new Thickness(10, 0, 0, 0),
             MinWidth = 150,
-            [!Button.CommandProperty] = new Binding("NextCommand"),
+            [!Button.CommandProperty] = new Binding("ContinueCommand"),
             [!IsEnabledProperty] = new Binding("CanContinue"),
             Content = new StackPanel
             {
@@ -230,7 +228,7 @@ public partial class AddChildView : UserControl
                     {
                         // The label and icon come from the DataContext. The icon hides while busy,
                         // leaving only the text.
-                        [!TextBlock.TextProperty] = new Binding("ContinueLabel"),
+                        [!TextBlock.TextProperty] = new Binding("ContinueText"),
                         VerticalAlignment = VerticalAlignment.Center
                     },
                     new MaterialIcon
@@ -252,7 +250,7 @@ public partial class AddChildView : UserControl
         {
             [Grid.ColumnProperty] = 1,
             RowDefinitions = new RowDefinitions("Auto,*,Auto"),
-            [!IsVisibleProperty] = new Binding("ShowQuestions"),
+            [!IsVisibleProperty] = new Binding("IsWorking"),
             Children =
             {
                 new StackPanel
@@ -263,7 +261,7 @@ public partial class AddChildView : UserControl
                         new TextBlock
                         {
                             Classes = { "section" },
-                            [!TextBlock.TextProperty] = new Binding("StepLabel")
+                            [!TextBlock.TextProperty] = new Binding("StepCounter")
                         },
                         new ProgressBar
                         {
@@ -276,7 +274,7 @@ public partial class AddChildView : UserControl
                         new TextBlock
                         {
                             Classes = { "h2" },
-                            [!TextBlock.TextProperty] = new Binding("QuestionTitle")
+                            [!TextBlock.TextProperty] = new Binding("Heading")
                         },
                         new WizardCap
                         {
@@ -285,7 +283,7 @@ public partial class AddChildView : UserControl
                             Child = new TextBlock
                             {
                                 Classes = { "body", "muted" },
-                                [!TextBlock.TextProperty] = new Binding("QuestionHint")
+                                [!TextBlock.TextProperty] = new Binding("Lead")
                             }
                         }
                     }
@@ -300,7 +298,7 @@ public partial class AddChildView : UserControl
                         Margin = new Thickness(36, 2, 36, 24),
                         Child = new ContentControl
                         {
-                            [!ContentControl.ContentProperty] = new Binding("QuestionContent"),
+                            [!ContentControl.ContentProperty] = new Binding("CurrentStep"),
                             [!IsEnabledProperty] = new Binding("!IsBusy")
                         }
                     }
@@ -328,8 +326,8 @@ public partial class AddChildView : UserControl
                                         Classes = { "caption", "error" },
                                         Margin = new Thickness(12, 0, 12, 0),
                                         VerticalAlignment = VerticalAlignment.Center,
-                                        [!TextBlock.TextProperty] = new Binding("ValidationMessage"),
-                                        [!IsVisibleProperty] = new Binding("ValidationMessage") { Converter = ObjectConverters.IsNotNull }
+                                        [!TextBlock.TextProperty] = new Binding("FixFirst"),
+                                        [!IsVisibleProperty] = new Binding("FixFirst") { Converter = ObjectConverters.IsNotNull }
                                     },
                                     previousButton,
                                     nextButton
@@ -341,16 +339,16 @@ public partial class AddChildView : UserControl
             }
         };
 
-        // Shown only when CanOpen is true and clickable only when IsIdle is true. A hidden button
-        // ignores IsIdle entirely.
+        // Shown only when HasRecord is true and clickable only when CanLeaveDone is true. A hidden button
+        // ignores CanLeaveDone entirely.
         var openButton = new Button
         {
             Classes = { "primary" },
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
-            [!Button.CommandProperty] = new Binding("OpenCommand"),
-            [!IsVisibleProperty] = new Binding("CanOpen"),
-            [!IsEnabledProperty] = new Binding("IsIdle"),
+            [!Button.CommandProperty] = new Binding("OpenRecordCommand"),
+            [!IsVisibleProperty] = new Binding("HasRecord"),
+            [!IsEnabledProperty] = new Binding("CanLeaveDone"),
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -369,7 +367,7 @@ public partial class AddChildView : UserControl
         var done = new ScrollViewer
         {
             [Grid.ColumnSpanProperty] = 2,
-            [!IsVisibleProperty] = new Binding("IsDone"),
+            [!IsVisibleProperty] = new Binding("IsFinished"),
             Content = new StackPanel
             {
                 Width = 560,
@@ -402,13 +400,13 @@ public partial class AddChildView : UserControl
                         Margin = new Thickness(0, 4, 0, 0),
                         TextAlignment = TextAlignment.Center,
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        [!TextBlock.TextProperty] = new Binding("DoneMessage")
+                        [!TextBlock.TextProperty] = new Binding("DoneSentence")
                     },
                     new Border
                     {
                         Classes = { "banner", "warn" },
                         Margin = new Thickness(0, 18, 0, 0),
-                        [!IsVisibleProperty] = new Binding("HasDoneWarning"),
+                        [!IsVisibleProperty] = new Binding("HasAboutError"),
                         Child = new Grid
                         {
                             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -427,16 +425,16 @@ public partial class AddChildView : UserControl
                                     [Grid.ColumnProperty] = 1,
                                     Classes = { "body" },
                                     Margin = new Thickness(12, 0, 12, 0),
-                                    [!TextBlock.TextProperty] = new Binding("DoneWarning")
+                                    [!TextBlock.TextProperty] = new Binding("AboutErrorText")
                                 },
                                 Localized(new Button
                                 {
                                     [Grid.ColumnProperty] = 2,
                                     Classes = { "secondary" },
                                     VerticalAlignment = VerticalAlignment.Center,
-                                    [!Button.CommandProperty] = new Binding("RetryCommand"),
-                                    [!IsVisibleProperty] = new Binding("CanRetry"),
-                                    [!IsEnabledProperty] = new Binding("!IsRetrying")
+                                    [!Button.CommandProperty] = new Binding("RetryAboutCommand"),
+                                    [!IsVisibleProperty] = new Binding("CanRetryAbout"),
+                                    [!IsEnabledProperty] = new Binding("!IsSavingAbout")
                                 }, ContentControl.ContentProperty, "common.retry")
                             }
                         }
@@ -455,7 +453,7 @@ public partial class AddChildView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 HorizontalContentAlignment = HorizontalAlignment.Center,
                                 [!Button.CommandProperty] = new Binding("AddAnotherCommand"),
-                                [!IsEnabledProperty] = new Binding("IsIdle"),
+                                [!IsEnabledProperty] = new Binding("CanLeaveDone"),
                                 Content = new StackPanel
                                 {
                                     Orientation = Orientation.Horizontal,
@@ -476,8 +474,8 @@ public partial class AddChildView : UserControl
                         Padding = new Thickness(20, 6, 20, 6),
                         Child = new ItemsControl
                         {
-                            [!ItemsControl.ItemsSourceProperty] = new Binding("DoneRows"),
-                            ItemTemplate = new FuncDataTemplate<DoneRow>((row, _) => BuildDoneRow(row))
+                            // Rows take the DoneRow template of this view's markup.
+                            [!ItemsControl.ItemsSourceProperty] = new Binding("DoneRows")
                         }
                     },
                     Localized(new Button
@@ -486,7 +484,7 @@ public partial class AddChildView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Center,
                         Margin = new Thickness(0, 16, 0, 0),
                         [!Button.CommandProperty] = new Binding("CloseCommand"),
-                        [!IsEnabledProperty] = new Binding("IsIdle")
+                        [!IsEnabledProperty] = new Binding("CanLeaveDone")
                     }, ContentControl.ContentProperty, "wizard-child.done.close")
                 }
             }
@@ -530,14 +528,14 @@ public partial class AddChildView : UserControl
     }
 
     /// <summary>
-    /// KeyBinding is not a visual, so it has no DataContext of its own. Anchoring the binding on
-    /// this view resolves the command path against the view's DataContext. KeyGesture.Parse throws
+    /// KeyBinding is not a visual, so it has no DataContext of its own. Binding through this view's
+    /// DataContext resolves the command path against the view's view model. KeyGesture.Parse throws
     /// on a gesture string it cannot read, so every gesture passed here must parse.
     /// </summary>
     private KeyBinding CreateKeyBinding(string gesture, string commandPath)
     {
         var keyBinding = new KeyBinding { Gesture = KeyGesture.Parse(gesture) };
-        keyBinding.Bind(KeyBinding.CommandProperty, new Binding(commandPath), this);
+        keyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext." + commandPath) { Source = this });
         return keyBinding;
     }
 

@@ -12,14 +12,6 @@ namespace ZalvoVo.Desktop.Features.Wizards.Child;
 
 public partial class AddChildView : UserControl
 {
-    public AddChildView()
-    {
-        InitializeComponent();
-
-
-    }
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one side-list entry whose bindings all resolve against the entry's DataContext, so it
     /// must be used where that context exposes these property names.
@@ -31,9 +23,9 @@ public partial class AddChildView : UserControl
         // Styles select on these classes, which are toggled as the bound flags change.
         button.BindClass("current", new Binding("IsCurrent"), null);
         button.BindClass("done", new Binding("IsDone"), null);
-        button.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
-        button.Bind(Button.CommandProperty, new Binding("NavigateCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        button.Bind(InputElement.IsEnabledProperty, new Binding("CanJump"));
+        button.Bind(Button.CommandProperty, new Binding("JumpCommand"));
+        button.Bind(ToolTip.TipProperty, new Binding("JumpTip"));
         // The content is a grid rather than text, so the step title is bound as the accessible
         // name.
         button.Bind(AutomationProperties.NameProperty, new Binding("Title"));

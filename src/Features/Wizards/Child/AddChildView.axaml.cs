@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Material.Icons;
-using ZalvoVo.Core;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Child;
 
@@ -15,9 +14,14 @@ public partial class AddChildView : UserControl
     /// </summary>
     private const double RailBreakpoint = 860;
 
+    /// <summary>The frame the layout registers by name.</summary>
+    private Border Frame => this.FindControl<Border>("Frame")!;
+
     public AddChildView()
     {
         InitializeComponent();
+        // The wizard's layout is built in code (.2); this markup only brings its templates.
+        InitializeLayout();
 
         // Adaptive: the frame gets the "narrow" class below the breakpoint.
         Frame.PropertyChanged += (_, e) =>

@@ -447,7 +447,7 @@ public sealed partial class AddChildViewModel : StepperPageViewModel
             // Only when the caller may choose — a delegate's own brand is implied.
             brandId = IsAdmin ? BrandId : null,
             nameMode = Name.NameMode,
-            firstName = name.FirstName, middleName = name.Middle, lastName = name.LastName,
+            firstName = name.First, middleName = name.Middle, lastName = name.Last,
             firstInitials = name.FirstInitials, middleInitials = name.MiddleInitials, lastInitials = name.LastInitials,
             doubleName = name.DoubleName,
             locationId = Location.Location?.Id,

@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.StateMachine;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 

@@ -17,16 +17,15 @@ public partial class ChildGuardiansStepView : UserControl
             Command = new CommunityToolkit.Mvvm.Input.RelayCommand(FocusSearch)
         });
 
-        // Enter en la caja = vincular (solo si forzó una coincidencia única).
-        SearchBox.KeyDown += (_, e) =>
+        // Enter en la caja = vincular (solo si forzó una coincidencia única). A key binding of the
+        // box, as key bindings run before any KeyDown and the wizard's own Enter would move on;
+        // Enter is taken even without a view model, so the TextBox never receives it.
+        SearchBox.KeyBindings.Add(new KeyBinding
         {
-            if (e.Key != Key.Enter)
-                return;
-            if (DataContext is ChildGuardiansStepViewModel vm)
-                vm.PickSingleMatch();
-            // Enter is marked handled even without a view model, so the TextBox never receives it.
-            e.Handled = true;
-        };
+            Gesture = new KeyGesture(Key.Enter),
+            Command = new CommunityToolkit.Mvvm.Input.RelayCommand(() =>
+                (DataContext as ChildGuardiansStepViewModel)?.PickSingleMatch())
+        });
 
         // Autofoco al aparecer el paso.
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusSearch);

@@ -9,6 +9,8 @@ using Avalonia.Layout;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
+using ZalvoVo.Desktop.Features.Children.List;
+using ZalvoVo.Desktop.Features.People.List;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -19,19 +20,15 @@ public partial class AddTerminalView : UserControl {
 	private static readonly FuncDataTemplate<object> StepRailItem = new((_, _) => BuildRailStep());
 	private static readonly FuncTemplate<Panel?> WrapItemsPanel = new(() => new WrapPanel());
 
-	private void InitializeComponent() {
-		AvaloniaXamlLoader.Load(this);
-	}
-
 	private static Control BuildRailStep() {
 		var step = new Button();
 		step.Classes.Add("railstep");
 		step.BindClass("current", new Binding("IsCurrent"), null);
-		step.Bind(Button.CommandProperty, new Binding("SelectCommand"));
-		// Hit testing and focus both follow CanSelect, so a step that cannot be selected ignores
+		step.Bind(Button.CommandProperty, new Binding("GoCommand"));
+		// Hit testing and focus both follow IsReachable, so a step that cannot be selected ignores
 		// clicks and Tab while the button stays enabled.
-		step.Bind(InputElement.IsHitTestVisibleProperty, new Binding("CanSelect"));
-		step.Bind(InputElement.FocusableProperty, new Binding("CanSelect"));
+		step.Bind(InputElement.IsHitTestVisibleProperty, new Binding("IsReachable"));
+		step.Bind(InputElement.FocusableProperty, new Binding("IsReachable"));
 
 		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
 		step.Content = grid;
@@ -78,7 +75,7 @@ public partial class AddTerminalView : UserControl {
 		// The "!" negates HasSummary, so the summary turns faint when there is none.
 		summary.BindClass("faint", new Binding("!HasSummary"), null);
 		summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
-		summary.Bind(ToolTip.TipProperty, new Binding("SummaryTip"));
+		summary.Bind(ToolTip.TipProperty, new Binding("Summary"));
 
 		return step;
 	}

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Terminal;
 
@@ -8,5 +9,10 @@ public partial class AddTerminalView : UserControl
     {
         // Loads the XAML layout; without it the location list never appears.
         InitializeComponent();
+        // The rail, the suggestion chips and the type cards are built by this view's other pieces.
+        Rail.ItemsPanel = StepRailPanel;
+        Rail.ItemTemplate = StepRailItem;
+        Suggestions.ItemsPanel = WrapItemsPanel;
+        TypeList.ItemTemplate = new FuncDataTemplate<TerminalTypeOption>((_, _) => BuildTerminalOption());
     }
 }

@@ -22,7 +22,7 @@ public partial class AddTerminalView : UserControl
         button.Bind(Button.CommandParameterProperty, new Binding());
         // The command lives on the wizard's view model, not on the item, so it binds through the
         // nearest UserControl ancestor.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectOptionCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.SelectTypeCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -72,16 +72,8 @@ public partial class AddTerminalView : UserControl
         };
         description.Classes.Add("body");
         description.Classes.Add("muted");
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Body"));
         texts.Children.Add(description);
-
-        var caption = new TextBlock
-        {
-            TextWrapping = TextWrapping.Wrap
-        };
-        caption.Classes.Add("caption");
-        caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
-        texts.Children.Add(caption);
 
         var radio = new Border
         {

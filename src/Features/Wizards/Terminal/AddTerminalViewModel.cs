@@ -18,6 +18,8 @@ using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
+using ZalvoVo.Desktop.Features.Wizards.Staff;
+using TerminalRow = ZalvoVo.Desktop.Features.Admin.Terminals.TerminalWire;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Terminal;
 
@@ -250,7 +252,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
     public bool ShowBrandEmpty => !IsLoading && ErrorMessage is null && Brands.Count == 0;
 
     /// <summary>Whether the practice list page exists to send the person to; without it the button is hidden.</summary>
-    public bool CanOpenBrands => FeatureCatalog.Find("brands") is not null;
+    public bool CanOpenBrands => FeatureCatalog.Find("admin-brands") is not null;
 
     [RelayCommand]
     private void SelectBrand(BrandOption? brand)
@@ -264,7 +266,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
     [RelayCommand]
     private void OpenBrands()
     {
-        if (CanOpenBrands) Svc.Nav.GoTo("brands");
+        if (CanOpenBrands) Svc.Nav.GoTo("admin-brands");
     }
 
     // ---------------------------------------------------------------------
@@ -939,12 +941,12 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
 
         foreach (var item in Steps)
         {
-            item.Value = values[item.Index];
+            item.Summary = values[item.Index];
             item.IsCurrent = item.Index == Step && !IsFinished;
             // Once finished every item is ticked. Before that, the current step is never ticked,
             // and another step is ticked only if it has a value and still passes.
-            item.IsDone = IsFinished || item.Index != Step && item.Value is not null && CanAdvance(item.Index);
-            item.CanJump = !IsBusy && !IsFinished && item.Index != Step && CanReach(item.Index);
+            item.IsDone = IsFinished || item.Index != Step && item.Summary is not null && CanAdvance(item.Index);
+            item.IsReachable = !IsBusy && !IsFinished && item.Index != Step && CanReach(item.Index);
         }
     }
 
