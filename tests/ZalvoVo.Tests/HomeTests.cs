@@ -177,7 +177,8 @@ public class HomeTests
         await Harness.WaitUntil(() => shell.CurrentPage == home);
 
         home.Chips[0].SelectCommand.Execute(null);
-        await Harness.WaitUntil(() => home.Today?.Name == "Ava Thompson");
+        await Harness.WaitUntil(() => home.Today?.Name == "Ava Thompson"
+            && home.LeftTiles.Concat(home.RightTiles).OfType<ComingTile>().Any());
         var coming = home.LeftTiles.Concat(home.RightTiles).OfType<ComingTile>().Single();
         coming.OpenCommand!.Execute(null);
         var dates = Assert.IsType<TermDatesPageViewModel>(shell.CurrentPage);
