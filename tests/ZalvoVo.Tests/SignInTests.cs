@@ -45,6 +45,24 @@ public class SignInTests
         Assert.False(string.IsNullOrEmpty(shell.UserName));
     }
 
+    /// <summary>Each role's shell: its name and brand in the corner, the three tabs, and the home it lands on.</summary>
+    [AvaloniaFact]
+    public async Task Each_role_lands_on_its_home_with_the_tabs_its_features_allow()
+    {
+        foreach (var role in new[] { "admin", "support", "hr", "staff", "parent", "external" })
+        {
+            await Harness.SignInAsync(role);
+            using var shell = new ShellViewModel();
+            Assert.Equal(new[] { "home", "support", "account" }, shell.Tabs.Select(t => t.Key));
+            Assert.Equal(Svc.Auth.Brand!.Name, shell.UserSubtitle);
+            Assert.False(string.IsNullOrEmpty(shell.UserName));
+            Assert.Equal(role == "parent" ? typeof(ZalvoVo.Desktop.Features.ParentHome.ParentHomePageViewModel)
+                : typeof(ZalvoVo.Desktop.Features.Home.HomePageViewModel), shell.CurrentPage!.GetType());
+            Assert.All(ZalvoVo.Desktop.Core.Navigation.FeatureCatalog.VisibleTo(Svc.Auth),
+                f => Assert.True(f.Meta.Roles.Length == 0 || Svc.Auth.HasAny(f.Meta.Roles)));
+        }
+    }
+
     [AvaloniaFact]
     public async Task The_sign_in_form_says_what_is_wrong_and_stays()
     {
@@ -114,6 +132,31 @@ public class SignInTests
 
         await ((OfflineViewModel)root.Current).RetryCommand.ExecuteAsync(null);
         await Harness.WaitUntil(() => root.Current is ShellViewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task A_dropped_connection_in_the_shell_toasts_and_stays_in_the_shell()
+    {
+        await Harness.SignInAsync("parent");
+        var root = Harness.NewRoot();
+        await root.StartAsync();
+        await Harness.WaitUntil(() => root.Current is ShellViewModel);
+        var shell = (ShellViewModel)root.Current;
+
+        await Harness.StopBackendAsync();
+        try
+        {
+            await Svc.Auth.LoadIdentityAsync();
+            await Harness.WaitUntil(() => shell.Toasts.Any(t => t.Message == Loc.T("core.offline.toast")));
+            Assert.Equal(AuthState.Offline, Svc.Auth.State);
+            Assert.Same(shell, root.Current);
+        }
+        finally { Harness.RestartBackend(); }
+
+        // What the quiet reconnect runs on its timer.
+        await Svc.Auth.LoadIdentityAsync(offlineIsOk: true);
+        await Harness.WaitUntil(() => Svc.Auth.State == AuthState.SignedIn);
+        Assert.Same(shell, root.Current);
     }
 
     [AvaloniaFact]
