@@ -1228,7 +1228,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         DownloadsFolder = path;
         IsDefaultDownloads = isDefault;
 
-        var provider = FolderChecks.SyncProvider(path);
+        var provider = Setup.Steps.Personalise.FolderTools.SyncProvider(path);
         SyncWarning = provider is not null ? Loc.T("settings.files.sync_warning", provider) : null;
     }
 
@@ -1270,7 +1270,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         // A pick with no local path is treated like a cancel.
         if (string.IsNullOrWhiteSpace(path)) return;   // Cancelled.
 
-        if (!FolderChecks.IsWritable(path))
+        if (!Setup.Steps.Personalise.FolderTools.CanWrite(path))
         {
             FolderError = Loc.T("settings.files.not_writable");
             return;
