@@ -24,6 +24,12 @@ namespace ZalvoVo.Desktop.Core.Security;
 /// </summary>
 internal static class PromptHost
 {
+    /// <summary>
+    /// The prompt's place in the overlay layer: above everything else but a layer child put above
+    /// it on purpose (the panic alarm over the lock screen), which is neither hidden nor blocked.
+    /// </summary>
+    private const int PromptZIndex = int.MaxValue - 1;
+
     public static async Task<bool> ShowAsync(ReauthPromptViewModel vm, Window window)
     {
         // Re-enters on the UI thread and awaits the inner task's result, not just the dispatch.
@@ -41,7 +47,7 @@ internal static class PromptHost
         {
             DataContext = vm,
             // Above everything else regardless of insertion order.
-            ZIndex = int.MaxValue,
+            ZIndex = PromptZIndex,
             // Size it to the layer's bounds by hand, falling back to the window's.
             Width  = layer.Bounds.Width  > 0 ? layer.Bounds.Width  : window.Bounds.Width,
             Height = layer.Bounds.Height > 0 ? layer.Bounds.Height : window.Bounds.Height,
@@ -72,7 +78,7 @@ internal static class PromptHost
         {
             // Only the first sighting is recorded, so a control that appears again cannot
             // overwrite its saved original flags with the disabled ones.
-            if (ReferenceEquals(c, view) || c is not InputElement input || others.ContainsKey(input))
+            if (ReferenceEquals(c, view) || c is not InputElement input || others.ContainsKey(input) || c.ZIndex > PromptZIndex)
                 return;
             others[input] = (input.IsEnabled, input.IsHitTestVisible);
             input.IsEnabled = false;
@@ -147,7 +153,7 @@ internal static class PromptHost
         {
             // Already-hidden visuals are not recorded, so undo never shows something that was
             // hidden before the cover.
-            if (v is null || v is ReauthPromptView || !v.IsVisible) return;
+            if (v is null || v is ReauthPromptView || !v.IsVisible || v.ZIndex > PromptZIndex) return;
             v.IsVisible = false;
             hidden.Add(v);
         }

@@ -10,6 +10,7 @@ using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Models;
 using Material.Icons;
 using ZalvoVo.Desktop.Features.Staff.MyChildren;
+using ZalvoVo.Desktop.Features.Panic;
 
 namespace ZalvoVo.Desktop.Features.Home
 {
@@ -320,7 +321,7 @@ namespace ZalvoVo.Desktop.Features.Home
                 }).ToList(),
                 PendingAbsence = empty ? [] : [new HomeAbsenceRequest { Id = "a1" }, new HomeAbsenceRequest { Id = "a2" }],
                 Panics = state == "panic"
-                    ? new List<HomePanicAlert> { new() { Id = "p1", StaffName = "Hannah Lewis", Note = "Garden gate — need a second adult", CreatedAt = now.AddMinutes(-3).ToString("O") } }
+                    ? new List<PanicAlertRow> { new() { Id = "p1", StaffName = "Hannah Lewis", Note = "Garden gate — need a second adult", CreatedAt = now.AddMinutes(-3).ToString("O") } }
                     : [],
                 Consent = empty ? [] :
                 [

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.Features.Staff.MyChildren;
+using ZalvoVo.Desktop.Features.Panic;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -12,7 +13,7 @@ public sealed class AdminSnapshot : HomeSnapshot
 
     public List<HomeAbsenceRequest> PendingAbsence { get; set; }
 
-    public List<HomePanicAlert> Panics { get; set; }
+    public List<PanicAlertRow> Panics { get; set; }
 
     public List<HubChild> Children { get; set; }
 

@@ -7,6 +7,7 @@ using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.Features.Staff.MyChildren;
 using ZalvoVo.Desktop.Features.Consent.Mine;
 using ZalvoVo.Desktop.Features.Admin.StaffAttendance;
+using ZalvoVo.Desktop.Features.Panic;
 
 /// <summary>
 /// Every read this module makes, named once — the projections only shape what came back.
@@ -28,8 +29,8 @@ public static class HomeApi
     public static Task<ApiResult<HomeConsentList>> ConsentForms()
         => Svc.Manage.CallAsync<HomeConsentList>("consent.list", null);
 
-    public static Task<ApiResult<List<HomePanicAlert>>> OpenPanics()
-        => Svc.Api.RpcAsync<List<HomePanicAlert>>("admin_open_panics", null);
+    public static Task<ApiResult<List<PanicAlertRow>>> OpenPanics()
+        => PanicApi.OpenAsync();
 
     /// <summary>Pending absence approvals.</summary>
     public static Task<ApiResult<HomeAbsenceList>> PendingAbsence()

@@ -123,15 +123,6 @@ public sealed class HomeTermDate
     [JsonPropertyName("pd_days")] public List<string>? PdDays { get; set; }
 }
 
-/// <summary>One open panic alert (<c>admin_open_panics</c>).</summary>
-public sealed class HomePanicAlert
-{
-    [JsonPropertyName("id")] public string Id { get; set; } = "";
-    [JsonPropertyName("staff_name")] public string? StaffName { get; set; }
-    [JsonPropertyName("note")] public string? Note { get; set; }
-    [JsonPropertyName("created_at")] public string? CreatedAt { get; set; }
-}
-
 /// <summary>A location or brand name.</summary>
 public sealed class HomeNamedRow
 {

@@ -7,6 +7,7 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.ViewModels;
+using ZalvoVo.Desktop.Features.Panic;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -257,7 +258,7 @@ public sealed class PanicRow
     /// States who pressed the button, plainly: the note, where there is one, goes on a
     /// second line.
     /// </remarks>
-    public PanicRow(HomePanicAlert p)
+    public PanicRow(PanicAlertRow p)
     {
         Title = Loc.T("home.panic.title", string.IsNullOrWhiteSpace(p.StaffName)
             ? Loc.T("home.panic.someone") : p.StaffName);

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core.Localization;
 using ZalvoVo.Desktop.Features.Admin.StaffAttendance;
+using ZalvoVo.Desktop.Features.Panic;
 
 namespace ZalvoVo.Desktop.Features.Home;
 
@@ -23,7 +24,7 @@ public sealed class HrSnapshot : HomeSnapshot
     /// <summary>Today's staff arrivals — each carries its attendance <c>status</c>.</summary>
     public List<HomeStaffMark>? StaffMarks { get; set; }
 
-    public List<HomePanicAlert>? Panics { get; set; }
+    public List<PanicAlertRow>? Panics { get; set; }
 }
 
 public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
@@ -198,9 +199,9 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
                                          Type = "holiday", StartDate = fin(-1), EndDate = fin(3) },
             },
             Panics = state == "panic"
-                ? new List<HomePanicAlert> { new() { Id = "p1", StaffName = "Hannah Lewis",
+                ? new List<PanicAlertRow> { new() { Id = "p1", StaffName = "Hannah Lewis",
                       Note = "Garden gate — need a second adult", CreatedAt = now.AddMinutes(-3).ToString("O") } }
-                : new List<HomePanicAlert>(),
+                : new List<PanicAlertRow>(),
         };
         // "empty" keeps the attendance facts but no pending requests. This shows the zero tile and
         // the no-requests message.

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
-using ZalvoVo.Desktop.Core.CoreApi;
 using ZalvoVo.Desktop.Core.Localization;
 
 namespace ZalvoVo.Desktop.Features.Panic;

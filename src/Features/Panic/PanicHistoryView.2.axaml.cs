@@ -12,9 +12,6 @@ namespace ZalvoVo.Desktop.Features.Panic;
 
 public partial class PanicHistoryView : UserControl
 {
-    public PanicHistoryView() =>
-        AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one row's controls with no DataContext of its own; every binding is path-only, so it
     /// resolves against the item the row is given by its container.
@@ -53,7 +50,7 @@ public partial class PanicHistoryView : UserControl
         // Uses a resource observable rather than a one-time lookup, so the brush resolves once the
         // icon joins a tree that defines ErrBrush and follows later changes to that resource.
         errorIcon.Bind(TemplatedControl.ForegroundProperty, errorIcon.GetResourceObservable("ErrBrush"));
-        errorIcon.Bind(Visual.IsVisibleProperty, new Binding("IsError"));
+        errorIcon.Bind(Visual.IsVisibleProperty, new Binding("IsOpen"));
 
         var title = new TextBlock
         {
@@ -61,7 +58,7 @@ public partial class PanicHistoryView : UserControl
             FontWeight = FontWeight.SemiBold
         };
         titleLine.Children.Add(title);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var detail = new TextBlock
         {
@@ -69,9 +66,9 @@ public partial class PanicHistoryView : UserControl
             FontSize = 12.5
         };
         titleColumn.Children.Add(detail);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Note"));
         // Hidden rather than left empty, so rows without detail don't keep a blank second line.
-        detail.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
+        detail.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
 
         var whenColumn = new StackPanel
         {
@@ -86,7 +83,7 @@ public partial class PanicHistoryView : UserControl
             Classes = { "cell" }
         };
         whenColumn.Children.Add(when);
-        when.Bind(TextBlock.TextProperty, new Binding("WhenText"));
+        when.Bind(TextBlock.TextProperty, new Binding("RaisedDate"));
 
         var ago = new TextBlock
         {
@@ -94,7 +91,7 @@ public partial class PanicHistoryView : UserControl
             FontSize = 12
         };
         whenColumn.Children.Add(ago);
-        ago.Bind(TextBlock.TextProperty, new Binding("AgoText"));
+        ago.Bind(TextBlock.TextProperty, new Binding("RaisedTime"));
 
         var openFor = new TextBlock
         {
@@ -102,7 +99,7 @@ public partial class PanicHistoryView : UserControl
         };
         Grid.SetColumn(openFor, 2);
         row.Children.Add(openFor);
-        openFor.Bind(TextBlock.TextProperty, new Binding("OpenForText"));
+        openFor.Bind(TextBlock.TextProperty, new Binding("DurationText"));
 
         var statusColumn = new Panel
         {
@@ -121,7 +118,7 @@ public partial class PanicHistoryView : UserControl
         // Each class follows its own flag; with both false the pill carries neither class, with
         // both true it carries both.
         pill.BindClass("ok", new Binding("IsResolved"), null!);
-        pill.BindClass("err", new Binding("IsError"), null!);
+        pill.BindClass("err", new Binding("IsOpen"), null!);
 
         var status = new TextBlock();
         pill.Child = status;

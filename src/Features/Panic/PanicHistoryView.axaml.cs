@@ -1,4 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
 
 namespace ZalvoVo.Desktop.Features.Panic;
 
@@ -6,12 +9,26 @@ public partial class PanicHistoryView : UserControl
 {
     private const double NarrowBelow = 860;
 
-    public PanicHistoryView()
-    {
-        InitializeComponent();
+    private static Panel BuildChipsPanel() => new StackPanel { Orientation = Orientation.Horizontal };
 
-        // Re-evaluated on every resize; exactly 860 wide keeps the wide layout.
-        this.SizeChanged += (_, e) =>
-            Classes.Set("narrow", e.NewSize.Width < NarrowBelow);
+    /// <summary>A filter chip: its label and count; the active one is marked.</summary>
+    private static Control BuildChipTemplate()
+    {
+        var chip = new Button
+        {
+            Classes = { "chip" },
+            [!Button.CommandProperty] = new Binding("SelectCommand"),
+            Content = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Children =
+                {
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding("Label") },
+                    new TextBlock { Classes = { "count" }, [!TextBlock.TextProperty] = new Binding("Count") },
+                },
+            },
+        };
+        chip.BindClass("active", new Binding("IsActive"), null!);
+        return chip;
     }
 }

@@ -24,6 +24,10 @@ public partial class PanicHistoryView : UserControl
     public PanicHistoryView()
     {
         InitializeComponent();
+
+        // Re-evaluated on every resize; exactly 860 wide keeps the wide layout.
+        this.SizeChanged += (_, e) =>
+            Classes.Set("narrow", e.NewSize.Width < NarrowBelow);
         // Catches every button click that bubbles up from this view; OnWatchClicked decides which
         // ones count.
         AddHandler(Button.ClickEvent, OnWatchClicked);
@@ -31,20 +35,20 @@ public partial class PanicHistoryView : UserControl
 
     private void OnWatchClicked(object? sender, RoutedEventArgs e)
     {
-        // Only a button whose DataContext is a PanicHistoryItem with a positive Id raises
+        // Only a button whose DataContext is a PanicHistoryItem with an Id raises
         // WatchRequested; other clicks pass through unhandled.
-        if (e.Source is not Button { DataContext: PanicHistoryItem p } || p.Id <= 0) return;
+        if (e.Source is not Button { DataContext: PanicHistoryItem p } || string.IsNullOrEmpty(p.Id)) return;
         WatchRequested?.Invoke(p.Id);
     }
 
-    public event Action<long>? WatchRequested;
+    public event Action<string>? WatchRequested;
 
     internal void CloseWatchIfHubOwned()
     {
         // Hides only the first overlay found, and only while it watches nothing; an overlay with a
-        // WatchedPanic stays shown.
+        // watcher of its own stays shown.
         if (this.GetVisualDescendants().OfType<PanicOverlayView>().FirstOrDefault()
-                is { WatchedPanic: null } watch)
+                is { Watch: false } watch)
             watch.IsVisible = false;
     }
 
@@ -115,7 +119,7 @@ public partial class PanicHistoryView : UserControl
             Width = 260,
             MinHeight = 38,
             VerticalContentAlignment = VerticalAlignment.Center,
-            [!TextBox.TextProperty] = new Binding("SearchText"),
+            [!TextBox.TextProperty] = new Binding("Query"),
             InnerLeftContent = new MaterialIcon
             {
                 Kind = (MaterialIconKind)4389,
@@ -129,7 +133,7 @@ public partial class PanicHistoryView : UserControl
         var chips = new ItemsControl
         {
             [Grid.ColumnProperty] = 1,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("FilterChips"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Filters"),
             Margin = new Thickness(14, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
             ItemsPanel = new FuncTemplate<Panel>(BuildChipsPanel),
@@ -140,7 +144,7 @@ public partial class PanicHistoryView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             Classes = { "secondary" },
-            [!Button.CommandProperty] = new Binding("TestPanicCommand"),
+            [!Button.CommandProperty] = new Binding("TestSoundCommand"),
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -169,7 +173,7 @@ public partial class PanicHistoryView : UserControl
             [Grid.RowProperty] = 1,
             Classes = { "banner", "err" },
             Margin = new Thickness(0, 0, 0, 14),
-            [!IsVisibleProperty] = new Binding("Error") { Converter = ObjectConverters.IsNotNull },
+            [!IsVisibleProperty] = new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull },
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -190,19 +194,19 @@ public partial class PanicHistoryView : UserControl
                         Margin = new Thickness(12, 0, 12, 0),
                         TextWrapping = TextWrapping.Wrap,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!TextBlock.TextProperty] = new Binding("Error"),
+                        [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
                     },
                     Localize(new Button
                     {
                         [Grid.ColumnProperty] = 2,
                         Classes = { "secondary" },
-                        [!Button.CommandProperty] = new Binding("RetryCommand"),
+                        [!Button.CommandProperty] = new Binding("RefreshCommand"),
                     }, ContentControl.ContentProperty, "common.retry"),
                 },
             },
         };
 
-        var openValue = StatValue("OpenCount");
+        var openValue = StatValue("OpenText");
         openValue.BindClass("err", new Binding("HasOpen"), null!);
 
         var stats = new UniformGrid
@@ -213,10 +217,10 @@ public partial class PanicHistoryView : UserControl
             [!IsVisibleProperty] = new Binding("!IsEmpty"),
             Children =
             {
-                Stat("panic.stat.total", StatValue("TotalCount")),
+                Stat("panic.stat.total", StatValue("TotalText")),
                 Stat("panic.stat.open", openValue),
-                Stat("panic.stat.month", StatValue("ThisMonthCount")),
-                Stat("panic.stat.average", StatValue("AverageOpenFor")),
+                Stat("panic.stat.month", StatValue("MonthText")),
+                Stat("panic.stat.average", StatValue("AverageText")),
             },
         };
 
@@ -288,7 +292,7 @@ public partial class PanicHistoryView : UserControl
             Background = Brushes.Transparent,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("Selected"),
-            ItemTemplate = new FuncDataTemplate<PanicHistoryItem>((_, _) => BuildRowTemplate()),
+            ItemTemplate = new FuncDataTemplate<PanicHistoryItem>((_, _) => BuildHistoryRow()),
         };
 
         var table = new Border
@@ -364,7 +368,7 @@ public partial class PanicHistoryView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Center,
             [!IsVisibleProperty] = new Binding("IsOpen"),
-            [!Button.CommandProperty] = FromView("ResolveCommand"),
+            [!Button.CommandProperty] = FromView("ResolveSelectedCommand"),
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -413,24 +417,24 @@ public partial class PanicHistoryView : UserControl
                                     {
                                         Classes = { "h3" },
                                         TextWrapping = TextWrapping.Wrap,
-                                        [!TextBlock.TextProperty] = new Binding("RaisedBy"),
+                                        [!TextBlock.TextProperty] = new Binding("Name"),
                                     },
                                     status,
                                 },
                             },
                             Localize(new TextBlock { Classes = { "dlabel" } }, TextBlock.TextProperty, "panic.detail.raised"),
-                            DetailBody("RaisedAt"),
+                            DetailBody("RaisedLong"),
                             Localize(new TextBlock { Classes = { "dlabel" } }, TextBlock.TextProperty, "panic.detail.note"),
-                            DetailBody("Note"),
+                            DetailBody("NoteOrDash"),
                             Localize(new TextBlock { Classes = { "dlabel" } }, TextBlock.TextProperty, "panic.detail.location"),
                             new SelectableTextBlock
                             {
                                 Classes = { "body" },
-                                [!TextBlock.TextProperty] = new Binding("Location"),
+                                [!TextBlock.TextProperty] = new Binding("LocationText"),
                             },
                             map,
                             Localize(new TextBlock { Classes = { "dlabel" } }, TextBlock.TextProperty, "panic.detail.outcome"),
-                            DetailBody("Outcome"),
+                            DetailBody("ResolvedText"),
                             resolve,
                         },
                     },
@@ -458,8 +462,8 @@ public partial class PanicHistoryView : UserControl
         var overlay = new PanicOverlayView
         {
             Watch = false,
-            [!DataContextProperty] = new Binding("Overlay"),
-            [!PanicOverlayView.OverLockProperty] = FromView("OverLock"),
+            [!DataContextProperty] = new Binding("DesignOverlay"),
+            [!PanicOverlayView.OverLockProperty] = FromView("DesignOverLock"),
         };
 
         Content = new Panel
@@ -469,7 +473,7 @@ public partial class PanicHistoryView : UserControl
                 main,
                 new Panel
                 {
-                    [!IsVisibleProperty] = new Binding("Overlay") { Converter = ObjectConverters.IsNotNull },
+                    [!IsVisibleProperty] = new Binding("DesignOverlay") { Converter = ObjectConverters.IsNotNull },
                     Children = { overlay },
                 },
             },

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Panic;
 
 namespace ZalvoVo.Desktop.Features.Panic;
 

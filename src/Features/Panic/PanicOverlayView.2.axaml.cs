@@ -183,7 +183,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 
 			var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			title.Classes.Add("panic-title");
-			title.Bind(TextBlock.TextProperty, new Binding("Title"));
+			title.Bind(TextBlock.TextProperty, new Binding("Heading"));
 			headerText.Children.Add(title);
 
 			var instructions = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeight.SemiBold };
@@ -199,7 +199,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			nameScope.Register("SilenceButton", silenceButton);
 			Grid.SetColumn(silenceButton, 2);
 			silenceButton.Classes.Add("secondary");
-			silenceButton.Bind(Button.CommandProperty, new Binding("SilenceCommand"));
+			silenceButton.Bind(Button.CommandProperty, new Binding("ToggleSilenceCommand"));
 			SetLocalized(silenceButton, ToolTip.TipProperty, "panic.overlay.silence_tip", serviceProvider);
 			// Each silence button gets its own content instance because a control can have only
 			// one visual parent.
@@ -210,9 +210,9 @@ namespace ZalvoVo.Desktop.Features.Panic
 			Grid.SetRow(warningBanner, 1);
 			warningBanner.Classes.Add("banner");
 			warningBanner.Classes.Add("warn");
-			// IsNotNull shows the banner for any non-null Warning, so an empty string still shows
+			// IsNotNull shows the banner for any non-null CheckProblem, so an empty string still shows
 			// an empty banner.
-			warningBanner.Bind(Visual.IsVisibleProperty, new Binding("Warning") { Converter = ObjectConverters.IsNotNull });
+			warningBanner.Bind(Visual.IsVisibleProperty, new Binding("CheckProblem") { Converter = ObjectConverters.IsNotNull });
 			cardGrid.Children.Add(warningBanner);
 
 			var warningGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*") };
@@ -231,7 +231,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			};
 			Grid.SetColumn(warningText, 1);
 			warningText.Classes.Add("body");
-			warningText.Bind(TextBlock.TextProperty, new Binding("Warning"));
+			warningText.Bind(TextBlock.TextProperty, new Binding("CheckProblem"));
 			warningGrid.Children.Add(warningText);
 
 			var statusBanner = new Border { Margin = new Thickness(28.0, 0.0, 24.0, 12.0) };
@@ -239,10 +239,10 @@ namespace ZalvoVo.Desktop.Features.Panic
 			statusBanner.Classes.Add("banner");
 			// Each class is toggled by its own boolean, independently of the other two. The null!
 			// argument fills the third parameter of BindClass.
-			statusBanner.BindClass("ok", new Binding("IsStatusOk"), null!);
-			statusBanner.BindClass("err", new Binding("IsStatusError"), null!);
-			statusBanner.BindClass("warn", new Binding("IsStatusWarning"), null!);
-			statusBanner.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+			statusBanner.BindClass("ok", new Binding("NoticeIsSuccess"), null!);
+			statusBanner.BindClass("err", new Binding("NoticeIsError"), null!);
+			statusBanner.BindClass("warn", new Binding("NoticeIsWarning"), null!);
+			statusBanner.Bind(Visual.IsVisibleProperty, new Binding("HasNotice"));
 			cardGrid.Children.Add(statusBanner);
 
 			var statusGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -255,7 +255,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 				VerticalAlignment = VerticalAlignment.Center,
 			};
 			statusText.Classes.Add("body");
-			statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
+			statusText.Bind(TextBlock.TextProperty, new Binding("Notice"));
 			statusGrid.Children.Add(statusText);
 
 			var dismissStatusButton = new Button
@@ -265,7 +265,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			};
 			Grid.SetColumn(dismissStatusButton, 1);
 			dismissStatusButton.Classes.Add("icon");
-			dismissStatusButton.Bind(Button.CommandProperty, new Binding("DismissStatusCommand"));
+			dismissStatusButton.Bind(Button.CommandProperty, new Binding("DismissNoticeCommand"));
 			SetLocalized(dismissStatusButton, ToolTip.TipProperty, "common.close", serviceProvider);
 			dismissStatusButton.Content = CreateIcon(MaterialIconKind.Close, 16.0);
 			statusGrid.Children.Add(dismissStatusButton);
@@ -301,8 +301,8 @@ namespace ZalvoVo.Desktop.Features.Panic
 			};
 			BindResource(footerNote, Border.BorderBrushProperty, "EdgeSoftBrush");
 			// The negated binding makes the footer note and the confirm box exclusive: exactly one
-			// shows, according to IsConfirmingResolve.
-			footerNote.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirmingResolve"));
+			// shows, according to IsConfirming.
+			footerNote.Bind(Visual.IsVisibleProperty, new Binding("!IsConfirming"));
 			footerNotePanel.Children.Add(footerNote);
 
 			var footerText = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -311,7 +311,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			footerNote.Child = footerText;
 
 			// Same wrapper reason as the footer note: the confirm box binds IsVisible to
-			// IsConfirmingResolve, so the lock styles act on this panel instead.
+			// IsConfirming, so the lock styles act on this panel instead.
 			var confirmPanel = new Panel();
 			confirmPanel.Classes.Add("unlocked-only");
 			footer.Children.Add(confirmPanel);
@@ -324,7 +324,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			nameScope.Register("ConfirmBox", confirmBox);
 			confirmBox.Classes.Add("banner");
 			confirmBox.Classes.Add("err");
-			confirmBox.Bind(Visual.IsVisibleProperty, new Binding("IsConfirmingResolve"));
+			confirmBox.Bind(Visual.IsVisibleProperty, new Binding("IsConfirming"));
 			confirmPanel.Children.Add(confirmBox);
 
 			var confirmGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
@@ -345,7 +345,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 
 			var confirmMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			confirmMessage.Classes.Add("body");
-			confirmMessage.Bind(TextBlock.TextProperty, new Binding("ConfirmResolveMessage"));
+			confirmMessage.Bind(TextBlock.TextProperty, new Binding("ConfirmBody"));
 			confirmText.Children.Add(confirmMessage);
 
 			var confirmButtons = new StackPanel
@@ -449,13 +449,13 @@ namespace ZalvoVo.Desktop.Features.Panic
 				FontSize = 15.0,
 				TextWrapping = TextWrapping.Wrap,
 			};
-			barTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
+			barTitle.Bind(TextBlock.TextProperty, new Binding("Heading"));
 			BindResource(barTitle, TextBlock.ForegroundProperty, "ErrBrush");
 			barText.Children.Add(barTitle);
 
 			var barSubtitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
 			barSubtitle.Classes.Add("caption");
-			barSubtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+			barSubtitle.Bind(TextBlock.TextProperty, new Binding("Names"));
 			barText.Children.Add(barSubtitle);
 
 			var barSilenceButton = new Button
@@ -465,7 +465,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			};
 			Grid.SetColumn(barSilenceButton, 2);
 			barSilenceButton.Classes.Add("secondary");
-			barSilenceButton.Bind(Button.CommandProperty, new Binding("SilenceCommand"));
+			barSilenceButton.Bind(Button.CommandProperty, new Binding("ToggleSilenceCommand"));
 			SetLocalized(barSilenceButton, ToolTip.TipProperty, "panic.overlay.silence_tip", serviceProvider);
 			// Built again rather than shared with the header button, for the same single-parent
 			// reason.
@@ -481,7 +481,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			barGrid.Children.Add(showAlertButton);
 
 			// Added to root after both hosts, so it draws above the full overlay and the bar. It
-			// does not follow IsActive and shows whenever IsWatchDegraded is true.
+			// does not follow IsActive and shows whenever ShowDegradedBanner is true.
 			var degradedBanner = new Border
 			{
 				MaxWidth = 600.0,
@@ -489,8 +489,8 @@ namespace ZalvoVo.Desktop.Features.Panic
 				HorizontalAlignment = HorizontalAlignment.Right,
 				VerticalAlignment = VerticalAlignment.Top,
 			};
-			// Shown only when IsWatchDegraded is true.
-			degradedBanner.Bind(Visual.IsVisibleProperty, new Binding("IsWatchDegraded"));
+			// Shown only when ShowDegradedBanner is true.
+			degradedBanner.Bind(Visual.IsVisibleProperty, new Binding("ShowDegradedBanner"));
 			BindResource(degradedBanner, Border.BackgroundProperty, "Canvas2Brush");
 			BindResource(degradedBanner, Border.CornerRadiusProperty, "RadiusMd");
 			root.Children.Add(degradedBanner);
@@ -522,7 +522,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			var retryHealthButton = new Button { VerticalAlignment = VerticalAlignment.Center };
 			Grid.SetColumn(retryHealthButton, 2);
 			retryHealthButton.Classes.Add("secondary");
-			retryHealthButton.Bind(Button.CommandProperty, new Binding("RetryHealthCommand"));
+			retryHealthButton.Bind(Button.CommandProperty, new Binding("CheckNowCommand"));
 			SetLocalized(retryHealthButton, ContentControl.ContentProperty, "panic.watch.check_now", serviceProvider);
 			degradedGrid.Children.Add(retryHealthButton);
 
@@ -539,11 +539,11 @@ namespace ZalvoVo.Desktop.Features.Panic
 			var silenceIcon = CreateIcon(MaterialIconKind.BellOff, 18.0);
 			// Paired with the next icon through opposite IsSilenced bindings, so exactly one of
 			// the two icons shows.
-			silenceIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsSilenced"));
+			silenceIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsMuted"));
 			content.Children.Add(silenceIcon);
 
 			var unsilenceIcon = CreateIcon(MaterialIconKind.Bell, 18.0);
-			unsilenceIcon.Bind(Visual.IsVisibleProperty, new Binding("IsSilenced"));
+			unsilenceIcon.Bind(Visual.IsVisibleProperty, new Binding("IsMuted"));
 			content.Children.Add(unsilenceIcon);
 
 			var label = new TextBlock { VerticalAlignment = VerticalAlignment.Center };

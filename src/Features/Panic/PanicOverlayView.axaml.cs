@@ -258,7 +258,7 @@ namespace ZalvoVo.Desktop.Features.Panic
         // -------- Wat het vergrendelscherm zien mag --------
 
         // Een kopie van dit venster als laag in de OverlayLayer.
-        private const int TopCopyZIndex = 10000;
+        private const int TopCopyZIndex = int.MaxValue; // above the lock screen's prompt (PromptHost)
         private OverlayLayer? _layer;
         private ScaleHost? _topHost;
         private PanicOverlayView? _topCopy;

@@ -8,10 +8,10 @@ public partial class PanicOverlayView : UserControl
 {
     private void OnSilencePress(object? s, RoutedEventArgs e)
     {
-        // Read before Silence() so the target reflects whether a confirmation was showing at the
+        // Read before the toggle so the target reflects whether a confirmation was showing at the
         // press.
         bool confirming = _vm?.IsConfirming ?? false;
-        _vm?.Panic.Silence();
+        _vm?.ToggleSilenceCommand.Execute(null);
         var host = FocusHost();
         if (host is not null)
         {

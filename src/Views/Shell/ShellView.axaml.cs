@@ -20,6 +20,15 @@ public partial class ShellView : UserControl
         AddHandler(InputElement.KeyDownEvent, OnDialogKeys, RoutingStrategies.Tunnel);
     }
 
+    protected override void OnAttachedToLogicalTree(Avalonia.LogicalTree.LogicalTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToLogicalTree(e);
+        // Built now, not at the first layout: a shell opened behind the restored lock screen is
+        // hidden and never laid out, and the panic overlay in it must watch all the same.
+        ApplyTemplate();
+        Presenter?.ApplyTemplate();
+    }
+
     protected override void OnDataContextChanged(System.EventArgs e)
     {
         base.OnDataContextChanged(e);
