@@ -26,6 +26,8 @@ public class PanicTests
     /// <summary>The shell on a shown window after a sign-in; its overlay starts the watch.</summary>
     private static async Task<(Window Window, ShellViewModel Shell)> ShellAsync()
     {
+        // Until the sign-in has settled, prompts (a root screen's passphrase offer) are refused.
+        Svc.Reauth.AttachTo(new Window());
         await AccountSettingsTests.SignInSettledAsync("admin");
         var shell = new ShellViewModel();
         var window = new Window { Width = 1200, Height = 800, Content = shell };
@@ -317,6 +319,7 @@ public class PanicTests
     {
         foreach (var (role, watches) in new[] { ("support", true), ("staff", false), ("admin", true) })
         {
+            Svc.Reauth.AttachTo(new Window());
             await AccountSettingsTests.SignInSettledAsync(role);
             var shell = new ShellViewModel();
             var window = new Window { Content = shell };
