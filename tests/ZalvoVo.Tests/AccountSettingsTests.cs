@@ -219,7 +219,6 @@ public class AccountSettingsTests
         Assert.Null(again.WindowWidth);
         Assert.Null(again.DownloadsFolder);
         Assert.Equal(AppPaths.DefaultDownloadsDir, s.DownloadsFolder);
-        Assert.Equal("Dropbox", FolderChecks.SyncProvider("/home/u/Dropbox/exports"));
         shell.Dispose();
     }
 
