@@ -12,7 +12,6 @@ using ZalvoVo.Desktop.Core.Platform.Desktop;
 using static ZalvoVo.Desktop.Core.Svc;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.ViewModels;
-using ZalvoVo.Desktop.Views.Dialogs;
 
 namespace ZalvoVo.Desktop.Features.Children.AboutMe;
 
@@ -227,7 +226,7 @@ public sealed partial class AboutMeOfflineViewModel : PageViewModel
                 await gate.WaitAsync();
                 try
                 {
-                    if (s.PhotoUrl != null) await AboutMeStore.PhotoAsync(s, refresh: true);
+                    if (s.PhotoUrl != null) await AboutMeStore.PhotoAsync(s, allowNetwork: true);
                 }
                 finally
                 {

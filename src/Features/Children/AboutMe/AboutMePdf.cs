@@ -518,6 +518,17 @@ public static partial class AboutMePdf
         c.Restore();
     }
 
+    /// <summary>The greeting in the wave band, right of the photo: "Hi, I'm …", then the full name
+    /// when it says more than the first name.</summary>
+    private static void DrawGreeting(SKCanvas c, AboutMeSheet s, Fonts f)
+    {
+        var maxW = W - HeaderTextX - Margin;
+        PdfText.Draw(c, f.Heading, Fit(f.Heading, Loc.T("about-me.hi", s.FirstName), 30, maxW), 30,
+            HeaderTextX, 92, Cream, -0.3f);
+        if (s.Name != s.FirstName)
+            PdfText.Draw(c, f.BodyBold, Fit(f.BodyBold, s.Name, 13, maxW), 13, HeaderTextX, 118, Cream);
+    }
+
     private static void Chip(SKCanvas c, string text, float x, float y, float w, Fonts f)
     {
         var rect = new SKRect(x, y, x + w, y + 24);

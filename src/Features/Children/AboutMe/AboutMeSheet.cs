@@ -101,7 +101,7 @@ public sealed record AboutMeItem(AboutMeItemKind Kind, string Detail)
 
     public MaterialIconKind Icon => Kind switch
     {
-        AboutMeItemKind.Allergies => MaterialIconKind.HandCoughOff,
+        AboutMeItemKind.Allergies => MaterialIconKind.Allergen,
         AboutMeItemKind.Medication => MaterialIconKind.MedicationOutline,
         AboutMeItemKind.MedicalNeeds => MaterialIconKind.MedicalBag,
         AboutMeItemKind.Loves => MaterialIconKind.Heart,

@@ -9,19 +9,19 @@ using Material.Icons.Avalonia;
 namespace ZalvoVo.Desktop.Features.Children.AboutMe{
 
 public partial class AboutMeView : Avalonia.Controls.UserControl {
-    internal static readonly IDataTemplate ItemTemplate =
+    public static readonly IDataTemplate ItemTemplate =
         new FuncDataTemplate<AboutMeItem>((item, scope) => BuildItem());
 
-    internal static readonly ITemplate<Panel> ChipsPanelTemplate =
+    public static readonly ITemplate<Panel> ChipsPanelTemplate =
         new FuncTemplate<Panel>(() => new WrapPanel());
 
-    internal static readonly IDataTemplate HeroChipTemplate =
+    public static readonly IDataTemplate HeroChipTemplate =
         new FuncDataTemplate<object>((chip, scope) => BuildHeroChip());
 
     private static void BindStatusClasses(StyledElement element)
     {
-        element.BindClass("err", new Binding("IsError"), null);
-        element.BindClass("warn", new Binding("IsWarning"), null);
+        element.BindClass("err", new Binding("IsErr"), null);
+        element.BindClass("warn", new Binding("IsWarn"), null);
         element.BindClass("ok", new Binding("IsOk"), null);
     }
 

@@ -206,6 +206,9 @@ public sealed partial class AboutMeViewModel : PageViewModel
         OnPropertyChanged(nameof(Subtitle));
     }
 
+    /// <summary>Pixels per PDF point of the preview: twice the page, so it stays sharp when scaled down.</summary>
+    private const float PreviewScale = 2f;
+
     private async Task RenderPreviewAsync()
     {
         // The embedded card never renders a preview, and there is nothing to render without a
@@ -218,8 +221,8 @@ public sealed partial class AboutMeViewModel : PageViewModel
         {
             // Off the UI thread: it is the whole card, built fresh.
             var (png, pages) = DesignMode
-                ? (AboutMePdf.RenderPng(sheet, photo), AboutMePdf.PageCount(sheet))
-                : await Task.Run(() => (AboutMePdf.RenderPng(sheet, photo), AboutMePdf.PageCount(sheet)));
+                ? (AboutMePdf.RenderPng(sheet, photo, PreviewScale), AboutMePdf.PageCount(sheet))
+                : await Task.Run(() => (AboutMePdf.RenderPng(sheet, photo, PreviewScale), AboutMePdf.PageCount(sheet)));
             // The render awaited, and ShowAsync or ClearSheet may have run meanwhile; a cleared
             // Sheet is null and fails this check too.
             if (!ReferenceEquals(sheet, Sheet)) return;            // a newer load has replaced it

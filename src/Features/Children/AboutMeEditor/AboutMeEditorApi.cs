@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Core.Localization;
-using ZalvoVo.Desktop.Core.Manage;
 using ZalvoVo.Desktop.Models;
 
 namespace ZalvoVo.Desktop.Features.Children.AboutMeEditor;
@@ -30,7 +29,7 @@ public static class AboutMeEditorApi
     /// <summary>One child's details (§9.6).</summary>
     public static async Task<ApiResult<HubChild>> Detail(string childId, CancellationToken ct = default)
     {
-        switch (await Core.Svc.Manage.CallAsync<AboutMeChildResponse>("children.detail", new { p_child_id = childId }, ct))
+        switch (await Core.Svc.Manage.CallAsync<AboutMeChildResponse>("children.detail", new { childId }, ct))
         {
             // A successful reply with no child becomes a localized error rather than a null
             // success.
@@ -129,8 +128,9 @@ public sealed record AboutMeCareRow(
     [property: JsonPropertyName("likes")] string? Likes,
     [property: JsonPropertyName("dislikes_triggers")] string? DislikesTriggers)
 {
-    /// <summary>§6.8's OR-rule: any of the three (allergies OR diagnosis OR medication).</summary>
+    /// <summary>Any of the five care notes, as the form's <see cref="AboutMeValues.HasCare"/> counts them.</summary>
     public bool HasAnything =>
         !string.IsNullOrWhiteSpace(Allergies) || !string.IsNullOrWhiteSpace(Diagnosis) ||
-        !string.IsNullOrWhiteSpace(Medication);
+        !string.IsNullOrWhiteSpace(Medication) || !string.IsNullOrWhiteSpace(Likes) ||
+        !string.IsNullOrWhiteSpace(DislikesTriggers);
 }

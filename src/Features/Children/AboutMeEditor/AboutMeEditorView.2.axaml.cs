@@ -22,7 +22,7 @@ public partial class AboutMeEditorView : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
         };
-        row.Bind(ToolTip.TipProperty, new Binding("RowTip"));
+        row.Bind(ToolTip.TipProperty, new Binding("StatusTip"));
 
         // No column is set, so the bar sits in column 0 with the avatar and takes its position
         // from the selbar style.
@@ -44,7 +44,7 @@ public partial class AboutMeEditorView : UserControl
 
         var unsavedDot = new Border();
         unsavedDot.Classes.Add("badge-dot");
-        unsavedDot.Bind(Visual.IsVisibleProperty, new Binding("HasUnsavedChanges"));
+        unsavedDot.Bind(Visual.IsVisibleProperty, new Binding("HasUnsaved"));
         SetLocalized(unsavedDot, ToolTip.TipProperty, "about-me-editor.row.unsaved_tip");
         avatarHost.Children.Add(unsavedDot);
 
@@ -66,9 +66,9 @@ public partial class AboutMeEditorView : UserControl
 
         var meta = new TextBlock();
         meta.Classes.Add("rowmeta");
-        meta.Bind(TextBlock.TextProperty, new Binding("Meta"));
+        meta.Bind(TextBlock.TextProperty, new Binding("Place"));
         // A hidden meta line takes no layout space, so no blank line is left under the name.
-        meta.Bind(Visual.IsVisibleProperty, new Binding("HasMeta"));
+        meta.Bind(Visual.IsVisibleProperty, new Binding("HasPlace"));
         texts.Children.Add(meta);
 
         row.Children.Add(texts);
@@ -86,7 +86,7 @@ public partial class AboutMeEditorView : UserControl
         needsPill.Classes.Add("pill");
         needsPill.Classes.Add("fixed");
         needsPill.Classes.Add("warn");
-        needsPill.Bind(Visual.IsVisibleProperty, new Binding("NeedsAttention"));
+        needsPill.Bind(Visual.IsVisibleProperty, new Binding("NeedsDetails"));
         var needsText = new TextBlock();
         SetLocalized(needsText, TextBlock.TextProperty, "about-me-editor.row.needs");
         needsPill.Child = needsText;
@@ -104,7 +104,7 @@ public partial class AboutMeEditorView : UserControl
         };
         // A dynamic resource keeps the brush following changes to the WarnBrush resource.
         needsIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("WarnBrush"));
-        needsIcon.Bind(Visual.IsVisibleProperty, new Binding("NeedsAttention"));
+        needsIcon.Bind(Visual.IsVisibleProperty, new Binding("NeedsDetails"));
         compactOnly.Children.Add(needsIcon);
         status.Children.Add(compactOnly);
 
@@ -116,7 +116,7 @@ public partial class AboutMeEditorView : UserControl
             Margin = new Thickness(0, 0, 4, 0),
         };
         readyIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("OkBrush"));
-        readyIcon.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
+        readyIcon.Bind(Visual.IsVisibleProperty, new Binding("IsRecorded"));
         status.Children.Add(readyIcon);
 
         var inactivePill = new Border();

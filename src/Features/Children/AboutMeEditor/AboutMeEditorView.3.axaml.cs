@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ZalvoVo.Desktop.Helpers;
 
 namespace ZalvoVo.Desktop.Features.Children.AboutMeEditor;
 

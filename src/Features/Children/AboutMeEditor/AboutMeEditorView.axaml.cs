@@ -5,6 +5,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using ZalvoVo.Desktop.Core.Localization;
 using Material.Icons;
@@ -42,13 +43,13 @@ public partial class AboutMeEditorView : UserControl
             new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull },
             MaterialIconKind.AlertCircleOutline, "ErrBrush", "ErrorMessage"));
         root.Children.Add(Banner(1, "warn",
-            new Binding("HasWarning"),
-            MaterialIconKind.CloudOffOutline, "WarnBrush", "WarningMessage"));
+            new Binding("IsStale"),
+            MaterialIconKind.CloudOffOutline, "WarnBrush", "StaleNote"));
 
         var editor = new Grid
         {
             [Grid.RowProperty] = 2,
-            [!Visual.IsVisibleProperty] = new Binding("ShowContent")
+            [!Visual.IsVisibleProperty] = new Binding("ShowWorkspace")
         };
         editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star), MinWidth = 268, MaxWidth = 380 });
         editor.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16, GridUnitType.Pixel) });
@@ -81,8 +82,8 @@ public partial class AboutMeEditorView : UserControl
             Name = "SearchBox",
             MinHeight = 38,
             VerticalContentAlignment = VerticalAlignment.Center,
-            [!TextBox.TextProperty] = new Binding("SearchText"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanSearch")
+            [!TextBox.TextProperty] = new Binding("Query"),
+            [!InputElement.IsEnabledProperty] = new Binding("HasChildren")
         };
         nameScope.Register("SearchBox", SearchBox);
         Localized(SearchBox, TextBox.WatermarkProperty, "about-me-editor.search.watermark");
@@ -103,7 +104,7 @@ public partial class AboutMeEditorView : UserControl
             Classes = { "icon" },
             Padding = new Thickness(6),
             Margin = new Thickness(0, 0, 4, 0),
-            [!Visual.IsVisibleProperty] = new Binding("HasSearchText"),
+            [!Visual.IsVisibleProperty] = new Binding("HasQuery"),
             [!Button.CommandProperty] = new Binding("ClearSearchCommand"),
             Content = new MaterialIcon { Kind = MaterialIconKind.Close, Width = 16, Height = 16 }
         };
@@ -115,8 +116,8 @@ public partial class AboutMeEditorView : UserControl
         var brandPicker = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            [!Visual.IsVisibleProperty] = new Binding("HasMultipleBrands"),
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Brands"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowBrandFilter"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("BrandOptions"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedBrand"),
             ItemTemplate = new FuncDataTemplate<AboutMeBrandOption>((_, _) => BuildBrandOptionItem())
         };
@@ -128,9 +129,9 @@ public partial class AboutMeEditorView : UserControl
         {
             Classes = { "chip" },
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!ToggleButton.IsCheckedProperty] = new Binding("ShowOnlyNeeds"),
+            [!ToggleButton.IsCheckedProperty] = new Binding("NeedsDetailsOnly"),
             [!Visual.IsVisibleProperty] = new Binding("ShowNeedsFilter"),
-            [!InputElement.IsEnabledProperty] = new Binding("CanSearch"),
+            [!InputElement.IsEnabledProperty] = new Binding("HasChildren"),
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -150,7 +151,7 @@ public partial class AboutMeEditorView : UserControl
             new TextBlock
             {
                 Classes = { "caption" },
-                [!Visual.IsVisibleProperty] = new Binding("IsNeedsUnknown")
+                [!Visual.IsVisibleProperty] = new Binding("FlagsUnknown")
             },
             TextBlock.TextProperty, "about-me-editor.filter.unknown"));
 
@@ -161,11 +162,11 @@ public partial class AboutMeEditorView : UserControl
             Name = "KidsList",
             [Grid.RowProperty] = 2,
             Classes = { "kids" },
-            [!Visual.IsVisibleProperty] = new Binding("ShowList"),
+            [!Visual.IsVisibleProperty] = new Binding("HasRows"),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedRow"),
             SelectionMode = SelectionMode.Single,
-            ItemTemplate = new FuncDataTemplate<AboutMeChildRow>((_, _) => BuildChildRowItem())
+            ItemTemplate = new FuncDataTemplate<AboutMeChildRow>((_, _) => BuildRosterRow())
         };
         nameScope.Register("KidsList", KidsList);
         Localized(KidsList, AutomationProperties.NameProperty, "about-me-editor.title");
@@ -193,7 +194,7 @@ public partial class AboutMeEditorView : UserControl
             [Grid.RowProperty] = 2,
             Margin = new Thickness(20, 26, 20, 26),
             Spacing = 6,
-            [!Visual.IsVisibleProperty] = new Binding("ShowEmptyList"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowNoMatches"),
             Children =
             {
                 WithResource(
@@ -209,12 +210,12 @@ public partial class AboutMeEditorView : UserControl
                 {
                     Classes = { "h3" },
                     Margin = new Thickness(0, 6, 0, 0),
-                    [!TextBlock.TextProperty] = new Binding("EmptyListTitle")
+                    [!TextBlock.TextProperty] = new Binding("NoMatchesTitle")
                 },
                 new TextBlock
                 {
                     Classes = { "body", "muted" },
-                    [!TextBlock.TextProperty] = new Binding("EmptyListBody")
+                    [!TextBlock.TextProperty] = new Binding("NoMatchesBody")
                 },
                 Localized(
                     new Button
@@ -275,8 +276,8 @@ public partial class AboutMeEditorView : UserControl
             Classes = { "primary" },
             Margin = new Thickness(0, 14, 0, 0),
             HorizontalAlignment = HorizontalAlignment.Left,
-            [!Visual.IsVisibleProperty] = new Binding("ShowStartButton"),
-            [!Button.CommandProperty] = new Binding("StartCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("CanStartNeeding"),
+            [!Button.CommandProperty] = new Binding("StartNeedingCommand"),
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -351,7 +352,7 @@ public partial class AboutMeEditorView : UserControl
                             Classes = { "primary" },
                             Margin = new Thickness(0, 10, 0, 0),
                             HorizontalAlignment = HorizontalAlignment.Left,
-                            [!Button.CommandProperty] = new Binding("LoadCommand")
+                            [!Button.CommandProperty] = new Binding("RefreshCommand")
                         },
                         ContentControl.ContentProperty, "about-me-editor.locked.unlock")
                 }
@@ -367,7 +368,7 @@ public partial class AboutMeEditorView : UserControl
             MaxWidth = 560,
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
-            [!Visual.IsVisibleProperty] = new Binding("IsUnavailable"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowEmpty"),
             Child = new StackPanel
             {
                 Spacing = 8,
@@ -386,12 +387,12 @@ public partial class AboutMeEditorView : UserControl
                     {
                         Classes = { "h3" },
                         Margin = new Thickness(0, 6, 0, 0),
-                        [!TextBlock.TextProperty] = new Binding("UnavailableTitle")
+                        [!TextBlock.TextProperty] = new Binding("EmptyTitle")
                     },
                     new TextBlock
                     {
                         Classes = { "body", "muted" },
-                        [!TextBlock.TextProperty] = new Binding("UnavailableBody")
+                        [!TextBlock.TextProperty] = new Binding("EmptyBody")
                     }
                 }
             }
@@ -402,7 +403,7 @@ public partial class AboutMeEditorView : UserControl
     }
 
     /// <summary>
-    /// Both banners share one retry, LoadCommand. Visibility is passed in because the error banner
+    /// Both banners share one retry, RefreshCommand. Visibility is passed in because the error banner
     /// keys off a non-null ErrorMessage and the warning banner off HasWarning.
     /// </summary>
     private static Border Banner(int row, string kind, IBinding isVisible, MaterialIconKind icon, string iconBrush, string messagePath)
@@ -440,7 +441,7 @@ public partial class AboutMeEditorView : UserControl
                         {
                             [Grid.ColumnProperty] = 2,
                             Classes = { "secondary" },
-                            [!Button.CommandProperty] = new Binding("LoadCommand")
+                            [!Button.CommandProperty] = new Binding("RefreshCommand")
                         },
                         ContentControl.ContentProperty, "common.retry")
                 }

@@ -346,7 +346,7 @@ public sealed partial class AboutMeForm : ObservableObject
         Row.HasDetails = stored.HasCare;
 
         var draft = AboutMeDrafts.Take(ChildId);
-        SetFields(draft is null ? stored : AboutMeValues.Overlay(stored, draft.Value.Detail, draft.Value.Birthday));
+        SetFields(draft is null ? stored : AboutMeValues.Overlay(stored, draft.Value.Original, draft.Value.Edited));
         // Only counts as "restored" if there was a draft and the fields it
         // produced still differ from what the server has.
         RestoredDraft = draft is not null && IsDirty;
