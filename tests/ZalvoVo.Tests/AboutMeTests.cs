@@ -25,10 +25,13 @@ public class AboutMeTests : IDisposable
 
     /// <summary>Children made by this test, removed when it ends.</summary>
     private readonly List<string> _made = [];
+    private readonly List<ShellViewModel> _shells = [];
     private Window? _window;
 
     public void Dispose()
     {
+        // The shown page leaves (live updates stop), so no refresh asks for a passphrase after the test.
+        foreach (var shell in _shells) shell.Dispose();
         foreach (var id in _made)
         {
             Harness.Backend.Store.Delete("children", r => Store.Text(r["id"]) == id);
@@ -44,7 +47,7 @@ public class AboutMeTests : IDisposable
     public async Task About_me_page_after_reauth_shows_the_stored_copy_then_the_fresh_one()
     {
         await SignInAsync("keyworker");
-        var shell = new ShellViewModel();
+        var shell = Shell();
         var id = NewChild("Kiwi Sheet", new() { ["allergies"] = "Kiwi", ["likes"] = "Puddles", ["birth_day"] = 4, ["birth_month"] = 7,
             ["emergency_contact_name"] = "Sam Sheet", ["emergency_contact_phone"] = "+44 7700 900333" });
         Svc.Reauth.ClearGrace();
@@ -74,7 +77,7 @@ public class AboutMeTests : IDisposable
     public async Task Save_as_pdf_writes_an_a4_pdf_with_the_sheet_and_photo()
     {
         await SignInAsync("keyworker");
-        new ShellViewModel();
+        Shell();
         var id = NewChild("Pdf Photo", new() { ["allergies"] = "Sesame", ["medication"] = "Inhaler", ["likes"] = "Boats" }, photo: true);
         var page = new AboutMeViewModel(id);
         await ConfirmedAsync(page.EnsureLoadedAsync());
@@ -100,7 +103,7 @@ public class AboutMeTests : IDisposable
     public async Task Offline_library_saves_searches_prunes_and_opens_a_sheet_with_the_stand_in_stopped()
     {
         await SignInAsync("keyworker");
-        var shell = new ShellViewModel();
+        var shell = Shell();
         var stays = NewChild("Zed Offlinetest", new() { ["allergies"] = "Nuts" });
         var leaves = NewChild("Yara Offlinetest", new() { ["likes"] = "Swings" });
         var library = new AboutMeOfflineViewModel();
@@ -138,7 +141,7 @@ public class AboutMeTests : IDisposable
     public async Task About_me_editor_filters_the_roster_and_saves_care_fields_and_birthday()
     {
         await SignInAsync("admin");
-        var shell = new ShellViewModel();
+        var shell = Shell();
         var id = NewChild("Edit Aboutme", new());
         var other = NewChild("Other Aboutme", new());
         shell.Open("about-me-editor");
@@ -273,7 +276,7 @@ public class AboutMeTests : IDisposable
     public async Task About_me_views_bind_without_errors()
     {
         await SignInAsync("keyworker");
-        new ShellViewModel();
+        Shell();
         var id = NewChild("Bind Aboutme", new() { ["allergies"] = "Egg", ["emergency_contact_phone"] = "+44 7700 900555" });
         var page = new AboutMeViewModel(id);
         await ConfirmedAsync(page.EnsureLoadedAsync());
@@ -314,16 +317,26 @@ public class AboutMeTests : IDisposable
         PassphraseStore.Set(Svc.Auth.UserId!, Passphrase);
     }
 
+    private ShellViewModel Shell()
+    {
+        var shell = new ShellViewModel();
+        _shells.Add(shell);
+        return shell;
+    }
+
     /// <summary>Awaits a load, answering the passphrase prompt whenever one shows; true when one was answered.</summary>
     private async Task<bool> ConfirmedAsync(Task load)
     {
         var answered = new HashSet<ReauthPromptViewModel>();
+        var until = DateTime.UtcNow.AddSeconds(30);
         while (!load.IsCompleted)
         {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting for the load behind the passphrase prompt");
             if (OverlayLayer.GetOverlayLayer(_window!)?.Children.OfType<ReauthPromptView>().LastOrDefault()?.DataContext
                     is ReauthPromptViewModel prompt && answered.Add(prompt))
             {
-                prompt.Passphrase = Passphrase;
+                // A root screen's offer to set a passphrase may come first; it takes the same one.
+                prompt.Passphrase = prompt.ConfirmPassphrase = Passphrase;
                 await prompt.SubmitCommand.ExecuteAsync(null);
             }
             Dispatcher.UIThread.RunJobs();

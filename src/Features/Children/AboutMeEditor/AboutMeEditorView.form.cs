@@ -18,6 +18,8 @@ public partial class AboutMeEditorView
         Rule(x => x.OfType<Panel>().Class("compact-only"), (Visual.IsVisibleProperty, false)),
         Rule(x => x.OfType<Border>().Class("selbar"), (Visual.IsVisibleProperty, false)),
         Rule(x => x.OfType<Border>().Class("avatar"), (Layoutable.WidthProperty, 34d), (Layoutable.HeightProperty, 34d)),
+        Rule(x => x.OfType<Border>().Class("avatar").Child().OfType<TextBlock>(),
+            (Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center), (Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center)),
         Rule(x => x.OfType<Border>().Class("badge-dot"), (Layoutable.WidthProperty, 9d), (Layoutable.HeightProperty, 9d),
             (Border.CornerRadiusProperty, new CornerRadius(5)), (Border.BackgroundProperty, Brushes.Orange),
             (Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Right), (Layoutable.VerticalAlignmentProperty, VerticalAlignment.Top)),
