@@ -33,30 +33,7 @@ public class AdminTests
 
     private static Store Store => Harness.Backend.Store;
 
-    /// <summary>Answers the page's dialogs, keeps its toasts and the keys it opens.</summary>
-    private sealed class Ui(bool answer = true) : IDialogService, IToastService, INavigator
-    {
-        public List<string> Toasts { get; } = [];
-        public List<string> Opened { get; } = [];
-        public bool Answer { get; set; } = answer;
-        public Task<bool> ConfirmAsync(string title, string message, string? confirmText = null, string? cancelText = null, bool destructive = false)
-            => Task.FromResult(Answer);
-        public Task AlertAsync(string title, string message) { Toasts.Add(title + ": " + message); return Task.CompletedTask; }
-        public void Show(string message, ToastKind kind = ToastKind.Info) => Toasts.Add(message);
-        public void GoTo(string featureKey) => Opened.Add(featureKey);
-        public void Open(string featureKey, object? parameter = null) => Opened.Add(featureKey);
-        public void Push(PageViewModel page) { }
-        public void Back() { }
-        public bool CanGoBack => false;
-    }
-
-    private static async Task<Ui> AsAsync(string role)
-    {
-        await Harness.SignInAsync(role);
-        var ui = new Ui();
-        Svc.Dialogs = ui; Svc.Toast = ui; Svc.Nav = ui;
-        return ui;
-    }
+    private static Task<Harness.FakeShell> AsAsync(string role) => Harness.SignInWithFakeShellAsync(role);
 
     private static async Task<T> Loaded<T>(T page) where T : PageViewModel
     {
@@ -349,7 +326,7 @@ public class AdminTests
         Assert.Equal("15", Store.Text(sent["minutes"]));
 
         vm.AddTerminalCommand.Execute(null);
-        Assert.Contains("add-terminal", ui.Opened);
+        Assert.Contains(ui.Opened, o => o.Key == "add-terminal");
     }
 
     [AvaloniaFact]

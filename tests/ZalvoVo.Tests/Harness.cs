@@ -175,4 +175,31 @@ public static class Harness
             lock (BindingErrors) BindingErrors.Add($"{source?.GetType().Name}: {text}");
         }
     }
+
+    /// <summary>Stands in for the shell: answers dialogs, keeps toasts and what pages asked to open.</summary>
+    public sealed class FakeShell(bool answer = true) : ZalvoVo.Desktop.Core.Ui.IDialogService,
+        ZalvoVo.Desktop.Core.Ui.IToastService, ZalvoVo.Desktop.Core.Navigation.INavigator
+    {
+        public List<string> Toasts { get; } = [];
+        public List<(string Key, object? Param)> Opened { get; } = [];
+        public bool Answer { get; set; } = answer;
+        public Task<bool> ConfirmAsync(string title, string message, string? confirmText = null, string? cancelText = null, bool destructive = false)
+            => Task.FromResult(Answer);
+        public Task AlertAsync(string title, string message) { Toasts.Add(title + ": " + message); return Task.CompletedTask; }
+        public void Show(string message, ZalvoVo.Desktop.Core.Ui.ToastKind kind = ZalvoVo.Desktop.Core.Ui.ToastKind.Info) => Toasts.Add(message);
+        public void GoTo(string featureKey) => Opened.Add((featureKey, null));
+        public void Open(string featureKey, object? parameter = null) => Opened.Add((featureKey, parameter));
+        public void Push(ZalvoVo.Desktop.ViewModels.PageViewModel page) { }
+        public void Back() { }
+        public bool CanGoBack => false;
+    }
+
+    /// <summary>Signs in as the role with <see cref="FakeShell"/> as the shell's services.</summary>
+    public static async Task<FakeShell> SignInWithFakeShellAsync(string role)
+    {
+        await SignInAsync(role);
+        var ui = new FakeShell();
+        Svc.Dialogs = ui; Svc.Toast = ui; Svc.Nav = ui;
+        return ui;
+    }
 }

@@ -30,29 +30,7 @@ public class HrAttendanceTests
 
     private static Store Store => Harness.Backend.Store;
 
-    /// <summary>Answers the page's dialogs, keeps its toasts and the keys it opens.</summary>
-    private sealed class Ui : IDialogService, IToastService, INavigator
-    {
-        public List<string> Toasts { get; } = [];
-        public List<(string Key, object? Param)> Opened { get; } = [];
-        public Task<bool> ConfirmAsync(string title, string message, string? confirmText = null, string? cancelText = null, bool destructive = false)
-            => Task.FromResult(true);
-        public Task AlertAsync(string title, string message) { Toasts.Add(title + ": " + message); return Task.CompletedTask; }
-        public void Show(string message, ToastKind kind = ToastKind.Info) => Toasts.Add(message);
-        public void GoTo(string featureKey) => Opened.Add((featureKey, null));
-        public void Open(string featureKey, object? parameter = null) => Opened.Add((featureKey, parameter));
-        public void Push(PageViewModel page) { }
-        public void Back() { }
-        public bool CanGoBack => false;
-    }
-
-    private static async Task<Ui> AsAsync(string role)
-    {
-        await Harness.SignInAsync(role);
-        var ui = new Ui();
-        Svc.Dialogs = ui; Svc.Toast = ui; Svc.Nav = ui;
-        return ui;
-    }
+    private static Task<Harness.FakeShell> AsAsync(string role) => Harness.SignInWithFakeShellAsync(role);
 
     /// <summary>Loads a page behind the re-auth prompt: the prompt shows on a window and is answered with the passphrase.</summary>
     private static async Task<T> Unlocked<T>(T page) where T : PageViewModel
