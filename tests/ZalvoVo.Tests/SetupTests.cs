@@ -183,6 +183,28 @@ public class SetupTests
     });
 
     [AvaloniaFact]
+    public Task The_start_page_chosen_in_setup_is_where_the_next_start_opens() => KeepingSettings(async () =>
+    {
+        await Harness.SignInAsync("parent");
+        var sidebar = new ModulesStepViewModel();
+        sidebar.StartPage = sidebar.StartOptions.First(o => o.Key == "forms");
+        Assert.True(await sidebar.OnLeavingAsync());
+
+        var root = Harness.NewRoot();
+        await root.StartAsync();
+        await Harness.WaitUntil(() => root.Current is ShellViewModel);
+        Assert.IsType<ZalvoVo.Desktop.Features.Consent.Mine.MyFormsViewModel>(((ShellViewModel)root.Current).CurrentPage);
+    });
+
+    [AvaloniaFact]
+    public Task The_sidebar_step_offers_a_parent_one_home() => KeepingSettings(async () =>
+    {
+        await Harness.SignInAsync("parent");
+        var sidebar = new ModulesStepViewModel();
+        Assert.Single(sidebar.StartOptions, o => o.Key == "home");
+    });
+
+    [AvaloniaFact]
     public void The_catalog_orders_steps_by_phase_then_order_and_rerun_drops_the_sign_in()
     {
         Harness.InitApp();

@@ -11,7 +11,8 @@ namespace ZalvoVo.Desktop.Features.Home;
 /// dashboard <see cref="HomeDashboard.For"/> picks, refreshed live while shown, and quick links to
 /// the pages the account can open.
 /// </summary>
-[NavFeature("home", TitleKey = "home.nav", Icon = "HomeOutline", Section = NavSection.Overview, Order = 1)]
+[NavFeature("home", TitleKey = "home.nav", Icon = "HomeOutline", Section = NavSection.Overview, Order = 1,
+    Roles = ["admin", "support", "hr", "staff", "external"])]
 public sealed partial class HomePageViewModel : PageViewModel
 {
     /// <summary>The shell's own tabs, which the quick links leave out.</summary>

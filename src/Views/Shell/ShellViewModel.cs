@@ -58,9 +58,9 @@ public sealed partial class ShellViewModel : ViewModelBase, INavigator, IToastSe
 
         BuildSidebar();
 
-        // Home if the user can see it, otherwise the first visible tab. With no visible tab, no
-        // page is shown.
-        var start = ValidLanding("home") ?? Tabs.FirstOrDefault()?.Key;
+        // The chosen start page (LastPage) if the user can see it, else home, otherwise the first
+        // visible tab. With no visible tab, no page is shown.
+        var start = ValidLanding(Svc.Settings?.LastPage) ?? ValidLanding("home") ?? Tabs.FirstOrDefault()?.Key;
         if (start is not null) GoTo(start);
 
         Loc.Instance.PropertyChanged += OnLanguageChanged;
