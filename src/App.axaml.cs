@@ -13,12 +13,19 @@ public partial class App : Application
 {
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
 
-    public override async void OnFrameworkInitializationCompleted()
+    public override void OnFrameworkInitializationCompleted()
     {
         base.OnFrameworkInitializationCompleted();
         if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop) return;
 
+        // Init sets the chosen culture (Loc.SetLanguage); the culture is async-local, so it is set
+        // here, outside the async start, where the first await would undo it.
         Svc.Init(this);
+        Start(desktop);
+    }
+
+    private async void Start(IClassicDesktopStyleApplicationLifetime desktop)
+    {
         var root = new RootViewModel();
         var main = new MainWindow
         {

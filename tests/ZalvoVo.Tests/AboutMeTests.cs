@@ -224,13 +224,11 @@ public class AboutMeTests : IDisposable
 
     /// <summary>The roster's flag and the form's count the same five notes, so "needs details" holds between reloads.</summary>
     [AvaloniaFact]
-    public void Care_flags_agree_between_the_roster_read_and_the_form()
+    public void Roster_care_flag_is_any_of_allergies_diagnosis_or_medication()
     {
         Harness.InitApp();
-        var likesOnly = new AboutMeCareRow("c", null, null, null, "Trains", null);
-        Assert.True(likesOnly.HasAnything);
-        Assert.Equal(likesOnly.HasAnything, AboutMeValues.Empty with { Likes = "Trains" } is { HasCare: true });
-        Assert.False(new AboutMeCareRow("c", " ", null, null, null, "").HasAnything);
+        Assert.True(new AboutMeCareRow("c", null, null, "Inhaler", null, null).HasAnything);
+        Assert.False(new AboutMeCareRow("c", " ", null, null, "Trains", "Loud noises").HasAnything);
     }
 
     [AvaloniaFact]
@@ -304,7 +302,7 @@ public class AboutMeTests : IDisposable
     // ---- helpers -------------------------------------------------------------------------
 
     private static bool NeedsDetails(JsonObject r) => Store.Text(r["status"]) != "inactive"
-        && new[] { "allergies", "medication", "diagnosis", "likes", "dislikes_triggers" }.All(c => string.IsNullOrWhiteSpace(Store.Text(r[c])));
+        && new[] { "allergies", "medication", "diagnosis" }.All(c => string.IsNullOrWhiteSpace(Store.Text(r[c])));
 
     /// <summary>Signs in and shows a window for the re-authentication prompt, with a passphrase set.</summary>
     private async Task SignInAsync(string role)

@@ -74,6 +74,20 @@ public class AccountSettingsTests
     }
 
     [AvaloniaFact]
+    public async Task Parent_opens_my_forms_and_data_rights_from_the_account_page()
+    {
+        var (shell, page) = await OpenAccountAsync("parent");
+        Assert.True(page.ShowForms && page.ShowDataRights);
+        page.OpenFormsCommand.Execute(null);
+        Assert.IsType<ZalvoVo.Desktop.Features.Consent.Mine.MyFormsViewModel>(shell.CurrentPage);
+        shell.OpenAccountCommand.Execute(null);
+        ((AccountPageViewModel)shell.CurrentPage!).OpenDataRightsCommand.Execute(null);
+        Assert.IsType<ZalvoVo.Desktop.Features.DataRights.DataRightsPageViewModel>(shell.CurrentPage);
+        Assert.Equal("account", shell.Tabs.Single(t => t.IsActive).Key);
+        shell.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task Account_photo_is_stored_and_shown_again_after_a_restart()
     {
         var (shell, page) = await OpenAccountAsync("parent");
@@ -133,6 +147,7 @@ public class AccountSettingsTests
     {
         var (shell, page) = await OpenAccountAsync("staff");
         Assert.True(page.IsStaffType);
+        Assert.False(page.ShowDataRights);
         Assert.All(page.Methods.Where(m => m.Key != "totp"), m => Assert.False(m.IsEnabled));
         var refused = await Svc.People.CallAsync<SetTwoFactorResponse>("me.set-2fa", new { method = "email" });
         Assert.False(refused.ValueOrDefault?.Ok);

@@ -87,13 +87,16 @@ public static class Harness
         InitApp();
         ReleasePrompts();
         RefusePrompts();
-        if (_root is { } old)
-        {
-            Svc.Auth.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)
-                Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), old, "OnAuthChanged");
-            ZalvoVo.Desktop.Features.SystemGates.SystemGate.Changed -= (Action)Delegate.CreateDelegate(typeof(Action), old, "Route");
-        }
+        if (_root is { } old) Release(old);
         return _root = new ZalvoVo.Desktop.ViewModels.RootViewModel();
+    }
+
+    /// <summary>Stops a root screen from following the session and the system gates.</summary>
+    public static void Release(ZalvoVo.Desktop.ViewModels.RootViewModel old)
+    {
+        Svc.Auth.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)
+            Delegate.CreateDelegate(typeof(System.ComponentModel.PropertyChangedEventHandler), old, "OnAuthChanged");
+        ZalvoVo.Desktop.Features.SystemGates.SystemGate.Changed -= (Action)Delegate.CreateDelegate(typeof(Action), old, "Route");
     }
 
     /// <summary>The seeded account of a role (see README).</summary>
@@ -118,6 +121,8 @@ public static class Harness
         InitApp();
         ReleasePrompts();
         RefusePrompts();
+        // A shell opens on the last page shown; each test's opens on home, not an earlier test's page.
+        Svc.Settings.LastPage = null;
         var (email, password) = Account(role);
         var r = await Svc.Auth.SignInWithPasswordAsync(email, password);
         Assert.True(r.IsOk, r.ErrorMessage);

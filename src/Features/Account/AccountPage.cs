@@ -210,6 +210,15 @@ public sealed partial class AccountPageViewModel : PageViewModel
 
     [RelayCommand] private void OpenSettings() => Nav.Open("settings");
 
+    /// <summary>My forms and Data rights sit under the Account tab; each row shows only to the
+    /// accounts that can see its page.</summary>
+    public bool ShowForms => FeatureCatalog.Find("forms")?.IsVisibleTo(Auth) == true;
+    public bool ShowDataRights => FeatureCatalog.Find("data-rights")?.IsVisibleTo(Auth) == true;
+
+    [RelayCommand] private void OpenForms() => Nav.GoTo("forms");
+
+    [RelayCommand] private void OpenDataRights() => Nav.GoTo("data-rights");
+
     [RelayCommand] private void OpenScreenLock() => Nav.Open("security-reauth");
 
     [RelayCommand]

@@ -31,9 +31,9 @@ public sealed partial class AdminAttendanceViewModel : PageViewModel
     private static readonly (string Key, string Start, string End, bool Arrival)[] Windows =
     [
         ("morning_arrival", "08:30", "09:30", true),
-        ("morning_departure", "11:00", "11:30", false),
+        ("morning_departure", "11:30", "12:00", false),
         ("afternoon_arrival", "12:45", "13:30", true),
-        ("afternoon_departure", "15:15", "15:45", false),
+        ("afternoon_departure", "15:30", "16:00", false),
     ];
 
     /// <summary>The times last read or saved, by window key; Reset goes back to these.</summary>

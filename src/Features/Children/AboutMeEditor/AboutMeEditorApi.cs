@@ -128,9 +128,8 @@ public sealed record AboutMeCareRow(
     [property: JsonPropertyName("likes")] string? Likes,
     [property: JsonPropertyName("dislikes_triggers")] string? DislikesTriggers)
 {
-    /// <summary>Any of the five care notes, as the form's <see cref="AboutMeValues.HasCare"/> counts them.</summary>
+    /// <summary>§6.8's OR-rule: any of the three (allergies OR diagnosis OR medication).</summary>
     public bool HasAnything =>
         !string.IsNullOrWhiteSpace(Allergies) || !string.IsNullOrWhiteSpace(Diagnosis) ||
-        !string.IsNullOrWhiteSpace(Medication) || !string.IsNullOrWhiteSpace(Likes) ||
-        !string.IsNullOrWhiteSpace(DislikesTriggers);
+        !string.IsNullOrWhiteSpace(Medication);
 }
