@@ -10,6 +10,10 @@ using ZalvoVo.Desktop.Core;
 
 [assembly: AvaloniaTestApplication(typeof(ZalvoVo.Tests.Harness))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One app and dispatcher for the run, as the services are initialised once: a dispatcher reset
+// between tests could meet a background post (realtime, timers) and leave the next test without
+// a run loop (PlatformNotSupportedException from PushFrame).
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace ZalvoVo.Tests;
 
