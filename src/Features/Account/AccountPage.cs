@@ -212,8 +212,8 @@ public sealed partial class AccountPageViewModel : PageViewModel
 
     /// <summary>My forms and Data rights sit under the Account tab; each row shows only to the
     /// accounts that can see its page.</summary>
-    public bool ShowForms => FeatureCatalog.Find("forms")?.IsVisibleTo(Auth) == true;
-    public bool ShowDataRights => FeatureCatalog.Find("data-rights")?.IsVisibleTo(Auth) == true;
+    public bool ShowForms => Views.Shell.ShellViewModel.ValidLanding("forms") is not null;
+    public bool ShowDataRights => Views.Shell.ShellViewModel.ValidLanding("data-rights") is not null;
 
     [RelayCommand] private void OpenForms() => Nav.GoTo("forms");
 
