@@ -82,6 +82,15 @@ public class HomeTests
     }
 
     [AvaloniaFact]
+    public async Task Support_home_computes_the_children_and_attendance_tiles_like_the_admins()
+    {
+        var support = Assert.IsType<AdminDashboardViewModel>((await LoadedHome("support")).Dashboard);
+        var unavailable = Loc.T("home.unavailable.short");
+        Assert.NotEqual(unavailable, Tile(support, "Children").Caption);
+        Assert.NotEqual(unavailable, Tile(support, "Attendance").Caption);
+    }
+
+    [AvaloniaFact]
     public async Task Hr_home_lists_up_to_eight_pending_requests_with_the_overflow_line_and_todays_staff()
     {
         var added = Enumerable.Range(0, 7).Select(i => Db.Insert("absence_requests", new JsonObject

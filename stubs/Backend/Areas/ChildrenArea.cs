@@ -85,12 +85,13 @@ public sealed class ChildrenArea : IArea
 
     // ----- hub-people ----------------------------------------------------------------------
 
-    /// <summary><c>{}</c> → <c>{children}</c>, each with its guardians; for those who manage children or their About Me.</summary>
+    /// <summary><c>{}</c> → <c>{children}</c>, each with its guardians; for admins, support and those who manage children or their About Me.</summary>
     private static object ChildrenList(Ctx c)
     {
-        if (!c.Has("admin") && !Can(c, "canManageChildren") && !Can(c, "canManageAboutMe"))
+        if (!c.Has("admin", "support") && !Can(c, "canManageChildren") && !Can(c, "canManageAboutMe"))
             return c.Error(403, "You can't see the children list.");
-        var rows = c.Store.Where("children", ch => InReach(c, ch))
+        // Support's home is the admin dashboard, whose totals count every child, so support reads them all.
+        var rows = c.Store.Where("children", ch => c.Has("support") || InReach(c, ch))
             .OrderBy(ch => Store.Text(ch["display_name"]), StringComparer.OrdinalIgnoreCase)
             .Select(ch => ChildOut(c.Store, ch));
         return new JsonObject { ["children"] = Array(rows) };
