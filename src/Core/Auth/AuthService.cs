@@ -205,13 +205,16 @@ public sealed partial class AuthService : ObservableObject
             // Single-flight; gated on the exact token we used, so a concurrent refresh that already
             // succeeded (common after sign-in) is reused instead of raced.
             var outcome = await _client.RefreshAsync(force: true, onlyIfAccessTokenUnchanged: tokenUsed);
-            if (outcome is SupabaseClient.RefreshOutcome.Fresh)
+            if (outcome is SupabaseClient.RefreshOutcome.Fresh or SupabaseClient.RefreshOutcome.WasBusy)
             {
                 await LoadIdentityCoreAsync(offlineIsOk, retried: true);
                 return;
             }
-            if (outcome is SupabaseClient.RefreshOutcome.Offline or SupabaseClient.RefreshOutcome.WasBusy)
+            if (outcome is SupabaseClient.RefreshOutcome.Offline)
+            {
+                State = AuthState.Offline;
                 return; // cached snapshot stays; authorization is server-side regardless
+            }
             // Revoked / NoSession: fall through.
         }
         // A remaining session means the user is still signed in without a fresh identity, which
