@@ -101,7 +101,12 @@ public sealed partial class AccountPageViewModel : ObservableObject
         // Read-only: a direct protocol link would exercise the tenant
         // scope/purge server surface from a friendly profile screen. The live
         // guided request stays in the verified privacy/account journey.
-        OpenDataRightsCommand = new RelayCommand(() => InfoTitle = "How to ask for your data");
+        OpenDataRightsCommand = new RelayCommand(() =>
+        {
+            InfoTitle = "How to ask for your data";
+            InfoBody = "To ask about the data held on your account, open the privacy details " +
+                       "and follow the guided request there.";
+        });
         SignOutCommand = new AsyncRelayCommand(SignOutAsync);
         // Reload runs last so every command above exists before state is loaded.
         Reload();
@@ -214,9 +219,9 @@ public sealed partial class AccountPageViewModel : ObservableObject
     {
         IsStaffType = VisualDiffMode.StaffSelfView;
         ViewPhase = VisualViewPhase.Loading;
-        // Staff view loads the two-factor state instead of the photo. Neither load is awaited.
+        // Staff view also loads the two-factor state. Neither load is awaited.
         if (VisualDiffMode.StaffSelfView) _ = LoadStaffTwoFactorAsync();
-        else _ = LoadPhotoAsync();
+        _ = LoadPhotoAsync();
     }
 
     private void OnVisualStateChanged()
