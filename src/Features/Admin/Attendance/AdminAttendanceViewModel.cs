@@ -62,6 +62,8 @@ public sealed partial class AdminAttendanceViewModel : ObservableObject
     private static readonly string[] RatioCols =
         { "Classroom", "Student:Staff", "Student:Classroom", "Student:Check-in Kiosk" };
 
+    private int _loadGeneration;
+
     public AdminAttendanceViewModel()
     {
         // Resync is off while Loading or Idle, so a second fetch can't start during one.
@@ -89,7 +91,10 @@ public sealed partial class AdminAttendanceViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        if (!await SessionProvider.CanRequestAsync())
+        var gen = ++_loadGeneration;
+        var canRequest = await SessionProvider.CanRequestAsync();
+        if (gen != _loadGeneration) return;
+        if (!canRequest)
         {
             // After a sign-out/role downgrade old attendance analytics must
             // disappear too; retained cross-session lifecycles would otherwise
@@ -102,6 +107,7 @@ public sealed partial class AdminAttendanceViewModel : ObservableObject
         }
         ViewPhase = VisualViewPhase.Loading;
         var r = await _api.AdminAttendance.GetRatiosAsync(OfflineCache.ReviewTtl);
+        if (gen != _loadGeneration) return;
         // On failure the earlier cells stay in the collection. The table hides because only Ready
         // shows it.
         if (!r.Ok)
