@@ -1,5 +1,6 @@
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZalvoVo.Desktop.Features.Admin.Users;
@@ -288,6 +289,7 @@ public partial class AdminBrandsViewModel : PageViewModel
         var open = IsEditingExisting;
         var openTarget = _editing?.Id.ToString();
         _logoEdited = false;
+        _editing = null;
         _audit.Record(new AdminAuditEvent
         {
             Source = AdminAuditSource.BrandsPanel,
@@ -419,7 +421,7 @@ public partial class AdminBrandsViewModel : PageViewModel
     internal void PickLogo(Stream stream, string fileName)
     {
         var token = _panelToken();
-        _ = ImageFileValidation.ValidateStreamAsync(stream, token).ContinueWith(task =>
+        _ = ImageFileValidation.ValidateStreamAsync(stream, token).ContinueWith(task => Dispatcher.UIThread.Post(() =>
         {
             // The draft is left untouched if the panel token was cancelled, validation failed or
             // was cancelled, or the panel is no longer on EditBrand. Result is read only after
@@ -429,10 +431,9 @@ public partial class AdminBrandsViewModel : PageViewModel
             _logoEdited = true;
             _form = _form with { Logo = task.Result };
             PreviewInitial = BrandPreviewText.InitialFile(fileName);
-            // The continuation runs on the thread pool (TaskScheduler.Default), not on the UI
-            // thread.
+            // The continuation hands this work to the UI thread through the dispatcher.
             Refresh();
-        }, TaskScheduler.Default);
+        }), TaskScheduler.Default);
     }
 
     /// <summary>Marks the logo for removal on save.</summary>
@@ -554,7 +555,22 @@ public partial class AdminBrandsViewModel : PageViewModel
         var token = Navigation.Instance.PanelIsOpen
             ? _panelToken()
             : CancellationToken.None;
-        var brands = await _loadBrands(_adminUserId, token).ConfigureAwait(false);
+        IReadOnlyList<Brand> brands;
+        try
+        {
+            brands = await _loadBrands(_adminUserId, token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            return;
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("brands.load", $"brand load failed: {ex.Message}");
+            IsLoading = false;
+            FormError = "Couldn't load brands. Try again.";
+            return;
+        }
         // A cancelled load returns without touching IsLoading or the form.
         if (token.IsCancellationRequested)
             return;
@@ -569,7 +585,7 @@ public partial class AdminBrandsViewModel : PageViewModel
             var stale = Navigation.Instance.PickedCard;
             Navigation.Instance.PickedCard = null;
             // The picker note is cleared only when it refers to the same stale card.
-            if (Navigation.Instance.NotePickerMessage.Equals(stale))
+            if (object.Equals(Navigation.Instance.NotePickerMessage, stale))
                 Navigation.Instance.NotePickerMessage = null;
         }
 
