@@ -420,14 +420,16 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
                 logoMime = logo is null ? null : _newLogoMime,
                 removeLogo = removed ? true : (bool?)null,
             });
-            if (r is ApiResult<BrandSaveWire>.Ok)
+            if (r is ApiResult<BrandSaveWire>.Ok uok && uok.Value.Error is null)
             {
                 Toast.Show(Loc.T("admin-brands.saved"), ToastKind.Success);
                 await ReloadAndSelect(old.Id);
             }
             else
             {
-                FormError = r.ErrorMessage;
+                FormError = r.ErrorMessage
+                    ?? (r as ApiResult<BrandSaveWire>.Ok)?.Value.Error
+                    ?? Loc.T("common.load_failed");
             }
         }
         finally { IsBusy = false; }
