@@ -204,9 +204,17 @@ public class AdminTests
     public async Task Term_dates_add_edit_and_delete_a_term()
     {
         await AsAsync("admin");
+        // A stored term still missing its end date: Add opens the editor, with the start left open.
+        var open = Store.Insert("term_dates", new JsonObject
+            { ["academic_year"] = 2032, ["term_name"] = Unique("Spring"), ["start_date"] = "2033-01-05" });
         var vm = await Loaded(new TermDatesPageViewModel());
         Assert.Contains(vm.Years, y => y.Year == 2026);
         Assert.NotEmpty(vm.PlannerTerms);
+        vm.SelectedYear = vm.Years.First(y => y.Year == 2032);
+        vm.AddTermCommand.Execute(null);
+        Assert.True(vm.IsEditing);
+        Assert.Null(vm.EditStart);
+        Store.Delete("term_dates", r => Store.Text(r["id"]) == Store.Text(open["id"]));
 
         var name = Unique("Autumn");
         vm.AddTermCommand.Execute(null);

@@ -316,7 +316,7 @@ public sealed partial class TermDatesPageViewModel : PageViewModel
         var year = SelectedYear?.Year ?? TermMath.AcademicYearOf(TermMath.TodayDate);
         // With no terms in the year, DefaultIfEmpty yields default(DateOnly), which is what the
         // next line tests for.
-        var lastEnd = _all.Where(t => t.AcademicYear == year).Select(t => t.End!.Value).DefaultIfEmpty().Max();
+        var lastEnd = _all.Where(t => t.AcademicYear == year).Select(t => t.End ?? DateOnly.MaxValue).DefaultIfEmpty().Max();
         // September 1 of the year the academic year is named by, matching the autumn terms in the
         // design data.
         EditStart = lastEnd == default ? new DateTime(year, 9, 1) : null;
