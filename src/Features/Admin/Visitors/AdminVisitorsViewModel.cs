@@ -408,7 +408,14 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
             await Task.WhenAll(LoadBadgesAsync(), LoadWatchAsync());
         // Badges load before the log because FetchLogAsync looks up badge labels in _badgeLabels;
         // for non-admins that map stays empty, so log rows carry no badge label.
-        ErrorMessage = await FetchLogAsync(CancellationToken.None);
+        _logCts?.Cancel();
+        var cts = _logCts = new CancellationTokenSource();
+        string? error;
+        try { error = await FetchLogAsync(cts.Token); }
+        catch (OperationCanceledException) { return; }
+        if (cts.IsCancellationRequested) return;
+        _logCts = null;
+        ErrorMessage = error;
         IsEmpty = ErrorMessage is null && _visitors.Count == 0;
         RaiseLog();
     }
@@ -432,10 +439,11 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
         catch (OperationCanceledException) { return; }
         finally
         {
-            // A cancelled reload leaves IsLogLoading alone, because the newer reload that
-            // cancelled it now owns that flag and will clear it itself.
-            if (!cts.IsCancellationRequested)
+            // A reload superseded by a newer one leaves IsLogLoading alone, because the newer
+            // reload now owns that flag and will clear it itself.
+            if (ReferenceEquals(_logCts, cts))
             {
+                if (!cts.IsCancellationRequested) _logCts = null;
                 IsLogLoading = false;
                 RaiseLog();
             }
@@ -588,6 +596,8 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
         // thread and reload only while today is on screen, because past days are not live.
         _live ??= Realtime.Subscribe("visitors", () =>
             Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (IsToday) _ = ReloadLogAsync(); }));
+        // A log fetch interrupted by deactivation is started again.
+        if (_logCts is { IsCancellationRequested: true }) _ = ReloadLogAsync();
     }
 
     public override void OnDeactivated()
