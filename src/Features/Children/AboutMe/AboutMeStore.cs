@@ -14,9 +14,13 @@ internal static class AboutMeStore
 {
     /// <summary>
     /// Serialises every read-modify-write of the sheet list, so two writers cannot drop each
-    /// other's changes. PhotoAsync and Shrink do not take it.
+    /// other's changes. Shrink does not take it; PhotoAsync takes it only to read the clear count
+    /// and to store a fetched photo.
     /// </summary>
     private static readonly object Gate = new();
+
+    /// <summary>Bumped under Gate whenever photo entries are cleared, so an in-flight fetch does not re-store one.</summary>
+    private static int _photoClears;
 
     private const string SheetsKey = "about-me.sheets";
 
@@ -76,7 +80,7 @@ internal static class AboutMeStore
                 kept.Add(s);
             }
             // Written only when something was dropped. An empty reachable set drops every sheet.
-            if (changed) Cache.Save(SheetsKey, kept);
+            if (changed) { Cache.Save(SheetsKey, kept); _photoClears++; }
             return changed;
         }
     }
@@ -106,6 +110,7 @@ internal static class AboutMeStore
             if (all.RemoveAll(s => string.Equals(s.ChildId, childId, StringComparison.OrdinalIgnoreCase)) > 0)
                 Cache.Save(SheetsKey, all);
             Cache.Save<AboutMePhotoEntry>(PhotoKey(childId), null);
+            _photoClears++;
         }
     }
 
@@ -123,6 +128,8 @@ internal static class AboutMeStore
         if (PageViewModel.DesignMode) return DesignPhotos.GetValueOrDefault(sheet.ChildId);
         var url = sheet.PhotoUrl;
         if (url == null) return null;
+        int clears;
+        lock (Gate) clears = _photoClears;
 
         var cached = Cache.TryLoad<AboutMePhotoEntry>(PhotoKey(sheet.ChildId));
         // A stored photo is reused only for the URL it was fetched from, because a new URL means a
@@ -142,7 +149,9 @@ internal static class AboutMeStore
             // Keep showing the last one rather than losing it on a bad connection.
             return cached is { Jpeg.Length: > 0 } ? TryBase64(cached.Jpeg) : null;
 
-        Cache.Save(PhotoKey(sheet.ChildId), new AboutMePhotoEntry { Url = url, Jpeg = Convert.ToBase64String(bytes) });
+        lock (Gate)
+            if (clears == _photoClears)
+                Cache.Save(PhotoKey(sheet.ChildId), new AboutMePhotoEntry { Url = url, Jpeg = Convert.ToBase64String(bytes) });
         return bytes;
     }
 
@@ -259,6 +268,7 @@ internal static class AboutMeStore
             foreach (var s in Cache.TryLoad<List<AboutMeSheet>>(SheetsKey) ?? new List<AboutMeSheet>())
                 if (!carried.Contains(s.ChildId)) Cache.Save<AboutMePhotoEntry>(PhotoKey(s.ChildId), null);
             Cache.Save(SheetsKey, sheets.ToList());
+            _photoClears++;
             ForgetPhotosOfUnphotographed(sheets);
         }
     }
