@@ -33,10 +33,9 @@ public sealed class LeftCap : Decorator
         // Capped so a child that wants more still measures inside the cap; unbounded when both are.
         var measureWidth = System.Math.Min(availableSize.Width, Cap);
         Child.Measure(availableSize.WithWidth(measureWidth));
-        // When the cap or the available width is finite, the border claims that full width
-        // whatever the content wants. Only when both are infinite does the content's own width
-        // count.
-        var desired = double.IsInfinity(measureWidth) ? Child.DesiredSize.Width : measureWidth;
+        // The border takes the width the content wants, never more than the cap or the
+        // available width.
+        var desired = System.Math.Min(Child.DesiredSize.Width, measureWidth);
         return new Size(desired, Child.DesiredSize.Height);
     }
 
