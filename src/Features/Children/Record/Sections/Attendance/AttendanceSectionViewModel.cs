@@ -291,6 +291,9 @@ public sealed partial class AttendanceSectionViewModel : ViewModelBase, IChildRe
         // A requested day (after a correction or Today) is used once. Otherwise the day already
         // open is kept, so a reload does not move the selection.
         var want = _wantDay ?? SelectedDay?.Date;
+        // A plain reload that reopens the same day keeps the note being typed and the last save error.
+        DateOnly? reopen = _wantDay is null ? SelectedDay?.Date : null;
+        var note = CorrectionNote; var saveError = SaveError;
         _wantDay = null;
         _calendar = AttendanceCalendar.Build(term, _marks, _child.Schedule,
             AttendanceClock.Today, _windows, Select);
@@ -307,6 +310,7 @@ public sealed partial class AttendanceSectionViewModel : ViewModelBase, IChildRe
         // Cleared first, so a cell from the discarded calendar never stays selected when nothing
         // can be picked. In that case the summaries are still redrawn.
         SelectedDay = null; if (pick is not null) Select(pick); else UpdateSummaries();
+        if (pick is not null && pick.Date == reopen) { CorrectionNote = note; SaveError = saveError; }
         NotifyStates();
     }
 
