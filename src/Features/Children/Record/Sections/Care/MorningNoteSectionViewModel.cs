@@ -211,8 +211,12 @@ public sealed partial class MorningNoteSectionViewModel : ViewModelBase, IChildR
                                                       MedicationAtHome = medication, Note = note };
                 // A save is proof the belief is sound: an error here must not leave the form locked.
                 if (ok.Value != null) { _readOk = true; LoadError = null; }
-                // No re-read: the form is set again from the note taken as saved.
+                // No re-read: the form is set again from the note taken as saved, keeping any free
+                // text typed while the save was awaited.
+                var typedAtHome = AtHome; var typedElse = AnythingElse;
                 LoadForm(_saved);
+                if (Trimmed(typedAtHome) != medication) AtHome = typedAtHome;
+                if (Trimmed(typedElse) != note) AnythingElse = typedElse;
                 // The toast service may be absent, and then the save still completes without a
                 // message.
                 Core.Svc.Toast?.Show(_firstName.Length > 0 ? Loc.T("child-sec-care.morning.saved", _firstName) : Loc.T("child-sec-care.morning.saved_anon"),
