@@ -264,6 +264,9 @@ public class PanicTests
     {
         var (window, shell) = await ShellAsync();
         var alarm = Raise("Robin Open", "Stuck lift");
+        // A resolved alert with no resolved time still loads; it has no span for the average.
+        var untimed = Db.Insert("panic_alerts", new JsonObject
+            { ["staff_name"] = "Wren Untimed", ["resolved"] = true, ["created_at"] = "2025-03-04T09:00:00Z" });
         try
         {
             HomeRoutes.Panics.Go();
@@ -309,7 +312,7 @@ public class PanicTests
         }
         finally
         {
-            Remove(alarm);
+            Remove(alarm, untimed);
             Close(window, shell);
         }
     }

@@ -123,7 +123,7 @@ public sealed partial class PanicHistoryViewModel : PageViewModel
 
         // Only resolved alerts feed the average. For spans of 6, 3 and 14 minutes (360, 180, 840
         // s) the average is 460 s.
-        var openSpans = _all.Where(x => x.IsResolved).Select(x => x.OpenFor!.Value.TotalSeconds).ToList();
+        var openSpans = _all.Where(x => x.IsResolved && x.OpenFor.HasValue).Select(x => x.OpenFor!.Value.TotalSeconds).ToList();
         TotalText = total.ToString(Formats.Culture);
         OpenText = open.ToString(Formats.Culture);
         MonthText = month.ToString(Formats.Culture);
