@@ -149,8 +149,8 @@ public sealed class Sparkline : Control
 
         var areaBrush = new LinearGradientBrush
         {
-            StartPoint = new RelativePoint(0, 0, RelativeUnit.Absolute),
-            EndPoint = new RelativePoint(0, 1, RelativeUnit.Absolute),
+            StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+            EndPoint = new RelativePoint(0, 1, RelativeUnit.Relative),
             GradientStops =
             {
                 new GradientStop(WithAlpha(Accent, 0.30), 0),
