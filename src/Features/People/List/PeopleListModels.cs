@@ -15,7 +15,8 @@ public sealed class PeopleListResponse
 {
     // Not `?` - the server omits or null-ships the key on an empty site, and an
     // unmaterialised list then throws later instead of reading as "no people".
-    [JsonPropertyName("people")] public List<HubPerson> People { get; set; } = new();
+    private List<HubPerson> _people = new();
+    [JsonPropertyName("people")] public List<HubPerson> People { get => _people; set => _people = value ?? new(); }
 }
 
 /// <summary>
