@@ -131,6 +131,8 @@ public sealed partial class MyChildrenViewModel : PageViewModel
             // The cache is read only when the failure is offline; any other failure goes to the
             // error message.
             var stale = childrenTask.Result.IsOffline ? Cache.TryLoad<MyChildrenSnapshot>(CacheKey) : null;
+            // A snapshot holding any child of another brand is not shown.
+            if (stale is not null && stale.Children.Any(c => c.BrandId != brand)) stale = null;
             // The cached list is shown only if nothing is on screen yet. A list already loaded
             // this session is kept and just marked stale.
             if (stale is not null && _all.Count == 0)
