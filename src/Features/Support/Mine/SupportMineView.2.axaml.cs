@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -11,20 +12,32 @@ public partial class SupportMineView : UserControl
     public SupportMineView()
     {
         InitializeComponent();
-        var topLevel = TopLevel.GetTopLevel(this);
-        topLevel?.AddHandler(DragDrop.DragOverEvent, (_, e) =>
+        TopLevel? topLevel = null;
+        EventHandler<DragEventArgs> dragOver = (_, e) =>
         {
             // Only file drags show a copy cursor; anything else is refused.
             e.DragEffects = e.DataTransfer.Contains(DataFormat.File) ? DragDropEffects.Copy : DragDropEffects.None;
-        });
-        topLevel?.AddHandler(DragDrop.DropEvent, async (_, e) =>
+        };
+        EventHandler<DragEventArgs> drop = async (_, e) =>
         {
             if (!e.DataTransfer.Contains(DataFormat.File)) return;
             var files = e.DataTransfer.TryGetFiles();
             if (files is null) return;
-            var items = files.Select(f => f.Path.AbsolutePath).ToList();
+            var items = files.Select(f => f.Path.LocalPath).ToList();
             if (DataContext is ISupportMineActions d) await d.FilesDroppedAsync(items);
-        });
+        };
+        AttachedToVisualTree += (_, _) =>
+        {
+            topLevel = TopLevel.GetTopLevel(this);
+            topLevel?.AddHandler(DragDrop.DragOverEvent, dragOver);
+            topLevel?.AddHandler(DragDrop.DropEvent, drop);
+        };
+        DetachedFromVisualTree += (_, _) =>
+        {
+            topLevel?.RemoveHandler(DragDrop.DragOverEvent, dragOver);
+            topLevel?.RemoveHandler(DragDrop.DropEvent, drop);
+            topLevel = null;
+        };
     }
 
     private void OnCopyMessage(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
