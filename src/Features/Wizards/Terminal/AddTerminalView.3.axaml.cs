@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Terminal;
 
-public class AddTerminalView : UserControl
+public partial class AddTerminalView : UserControl
 {
     public AddTerminalView()
     {
