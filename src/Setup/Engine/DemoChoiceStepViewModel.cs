@@ -102,7 +102,6 @@ public sealed partial class DemoDoorsStepViewModel : ObservableObject, IDemoStep
                 $"system:chassis?q={Uri.EscapeDataString(chassis)}",
                 new("Equipment made by this supplier — sheet or roll-call tag", "https://schemas.example/schema/door-results.schema.json")));
         var confirm = new DemoDoorVm(process, MaterialIconKind.Add, "Add to page", directory.InputUri, external: true);
-        confirm.SelectCommand.Execute(null);
         // Appended after every data row, so the confirm row is always last.
         Doors.Add(confirm);
 
