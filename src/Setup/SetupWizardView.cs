@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using ZalvoVo.Desktop.Setup.Engine;
 
@@ -44,7 +45,7 @@ namespace ZalvoVo.Desktop.Setup
                 header.Children.Add(pill);
                 Grid.SetColumn(pill, 1);
                 pill.Classes.Add("pill");
-                pill.BindClass("ok", new Binding("StepLabel", BindingMode.OneWay), null);
+                pill.BindClass("ok", new Binding("StepLabel", BindingMode.OneWay) { Converter = StringConverters.IsNotNullOrEmpty }, null);
                 pill.Padding = new Thickness(8, 1, 8, 1);
                 pill.VerticalAlignment = VerticalAlignment.Center;
                 // When the badge is hidden, the Auto column shrinks to zero and the title can use
