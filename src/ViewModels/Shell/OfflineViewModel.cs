@@ -57,7 +57,9 @@ public sealed partial class OfflineViewModel : ViewModelBase
                       .ContinueWith(_ => { });
             // Leaving Offline by any route ends the loop for good.
             if (Auth.State != AuthState.Offline) { _cts.Cancel(); return; }
-            await Retry();
+            // A failed attempt (still unreachable) keeps the loop going to the next scheduled try.
+            try { await Retry(); }
+            catch (Exception) { }
             i++;
         }
     }
