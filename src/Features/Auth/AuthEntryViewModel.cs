@@ -120,7 +120,7 @@ namespace ZalvoVo.Desktop.Features.Auth
                                     nameof(GoogleSignInCommand))] private bool _isGoogleBusy;
         [ObservableProperty] private string? _googleError;
 
-        // Busy → hide the Google button (#711).
+        // Busy → hide the Google button.
         public bool ShowGoogleButton => IsGoogleAvailable && !IsGoogleBusy;
         public bool IsIdle => !IsBusy && !IsGoogleBusy;
 
@@ -151,7 +151,7 @@ namespace ZalvoVo.Desktop.Features.Auth
             catch (OperationCanceledException) { /* X pressed */ }
             catch (Exception ex)
             {
-                // Never the exception text — #712.
+                // Never the exception text.
                 Log.Error($"google sign-in failed ({ex.GetType().Name})");
                 GoogleError = Loc.T("auth-entry.staff.failed");
             }
@@ -237,7 +237,7 @@ namespace ZalvoVo.Desktop.Features.Auth
         [JsonPropertyName("error")] public string? Error { get; set; }
     }
 
-    // ── Tolerance rules for the setup sheet (#533) ───────────────────────
+    // ── Tolerance rules for the setup sheet ───────────────────────
     // Pure. No UI.
 
     internal static partial class AuthRules
