@@ -20,7 +20,7 @@ public partial class AddChildView : UserControl
     public AddChildView()
     {
         InitializeComponent();
-        // The wizard's layout is built in code (.2); this markup only brings its templates.
+        // The wizard's layout is built in code (AddChildView.Layout.cs); this markup only brings its templates.
         InitializeLayout();
 
         // Adaptive: the frame gets the "narrow" class below the breakpoint.

@@ -11,7 +11,7 @@ public partial class ConfirmSettingStepView : UserControl
 
     public ConfirmSettingStepView()
     {
-        // The layout is built in code (ConfirmSettingStepView.2).
+        // The layout is built in code (ConfirmSettingStepView.Layout.cs).
         BuildLayout(null!, this);
     }
 

@@ -7,7 +7,7 @@ public partial class AppearanceStepView : UserControl
 {
     public AppearanceStepView()
     {
-        // Builds the layout in code (AppearanceStepView.2).
+        // Builds the layout in code (AppearanceStepView.Layout.cs).
         BuildLayout();
     }
 }
