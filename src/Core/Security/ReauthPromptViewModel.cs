@@ -263,10 +263,10 @@ public sealed partial class ReauthPromptViewModel : ObservableObject
         }
         // Copied before the length, match and save steps, so all of them use the same text.
         var chosen = Passphrase;
-        // The minimum is 8 characters, and it is checked before the confirmation match.
-        if (chosen.Length < 8)
+        // The minimum length is checked before the confirmation match.
+        if (chosen.Length < PassphraseStore.MinLength)
         {
-            ErrorText = T("security-reauth.error.too_short", 8);
+            ErrorText = T("security-reauth.error.too_short", PassphraseStore.MinLength);
             return;
         }
         // The comparison is ordinal, so the entries must match character for character with no

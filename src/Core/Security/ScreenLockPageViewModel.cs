@@ -73,11 +73,8 @@ public sealed partial class ScreenLockPageViewModel : PageViewModel
     public string GraceText => Loc.T("security-reauth.rules.grace",
         (int)ReauthService.GraceWindow.TotalMinutes);
 
-    /// <summary>
-    /// The attempt count is passed as the literal 5, not read from ReauthService.
-    /// </summary>
     public string LockoutRuleText => Loc.T("security-reauth.rules.lockout",
-        5,
+        ReauthService.MaxAttempts,
         (int)ReauthService.LockoutDuration.TotalMinutes);
 
     protected override Task LoadAsync()

@@ -91,7 +91,7 @@ public sealed partial class SetupCodeViewModel : ViewModelBase
     public bool ShowBack => Step != SetupStep.Done;
 
     public bool CodeHasBadChars => AuthRules.SetupCodeHasBadChars(Code);
-    public string CodeProgressText => Loc.T("auth-entry.setup.code.progress", Code.Length, 8);
+    public string CodeProgressText => Loc.T("auth-entry.setup.code.progress", Code.Length, AuthRules.SetupCodeLength);
 
     partial void OnIdentifierChanged(string value) { if (!IsBusy) Error = null; }
 
@@ -109,7 +109,7 @@ public sealed partial class SetupCodeViewModel : ViewModelBase
     /// </summary>
     private bool CanVerify() => !IsBusy
         && Identifier.Trim().Length > 0
-        && Code.Length == 8 && !CodeHasBadChars;
+        && Code.Length == AuthRules.SetupCodeLength && !CodeHasBadChars;
 
     [RelayCommand(CanExecute = nameof(CanVerify))]
     private async Task Verify()

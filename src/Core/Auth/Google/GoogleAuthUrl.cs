@@ -25,7 +25,7 @@ public static class GoogleAuthUrl
             ("response_type", "code"),
             ("scope", Scope),
             ("code_challenge", pkce.Challenge),
-            ("code_challenge_method", "S256"),
+            ("code_challenge_method", PkcePair.Method),
             ("state", state),
             ("nonce", nonce),
             ("prompt", "select_account"),

@@ -62,7 +62,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
 
     // Draft state for the editor.
     [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewName))] private string _editName = "";
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewBrush), nameof(PreviewInk), nameof(ColourInvalid))] private string _editColour = "#212625";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewBrush), nameof(PreviewInk), nameof(ColourInvalid))] private string _editColour = BrandColour.Default;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewLogo), nameof(HasPreviewLogo), nameof(LogoStatus), nameof(HasAnyLogo), nameof(ShowRemoveLogo), nameof(ShowUndoRemove), nameof(ChooseText), nameof(ShowPreviewInitial))]
     private Bitmap? _newLogoPreview;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(PreviewLogo), nameof(HasPreviewLogo), nameof(LogoStatus), nameof(HasAnyLogo), nameof(ShowRemoveLogo), nameof(ShowUndoRemove), nameof(ChooseText), nameof(ShowPreviewInitial))]
@@ -258,7 +258,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         EditName = brand?.Name ?? "";
         // The same default used for a new brand covers a stored colour that is missing or fails to
         // normalise.
-        EditColour = BrandColour.Normalise(brand?.BackgroundColour) ?? "#212625";
+        EditColour = BrandColour.Normalise(brand?.BackgroundColour) ?? BrandColour.Default;
         _newLogoBytes = null; _newLogoMime = null; NewLogoPreview = null; NewLogoName = null;
         RemoveLogo = false;
         FormError = null;
@@ -306,7 +306,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         var (name, bytes, _) = picked.Value;
         // The limit is 5 × 1024 × 1024 = 5,242,880 bytes, checked on the raw file before Prepare
         // runs.
-        if (bytes.LongLength > 5L * 1024 * 1024)
+        if (bytes.LongLength > BrandLogos.MaxBytes)
         {
             FormError = Loc.T("admin-brands.logo.too_big");
             return;

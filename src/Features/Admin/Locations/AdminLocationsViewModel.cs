@@ -665,8 +665,8 @@ public sealed partial class AdminLocationsViewModel : PageViewModel
 
                     // Pickers holding locations, people and children re-read.
                     Svc.Events.Raise(LocationsChangedEvent);
-                    Svc.Events.Raise("people.changed");
-                    Svc.Events.Raise("children.changed");
+                    Svc.Events.Raise(AppEvents.PeopleChanged);
+                    Svc.Events.Raise(AppEvents.ChildrenChanged);
 
                     CloseSelection();
                     await ReloadAsync();

@@ -301,7 +301,7 @@ public sealed partial class AboutMeViewModel : PageViewModel
         // ??= keeps a second activation from subscribing twice; both sources feed the same
         // debounce.
         _live ??= Realtime.Subscribe("children", OnChildrenChanged);
-        Events.On("children.changed", OnChildrenChanged);
+        Events.On(AppEvents.ChildrenChanged, OnChildrenChanged);
     }
 
     public override void OnDeactivated()
@@ -310,7 +310,7 @@ public sealed partial class AboutMeViewModel : PageViewModel
         _captureShield = null;
         _live?.Dispose();
         _live = null;
-        Events.Off("children.changed", OnChildrenChanged);
+        Events.Off(AppEvents.ChildrenChanged, OnChildrenChanged);
         // Stopped so no refresh fires after the page is left.
         _debounce?.Stop();
     }

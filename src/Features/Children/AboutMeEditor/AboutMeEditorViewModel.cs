@@ -515,7 +515,7 @@ public sealed partial class AboutMeEditorViewModel : PageViewModel
         SaveCache();
         Svc.Toast?.Show(Loc.T("about-me-editor.saved_toast", form.FirstName), ToastKind.Success);
         _ownChangeAt = DateTime.UtcNow;
-        Svc.Events.Raise("children.changed");
+        Svc.Events.Raise(AppEvents.ChildrenChanged);
     }
 
     // -- save & next ---------------------------------------------------------
@@ -587,7 +587,7 @@ public sealed partial class AboutMeEditorViewModel : PageViewModel
 
         if (DesignMode) return;
 
-        Svc.Events.On("children.changed", OnChildrenChanged);
+        Svc.Events.On(AppEvents.ChildrenChanged, OnChildrenChanged);
         // Drop any earlier subscription so activating twice doesn't double the pushes.
         _live?.Dispose();
         // Pushes are posted to the UI thread before they touch the page.
@@ -602,7 +602,7 @@ public sealed partial class AboutMeEditorViewModel : PageViewModel
         // Keep a half-finished draft across the page losing focus.
         if (Form is { IsDirty: true } f && f.Original is { } before) AboutMeDrafts.Put(f.ChildId, before, f.Current);
 
-        Svc.Events.Off("children.changed", OnChildrenChanged);
+        Svc.Events.Off(AppEvents.ChildrenChanged, OnChildrenChanged);
         _live?.Dispose();
         _live = null;
         _liveDebounce?.Stop();

@@ -316,7 +316,7 @@ public sealed partial class PersonDetailViewModel : PageViewModel
                 if (IsStaffType) p.Schedule = JsonSerializer.SerializeToElement(schedule);
                 IsDirty = false;
                 BuildFacts();
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
                 Toast.Show(Loc.T("people-detail.saved"), ToastKind.Success);
             }
             else Toast.Show(r.ErrorMessage ?? (r.ValueOrDefault?.Error ?? Loc.T("people-detail.save_failed")), ToastKind.Error);
@@ -363,7 +363,7 @@ public sealed partial class PersonDetailViewModel : PageViewModel
                 VerifyUrl = badge.VerifyUrl;
                 BadgeQr = PersonDetailImages.ToBitmap(PersonDetailImages.QrPng(VerifyUrl ?? code, 8));
                 RefreshAll();
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
                 Toast.Show(Loc.T("people-detail.badge.generated"), ToastKind.Success);
             }
             else Toast.Show(r.ErrorMessage ?? Loc.T("people-detail.action_failed"), ToastKind.Error);
@@ -439,7 +439,7 @@ public sealed partial class PersonDetailViewModel : PageViewModel
             {
                 p.AvatarUrl = ok.Value.AvatarUrl;
                 await LoadAvatarAsync();
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
                 Toast.Show(Loc.T("people-detail.photo.saved"), ToastKind.Success);
             }
             else Toast.Show(r.ErrorMessage ?? Loc.T("people-detail.action_failed"), ToastKind.Error);
@@ -459,7 +459,7 @@ public sealed partial class PersonDetailViewModel : PageViewModel
             {
                 p.AvatarUrl = null;
                 Avatar = null;
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
             }
             else Toast.Show(r.ErrorMessage ?? Loc.T("people-detail.action_failed"), ToastKind.Error);
         }

@@ -322,7 +322,7 @@ public sealed partial class PeopleListViewModel : PageViewModel
 
     public override void OnActivated()
     {
-        Svc.Events.On("people.changed", OnPeopleChanged);
+        Svc.Events.On(AppEvents.PeopleChanged, OnPeopleChanged);
         // The first activation only subscribes; later activations also reload to pick up changes
         // made while the page was inactive.
         if (!_activatedOnce) { _activatedOnce = true; return; }
@@ -331,7 +331,7 @@ public sealed partial class PeopleListViewModel : PageViewModel
     /// <summary>
     /// Unsubscribing stops an inactive page from reloading on every change event.
     /// </summary>
-    public override void OnDeactivated() => Svc.Events.Off("people.changed", OnPeopleChanged);
+    public override void OnDeactivated() => Svc.Events.Off(AppEvents.PeopleChanged, OnPeopleChanged);
 
     private bool _activatedOnce;
     private void OnPeopleChanged()

@@ -231,7 +231,7 @@ public sealed partial class MyChildrenViewModel : PageViewModel
         // disposes and nulls both.
         _liveChildren ??= Realtime.Subscribe("children", Reload);
         _liveAttendance ??= Realtime.Subscribe("attendance", Reload);
-        Events.On("children.changed", Reload);
+        Events.On(AppEvents.ChildrenChanged, Reload);
     }
 
     public override void OnDeactivated()
@@ -239,7 +239,7 @@ public sealed partial class MyChildrenViewModel : PageViewModel
         _captureShield?.Dispose(); _captureShield = null;
         _liveChildren?.Dispose(); _liveChildren = null;
         _liveAttendance?.Dispose(); _liveAttendance = null;
-        Events.Off("children.changed", Reload);
+        Events.Off(AppEvents.ChildrenChanged, Reload);
     }
 
     private void Reload()

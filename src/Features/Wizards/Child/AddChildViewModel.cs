@@ -483,7 +483,7 @@ public sealed partial class AddChildViewModel : StepperPageViewModel
         Created = ok.Value.Child ?? new HubChild();
         // Raised before the About save, so lists refresh for the new child even when About then
         // fails.
-        Svc.Events.Raise("children.changed");
+        Svc.Events.Raise(AppEvents.ChildrenChanged);
 
         // Save About before the done card — the header already says "You've added", so a still-saving
         // row beside it would contradict the title. Only when there's something to save.

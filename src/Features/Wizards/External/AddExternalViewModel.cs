@@ -625,9 +625,9 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
             // flag is false.
             case ApiResult<ExternalCreated>.Ok ok when ok.Value.Ok || !string.IsNullOrEmpty(ok.Value.UserId):
                 Created = ok.Value;
-                Svc.Events.Raise("people.changed");
+                Svc.Events.Raise(AppEvents.PeopleChanged);
                 // Raised only when links were actually sent.
-                if (childIds.Count > 0) Svc.Events.Raise("children.changed");
+                if (childIds.Count > 0) Svc.Events.Raise(AppEvents.ChildrenChanged);
                 return true;
             case ApiResult<ExternalCreated>.Ok ok:
                 CreateError = ok.Value.Error ?? Loc.T("wizard-external.error.generic");

@@ -845,12 +845,12 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
                 if (!PageViewModel.DesignMode)
                 {
                     // Open lists of people are stale now.
-                    Events.Raise("people.changed");
+                    Events.Raise(AppEvents.PeopleChanged);
                     // The children's lists change only when at least one child was linked.
                     if (childIds.Count > 0)
                     {
                         // The link to the children is already on the server.
-                        Events.Raise("children.changed");
+                        Events.Raise(AppEvents.ChildrenChanged);
                     }
                 }
                 return true;

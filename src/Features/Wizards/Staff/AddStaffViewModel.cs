@@ -629,7 +629,7 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
                     job.Length > 0 ? job : null, brand, location, schedule);
                 // Built right after Created so the done screen has the QR when it first draws.
                 BadgeQr = StaffBadge.ToBitmap(StaffBadge.QrPng(verify, 8));
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
                 Toast.Show(Loc.T("wizard-staff.toast.created", name), ToastKind.Success);
                 return true;
 
@@ -637,7 +637,7 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
             case ApiResult<StaffCreatedResponse>.Ok:
                 // The call succeeded, so the people list is told to refresh even though no badge
                 // can be shown.
-                Events.Raise("people.changed");
+                Events.Raise(AppEvents.PeopleChanged);
                 CreateError = Loc.T("wizard-staff.error.no_badge");
                 return false;
 

@@ -648,7 +648,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
                     Email = form.Email, Type = type.Key,
                 };
                 // Signals other listeners of this event name that the people data has changed.
-                Svc.Events.Raise("people.changed");
+                Svc.Events.Raise(AppEvents.PeopleChanged);
                 Svc.Toast.Show(Loc.T("wizard-terminal.toast.created", form.Name), ToastKind.Success);
                 return true;
             }
