@@ -42,7 +42,7 @@ public sealed partial class RootViewModel : ViewModelBase
     /// <summary>Generation for route evaluations; a newer one wins.</summary>
     private int _routeGen;
 
-    /// <summary>N.1.4: staff sign-in revealed behind the parent launch lock until re-locked.</summary>
+    /// <summary>Staff sign-in revealed behind the parent launch lock until re-locked.</summary>
     private bool _staffSignInRevealed;
 
     /// <summary>
@@ -65,10 +65,10 @@ public sealed partial class RootViewModel : ViewModelBase
         // A fresh sign-in is noted for the MFA gate.
         Auth.FreshSignIn += MfaGate.NoteFreshSignIn;
 
-        // PED 2D.5 / N.1.3: the startup system-gate check, while the splash is up.
+        // The startup system-gate check, while the splash is up.
         await SystemGate.RefreshAsync();
 
-        // N.1.4: live re-evaluation of the allowlist while signed in.
+        // Live re-evaluation of the allowlist while signed in.
         SystemGate.StartWatching();
         SystemGate.Changed += Route;
 
@@ -122,7 +122,7 @@ public sealed partial class RootViewModel : ViewModelBase
 
                 // Already past the second step: only re-check gates, never rerun MfaGate.
                 if (Current is ShellViewModel or SystemGateViewModel or RoleProblemViewModel) { OpenShellGated(); return; }
-                // PED 2D.5 / N.2: the second-step host is interactive and final -- a routing
+                // The second-step host is interactive and final -- a routing
                 // re-evaluation (a Changed event, a queued UI-thread post) must not tear it down
                 // or start a second MfaGate run mid-gate.
                 if (Current is SecondStepHostViewModel) return;
@@ -130,7 +130,7 @@ public sealed partial class RootViewModel : ViewModelBase
                 // Coming from the sign-in screen means a fresh sign-in.
                 var fresh = Current is SignInViewModel;
 
-                // PED 2D.5 / N.2: show the splash while the MFA gate evaluates, never the
+                // Show the splash while the MFA gate evaluates, never the
                 // previous session's shell half-built.
                 Current = new SplashViewModel();
                 var decision = await MfaGate.EvaluateAsync(fresh);
@@ -162,9 +162,9 @@ public sealed partial class RootViewModel : ViewModelBase
                 _shell = null;
                 // Abandon any in-flight second-step gate AND its cache.
                 MfaGate.ForgetPending();
-                // PED 2: close all open grace states at session end.
+                // Close all open grace states at session end.
                 Reauth.ClearGrace();
-                // PED 2D.5 / N.1.3 / N.1.4: the gate host (if any) belongs to the session that
+                // The gate host (if any) belongs to the session that
                 // just ended.
                 (Current as SystemGateViewModel)?.Dispose();
                 // Launch lock takes the place of the sign-in screen while signed out.
@@ -198,7 +198,7 @@ public sealed partial class RootViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// PED 2D.5 / N.3: quiet recoverable reconnect while an open shell is offline -- a
+    /// Quiet recoverable reconnect while an open shell is offline -- a
     /// transient dip never bounces an open session to the retry screen (that remains
     /// OfflineViewModel, shown only from launch). Bounded: stops the moment the state
     /// leaves Offline, and silently stands down if the screen is no longer the shell.
@@ -208,7 +208,7 @@ public sealed partial class RootViewModel : ViewModelBase
         if (_reconnect != null) return;
         _reconnect = new Avalonia.Threading.DispatcherTimer
         {
-            Interval = TimeSpan.FromSeconds(30),   // N.4: a steady recoverable cadence, no storm
+            Interval = TimeSpan.FromSeconds(30),   // a steady recoverable cadence, no storm
         };
         _reconnect.Tick += async (_, _) =>
         {
@@ -227,7 +227,7 @@ public sealed partial class RootViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// PED 2D.5 / N.1.3: opens the shell unless a system gate applies. A gate replaces the
+    /// Opens the shell unless a system gate applies. A gate replaces the
     /// content in place and never signs out; a signed-in identity with no usable mapped role
     /// gets <see cref="ZalvoVo.Desktop.Features.SystemGates.RoleProblemViewModel"/> instead
     /// of the shell. Network takes priority.
@@ -259,10 +259,10 @@ public sealed partial class RootViewModel : ViewModelBase
         // An open shell is kept, and lock restore and passphrase offer are not rerun.
         if (Current is ShellViewModel) return;
         OpenShell();
-        // PED 2 (change 3): a killed prior process leaves a persisted grace lock -- restore it so a
+        // A killed prior process leaves a persisted grace lock -- restore it so a
         // relaunch can't dodge it. No-op if Settings holds no lock.
         Reauth.RestoreLockIfNeeded();
-        // 3.2 (tenant PIN protection): a signed-in, unlocked parent with no local second factor
+        // Tenant PIN protection: a signed-in, unlocked parent with no local second factor
         // gets one offered (set / skip) before any sensitive data.
         _ = Reauth.OfferPassphraseSetupAsync();
     }

@@ -6,7 +6,7 @@ namespace ZalvoVo.Desktop.Core.Auth;
 
 /// <summary>
 /// Session state; the UI binds <see cref="AuthService.State"/> for
-/// "which implementation to show" (ROLES.md §1).
+/// "which implementation to show".
 /// </summary>
 public enum AuthState { RestoringSession, SignedOut, SignedIn, Offline }
 
@@ -23,7 +23,7 @@ public sealed partial class AuthService : ObservableObject
     public AuthService(SupabaseClient client)
     {
         _client = client;
-        // A background refresh discovered the session was revoked elsewhere (another device, §D).
+        // A background refresh discovered the session was revoked elsewhere (another device).
         _client.SessionRevoked += () => Avalonia.Threading.Dispatcher.UIThread.Post(ClearIdentity);
     }
 
@@ -33,7 +33,7 @@ public sealed partial class AuthService : ObservableObject
     [ObservableProperty] private HubLocation? _location;
     /// <summary>Raw role names from <c>my_roles()</c>.</summary>
     [ObservableProperty] private IReadOnlyList<string> _roles = Array.Empty<string>();
-    /// <summary>Server-computed capability flags from <c>me.capabilities</c> (§B) — the client never re-derives these.</summary>
+    /// <summary>Server-computed capability flags from <c>me.capabilities</c> — the client never re-derives these.</summary>
     [ObservableProperty] private Capabilities _capabilities = Capabilities.None;
     [ObservableProperty] private bool _totpEnrolled;
 
@@ -52,7 +52,7 @@ public sealed partial class AuthService : ObservableObject
         if (!string.IsNullOrEmpty(uid)) FreshSignIn?.Invoke(uid);
     }
 
-    /// <summary>The signed-in user's name changed (self-service profile edit, §E4): re-raise
+    /// <summary>The signed-in user's name changed (self-service profile edit): re-raise
     /// Profile so the header/greeting reflect it without a restart or a new fetch.</summary>
     public void NotifyProfileChanged()
     {
@@ -80,7 +80,7 @@ public sealed partial class AuthService : ObservableObject
     /// <summary>
     /// A server-computed capability: an admin has all; otherwise a named permission flag
     /// (<c>isAdmin</c> / <c>canManageChildren</c> / <c>canManagePeople</c> / <c>canManageAboutMe</c>
-    /// / <c>perm:…</c>). The single seam pages gate their actions on (§B).
+    /// / <c>perm:…</c>). The single seam pages gate their actions on.
     /// </summary>
     public bool Can(string capability) => capability switch
     {
@@ -223,7 +223,7 @@ public sealed partial class AuthService : ObservableObject
     }
 
     /// <summary>
-    /// Scoped, local sign-out (ROLES.md §3.5): Supabase scope=local revokes only this
+    /// Scoped, local sign-out: Supabase scope=local revokes only this
     /// session, never account-wide. Clears cached data in memory and on disk so the next
     /// sign-in (possibly another user) starts clean.
     /// </summary>

@@ -19,7 +19,7 @@ using ZalvoVo.Desktop.ViewModels;
 namespace ZalvoVo.Desktop.Features.Admin.Brands;
 
 /// <summary>
-/// Admin → Brands — the customer-brand library (C258). Split view: search list on the
+/// Admin → Brands — the customer-brand library. Split view: search list on the
 /// left, editor on the right at typical desktop widths (autoresponsive: below a threshold
 /// it stacks and the editor takes over — see the view).
 /// </summary>
@@ -34,7 +34,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
             .Select(h => new ColourSwatch(h))
             .ToList();
         // The shell raises the base's own IsLoading notification; hook the event like
-        // the other list pages do (C110).
+        // the other list pages do.
         PropertyChanged += (_, e) =>
         {
             // ShowSkeleton depends on IsLoading, which the base raises, so it has to be
@@ -77,27 +77,27 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
 
     /// <summary>
     /// Delete was refused because people or children still use this brand (a plain
-    /// C253 409, or a forced attempt). Stays until navigation leaves the editor or the
+    /// 409, or a forced attempt). Stays until navigation leaves the editor or the
     /// manager chooses Keep it — Keep it must be a visible resting state, not a mode
-    /// change that vanishes when the state is next refreshed (C258 fix round).
+    /// change that vanishes when the state is next refreshed.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasInUse), nameof(ShowDeleteButton))] private BrandInUse? _inUse;
     /// <summary>
-    /// Delete is blocked by enrolled terminals (C242-D9 + C276-UX) — a separate state
+    /// Delete is blocked by enrolled terminals — a separate state
     /// from usage, with the manager's own remedy stated. Owns its resting state like
-    /// <see cref="InUse"/> does (C278-UX); disjoint with it (the API checks terminals
+    /// <see cref="InUse"/> does; disjoint with it (the API checks terminals
     /// first, so a 409 carries exactly one kind of blocker).
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasTerminalBlock), nameof(ShowDeleteButton))] private string? _terminalBlock;
     [ObservableProperty] private string _terminalBlockTitle = "";
-    /// <summary>The deliberate second step of a forced delete (C258 fix round).</summary>
+    /// <summary>The deliberate second step of a forced delete.</summary>
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ForceDeleteCommand))] private bool _forceAcknowledged;
 
     /// <summary>Raised after a change so another page can refresh its own copy — the manager
-    /// in People (C258) uses it to correct a brand's VISIBLE chip after a force delete.</summary>
+    /// in People uses it to correct a brand's VISIBLE chip after a force delete.</summary>
     public const string BrandsChangedEvent = "brands.changed";
 
-    /// <summary>Create mode reads "New brand" / "Create brand" (C262) in the editor pane
+    /// <summary>Create mode reads "New brand" / "Create brand" in the editor pane
     /// title, its description and the save button. Edit mode shows the brand.</summary>
     public string EditorTitle => IsCreating ? Loc.T("admin-brands.editor.new_title") : Selected?.Name ?? "";
     public string EditorSubtitle => IsCreating
@@ -162,7 +162,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
             // A reply with no Brands list is treated as zero brands, not as a failure.
             var list = ok.Value.Brands ?? [];
             StaleNote = null;
-            // Cache the usable list (C281): next visit paints from here instead of a
+            // Cache the usable list: next visit paints from here instead of a
             // skeleton, clearly labelled when it's old. Write-through on every fresh
             // load — a brand added, recoloured or restamped elsewhere shows up as the
             // user opens the page, not as a surprise on the next one.
@@ -500,14 +500,14 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
                 Toast.Show(Loc.T("admin-brands.deleted"), ToastKind.Success);
                 // Resting states are cleared on a successful mutation. An id of "" matches no row,
                 // so the first brand is selected.
-                Selected = null; InUse = null;       // mutations clear resting states (C278-UX)
+                Selected = null; InUse = null;       // mutations clear resting states
                 await ReloadAndSelect("");
             }
             else if (r is ApiResult<BrandDeleteWire>.Ok ok)
             {
                 ShowInUse(row, ok.Value.Counts, force, null);
             }
-            // A real 409 body surfaces as an error with the message intact (C278-3/D1)
+            // A real 409 body surfaces as an error with the message intact
             // — handled the same way as the Ok-with-body path.
             else if (r is ApiResult<BrandDeleteWire>.Error { Status: 409 } e)
             {
@@ -521,7 +521,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         finally { IsBusy = false; }
     }
 
-    // State, not modality (C258 fix round): Delete stays, Save stays, Cancel is how
+    // State, not modality: Delete stays, Save stays, Cancel is how
     // the manager leaves this picture, "Keep it" resolves it from within it. Choosing
     // Delete always demands the checkbox, whether or not a decline banner was showing.
     private void ShowInUse(BrandRow row, BrandInUseCounts? counts, bool wasForced, string? message)
@@ -533,7 +533,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         var terminalsFromMessage = message?.Contains("terminal", StringComparison.OrdinalIgnoreCase) == true;
         if (terminals > 0 || terminalsFromMessage)
         {
-            // Its own title, not wired into InUse (C278-17): "Still in use" with no
+            // Its own title, not wired into InUse: "Still in use" with no
             // usage rows under it read as a badly-worded usage banner, not a second
             // blocker. The API's check order guarantees one kind of blocker per 409.
             InUse = null;
@@ -579,7 +579,7 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         ], "d1");
 
         // The design harness shows the terminal block, the create editor, or by
-        // default the in-use card (C258, C278-UX).
+        // default the in-use card.
         if (state == "terminals")
         {
             TerminalBlockTitle = Loc.T("admin-brands.terminals.title", "Little Owls Nursery");
