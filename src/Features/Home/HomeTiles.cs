@@ -123,7 +123,7 @@ public sealed class QuickLink : Toned
     /// Used whenever the icon name does not parse, so an unknown name never throws. Enum.TryParse
     /// is case-sensitive here and also accepts numeric strings.
     /// </summary>
-    private const MaterialIconKind FallbackIcon = (MaterialIconKind)1767;
+    private const MaterialIconKind FallbackIcon = MaterialIconKind.CircleOutline;
 
     public QuickLink(string key, string title, string icon, Tone tone)
     {

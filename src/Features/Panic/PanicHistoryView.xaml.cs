@@ -122,7 +122,7 @@ public partial class PanicHistoryView : UserControl
             [!TextBox.TextProperty] = new Binding("Query"),
             InnerLeftContent = new MaterialIcon
             {
-                Kind = (MaterialIconKind)4389,
+                Kind = MaterialIconKind.Magnify,
                 Width = 18,
                 Height = 18,
                 Margin = new Thickness(10, 0, 0, 0),
@@ -151,7 +151,7 @@ public partial class PanicHistoryView : UserControl
                 Spacing = 8,
                 Children =
                 {
-                    Icon((MaterialIconKind)7178, 18),
+                    Icon(MaterialIconKind.VolumeHigh, 18),
                     Localize(new TextBlock
                     {
                         Classes = { "test-label" },
@@ -181,7 +181,7 @@ public partial class PanicHistoryView : UserControl
                 {
                     new MaterialIcon
                     {
-                        Kind = (MaterialIconKind)196,
+                        Kind = MaterialIconKind.AlertCircleOutline,
                         Width = 18,
                         Height = 18,
                         [!TemplatedControl.ForegroundProperty] = Res("ErrBrush"),
@@ -243,7 +243,7 @@ public partial class PanicHistoryView : UserControl
             {
                 new MaterialIcon
                 {
-                    Kind = (MaterialIconKind)5999,
+                    Kind = MaterialIconKind.ShieldCheckOutline,
                     Width = 44,
                     Height = 44,
                     [!TemplatedControl.ForegroundProperty] = Res("OkBrush"),
@@ -356,7 +356,7 @@ public partial class PanicHistoryView : UserControl
                 Children =
                 {
                     Localize(new TextBlock(), TextBlock.TextProperty, "panic.map.open"),
-                    Icon((MaterialIconKind)5038, 14),
+                    Icon(MaterialIconKind.OpenInNew, 14),
                 },
             },
         };
@@ -375,7 +375,7 @@ public partial class PanicHistoryView : UserControl
                 Spacing = 8,
                 Children =
                 {
-                    Icon((MaterialIconKind)1687, 18),
+                    Icon(MaterialIconKind.CheckCircleOutline, 18),
                     Localize(new TextBlock
                     {
                         VerticalAlignment = VerticalAlignment.Center,

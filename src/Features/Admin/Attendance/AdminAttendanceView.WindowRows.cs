@@ -11,8 +11,8 @@ namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 
 public partial class AdminAttendanceView : UserControl
 {
-    private const MaterialIconKind FirstKindIcon = (MaterialIconKind)4371;
-    private const MaterialIconKind SecondKindIcon = (MaterialIconKind)4373;
+    private const MaterialIconKind FirstKindIcon = MaterialIconKind.LoginVariant;
+    private const MaterialIconKind SecondKindIcon = MaterialIconKind.LogoutVariant;
 
     /// <summary>
     /// The item argument is ignored. Each call builds a fresh row, and its bindings resolve against

@@ -90,7 +90,7 @@ public partial class AdminLocationsView : UserControl
 
         var icono = new MaterialIcon();
         Grid.SetColumn(icono, 4);
-        icono.Kind = (MaterialIconKind)1724;
+        icono.Kind = MaterialIconKind.ChevronRight;
         icono.Width = 18;
         icono.Height = 18;
         icono.Margin = new Thickness(8, 0, 2, 0);

@@ -29,7 +29,7 @@ public partial class ChildrenListView : UserControl {
             var icon = new MaterialIcon();
             grid.Children.Add(icon);
             icon.Classes.Add("cellicon");
-            icon.Kind = (MaterialIconKind)4436;
+            icon.Kind = MaterialIconKind.MapMarkerOutline;
             // A hidden icon takes no space, so the Auto column collapses and the text starts at
             // the left edge.
             icon.Bind(Visual.IsVisibleProperty, new Binding("HasValue"));

@@ -14,9 +14,9 @@ namespace ZalvoVo.Desktop.Features.People.List;
 /// <summary>Code-behind for <see cref="PeopleListView"/>.</summary>
 public partial class PeopleListView : UserControl
 {
-    private const MaterialIconKind OkIconKind = (MaterialIconKind)5999;
-    private const MaterialIconKind PendingIconKind = (MaterialIconKind)1583;
-    private const MaterialIconKind IdleIconKind = (MaterialIconKind)6021;
+    private const MaterialIconKind OkIconKind = MaterialIconKind.ShieldCheckOutline;
+    private const MaterialIconKind PendingIconKind = MaterialIconKind.CellphoneMessage;
+    private const MaterialIconKind IdleIconKind = MaterialIconKind.ShieldOffOutline;
 
     /// <summary>Status cell: a stacked state icon followed by the status label.</summary>
     internal static Control BuildStatusCell()

@@ -64,7 +64,7 @@ public partial class PeopleListView : UserControl
         searchBox.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
         header.Children.Add(searchBox);
 
-        var searchIcon = CreateIcon((MaterialIconKind)4389, 18);
+        var searchIcon = CreateIcon(MaterialIconKind.Magnify, 18);
         searchIcon.Margin = new Thickness(12, 0, 0, 0);
         searchIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FaintBrush"));
         searchBox.InnerLeftContent = searchIcon;
@@ -80,7 +80,7 @@ public partial class PeopleListView : UserControl
         clearSearchButton.Bind(Button.CommandProperty, new Binding("ClearSearchCommand"));
         SetLocalized(clearSearchButton, ToolTip.TipProperty, "people-list.search.clear", serviceProvider);
         SetLocalized(clearSearchButton, AutomationProperties.NameProperty, "people-list.search.clear", serviceProvider);
-        clearSearchButton.Content = CreateIcon((MaterialIconKind)1887, 16);
+        clearSearchButton.Content = CreateIcon(MaterialIconKind.Close, 16);
         searchBox.InnerRightContent = clearSearchButton;
 
         var brandBox = new ComboBox
@@ -117,7 +117,7 @@ public partial class PeopleListView : UserControl
         addMainButton.Click += view.OnAddMainClick;
         SetLocalized(addMainButton, ToolTip.TipProperty, "people-list.add.tip", serviceProvider);
         var addMainContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        addMainContent.Children.Add(CreateIcon((MaterialIconKind)105, 18));
+        addMainContent.Children.Add(CreateIcon(MaterialIconKind.AccountPlusOutline, 18));
         var addMainLabel = new TextBlock();
         addMainLabel.Bind(TextBlock.TextProperty, new Binding("PrimaryAddLabel"));
         addMainContent.Children.Add(addMainLabel);
@@ -139,12 +139,12 @@ public partial class PeopleListView : UserControl
         var addMenu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         // All four items share one click handler. The Tag string is the only per-item value set
         // here, so each tag must stay distinct.
-        addMenu.Items.Add(CreateAddItem(view, "add-staff", (MaterialIconKind)1147, "people-list.menu.staff", "people-list.menu.staff_hint", serviceProvider));
-        addMenu.Items.Add(CreateAddItem(view, "add-parent", (MaterialIconKind)3882, "people-list.menu.parent", "people-list.menu.parent_hint", serviceProvider));
-        addMenu.Items.Add(CreateAddItem(view, "add-external", (MaterialIconKind)133, "people-list.menu.external", "people-list.menu.external_hint", serviceProvider));
-        addMenu.Items.Add(CreateAddItem(view, "add-terminal", (MaterialIconKind)6563, "people-list.menu.terminal", "people-list.menu.terminal_hint", serviceProvider));
+        addMenu.Items.Add(CreateAddItem(view, "add-staff", MaterialIconKind.BriefcaseAccountOutline, "people-list.menu.staff", "people-list.menu.staff_hint", serviceProvider));
+        addMenu.Items.Add(CreateAddItem(view, "add-parent", MaterialIconKind.HumanMaleFemaleChild, "people-list.menu.parent", "people-list.menu.parent_hint", serviceProvider));
+        addMenu.Items.Add(CreateAddItem(view, "add-external", MaterialIconKind.AccountTieOutline, "people-list.menu.external", "people-list.menu.external_hint", serviceProvider));
+        addMenu.Items.Add(CreateAddItem(view, "add-terminal", MaterialIconKind.TabletDashboard, "people-list.menu.terminal", "people-list.menu.terminal_hint", serviceProvider));
         addMoreButton.Flyout = addMenu;
-        addMoreButton.Content = CreateIcon((MaterialIconKind)1714, 18);
+        addMoreButton.Content = CreateIcon(MaterialIconKind.ChevronDown, 18);
         addPanel.Children.Add(addMoreButton);
 
         // Role filter chips
@@ -163,7 +163,7 @@ public partial class PeopleListView : UserControl
         warningBanner.Classes.Add("warn");
         warningBanner.Bind(Visual.IsVisibleProperty, new Binding("IsStale"));
         // The retry buttons in both banners use the same RetryCommand.
-        warningBanner.Child = CreateBannerContent((MaterialIconKind)1939, "WarnBrush", new Binding("StaleMessage"), serviceProvider);
+        warningBanner.Child = CreateBannerContent(MaterialIconKind.CloudOffOutline, "WarnBrush", new Binding("StaleMessage"), serviceProvider);
         root.Children.Add(warningBanner);
 
         // Error banner
@@ -173,7 +173,7 @@ public partial class PeopleListView : UserControl
         errorBanner.Classes.Add("err");
         // Shown for any non-null message, so an empty string still shows the banner.
         errorBanner.Bind(Visual.IsVisibleProperty, new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull });
-        errorBanner.Child = CreateBannerContent((MaterialIconKind)196, "ErrBrush", new Binding("ErrorMessage"), serviceProvider);
+        errorBanner.Child = CreateBannerContent(MaterialIconKind.AlertCircleOutline, "ErrBrush", new Binding("ErrorMessage"), serviceProvider);
         root.Children.Add(errorBanner);
 
         // Grid card
@@ -196,10 +196,10 @@ public partial class PeopleListView : UserControl
         peopleGrid.Bind(DataGrid.SelectedItemProperty, new Binding("SelectedRow"));
 
         var contextMenu = new ContextMenu();
-        contextMenu.Items.Add(CreateContextItem("people-list.ctx.open", (MaterialIconKind)5038, view.OnContextOpen, serviceProvider));
+        contextMenu.Items.Add(CreateContextItem("people-list.ctx.open", MaterialIconKind.OpenInNew, view.OnContextOpen, serviceProvider));
         contextMenu.Items.Add(new Separator());
-        contextMenu.Items.Add(CreateContextItem("people-list.ctx.copy_name", (MaterialIconKind)2099, view.OnContextCopyName, serviceProvider));
-        contextMenu.Items.Add(CreateContextItem("people-list.ctx.copy_email", (MaterialIconKind)2628, view.OnContextCopyEmail, serviceProvider));
+        contextMenu.Items.Add(CreateContextItem("people-list.ctx.copy_name", MaterialIconKind.ContentCopy, view.OnContextCopyName, serviceProvider));
+        contextMenu.Items.Add(CreateContextItem("people-list.ctx.copy_email", MaterialIconKind.EmailOutline, view.OnContextCopyEmail, serviceProvider));
         peopleGrid.ContextMenu = contextMenu;
 
         // Only this column is star-sized. The fixed widths after it add up to 1116 px
@@ -272,7 +272,7 @@ public partial class PeopleListView : UserControl
         noMatchPanel.MaxWidth = 360;
         gridHost.Children.Add(noMatchPanel);
 
-        var noMatchIcon = CreateIcon((MaterialIconKind)115, 36);
+        var noMatchIcon = CreateIcon(MaterialIconKind.AccountSearchOutline, 36);
         noMatchIcon.HorizontalAlignment = HorizontalAlignment.Center;
         noMatchIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FaintBrush"));
         noMatchPanel.Children.Add(noMatchIcon);
@@ -296,7 +296,7 @@ public partial class PeopleListView : UserControl
         clearFiltersButton.Classes.Add("secondary");
         clearFiltersButton.Bind(Button.CommandProperty, new Binding("ClearFiltersCommand"));
         var clearFiltersContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        clearFiltersContent.Children.Add(CreateIcon((MaterialIconKind)2997, 16));
+        clearFiltersContent.Children.Add(CreateIcon(MaterialIconKind.FilterRemoveOutline, 16));
         var clearFiltersLabel = new TextBlock();
         SetLocalized(clearFiltersLabel, TextBlock.TextProperty, "people-list.nomatch.clear", serviceProvider);
         clearFiltersLabel.VerticalAlignment = VerticalAlignment.Center;
@@ -324,7 +324,7 @@ public partial class PeopleListView : UserControl
         };
         emptyCard.Child = emptyPanel;
 
-        var emptyIcon = CreateIcon((MaterialIconKind)70, 40);
+        var emptyIcon = CreateIcon(MaterialIconKind.AccountGroupOutline, 40);
         emptyIcon.HorizontalAlignment = HorizontalAlignment.Center;
         emptyIcon.Bind(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("FaintBrush"));
         emptyIcon.Margin = new Thickness(0, 0, 0, 8);

@@ -18,7 +18,7 @@ public partial class MyAbsenceView : UserControl
     /// <summary>
     /// The banner icon is the same for every row, unlike the kind icon, which is bound per item.
     /// </summary>
-    private const MaterialIconKind BannerIconKind = (MaterialIconKind)2072;
+    private const MaterialIconKind BannerIconKind = MaterialIconKind.CommentTextOutline;
 
     /// <summary>
     /// The template ignores the item it is given and builds the same tree every time. All values

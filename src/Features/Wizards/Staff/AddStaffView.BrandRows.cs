@@ -14,8 +14,8 @@ namespace ZalvoVo.Desktop.Features.Wizards.Staff;
 
 public partial class AddStaffView : UserControl
 {
-    private const MaterialIconKind BrandBadgeIcon = (MaterialIconKind)2486;
-    private const MaterialIconKind SelectedTickIcon = (MaterialIconKind)1686;
+    private const MaterialIconKind BrandBadgeIcon = MaterialIconKind.Domain;
+    private const MaterialIconKind SelectedTickIcon = MaterialIconKind.CheckCircle;
 
     private static Control BuildBrandOption(IServiceProvider serviceProvider)
     {

@@ -22,18 +22,14 @@ namespace ZalvoVo.Desktop.Setup.Steps.Identity;
 /// </summary>
 public partial class ConfirmSettingStepView : UserControl
 {
-    /// <summary>
-    /// The icon kinds are picked by numeric value, not by enum member name, so they only stay the
-    /// same while the enum keeps the same numbering for these values.
-    /// </summary>
-    private const MaterialIconKind WarningIcon = (MaterialIconKind)196;
-    private const MaterialIconKind SiteIcon = (MaterialIconKind)4436;
-    private const MaterialIconKind AdminOnlyIcon = (MaterialIconKind)5988;
-    private const MaterialIconKind WrongAccountIcon = (MaterialIconKind)3740;
-    private const MaterialIconKind EmailIcon = (MaterialIconKind)2628;
-    private const MaterialIconKind SwitchAccountIcon = (MaterialIconKind)125;
-    private const MaterialIconKind ContinueIcon = (MaterialIconKind)1687;
-    private const MaterialIconKind OfflineIcon = (MaterialIconKind)7360;
+    private const MaterialIconKind WarningIcon = MaterialIconKind.AlertCircleOutline;
+    private const MaterialIconKind SiteIcon = MaterialIconKind.MapMarkerOutline;
+    private const MaterialIconKind AdminOnlyIcon = MaterialIconKind.ShieldAccountOutline;
+    private const MaterialIconKind WrongAccountIcon = MaterialIconKind.HelpCircleOutline;
+    private const MaterialIconKind EmailIcon = MaterialIconKind.EmailOutline;
+    private const MaterialIconKind SwitchAccountIcon = MaterialIconKind.AccountSwitchOutline;
+    private const MaterialIconKind ContinueIcon = MaterialIconKind.CheckCircleOutline;
+    private const MaterialIconKind OfflineIcon = MaterialIconKind.WifiOff;
 
     /// <summary>
     /// Builds the whole visual tree in code for the given view. Every child is built before the

@@ -41,9 +41,7 @@ public partial class AttendanceSectionView : UserControl
             var icon = new MaterialIcon();
             row.Children.Add(icon);
             icon.Classes.Add("att-ico");
-            // The icon comes from a numeric cast, so it follows the enum values of the referenced
-            // Material.Icons package.
-            icon.Kind = (MaterialIconKind)5844;
+            icon.Kind = MaterialIconKind.SchoolOutline;
 
             var title = new TextBlock();
             row.Children.Add(title);
@@ -87,7 +85,7 @@ public partial class AttendanceSectionView : UserControl
             var icon = new MaterialIcon();
             row.Children.Add(icon);
             icon.Classes.Add("att-ico");
-            icon.Kind = (MaterialIconKind)1264;
+            icon.Kind = MaterialIconKind.CalendarBlankOutline;
 
             var text = new TextBlock();
             row.Children.Add(text);

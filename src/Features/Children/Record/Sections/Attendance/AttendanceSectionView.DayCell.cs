@@ -24,8 +24,8 @@ public partial class AttendanceSectionView : UserControl
 
     private partial class XamlClosure_22
     {
-        private const MaterialIconKind WarningFlagKind = (MaterialIconKind)2717;
-        private const MaterialIconKind NoteFlagKind = (MaterialIconKind)4901;
+        private const MaterialIconKind WarningFlagKind = MaterialIconKind.ExitRun;
+        private const MaterialIconKind NoteFlagKind = MaterialIconKind.NoteTextOutline;
 
         public static object Build_10(IServiceProvider serviceProvider)
         {
