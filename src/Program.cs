@@ -12,7 +12,7 @@ public static class Program
     {
         // Velopack first: install, update and uninstall hooks run and exit here.
         VelopackApp.Build()
-            .OnAfterUpdateFastCallback(_ => UpdateService.MarkFreshInstall())
+            .OnAfterUpdateFastCallback(_ => UpdateService.MarkJustUpdated())
             .Run();
 
         // One copy per user: a second start wakes the first and leaves.

@@ -71,13 +71,13 @@ public static class Svc
     public static AuthService Auth { get; private set; }
     public static AppSettings Settings { get; private set; }
 
-    /// <summary>Flow navigator, set by MainWindow after construction.</summary>
+    /// <summary>Flow navigator, set by ShellViewModel.</summary>
     public static INavigator Nav { get; set; }
 
-    /// <summary>Toast service, set by MainWindow.</summary>
+    /// <summary>Toast service, set by ShellViewModel.</summary>
     public static IToastService Toast { get; set; }
 
-    /// <summary>Dialog service, set by MainWindow.</summary>
+    /// <summary>Dialog service, set by ShellViewModel.</summary>
     public static IDialogService Dialogs { get; set; }
 
     /// <summary>Disk cache.</summary>

@@ -133,7 +133,7 @@ public class SystemGatesTests
             Setting("system_announcement", new JsonObject { ["active"] = true, ["id"] = id, ["title"] = "Closed on Friday", ["message"] = "Training day." });
             var shell = new ShellViewModel();
             await Harness.WaitUntil(() => shell.Dialog is not null);
-            Assert.Equal(("Closed on Friday", "Training day."), (shell.Dialog!.Message, shell.Dialog.Detail));
+            Assert.Equal(("Closed on Friday", "Training day."), (shell.Dialog!.Title, shell.Dialog.Body));
             shell.Dialog.ConfirmCommand.Execute(null);
             Assert.Contains(id, SystemGatesState.Instance.SeenAnnouncementIds);
 

@@ -211,13 +211,13 @@ internal sealed class WindowsTrayNotifier : INativeNotifier, IDisposable
             if (msg == WM_APP_TRAY)
             {
                 // Under NOTIFYICON_VERSION_4 the low word of lParam is the event code.
-                var mouse = (int)(lParam.ToInt64() & 0xFFFF);
-                if (mouse == WM_LBUTTONUP || mouse is NIN_SELECT or NIN_KEYSELECT)
+                var trayEvent = (int)(lParam.ToInt64() & 0xFFFF);
+                if (trayEvent == WM_LBUTTONUP || trayEvent is NIN_SELECT or NIN_KEYSELECT)
                 {
                     // Clicking the tray icon brings the app back.
                     DesktopNotifier.BringAppToFront();
                 }
-                else if (mouse == NIN_BALLOONUSERCLICK)
+                else if (trayEvent == NIN_BALLOONUSERCLICK)
                 {
                     // The handler is consumed once. A second click on the same balloon only brings
                     // the app forward.

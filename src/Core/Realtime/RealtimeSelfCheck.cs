@@ -4,20 +4,20 @@ using System.Text;
 
 namespace ZalvoVo.Desktop.Core.Realtime;
 
-/// <summary>Autoteste de saída pré-release do tempo real: conecta no Phoenix
-/// Channels do Supabase, entra num canal (padrão <c>system_settings</c>),
-/// aguarda a confirmação de assinatura (<c>phx_reply</c> ok = entrada aceita,
-/// <c>system</c> = resposta do Realtime) e devolve o RESULTADO, que em falha
-/// traz o motivo. Não escreve nada, não toca a UI, encerra com timeout rígido
-/// (padrão 20 s) e retorna resultado tipado. Valida só a conexão; não
-/// diagnostica a rede.</summary>
+/// <summary>Pre-release self-test of realtime: connects to Supabase's Phoenix
+/// Channels, joins a channel (default <c>system_settings</c>), waits for the
+/// subscription confirmation (<c>phx_reply</c> ok = join accepted,
+/// <c>system</c> = the Realtime reply) and returns the result, which on failure
+/// carries the reason. Writes nothing, does not touch the UI, stops on a hard
+/// timeout (default 20 s) and returns a typed result. Checks only the
+/// connection; does not diagnose the network.</summary>
 public static class RealtimeSelfCheck
 {
     private static string AnonKey => Config.BackendConfig.AnonKey;
 
-    /// <summary>Executa o autoteste. Conclui sozinho (ok: entrada confirmada e
-    /// sistema sem erro; falha: traz o motivo) ou aborta por timeout rígido.
-    /// Sem token informado, usa a chave anon pública do cliente.</summary>
+    /// <summary>Runs the self-test. It finishes on its own (ok: join confirmed
+    /// and no system error; failure: carries the reason) or aborts on the hard
+    /// timeout. With no token given, it uses the client's public anon key.</summary>
     public static async Task<Result> RunAsync(
         string table = "system_settings",
         string? accessToken = null, TimeSpan? timeout = null,
@@ -36,7 +36,7 @@ public static class RealtimeSelfCheck
                     RealtimeService.SocketUri(),
                     cts.Token).ConfigureAwait(false);
             connected = true;
-            // Entra no canal pedido, com o access_token no payload do join.
+            // Joins the requested channel, with the access_token in the join payload.
             await Send(ws, PhoenixMessage.Join(table,
                 accessToken ?? AnonKey,
                 joinRef: "1"), cts.Token).ConfigureAwait(false);
@@ -45,9 +45,9 @@ public static class RealtimeSelfCheck
             byte[] buffer = new byte[16 * 1024];
             bool sentHeartbeat = false;
             DateTime? joinedAt = null;
-            // Após o join, espera a resposta do sistema por até 5 s; então
-            // envia o heartbeat uma vez e encerra quando ele é respondido.
-            // Cada recepção tem 6 s; o teto do laço é o timeout global.
+            // After the join, waits up to 5 s for the system reply; then
+            // sends the heartbeat once and stops when it is answered.
+            // Each receive gets 6 s; the loop's ceiling is the global timeout.
             while (!cts.IsCancellationRequested)
             {
                 // Once the join is confirmed and either the system reply has arrived or 5 s have
@@ -58,7 +58,7 @@ public static class RealtimeSelfCheck
                 {
                     if (hbOk || !sentHeartbeat)
                     {
-                        if (sentHeartbeat) break;   // heartbeat respondido
+                        if (sentHeartbeat) break;   // heartbeat answered
                         await Send(ws,
                                 PhoenixMessage.Heartbeat("2"), cts.Token)
                             .ConfigureAwait(false);
@@ -78,8 +78,8 @@ public static class RealtimeSelfCheck
                 // that is never answered therefore ends with JoinStatus null and no reason.
                 if (msg is null)
                 {
-                    // Sem mensagem na janela: sem join ou socket fechado →
-                    // fim; senão pede o heartbeat uma vez; já pedido → fim.
+                    // No message in the window: not joined or socket closed →
+                    // stop; otherwise send the heartbeat once; already sent → stop.
                     if (joinedAt is null || ws.State != WebSocketState.Open)
                         break;
                     if (!sentHeartbeat)
@@ -99,7 +99,7 @@ public static class RealtimeSelfCheck
                     joinStatus = msg.Status;
                     joinReason = msg.Status == "ok" ? null : msg.Reason;
                     joinedAt = DateTime.UtcNow;
-                    // Join recusado encerra o laço.
+                    // A refused join ends the loop.
                     if (msg.Status != "ok") break;
                 }
                 else if (msg.Event == "phx_reply" && msg.Topic == "phoenix" && msg.Ref == "2")
@@ -110,8 +110,8 @@ public static class RealtimeSelfCheck
                     sysMessage = msg.Reason;
                 }
             }
-            // Encerramento limpo: envia o leave do canal antes de fechar o
-            // WebSocket, que tem prazo curto próprio; falhando, aborta.
+            // Clean shutdown: sends the channel leave before closing the
+            // WebSocket, which has its own short deadline; if that fails, aborts.
             try
             {
                 // CancellationToken.None lets the leave go out even after the global timeout has
@@ -146,9 +146,9 @@ public static class RealtimeSelfCheck
         return new Result(ok, connected, joinStatus, joinReason, sysStatus, sysMessage, hbOk, sw.Elapsed);
     }
 
-    /// <summary>Autoteste da camada de SERVIÇO: abre uma subscrição pelo
-    /// RealtimeService e mede se o canal entra dentro do timeout; depois
-    /// cancela e confirma a liberação das subscrições e dos canais.</summary>
+    /// <summary>Self-test of the service layer: opens a subscription through
+    /// RealtimeService and measures whether the channel joins within the timeout;
+    /// then cancels it and confirms the subscriptions and channels are released.</summary>
     public static async Task<(bool Ok, string Detail)> RunServiceAsync(
         string table = "system_settings", TimeSpan? timeout = null)
     {
@@ -167,7 +167,7 @@ public static class RealtimeSelfCheck
         sub.Dispose();
         // The 300 ms wait gives the leaves time to complete before release is checked. If it is
         // shorter, released can read false even though cleanup would have finished.
-        await Task.Delay(300).ConfigureAwait(false);  // leaves em voo
+        await Task.Delay(300).ConfigureAwait(false);  // leaves in flight
         bool released = svc.Tables.Count == 0 && svc.JoinedTables.Count == 0;
         return (joined && released, $"service: connected={svc.IsConnected} joined={joined} " +
             $"in {joinedAfter.TotalMilliseconds:0} ms, released={released}");
@@ -178,8 +178,8 @@ public static class RealtimeSelfCheck
         => ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(json)),
             WebSocketMessageType.Text, endOfMessage: true, ct);
 
-    /// <summary>Lê UMA mensagem inteira (remontada de frames); null quando o
-    /// canal fecha ou estoura o timeout da recepção.</summary>
+    /// <summary>Reads one whole message (reassembled from frames); null when the
+    /// channel closes or the receive timeout runs out.</summary>
     private static async Task<PhoenixMessage?> ReceiveOne(ClientWebSocket ws,
         byte[] buffer, CancellationToken ct)
     {
@@ -200,19 +200,20 @@ public static class RealtimeSelfCheck
             // can be larger than the bytes written.
             return PhoenixMessage.Parse(frame.GetBuffer().AsSpan(0, (int)frame.Length));
         }
-        catch (OperationCanceledException) { return null; }  // timeout da recepção
+        catch (OperationCanceledException) { return null; }  // receive timeout
     }
 
-    /// <summary>Resultado do autoteste: passou quando o socket conectou, o
-    /// servidor confirmou a ENTRADA no canal (phx_reply ok) e o sistema não
-    /// respondeu erro. <see cref="JoinReason"/> traz o motivo da recusa do
-    /// join ou o tipo da exceção de rede/timeout. Mede o tempo total.</summary>
+    /// <summary>Result of the self-test: passed when the socket connected, the
+    /// server confirmed the channel join (phx_reply ok) and the system did not
+    /// reply with an error. <see cref="JoinReason"/> holds why the join was
+    /// refused or the type of the network/timeout exception. Records the total
+    /// time.</summary>
     public sealed record Result(
         bool Ok, bool Connected, string? JoinStatus, string? JoinReason,
         string? SystemStatus, string? SystemMessage, bool HeartbeatAnswered,
         TimeSpan Elapsed)
     {
-        /// <summary>Resumo pronto para a mensagem de diagnóstico.</summary>
+        /// <summary>Summary ready for the diagnostic message.</summary>
         public string Summary => $"connected={Connected} join={JoinStatus ?? "none"}"
             + $"{(string.IsNullOrEmpty(JoinReason) ? "" : " (" + JoinReason + ")")} "
             + $"system={SystemStatus ?? "none"}"

@@ -260,7 +260,7 @@ public sealed class RealtimeService
     {
         try
         {
-            Topic leaveButNeedAck = null;
+            Topic toLeave = null;
             bool lastTopic;
 
             lock (_gate)
@@ -270,13 +270,13 @@ public sealed class RealtimeService
                 {
                     _topics.Remove(sub.Table);
                     // Only a topic whose join was sent has anything on the server to leave.
-                    if (topic.JoinRef != null) leaveButNeedAck = topic;
+                    if (topic.JoinRef != null) toLeave = topic;
                 }
                 lastTopic = _topics.Count == 0;
             }
 
             // Tell the server we left so it does not stream a dead channel.
-            if (leaveButNeedAck != null) _ = LeaveAsync(leaveButNeedAck);
+            if (toLeave != null) _ = LeaveAsync(toLeave);
 
             // Each time the map empties, a separate delayed check starts. A subscribe within
             // IdleClose keeps the socket.

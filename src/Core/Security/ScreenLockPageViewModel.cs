@@ -13,7 +13,7 @@ namespace ZalvoVo.Desktop.Core.Security;
 /// <summary>
 /// The "Screen lock &amp; re-authentication" settings page.
 ///
-/// This page owns every setting the brief assigns to the lock/reauth area:
+/// This page owns every setting of the lock/reauth area:
 /// the active unlock method, the Passphrase change/remove controls,
 /// auto-lock on/off and its delay, a "Lock now" action, an inactivity
 /// explanation card, and a destructive-action reauthentication <i>preview</i>.

@@ -15,7 +15,7 @@ public sealed class UpdateService
     public const string ReleasesRepo = "https://github.com/Elvarix/elvarix-hub-windows";
 
     /// <summary>True when the app was launched right after an update was applied.</summary>
-    private static bool _freshInstall;
+    private static bool _justUpdated;
 
     private UpdateManager? _mgr;
     private UpdateInfo? _pending;
@@ -23,8 +23,8 @@ public sealed class UpdateService
     public bool IsInstalled => Manager?.IsInstalled ?? false;
 
     /// <summary>Record that the app was launched right after an update was applied.</summary>
-    public static void MarkFreshInstall() => _freshInstall = true;
-    public static bool WasFreshInstall => _freshInstall;
+    public static void MarkJustUpdated() => _justUpdated = true;
+    public static bool WasJustUpdated => _justUpdated;
 
     /// <summary>
     /// The fallback order is the installed version, then the assembly version to three parts (e.g.

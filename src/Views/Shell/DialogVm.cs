@@ -10,8 +10,8 @@ public sealed partial class DialogVm
     public DialogVm(string title, string message, string confirmLabel, string cancelLabel,
         bool destructive, bool showCancel, Action<bool> onClose)
     {
-        Message = title;
-        Detail = message;
+        Title = title;
+        Body = message;
         ConfirmLabel = confirmLabel;
         CancelLabel = cancelLabel;
         Danger = destructive;
@@ -19,10 +19,10 @@ public sealed partial class DialogVm
         _onClose = onClose;
     }
 
-    /// <summary>The heading (the dialog's title).</summary>
-    public string Message { get; }
+    /// <summary>The heading.</summary>
+    public string Title { get; }
     /// <summary>The body text.</summary>
-    public string Detail { get; }
+    public string Body { get; }
     public string ConfirmLabel { get; }
     public string CancelLabel { get; }
     public bool Danger { get; }

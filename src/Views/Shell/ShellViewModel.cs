@@ -68,7 +68,7 @@ public sealed partial class ShellViewModel : ViewModelBase, INavigator, IToastSe
 
         if (!PageViewModel.DesignMode)
         {
-            // System gate 1: surface any announcement published since this device last
+            // Surface any announcement published since this device last
             // looked, once the first page is on screen.
             Dispatcher.UIThread.Post(async () =>
             {

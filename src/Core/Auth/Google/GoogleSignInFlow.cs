@@ -151,13 +151,13 @@ public sealed class GoogleSignInFlow
         progress?.Report(new GoogleSignInProgress(GoogleSignInStage.LoadingAccount, Loc.T("auth-google.stage.loading")));
         // Only SignedIn is success. Offline means the session was adopted but the account couldn't
         // load; any other state is logged and reported as failed.
-        var state2 = await Adopt(session);
+        var authState = await Adopt(session);
 
-        return state2 switch
+        return authState switch
         {
             AuthState.SignedIn => Succeed(),
             AuthState.Offline => Offline(),
-            _ => Failed($"google sign-in: session adopted but identity state is {state2}"),
+            _ => Failed($"google sign-in: session adopted but identity state is {authState}"),
         };
 
         GoogleSignInResult Succeed() { Log.Info("google sign-in: signed in"); return new GoogleSignInResult(GoogleSignInOutcome.SignedIn, Loc.T("auth-google.signed_in")); }

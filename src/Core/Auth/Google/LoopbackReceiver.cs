@@ -127,8 +127,9 @@ public sealed class LoopbackReceiver : IDisposable
         using var timeoutCts = new CancellationTokenSource(timeout);
         // Whichever settles first wins: user cancel, timeout, a handler or a listener failure.
         // Every later TrySetResult is a no-op.
-        using var reg1 = ct.Register(() => done.TrySetResult(LoopbackResult.Cancelled));
-        using var reg2 = timeoutCts.Token.Register(() => done.TrySetResult(LoopbackResult.TimedOut));
+        using var cancelRegistration = ct.Register(() => done.TrySetResult(LoopbackResult.Cancelled));
+        using var timeoutRegistration =
+            timeoutCts.Token.Register(() => done.TrySetResult(LoopbackResult.TimedOut));
 
         var accept = AcceptLoopAsync(expectedState, done, linked.Token);
         var outcome = await done.Task.ConfigureAwait(false);
@@ -440,7 +441,7 @@ public sealed class LoopbackReceiver : IDisposable
             $"HTTP/1.1 {status} {reason}\r\n" +
             $"Content-Type: {contentType}\r\n" +
             $"Content-Length: {body.Length}\r\n" +
-            "Cache-Control: no-store, max-age=0\r\nPragma: no-cache\r\nReferrer-Policy: no-referrer\r\nX-Content-Type-Options: nosniff\r\nX-Frame-Options: DENY\r\nContent-Security-Policy: default-src 'none'; style-src 'unsafe-inline'; img-src data:; font-src data:; base-uri 'none'; form-action 'none'; frame-ancestors 'none'\r\n" +
+            "Cache-Control: no-store, max-age=0\r\nPragma: no-cache\r\nReferrer-Policy: no-referrer\r\nX-Content-Type-Options: nosniff\r\nX-Frame-Options: DENY\r\nContent-Security-Policy: " + Csp + "\r\n" +
             "Connection: close\r\n\r\n";
         // Content-Length above is the byte count of the UTF-8 body, not its character count.
         var headerBytes = Encoding.ASCII.GetBytes(headers);

@@ -33,7 +33,7 @@ public static class LaunchAtLogin
     private static readonly string ValueName = "Re:Link Hub";
 
     /// <summary>The shortcut an older build placed in the Startup folder.</summary>
-    private static readonly string LegacyLinkName = "Re:Link Hub".Replace(":", "-") + ".lnk";
+    private static readonly string LegacyLinkName = ValueName.Replace(":", "-") + ".lnk";
 
     /// <summary>Whether this platform claims any of it.</summary>
     public static bool IsSupported => OperatingSystem.IsWindows() || OperatingSystem.IsLinux();

@@ -83,7 +83,7 @@ public static class TrayIntegration
             }
 
             UpdateSignOutItem();
-            if (Svc.Auth is System.ComponentModel.INotifyPropertyChanged auth)
+            if (Svc.Auth is { } auth)
             {
                 // State changes may be raised off the UI thread, hence the Post.
                 auth.PropertyChanged += (_, e) =>
