@@ -147,8 +147,8 @@ public partial class AdminAttendanceView : UserControl
         }, "label"), TextBlock.TextProperty, "admin-attendance.ratios.col_setting"));
         var dayHeaders = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_3.Build_5(null!)),
-            ItemTemplate = new FuncDataTemplate<DayHeader>((_, _) => (Control)XamlClosure_3.Build_3(null!)),
+            ItemsPanel = new FuncTemplate<Panel?>(() => RatioTemplates.BuildDaysPanel(null!)),
+            ItemTemplate = new FuncDataTemplate<DayHeader>((_, _) => RatioTemplates.BuildDayHeader(null!)),
         };
         Grid.SetColumn(dayHeaders, 1);
         dayHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("DayHeaders"));
@@ -157,7 +157,7 @@ public partial class AdminAttendanceView : UserControl
 
         table.Children.Add(Bound(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<BrandRatioRow>((_, _) => (Control)XamlClosure_3.Build_4(null!)),
+            ItemTemplate = new FuncDataTemplate<BrandRatioRow>((_, _) => RatioTemplates.BuildBrandRatioRow(null!)),
         }, ItemsControl.ItemsSourceProperty, new Binding("BrandRows")));
 
         var legend = new WrapPanel();
@@ -219,7 +219,7 @@ public partial class AdminAttendanceView : UserControl
         windows.Children.Add(columns);
         windows.Children.Add(Bound(new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<WindowRow>((_, _) => BuildAttendanceRow()),
+            ItemTemplate = new FuncDataTemplate<WindowRow>((_, _) => BuildWindowRow()),
         }, ItemsControl.ItemsSourceProperty, new Binding("WindowRows")));
         body.Children.Add(windows);
 

@@ -29,21 +29,21 @@ public partial class AdminAttendanceView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
 
-        var dayContent = new ContentControl
+        var amContent = new ContentControl
         {
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        dayContent.Bind(ContentControl.ContentProperty, new Binding("Am"));
-        grid.Children.Add(dayContent);
+        amContent.Bind(ContentControl.ContentProperty, new Binding("Am"));
+        grid.Children.Add(amContent);
 
-        var statusContent = new ContentControl
+        var pmContent = new ContentControl
         {
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        // The right half; dayContent stays in column 0 by default.
-        Grid.SetColumn(statusContent, 1);
-        statusContent.Bind(ContentControl.ContentProperty, new Binding("Pm"));
-        grid.Children.Add(statusContent);
+        // The right half; amContent stays in column 0 by default.
+        Grid.SetColumn(pmContent, 1);
+        pmContent.Bind(ContentControl.ContentProperty, new Binding("Pm"));
+        grid.Children.Add(pmContent);
 
         cell.Child = grid;
         return cell;

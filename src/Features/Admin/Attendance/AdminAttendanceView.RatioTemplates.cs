@@ -12,9 +12,9 @@ namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 
 public partial class AdminAttendanceView : UserControl
 {
-    private partial class XamlClosure_3
+    private partial class RatioTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static Control BuildDayHeader(IServiceProvider serviceProvider)
         {
             Border border = new Border
             {
@@ -84,7 +84,7 @@ public partial class AdminAttendanceView : UserControl
             return border;
         }
 
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static Control BuildBrandRatioRow(IServiceProvider serviceProvider)
         {
             Border border = new Border
             {
@@ -130,7 +130,7 @@ public partial class AdminAttendanceView : UserControl
             ItemsControl itemsControl = new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Days"),
-                ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_5(serviceProvider)),
+                ItemsPanel = new FuncTemplate<Panel?>(() => BuildDaysPanel(serviceProvider)),
                 ItemTemplate = new FuncDataTemplate<RatioDay>((_, _) => BuildDayCell())
             };
             Grid.SetColumn(itemsControl, 1);
@@ -139,7 +139,7 @@ public partial class AdminAttendanceView : UserControl
             return border;
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static Panel BuildDaysPanel(IServiceProvider serviceProvider)
         {
             UniformGrid uniformGrid = new UniformGrid();
             // Rows is fixed at 1, so UniformGrid sets the column count from the number of

@@ -11,17 +11,17 @@ namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 
 public partial class AdminAttendanceView : UserControl
 {
-    private const MaterialIconKind FirstKindIcon = MaterialIconKind.LoginVariant;
-    private const MaterialIconKind SecondKindIcon = MaterialIconKind.LogoutVariant;
+    private const MaterialIconKind ArrivalIcon = MaterialIconKind.LoginVariant;
+    private const MaterialIconKind DepartureIcon = MaterialIconKind.LogoutVariant;
 
     /// <summary>
     /// The item argument is ignored. Each call builds a fresh row, and its bindings resolve against
     /// the DataContext the items control assigns.
     /// </summary>
-    public static IDataTemplate AttendanceRowTemplate { get; } =
-        new FuncDataTemplate<object>((_, _) => BuildAttendanceRow());
+    public static IDataTemplate WindowRowTemplate { get; } =
+        new FuncDataTemplate<object>((_, _) => BuildWindowRow());
 
-    private static Control BuildAttendanceRow()
+    private static Control BuildWindowRow()
     {
         var row = new Border
         {
@@ -51,28 +51,28 @@ public partial class AdminAttendanceView : UserControl
         kind.Classes.Add("kind");
         header.Children.Add(kind);
 
-        // Both icons share one cell, and only the IsFirstKind/IsSecondKind bindings decide what
+        // Both icons share one cell, and only the IsArrival/IsDeparture bindings decide what
         // shows. If both flags are true they overlap; if neither is, the badge is empty.
         var icons = new Panel();
         kind.Child = icons;
 
-        var firstIcon = new MaterialIcon
+        var arrivalIcon = new MaterialIcon
         {
-            Kind = FirstKindIcon,
+            Kind = ArrivalIcon,
             Width = 16,
             Height = 16
         };
-        firstIcon.Bind(Visual.IsVisibleProperty, new Binding("IsArrival"));
-        icons.Children.Add(firstIcon);
+        arrivalIcon.Bind(Visual.IsVisibleProperty, new Binding("IsArrival"));
+        icons.Children.Add(arrivalIcon);
 
-        var secondIcon = new MaterialIcon
+        var departureIcon = new MaterialIcon
         {
-            Kind = SecondKindIcon,
+            Kind = DepartureIcon,
             Width = 16,
             Height = 16
         };
-        secondIcon.Bind(Visual.IsVisibleProperty, new Binding("IsDeparture"));
-        icons.Children.Add(secondIcon);
+        departureIcon.Bind(Visual.IsVisibleProperty, new Binding("IsDeparture"));
+        icons.Children.Add(departureIcon);
 
         var texts = new StackPanel
         {
@@ -107,7 +107,7 @@ public partial class AdminAttendanceView : UserControl
         };
         Grid.SetColumn(startBox, 1);
         startBox.Classes.Add("time");
-        // This toggles the "invalid" style class while IsStartInvalid is true, which is what makes
+        // This toggles the "invalid" style class while StartInvalid is true, which is what makes
         // styles highlight the box.
         startBox.BindClass("invalid", new Binding("StartInvalid"), null);
         startBox.Bind(TextBox.TextProperty, new Binding("Start"));
@@ -141,7 +141,7 @@ public partial class AdminAttendanceView : UserControl
 
     private static Binding CreateReadOnlyBinding()
     {
-        // The row's DataContext is the attendance item, so this walks up to the nearest
+        // The row's DataContext is a WindowRow, so this walks up to the nearest
         // UserControl and reads IsReadOnly from that control's DataContext. If the row ends up
         // inside another UserControl nested below the screen, the lookup stops there instead.
         return new Binding("DataContext.IsReadOnly")

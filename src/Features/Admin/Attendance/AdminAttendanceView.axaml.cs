@@ -35,7 +35,7 @@ public partial class AdminAttendanceView : UserControl
         if (e.Handled || DataContext is not AdminAttendanceViewModel vm)
             return;
 
-        // Ctrl/Cmd + S: guardar
+        // Ctrl/Cmd + S: save
         if ((e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta))
             && e.Key == Key.S)
         {
@@ -48,7 +48,7 @@ public partial class AdminAttendanceView : UserControl
             return;
         }
 
-        // Esc: cancelar edición
+        // Esc: cancel editing
         if (e.Key == Key.Escape && !vm.IsSaving && vm.ResetCommand.CanExecute(null))
         {
             vm.ResetCommand.Execute(null);

@@ -320,9 +320,9 @@ public sealed partial class AdminBrandsViewModel : PageViewModel
         }
         FormError = null;
         // What gets uploaded is the prepared bytes and mime type, not the file as picked.
-        _newLogoBytes = p.Item1;
-        _newLogoMime = p.Item2;
-        NewLogoPreview = p.Item3;
+        _newLogoBytes = p.Bytes;
+        _newLogoMime = p.Mime;
+        NewLogoPreview = p.Preview;
         RemoveLogo = false;
         NewLogoName = name;
         RaiseLogoState();

@@ -269,7 +269,7 @@ public static class BrandColour
     /// </summary>
     public static readonly string[] Presets =
     [
-        "#212625", "#3F8686", "#2F5D8A", "#6B4C9A", "#B5476B",
+        Default, "#3F8686", "#2F5D8A", "#6B4C9A", "#B5476B",
         "#C8553D", "#D9A441", "#4E8A3E", "#8A8F98", "#F4EFE6",
     ];
 }

@@ -14,7 +14,7 @@ public partial class AdminLocationsView : UserControl
     /// Built for any item type: bindings resolve by name against the row's DataContext, so items
     /// need ColorBrush and Name properties.
     /// </summary>
-    public static readonly FuncDataTemplate<object> LocationItemTemplate =
+    public static readonly FuncDataTemplate<object> BrandOptionTemplate =
         new FuncDataTemplate<object>((_, _) => BuildLocationItem());
 
     public AdminLocationsView()

@@ -419,13 +419,13 @@ public sealed partial class AdminLocationsViewModel : PageViewModel
             Groups.Add(new LocationGroup(b, hits, of.Count));
         }
 
-        int brandsInList = brandFilter is null ? _all.Count : _all.Count(r => r.Location.BrandId == brandFilter);
+        int locationsInList = brandFilter is null ? _all.Count : _all.Count(r => r.Location.BrandId == brandFilter);
 
         // When filtered, the line reads as the matches out of all locations, not out of the chosen
         // brand's locations.
         CountText = q.Length > 0 || brandFilter is not null
             ? Loc.T("admin-locations.count_filtered", matched, _all.Count)
-            : Loc.T(brandsInList == 1 ? "admin-locations.count_one" : "admin-locations.count", brandsInList);
+            : Loc.T(locationsInList == 1 ? "admin-locations.count_one" : "admin-locations.count", locationsInList);
 
         // HasRows keeps the no-match text off an empty or failed page.
         NoMatches = q.Length > 0 && matched == 0 && HasRows;

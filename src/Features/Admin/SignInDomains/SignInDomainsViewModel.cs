@@ -117,8 +117,7 @@ public sealed partial class SignInDomainsViewModel : PageViewModel
                 {
                     Show(cached);
                     // When it was saved, not "now".
-                    var at = Cache.SavedAt(CacheKey);
-                    StaleNote = at is { } saved
+                    StaleNote = Cache.SavedAt(CacheKey) is { } saved
                         ? Loc.T("admin-signin-domains.stale", Formats.DateAndTime(saved))
                         : Loc.T("admin-signin-domains.stale_unknown");
                     // An offline failure is already conveyed by the stale note, so only

@@ -136,8 +136,7 @@ public sealed partial class TermDatesPageViewModel : PageViewModel
         if (cached is { Count: > 0 })
         {
             Apply(cached, null);
-            var when = Svc.Cache.SavedAt(CacheKey);
-            StaleNote = when is { } w
+            StaleNote = Svc.Cache.SavedAt(CacheKey) is { } w
                 ? Loc.T("admin-term-dates.stale", Formats.DateAndTime(w))
                 : Loc.T("admin-term-dates.stale_unknown");
             return;

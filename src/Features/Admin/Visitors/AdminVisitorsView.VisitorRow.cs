@@ -10,7 +10,7 @@ using ZalvoVo.Desktop.Core.Localization;
 namespace ZalvoVo.Desktop.Features.Admin.Visitors;
 
 /// <summary>
-/// Portaria — visão do admin sobre Visitors OnSite.
+/// Reception desk — admin view of on-site visitors.
 /// </summary>
 public partial class AdminVisitorsView : UserControl
 {

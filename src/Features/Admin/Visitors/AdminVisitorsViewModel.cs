@@ -467,7 +467,7 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
         _visitors.Clear();
         foreach (var w in ok.Value)
         {
-            var item = new VisitorItem(w, w.BadgeCode is not null && _badgeLabels.TryGetValue(w.BadgeCode, out var holder) ? holder : null)
+            var item = new VisitorItem(w, w.BadgeCode is not null && _badgeLabels.TryGetValue(w.BadgeCode, out var label) ? label : null)
             {
                 ViewDate = day, Now = Now
             };
@@ -489,12 +489,12 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
     {
         // The open visits are best-effort here: a badge list that can name who holds each
         // code is nicer, but a failed visits fetch must not stop the badges loading.
-        var br = await VisitorsApi.BadgesAsync();
-        var lr = await VisitorsApi.OpenVisitsAsync();
+        var badgesResult = await VisitorsApi.BadgesAsync();
+        var openVisitsResult = await VisitorsApi.OpenVisitsAsync();
 
-        if (br is not ApiResult<List<BadgeWire>>.Ok badges)
+        if (badgesResult is not ApiResult<List<BadgeWire>>.Ok badges)
         {
-            BadgesError = br.ErrorMessage ?? Loc.T("admin-visitors.badges.load_failed");
+            BadgesError = badgesResult.ErrorMessage ?? Loc.T("admin-visitors.badges.load_failed");
             RaiseBadges();
             return;
         }
@@ -503,7 +503,7 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
 
         // When a code appears on several open visits, the first one wins. A visit with no name
         // shows the "unnamed" text.
-        Dictionary<string, string> holders = lr is ApiResult<List<VisitorWire>>.Ok ok
+        Dictionary<string, string> holders = openVisitsResult is ApiResult<List<VisitorWire>>.Ok ok
             ? ok.Value.Where(v => v.BadgeCode is not null)
                 .GroupBy(v => v.BadgeCode!)
                 .ToDictionary(g => g.Key, g => g.First().FullName ?? Loc.T("admin-visitors.log.unnamed"))
@@ -679,7 +679,7 @@ public sealed partial class AdminVisitorsViewModel : PageViewModel
 
         _visitors.Clear();
         foreach (var w in rows)
-            _visitors.Add(new VisitorItem(w, w.BadgeCode is not null && _badgeLabels.TryGetValue(w.BadgeCode, out var h) ? h : null)
+            _visitors.Add(new VisitorItem(w, w.BadgeCode is not null && _badgeLabels.TryGetValue(w.BadgeCode, out var label) ? label : null)
             {
                 ViewDate = day, Now = Now
             });

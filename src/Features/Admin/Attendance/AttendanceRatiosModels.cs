@@ -6,7 +6,7 @@ namespace ZalvoVo.Desktop.Features.Admin.Attendance;
 
 // Attendance Ratios shapes: settings rows, the staff-ratios wire payload, time windows and the grid rows.
 
-/// <summary>One `site_settings` row — a key and its JSON value.</summary>
+/// <summary>One `system_settings` row — a key and its JSON value.</summary>
 public sealed class AttendanceSettingRow
 {
     [JsonPropertyName("key")]   public string  Key   { get; set; } = "";

@@ -40,7 +40,7 @@ public sealed partial class StaffAttendanceViewModel : PageViewModel
     private bool _rosterKnown;
 
     // ---- View state --------------------------------------------------
-    [ObservableProperty] private DateTime? _selectedDate;            // CalDatePicker
+    [ObservableProperty] private DateTime? _selectedDate;            // CalendarDatePicker
     [ObservableProperty] private bool _showWeek;                      // DAY/WEEK segmented toggle
     // The week the loaded marks cover; a date pick inside it redraws without refetching.
     private DateOnly? _loadedWeek;
@@ -175,16 +175,8 @@ public sealed partial class StaffAttendanceViewModel : PageViewModel
     public override void OnDeactivated() { _live?.Dispose(); _live = null; }
 
     // ---- View toggle / navigation ------------------------------------
-    [RelayCommand] private void PreviousDay()
-    {
-        var d = Day.AddDays(-1);
-        SelectedDate = d.ToDateTime(TimeOnly.MinValue);
-    }
-    [RelayCommand] private void NextDay()
-    {
-        var d = Day.AddDays(1);
-        SelectedDate = d.ToDateTime(TimeOnly.MinValue);
-    }
+    [RelayCommand] private void PreviousDay() => SelectedDate = Day.AddDays(-1).ToDateTime(TimeOnly.MinValue);
+    [RelayCommand] private void NextDay() => SelectedDate = Day.AddDays(1).ToDateTime(TimeOnly.MinValue);
     [RelayCommand] private void GoToday() => SelectedDate = Today.ToDateTime(TimeOnly.MinValue);
     /// <summary>"Day" segment tap.</summary>
     [RelayCommand] private void ShowDayView() => ShowWeek = false;
