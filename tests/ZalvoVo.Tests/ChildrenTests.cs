@@ -98,7 +98,7 @@ public class ChildrenTests : IDisposable
         Assert.True(record.HasAllergy);
         Assert.Contains("Peanuts", record.AllergyText);
         Assert.True(record.HasMedication);
-        Assert.True(record.AttendsDomains[0].Am && !record.AttendsDomains[3].Am);
+        Assert.True(record.AttendsDays[0].Am && !record.AttendsDays[3].Am);
         Assert.Contains(record.Guardians, g => g.Name == "Nia Newparent");
         Assert.Contains(record.MainSections, s => s.Content is AttendanceSectionViewModel);
         Assert.Contains(record.MainSections, s => s.Content is ConsentsSectionViewModel);

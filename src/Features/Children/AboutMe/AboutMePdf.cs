@@ -208,15 +208,15 @@ public static partial class AboutMePdf
             {
                 // The index is captured before incrementing so indent, tilt and step all agree for
                 // this note.
-                var step2 = step++;
-                var x = Margin + Indent(step2);
+                var noteStep = step++;
+                var x = Margin + Indent(noteStep);
                 var w = W - Margin - x;
                 var lines = PdfText.Wrap(f.Body, i.Detail, size, NoteTextWidth(w));
                 var h = NoteHeight(lines.Count, size);
                 page.Add(new(Kind.Note, y, h)
                 {
-                    X = x, Width = w, Tilt = Tilt(step2), Item = i,
-                    Lines = lines, Step = step2, Tone = ToneFor(i),
+                    X = x, Width = w, Tilt = Tilt(noteStep), Item = i,
+                    Lines = lines, Step = noteStep, Tone = ToneFor(i),
                 });
                 y += h + NoteGap;
             }

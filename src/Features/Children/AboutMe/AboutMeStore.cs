@@ -25,7 +25,7 @@ internal static class AboutMeStore
     private const string SheetsKey = "about-me.sheets";
 
     /// <summary>Longest side, in pixels, of a stored photo.</summary>
-    private const int StoredWidth = 480;
+    private const int StoredMaxSide = 480;
 
     /// <summary>Cache key of a child's photo entry.</summary>
     private static string PhotoKey(string childId) => "about-me.photo." + childId;
@@ -180,7 +180,7 @@ internal static class AboutMeStore
             if (original == null) return null;
 
             // Only ever smaller.
-            var scale = Math.Min(1f, (float)StoredWidth / Math.Max(original.Width, original.Height));
+            var scale = Math.Min(1f, (float)StoredMaxSide / Math.Max(original.Width, original.Height));
             // Math.Max keeps extreme shapes at least one pixel: 4800×5 scales to 480×0.5, which
             // rounds to 0.
             var w = Math.Max(1, (int)Math.Round(original.Width * scale));

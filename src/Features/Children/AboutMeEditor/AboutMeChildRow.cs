@@ -5,9 +5,9 @@ using ZalvoVo.Desktop.Models;
 namespace ZalvoVo.Desktop.Features.Children.AboutMeEditor;
 
 /// <summary>
-/// One row of the About-me editor's DIRECTORY column (§3.1, §6.1): name, the chosen
+/// One row of the About-me editor's DIRECTORY column: name, the chosen
 /// <c>brands → locations</c> pair, whether the child already has saved details
-/// (§6.1 — "needs details" marks the EMPTY ones), and whether an edit is unsaved.
+/// ("needs details" marks the EMPTY ones), and whether an edit is unsaved.
 /// </summary>
 public sealed partial class AboutMeChildRow : ObservableObject
 {
@@ -56,7 +56,7 @@ public sealed partial class AboutMeChildRow : ObservableObject
 
     public bool HasPlace => !string.IsNullOrWhiteSpace(Place);
 
-    /// <summary>null = not answered yet (or the cross-brand read gave up, §6.10) — the
+    /// <summary>null = not answered yet (or the cross-brand read gave up) — the
     /// row simply shows nothing for THAT rule, never a false "Needs details".</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(NeedsDetails))]
@@ -64,7 +64,7 @@ public sealed partial class AboutMeChildRow : ObservableObject
     [NotifyPropertyChangedFor(nameof(StatusTip))]
     private bool? _hasDetails;
 
-    /// <summary>§6.1's first display rule: a CLEAR — not unknown — answer, an ACTIVE
+    /// <summary>The "Needs details" rule: a CLEAR — not unknown — answer, an ACTIVE
     /// child, none recorded yet.</summary>
     public bool NeedsDetails => IsActive && HasDetails == false;
 
@@ -80,7 +80,7 @@ public sealed partial class AboutMeChildRow : ObservableObject
         : HasDetails == true ? Loc.T("about-me-editor.row.recorded_tip")
         : null;
 
-    /// <summary>A save in flight or an unsaved draft — the row shows "Editing." (§6.2).</summary>
+    /// <summary>A save in flight or an unsaved draft — the row shows "Editing."</summary>
     [ObservableProperty]
     private bool _hasUnsaved;
 

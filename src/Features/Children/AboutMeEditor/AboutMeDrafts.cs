@@ -1,7 +1,7 @@
 namespace ZalvoVo.Desktop.Features.Children.AboutMeEditor;
 
 /// <summary>
-/// Per-user, per-child holding area for an in-progress About-me EDIT (§6.5). It
+/// Per-user, per-child holding area for an in-progress About-me EDIT. It
 /// survives only NAVIGATING between children of the same signed-in user; a different
 /// user starts clean. Capped at 8 hours so an unclosed tool never hands you a day-old
 /// edit.
@@ -20,8 +20,8 @@ public static class AboutMeDrafts
     private static string User => Core.Svc.Auth?.UserId ?? "";
 
     /// <summary>
-    /// <paramref name="original"/>: what was on the node when the SAVE FAILED;
-    /// <paramref name="edited"/>: the superseding save's version. Both snapshots, not a
+    /// <paramref name="original"/>: the last server-confirmed values;
+    /// <paramref name="edited"/>: the unsaved form values. Both snapshots, not a
     /// derived diff.
     /// </summary>
     public static void Put(string childId, AboutMeValues original, AboutMeValues edited)

@@ -6,17 +6,17 @@ using ZalvoVo.Desktop.Models;
 namespace ZalvoVo.Desktop.Features.Children.AboutMeEditor;
 
 /// <summary>
-/// The About-me editor's server surface (§5.5): (1) child details, (2) placement:
-/// list children/locations/brands, and (3) cross-brand care-flag READS (§6.8).
+/// The About-me editor's server surface: (1) child details, (2) placement:
+/// list children/locations/brands, and (3) cross-brand care-flag READS.
 /// </summary>
 public static class AboutMeEditorApi
 {
-    /// <summary>Every live (active + inactive) child across all brands — §9.1.</summary>
+    /// <summary>Every live (active + inactive) child across all brands.</summary>
     public static async Task<ApiResult<List<HubChild>>> Children(CancellationToken ct = default) =>
         Map(await Core.Svc.People.CallAsync<AboutMeChildrenResponse>("children.list", null, ct),
             r => r.Children ?? []);
 
-    /// <summary>Every location in the caller's scope (HQ: all) — §9.1. No re-sort here.</summary>
+    /// <summary>Every location in the caller's scope (HQ: all). No re-sort here.</summary>
     public static async Task<ApiResult<List<HubLocation>>> Locations(CancellationToken ct = default) =>
         Map(await Core.Svc.People.CallAsync<AboutMeLocationsResponse>("locations.list", null, ct),
             r => r.Locations ?? []);
@@ -26,7 +26,7 @@ public static class AboutMeEditorApi
         Map(await Core.Svc.People.CallAsync<AboutMeBrandsResponse>("brands.list", null, ct),
             r => r.Brands ?? []);
 
-    /// <summary>One child's details (§9.6).</summary>
+    /// <summary>One child's details.</summary>
     public static async Task<ApiResult<HubChild>> Detail(string childId, CancellationToken ct = default)
     {
         switch (await Core.Svc.Manage.CallAsync<AboutMeChildResponse>("children.detail", new { childId }, ct))
@@ -42,14 +42,14 @@ public static class AboutMeEditorApi
     }
 
     /// <summary>
-    /// §8 rules 2–4 — the WHOLE node goes back. The reply is the saved row.
+    /// Sends only the changed fields; the reply is the saved row.
     /// </summary>
     public static async Task<ApiResult<HubChild>> Save(AboutMeUpdate update, CancellationToken ct = default) =>
         Map(await Core.Svc.Manage.CallAsync<AboutMeChildResponse>("children.update", update, ct), r => r.Child);
 
     /// <summary>
-    /// §6.8's cross-brand index read for the given children, chunked. Returns
-    /// child→has-anything-recorded. A FAILED read returns NULL (§6.10) — the index
+    /// The cross-brand index read for the given children, chunked. Returns
+    /// child→has-anything-recorded. A FAILED read returns NULL — the index
     /// simply shows nothing for those rows, never a false "Needs details".
     /// </summary>
     public static async Task<Dictionary<string, bool>?> CareFlags(
@@ -128,7 +128,7 @@ public sealed record AboutMeCareRow(
     [property: JsonPropertyName("likes")] string? Likes,
     [property: JsonPropertyName("dislikes_triggers")] string? DislikesTriggers)
 {
-    /// <summary>§6.8's OR-rule: any of the three (allergies OR diagnosis OR medication).</summary>
+    /// <summary>Any of the three (allergies OR diagnosis OR medication) is filled in.</summary>
     public bool HasAnything =>
         !string.IsNullOrWhiteSpace(Allergies) || !string.IsNullOrWhiteSpace(Diagnosis) ||
         !string.IsNullOrWhiteSpace(Medication);

@@ -250,7 +250,7 @@ public partial class ChildrenListView : UserControl
         catch (Exception ex) { Log.Warn($"children-list: copy failed: {ex.Message}"); }
     }
 
-    // Merged from the .CareGrid piece: the bounds observers that drive the column and toolbar layout.
+    // The bounds observers that drive the column and toolbar layout.
     private sealed class ToolbarObserver : System.IObserver<Avalonia.Rect>
     {
         private readonly ChildrenListView _view;

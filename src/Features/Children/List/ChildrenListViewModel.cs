@@ -272,7 +272,7 @@ public sealed partial class ChildrenListViewModel : PageViewModel
         // the sorted brands.
         var withoutBrand = rows.Count(r => !r.HasBrandId);
         if (withoutBrand > 0)
-            options.Add(new BrandOption("__no_brand__", Loc.T("children-list.brand.option",
+            options.Add(new BrandOption(BrandOption.NoBrand, Loc.T("children-list.brand.option",
                 Loc.T("children-list.brand.none"), withoutBrand)));
 
         // Suppressing the filter here means clearing and refilling the options, and re-setting
@@ -295,7 +295,7 @@ public sealed partial class ChildrenListViewModel : PageViewModel
         // row. The sentinel keeps only rows without a brand id.
         if (IsAdmin
             && SelectedBrand?.Id is { } brand
-            && (brand == "__no_brand__" ? r.HasBrandId : r.BrandId != brand))
+            && (brand == BrandOption.NoBrand ? r.HasBrandId : r.BrandId != brand))
             return false;
         return r.Matches(_terms);
     }

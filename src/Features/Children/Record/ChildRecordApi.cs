@@ -34,22 +34,22 @@ internal static class ChildRecordApi
         // the table directly and is branch-scoped below.
         if (Core.Svc.Auth.Can("canManageAboutMe"))
         {
-            ApiResult<ChildDetailResponse> admin
+            ApiResult<ChildDetailResponse> detail
                 = await Manage.CallAsync<ChildDetailResponse>(
                     "children.detail", new { childId }
                 );
-            if (admin is ApiResult<ChildDetailResponse>.Ok aok && aok.Value.Child is not null)
+            if (detail is ApiResult<ChildDetailResponse>.Ok detailOk && detailOk.Value.Child is not null)
             {
-                HubChild adult = aok.Value.Child;
+                HubChild detailChild = detailOk.Value.Child;
                 // Guardians are fetched only when the detail reply has none at all, so a reply
                 // with an empty list is kept as is.
-                if (adult.Guardians is null)
-                    await FillGuardiansAsync(adult);
-                return new ChildLoad(adult, LoadFailure.None, null);
+                if (detailChild.Guardians is null)
+                    await FillGuardiansAsync(detailChild);
+                return new ChildLoad(detailChild, LoadFailure.None, null);
             }
             // An Ok reply with no child arrives here as a null error and is reported as Other with
             // the generic message.
-            return Failed(admin as ApiResult<ChildDetailResponse>.Error);
+            return Failed(detail as ApiResult<ChildDetailResponse>.Error);
         }
         ApiResult<List<HubChild>> result = await Api.GetAsync<List<HubChild>>(
             $"children?select={DirectColumns}&id=eq.{Uri.EscapeDataString(childId)}&limit=1"
@@ -92,9 +92,9 @@ internal static class ChildRecordApi
     {
         // Loads the whole list to pick one child. On failure Guardians stays null. If the child is
         // absent from the list it becomes an empty list.
-        var gone = await Core.Svc.People.CallAsync<ChildrenListResponse>("children.list", null);
-        if (gone is ApiResult<ChildrenListResponse>.Ok cg)
-            child.Guardians = cg.Value.Children.FirstOrDefault(c => c.Id == child.Id)?.Guardians ?? new List<HubGuardian>();
+        var list = await Core.Svc.People.CallAsync<ChildrenListResponse>("children.list", null);
+        if (list is ApiResult<ChildrenListResponse>.Ok listed)
+            child.Guardians = listed.Value.Children.FirstOrDefault(c => c.Id == child.Id)?.Guardians ?? new List<HubGuardian>();
     }
 
     /// <summary>Brands and their locations, fetched side by side.</summary>
@@ -112,7 +112,7 @@ internal static class ChildRecordApi
         return (b.Result.ValueOrDefault ?? new List<HubBrand>(), l.Result.ValueOrDefault ?? new List<HubLocation>());
     }
 
-    /// <summary>Every adult eligible to be named a guardian: parents and non-invasive stakeholders.</summary>
+    /// <summary>Every adult eligible to be named a guardian: parents and external professionals.</summary>
     public static async Task<ApiResult<List<HubPerson>>> LoadGuardianCandidatesAsync()
     {
         var parents = Core.Svc.People.CallAsync<PeopleListResponse>("people.list", new { scope = "parent" });

@@ -3,10 +3,10 @@ using ZalvoVo.Desktop.Core.Localization;
 
 namespace ZalvoVo.Desktop.Features.Children.Record;
 
-/// <summary>Un giorno dell'agenda del bambino con le fasce mattina/pomeriggio.</summary>
+/// <summary>One day of the child's schedule, with its morning and afternoon slots.</summary>
 public sealed record DaySlots(string Label, bool Am, bool Pm);
 
-/// <summary>Riga dell'elenco adulti autorizzati al ritiro nella scheda del bambino.</summary>
+/// <summary>One row of the child record's list of adults authorised to collect the child.</summary>
 public sealed record GuardianRow(string Name, bool IsExternal)
 {
     /// <summary>

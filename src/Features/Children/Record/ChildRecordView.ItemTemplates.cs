@@ -11,13 +11,13 @@ namespace ZalvoVo.Desktop.Features.Children.Record;
 
 public partial class ChildRecordView : UserControl
 {
-    private partial class XamlClosure_20
+    private partial class ItemTemplates
     {
         /// <summary>
         /// Builds one day cell from a DaySlots item (Label, Am, Pm): the day label, then the
         /// morning slot above the afternoon slot.
         /// </summary>
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object AttendDayCell(IServiceProvider serviceProvider)
         {
             var stackPanel = new StackPanel
             {
@@ -40,17 +40,17 @@ public partial class ChildRecordView : UserControl
         }
 
         /// <summary>The days of the week the child attends, side by side.</summary>
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object AttendDaysPanel(IServiceProvider serviceProvider)
         {
             return new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object GuardiansPanel(IServiceProvider serviceProvider)
         {
             return new WrapPanel();
         }
 
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object GuardianCell(IServiceProvider serviceProvider)
         {
             var grid = new Grid
             {
@@ -92,22 +92,12 @@ public partial class ChildRecordView : UserControl
             return grid;
         }
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object SectionsPanel(IServiceProvider serviceProvider)
         {
             return CreateSpacedPanel();
         }
 
-        public static object Build_8(IServiceProvider serviceProvider)
-        {
-            return CreateSlotCardHost(serviceProvider);
-        }
-
-        public static object Build_9(IServiceProvider serviceProvider)
-        {
-            return CreateSpacedPanel();
-        }
-
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object SectionCardHost(IServiceProvider serviceProvider)
         {
             return CreateSlotCardHost(serviceProvider);
         }

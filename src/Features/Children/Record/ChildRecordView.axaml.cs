@@ -649,9 +649,9 @@ public partial class ChildRecordView : UserControl
                 Localized(new TextBlock { Classes = { "factlabel" } }, TextBlock.TextProperty, "child-record.facts.attends", services),
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("AttendsDomains"),
-                    ItemsPanel = PanelTemplate(XamlClosure_20.Build_3, services),
-                    ItemTemplate = ItemTemplate<DaySlots>(XamlClosure_20.Build_4, services)
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("AttendsDays"),
+                    ItemsPanel = PanelTemplate(ItemTemplates.AttendDaysPanel, services),
+                    ItemTemplate = ItemTemplate<DaySlots>(ItemTemplates.AttendDayCell, services)
                 },
                 new TextBlock
                 {
@@ -678,8 +678,8 @@ public partial class ChildRecordView : UserControl
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Guardians"),
                     [!Visual.IsVisibleProperty] = new Binding("HasGuardians"),
-                    ItemsPanel = PanelTemplate(XamlClosure_20.Build_5, services),
-                    ItemTemplate = ItemTemplate<GuardianRow>(XamlClosure_20.Build_6, services)
+                    ItemsPanel = PanelTemplate(ItemTemplates.GuardiansPanel, services),
+                    ItemTemplate = ItemTemplate<GuardianRow>(ItemTemplates.GuardianCell, services)
                 },
                 Localized(new TextBlock
                 {
@@ -728,15 +728,15 @@ public partial class ChildRecordView : UserControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("MainSections"),
             [!Visual.IsVisibleProperty] = new Binding("HasMainSections"),
-            ItemsPanel = PanelTemplate(XamlClosure_20.Build_7, services),
-            ItemTemplate = ItemTemplate<RecordSectionSlot>(XamlClosure_20.Build_8, services)
+            ItemsPanel = PanelTemplate(ItemTemplates.SectionsPanel, services),
+            ItemTemplate = ItemTemplate<RecordSectionSlot>(ItemTemplates.SectionCardHost, services)
         });
         columns.Children.Add(new ItemsControl
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("SideSections"),
             [!Visual.IsVisibleProperty] = new Binding("HasSideSections"),
-            ItemsPanel = PanelTemplate(XamlClosure_20.Build_9, services),
-            ItemTemplate = ItemTemplate<RecordSectionSlot>(XamlClosure_20.Build_10, services)
+            ItemsPanel = PanelTemplate(ItemTemplates.SectionsPanel, services),
+            ItemTemplate = ItemTemplate<RecordSectionSlot>(ItemTemplates.SectionCardHost, services)
         });
 
         return columns;

@@ -81,7 +81,7 @@ public sealed partial class ChildRecordViewModel : PageViewModel, IDisposable
     public bool HasNoAlerts => !HasAlerts;
 
     // ---- facts ----
-    [ObservableProperty] private IReadOnlyList<DaySlots> _attendsDomains = [];
+    [ObservableProperty] private IReadOnlyList<DaySlots> _attendsDays = [];
     [ObservableProperty] private string _attendsNote = "";
     [ObservableProperty] private bool _canSeeGuardians;
     [ObservableProperty] private IReadOnlyList<GuardianRow> _guardians = [];
@@ -191,7 +191,7 @@ public sealed partial class ChildRecordViewModel : PageViewModel, IDisposable
         var week = WeekSchedule.From(child.Schedule);
         HasSchedule = !week.IsEmpty;
         ScheduleLabel = week.Summary();
-        AttendsDomains = Enumerable.Range(0, 5)
+        AttendsDays = Enumerable.Range(0, 5)
             .Select(i => new DaySlots(Loc.T("child-record.day." + WeekSchedule.Days[i]), week.Am(i), week.Pm(i)))
             .ToList();
         AttendsNote = HasSchedule

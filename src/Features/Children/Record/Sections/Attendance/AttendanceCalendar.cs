@@ -63,9 +63,9 @@ public sealed class AttendanceCalendar
         var result = new AttendanceCalendar();
         // The earlier of term end and today. For example, a term ending Fri 19 Jul, viewed on 1
         // Aug, stops at the week of Mon 15 Jul.
-        var startDate = term.End < today ? term.End : today;
+        var lastDay = term.End < today ? term.End : today;
         var firstMonday = AttendanceClock.Monday(term.Start);
-        var lastMonday = AttendanceClock.Monday(startDate);
+        var lastMonday = AttendanceClock.Monday(lastDay);
         int weekN = 0;
         BandRowBuilder? band = null;
         // A term that starts after today produces no rows at all.
@@ -230,12 +230,12 @@ public sealed class AttendanceCalendar
     /// </summary>
     public static bool IsLeftEarly(AttendanceMarkRow m, AttendanceWindows w)
     {
-        if (m.DepartedAt is not { } out_ || m.IsAbsent) return false;
+        if (m.DepartedAt is not { } departedAt || m.IsAbsent) return false;
 
         var departure = w.DepartureStartFor(m.TimeSlot);
         // Only attended slots with a departure time reach this point. For example, a departure
         // window starting at 15:00 and a departure at 14:30 London time count as left early.
-        return departure is { } d && AttendanceClock.LondonTime(out_) < d;
+        return departure is { } d && AttendanceClock.LondonTime(departedAt) < d;
     }
 }
 

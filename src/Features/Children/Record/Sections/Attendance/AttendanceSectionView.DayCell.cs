@@ -20,14 +20,14 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Attendance;
 public partial class AttendanceSectionView : UserControl
 {
     /// <summary>One day of a week row (see BuildWeekRow).</summary>
-    private static Control BuildDayCell() => (Control)XamlClosure_22.Build_10(null!);
+    private static Control BuildDayCell() => (Control)DayCellTemplate.Build(null!);
 
-    private partial class XamlClosure_22
+    private partial class DayCellTemplate
     {
         private const MaterialIconKind WarningFlagKind = MaterialIconKind.ExitRun;
         private const MaterialIconKind NoteFlagKind = MaterialIconKind.NoteTextOutline;
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("att-day");

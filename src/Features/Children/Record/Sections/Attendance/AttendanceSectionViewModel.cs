@@ -335,20 +335,20 @@ public sealed partial class AttendanceSectionViewModel : ViewModelBase, IChildRe
     }
 
     /// <summary>Moves the selection by a number of days, over the days that can be selected.</summary>
-    public void Move(int days)
+    public void Move(int offset)
     {
         if (_calendar is null) return;
-        var days2 = _calendar.Days.Where(d => d.IsSelectable).OrderBy(d => d.Date).ToList();
-        if (days2.Count == 0) return;
+        var selectable = _calendar.Days.Where(d => d.IsSelectable).OrderBy(d => d.Date).ToList();
+        if (selectable.Count == 0) return;
         // With nothing open, the first move opens the last selectable day.
-        if (SelectedDay is null) { Select(days2[^1]); return; }
-        var target = SelectedDay.Date.AddDays(days);
+        if (SelectedDay is null) { Select(selectable[^1]); return; }
+        var target = SelectedDay.Date.AddDays(offset);
         // The move lands on the nearest selectable day at or past the target. From Wed 17 with +7
         // the target is Wed 24; if that day cannot be selected, the next one that can is used.
         // Past either end nothing moves.
-        var next = days > 0
-            ? days2.FirstOrDefault(d => d.Date >= target)
-            : days2.LastOrDefault(d => d.Date <= target);
+        var next = offset > 0
+            ? selectable.FirstOrDefault(d => d.Date >= target)
+            : selectable.LastOrDefault(d => d.Date <= target);
         if (next is not null && next != SelectedDay) Select(next);
     }
 
@@ -368,7 +368,7 @@ public sealed partial class AttendanceSectionViewModel : ViewModelBase, IChildRe
             var attended = m?.Attended == true;
             var left = m is not null && AttendanceCalendar.IsLeftEarly(m, _windows);
             var departed = "";
-            if (m?.DepartedAt is { } out_) departed = Loc.T(left ? "child-sec-attendance.detail.left_early_at" : "child-sec-attendance.detail.left_at", Formats.Time(out_));
+            if (m?.DepartedAt is { } departedAt) departed = Loc.T(left ? "child-sec-attendance.detail.left_early_at" : "child-sec-attendance.detail.left_at", Formats.Time(departedAt));
             else if (attended) departed = Loc.T(cell.IsToday ? "child-sec-attendance.detail.still_here" : "child-sec-attendance.detail.no_departure");
             SelectedSlots.Add(new SlotLine
             {
@@ -534,13 +534,13 @@ public sealed partial class AttendanceSectionViewModel : ViewModelBase, IChildRe
         // seconds after the last one. Removing the handler before adding it keeps exactly one
         // attached.
         _liveDebounce ??= new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-        _liveDebounce.Tick -= _liveDebounceTick;
-        _liveDebounce.Tick += _liveDebounceTick;
+        _liveDebounce.Tick -= OnLiveDebounceTick;
+        _liveDebounce.Tick += OnLiveDebounceTick;
         _liveDebounce.Stop();
         _liveDebounce.Start();
     });
 
-    private void _liveDebounceTick(object? _, EventArgs __)
+    private void OnLiveDebounceTick(object? _, EventArgs __)
     {
         _liveDebounce!.Stop();
         // Skipped while a write or a full load is running.

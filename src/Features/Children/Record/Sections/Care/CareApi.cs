@@ -72,7 +72,7 @@ internal static class CareApi
         string day = CareClock.Key(CareClock.SettingToday);
         var r = await ZalvoVo.Desktop.Core.Svc.Api.GetAsync<List<MorningNote>>(
             // NOTE is selected too — omit it and the box reloads EMPTY after a save on ANOTHER device.
-            $"morning_notes?select=id,child_id,date,sleep,mood,breakfast,medication_at_home,note&child_id=eq.{Esc(childId)}&date=eq.{day}&limit=1");
+            $"morning_notes?select={MorningNote.Columns}&child_id=eq.{Esc(childId)}&date=eq.{day}&limit=1");
         // Ok with no row gives Ok(null); a result that is neither Ok nor Error becomes a generic
         // error.
         return r switch
@@ -106,7 +106,7 @@ internal static class CareApi
         // on_conflict on child and date makes a second save on the same day update that day's row
         // instead of adding one.
         var r = await ZalvoVo.Desktop.Core.Svc.Api.WriteAsync<List<MorningNote>>(HttpMethod.Post,
-            "morning_notes?on_conflict=child_id,date&select=id,child_id,date,sleep,mood,breakfast,medication_at_home,note",
+            $"morning_notes?on_conflict=child_id,date&select={MorningNote.Columns}",
             new[] { clientFields }, Upsert);
         return r switch
         {
@@ -121,7 +121,7 @@ internal static class CareApi
     /// <summary>The child's consent register: every recorded grant.</summary>
     public static Task<ApiResult<List<ChildConsentRow>>> ConsentsAsync(string childId) =>
         ZalvoVo.Desktop.Core.Svc.Api.GetAsync<List<ChildConsentRow>>(
-            "child_consents?select=id,child_id,kind,granted,expires_at,note&child_id=eq." + Esc(childId));
+            $"child_consents?select={ChildConsentRow.Columns}&child_id=eq." + Esc(childId));
 
     /// <summary>Writes the grant for one kind as an upsert on the composite <c>(child_id,kind)</c> key, and returns the
     /// stored row for that kind.</summary>
@@ -132,7 +132,7 @@ internal static class CareApi
             ["child_id"] = childId, ["kind"] = kind, ["granted"] = granted, ["granted_by"] = ZalvoVo.Desktop.Core.Svc.Auth.UserId,
         };
         var r = await ZalvoVo.Desktop.Core.Svc.Api.WriteAsync<List<ChildConsentRow>>(HttpMethod.Post,
-            "child_consents?on_conflict=child_id,kind&select=id,child_id,kind,granted,expires_at,note",
+            $"child_consents?on_conflict=child_id,kind&select={ChildConsentRow.Columns}",
             new[] { body }, Upsert);
         return r switch
         {

@@ -17,7 +17,7 @@ public sealed partial class ConsentItem : ObservableObject
         _answer = answer;
     }
 
-    /// Fixed keys from ChildConsentCatalogue, never a free string.
+    /// Fixed keys from ConsentKinds, never a free string.
     public string Kind { get; }
 
     /// Whether this user may answer; without it the answers are only shown.

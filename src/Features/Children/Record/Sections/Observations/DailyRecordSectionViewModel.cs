@@ -187,12 +187,12 @@ public sealed partial class DailyRecordSectionViewModel : ObservationSectionBase
     private void OpenPhoto(PhotoThumb thumb)
     {
         // Opens the day's observation captured closest in time to the tapped photo.
-        var ordered = _data.Observations.Where(o => o.Day == Day).ToList();
-        if (ordered.Count == 0) return;
+        var sameDay = _data.Observations.Where(o => o.Day == Day).ToList();
+        if (sameDay.Count == 0) return;
         // The smallest absolute gap wins: a photo at 10:20 opens the 10:35 observation (15
         // minutes) over the 10:00 one (20). Rows without a timestamp sort last, and if none have
         // one, the first row is taken.
-        var opened = ordered.OrderBy(o => o.CreatedAt is { } a && thumb.Row.CreatedAt is { } b ? Math.Abs((a - b).TotalMinutes) : double.MaxValue).First();
+        var opened = sameDay.OrderBy(o => o.CreatedAt is { } a && thumb.Row.CreatedAt is { } b ? Math.Abs((a - b).TotalMinutes) : double.MaxValue).First();
         Open(opened, thumb.Row.Id);
     }
 

@@ -85,7 +85,7 @@ public sealed class ChildPhotoRow
             // Each segment is escaped on its own so the '/' separators survive, e.g. "a b/c#1.jpg"
             // becomes "a%20b/c%231.jpg". Empty segments from doubled slashes stay empty.
             var path = string.Join('/', ImagePath.Split('/').Select(Uri.EscapeDataString));
-            return $"{BackendConfig.Url}/storage/v1/object/public/child-photos/{path}";
+            return $"{BackendConfig.Url}/storage/v1/object/public/{Photos.ChildPhotosApi.Bucket}/{path}";
         }
     }
 

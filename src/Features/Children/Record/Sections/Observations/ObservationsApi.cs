@@ -46,7 +46,7 @@ internal static class ObservationsApi
     public static Task<ApiResult<List<ChildPhotoRow>>> PhotosAsync(string childId, CancellationToken ct = default)
         => Api.GetAsync<List<ChildPhotoRow>>(
             $"child_photos?select=id,image_path,image_url,caption,created_at"
-            + $"&child_id={Eq(childId)}&order=created_at.desc&limit=500", ct);
+            + $"&child_id={Eq(childId)}&order=created_at.desc&limit={Photos.ChildPhotosApi.Limit}", ct);
 
     /// <summary>The child's mood check-ins, newest first.</summary>
     public static Task<ApiResult<List<MoodCheckinRow>>> CheckinsAsync(string childId,

@@ -98,17 +98,17 @@ public sealed partial class ObservationsSectionViewModel : ObservationSectionBas
             })
             .ToList();
 
-        var all = Loc.T("child-sec-observations.filter.all_areas");
+        var allAreasLabel = Loc.T("child-sec-observations.filter.all_areas");
         // Read before Areas is cleared, so a reload keeps the chosen area while it still exists
         // and otherwise falls back to all areas.
         var keep = SelectedArea;
         Areas.Clear();
-        Areas.Add(all);
+        Areas.Add(allAreasLabel);
         // Areas differing only in case collapse to the first spelling met, which comes from the
         // newest entry.
         foreach (var a in _all.Select(i => i.Area).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(a => a))
             Areas.Add(a);
-        SelectedArea = keep is not null && Areas.Contains(keep) ? keep : all;
+        SelectedArea = keep is not null && Areas.Contains(keep) ? keep : allAreasLabel;
 
         // Undated entries sort last, so a null day here means no entry has a day, and the summary
         // shows no date.
@@ -133,29 +133,29 @@ public sealed partial class ObservationsSectionViewModel : ObservationSectionBas
 
     private void Rebuild()
     {
-        IEnumerable<ObservationItem> f = _all;
+        IEnumerable<ObservationItem> matches = _all;
         // The "all areas" entry is matched by its localised text, which stands for no area filter.
-        var all = Loc.T("child-sec-observations.filter.all_areas");
-        if (!string.IsNullOrEmpty(SelectedArea) && SelectedArea != all)
-            f = f.Where(i => string.Equals(i.Area, SelectedArea, StringComparison.OrdinalIgnoreCase));
+        var allAreasLabel = Loc.T("child-sec-observations.filter.all_areas");
+        if (!string.IsNullOrEmpty(SelectedArea) && SelectedArea != allAreasLabel)
+            matches = matches.Where(i => string.Equals(i.Area, SelectedArea, StringComparison.OrdinalIgnoreCase));
 
         // Every word must occur, in any order, so "blue paint" matches "painted the blue door".
         var term = Search?.Trim().ToLowerInvariant();
         if (!string.IsNullOrEmpty(term))
-            f = f.Where(i => term.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+            matches = matches.Where(i => term.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .All(t => i.SearchText.Contains(t)));
 
-        var all_ = f.ToList();
+        var matching = matches.ToList();
         Visible.Clear();
         // "show more" lengthens what was drawn; the filters cut the whole log.
-        foreach (var it in all_.Take(_shown)) Visible.Add(it);
+        foreach (var it in matching.Take(_shown)) Visible.Add(it);
 
         // Only when entries exist but the filters hide all of them. An empty log shows IsEmpty
         // instead.
-        NoMatches = _all.Count > 0 && all_.Count == 0;
+        NoMatches = _all.Count > 0 && matching.Count == 0;
         // With 20 matches and 8 shown, rest is 12 and the button reads "show 8 more". After one
         // click 16 are shown, rest is 4 and it reads "show 4".
-        var rest = all_.Count - Visible.Count;
+        var rest = matching.Count - Visible.Count;
         CanShowMore = rest > 0;
         // With a page or less left, "show 8 more" to reveal 3 overstates the
         // click; the exact number instead.

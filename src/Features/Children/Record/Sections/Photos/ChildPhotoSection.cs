@@ -144,7 +144,7 @@ internal sealed class SignedChildPhotoUrls : IChildPhotoUrlSource
             req.Headers.Add("apikey", BackendConfig.AnonKey);
             req.Headers.Authorization = new("Bearer", token);
             using var resp = await Http.SendAsync(req, ct);
-            if (!resp.IsSuccessStatusCode) { Log.Warn($"{"child-sec-photos"}: signing refused ({(int)resp.StatusCode})"); return null; }
+            if (!resp.IsSuccessStatusCode) { Log.Warn($"child-sec-photos: signing refused ({(int)resp.StatusCode})"); return null; }
             var signed = await resp.Content.ReadFromJsonAsync<SignResponse>(ct);
             if (string.IsNullOrEmpty(signed?.SignedUrl)) return null;
             // The endpoint returns a path relative to the storage root, so the host is put in
@@ -155,7 +155,7 @@ internal sealed class SignedChildPhotoUrls : IChildPhotoUrlSource
             _signed[path] = (url, DateTimeOffset.UtcNow.AddSeconds(LifetimeSeconds));
             return url;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException) { Log.Warn($"{"child-sec-photos"}: signing failed ({ex.GetType().Name})"); return null; }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException) { Log.Warn($"child-sec-photos: signing failed ({ex.GetType().Name})"); return null; }
     }
 
     private sealed class SignResponse

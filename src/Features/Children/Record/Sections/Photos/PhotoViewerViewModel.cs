@@ -331,9 +331,9 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase
         var stem = string.Join(' ', new[] { name, stamp, (Index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) }.Where(s => s.Length > 0));
         // On Unix, GetInvalidFileNameChars lists only a few characters. The Windows-reserved ones
         // are added so the suggested name is valid on either platform.
-        var safe = new HashSet<char>(Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }));
+        var invalid = new HashSet<char>(Path.GetInvalidFileNameChars().Concat(new[] { '/', '\\', ':', '*', '?', '"', '<', '>', '|' }));
         var sb = new System.Text.StringBuilder(stem.Length);
-        foreach (var ch in stem) sb.Append(safe.Contains(ch) || char.IsControl(ch) ? '_' : ch);
+        foreach (var ch in stem) sb.Append(invalid.Contains(ch) || char.IsControl(ch) ? '_' : ch);
         // Trailing dots and spaces are removed, since Windows drops them from file names. The
         // position is always in the stem, so the name is never just the extension.
         return sb.ToString().Trim().TrimEnd('.') + "." + ext;

@@ -159,7 +159,7 @@ internal static class PhotosDesignData
                 // The blocks stack upward from the floor line at h*0.7. Top moves up before each
                 // draw, and bh-4 leaves a gap between them. At h=900 the six blocks span y=630 up
                 // to about 171.
-                var cx0 = h * 0.7f; float top = cx0; float bw = w * 0.22f;
+                float top = h * 0.7f; float bw = w * 0.22f;
                 for (int i = 0; i < 6; i++)
                 {
                     float bh = h * 0.085f; float x = w * 0.39f + (float)(rng.NextDouble() - 0.5) * w * 0.05f;

@@ -63,7 +63,7 @@ public sealed partial class PhotosSectionViewModel : ViewModelBase, IChildRecord
     public bool ShowSkeleton => IsLoading;
     public bool ShowGalleryEmptyNote => !IsLoading && ErrorMessage is null && _galleryCount == 0 && _all.Count > 0;
     public bool ShowTruncatedNote => !IsLoading && _truncated;
-    public string TruncatedNote => Loc.T("child-sec-photos.truncated", 500);
+    public string TruncatedNote => Loc.T("child-sec-photos.truncated", ChildPhotosApi.Limit);
     public string ChildName => _child?.Name ?? "";
 
     public string Summary => _galleryCount switch
@@ -175,8 +175,7 @@ public sealed partial class PhotosSectionViewModel : ViewModelBase, IChildRecord
         _galleryCount = rows.Count;
         // Max over nullable dates returns null for no rows or no dated rows instead of throwing.
         _newest = rows.Select(r => r.CreatedAt).Where(d => d.HasValue).Max();
-        // The 500 here must stay in step with the count shown in TruncatedNote.
-        _truncated = rows.Count >= 500;
+        _truncated = rows.Count >= ChildPhotosApi.Limit;
         // Every tile is a new instance, so the visible list is rebuilt rather than grown.
         VisibleTiles.Clear();
         SyncVisible();
@@ -270,7 +269,7 @@ public sealed partial class PhotosSectionViewModel : ViewModelBase, IChildRecord
 
         var picked = await Svc.Files.PickImageAsync();
         if (picked is null) return;
-        await SetMainPhotoAsync(picked.Value.Item2);
+        await SetMainPhotoAsync(picked.Value.Bytes);
     }
 
     /// <summary>Encodes a picked image (<see cref="ChildPhoto.Encode"/>) and stores it as the child's main photo.</summary>

@@ -13,7 +13,7 @@ namespace ZalvoVo.Desktop.Features.Children.Record.Sections.Safeguarding;
 /// </summary>
 public sealed partial class IncidentItem : ObservableObject
 {
-    private const string P = "child-sec-safeguarding.";
+    private const string KeyPrefix = "child-sec-safeguarding.";
     private readonly IReadOnlyDictionary<string, string> _names;
 
     public IncidentItem(IncidentRow row, IReadOnlyDictionary<string, string> names)
@@ -37,7 +37,7 @@ public sealed partial class IncidentItem : ObservableObject
     public bool IsIncident => string.Equals(Row.Kind, "incident", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>"Incident" / "Accident".</summary>
-    public string KindLabel => Loc.T(P + (IsIncident ? "incidents.kind.incident" : "incidents.kind.accident"));
+    public string KindLabel => Loc.T(KeyPrefix + (IsIncident ? "incidents.kind.incident" : "incidents.kind.accident"));
     /// <summary>"#108" when there is a ref, else "".</summary>
     public string RefLabel => Row.Ref is { } r ? Loc.T("child-sec-safeguarding.incidents.ref", r) : "";
     public bool HasRef => Row.Ref is not null;
@@ -154,7 +154,7 @@ public sealed partial class IncidentItem : ObservableObject
     /// The state pill at the top of the card: seen / new for a parent, family seen / not
     /// seen for staff.
     /// </summary>
-    public string StatusLabel => Loc.T(P + (IsAcknowledged
+    public string StatusLabel => Loc.T(KeyPrefix + (IsAcknowledged
         ? (ParentView ? "incidents.status.seen" : "incidents.status.family_seen")
         : (ParentView ? "incidents.status.new" : "incidents.status.family_not_seen")));
 

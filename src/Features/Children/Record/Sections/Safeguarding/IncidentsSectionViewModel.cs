@@ -82,11 +82,8 @@ public sealed partial class IncidentsSectionViewModel : SafeguardingSection
     public string CountText => SafeguardingText.Count(Items.Count, "incidents.count");
 
     /// <summary>The feed is capped at 50 rows; at the ceiling the page says so.</summary>
-    public bool IsAtLimit => Items.Count >= 50;
-    /// <summary>
-    /// 50 must match the threshold in IsAtLimit; change both together.
-    /// </summary>
-    public string LimitText => Loc.T("child-sec-safeguarding.incidents.limit", 50);
+    public bool IsAtLimit => Items.Count >= SafeguardingApi.Limit;
+    public string LimitText => Loc.T("child-sec-safeguarding.incidents.limit", SafeguardingApi.Limit);
 
     /// <summary>Parent subtitle when something is unseen, otherwise the plain one.</summary>
     public string Subtitle => IsParentView && HasUnseen

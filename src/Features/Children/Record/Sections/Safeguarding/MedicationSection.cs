@@ -39,23 +39,20 @@ public sealed partial class MedicationSectionViewModel : SafeguardingSection
     public bool CanToggle => _all.Count > Collapsed;
 
     public string ToggleText => ShowAll
-        ? Loc.T(P + "medication.show_fewer")
-        : Loc.T(P + "medication.show_all", _all.Count);
+        ? Loc.T(KeyPrefix + "medication.show_fewer")
+        : Loc.T(KeyPrefix + "medication.show_all", _all.Count);
 
     /// The title's count — every record, not only the shown ones.
     public string CountText => SafeguardingText.Count(_all.Count, "medication.count");
 
     /// Whether the cap is reached; the note below says so rather than looking like the whole story.
-    public bool IsAtLimit => _all.Count >= 50;
-    /// <summary>
-    /// The 50 here must match the threshold in IsAtLimit.
-    /// </summary>
-    public string LimitText => Loc.T(P + "medication.limit", 50);
+    public bool IsAtLimit => _all.Count >= SafeguardingApi.Limit;
+    public string LimitText => Loc.T(KeyPrefix + "medication.limit", SafeguardingApi.Limit);
 
     /// "N today" beside the title, so the reader sees it without opening.
     public int TodayCount => _all.Count(i => i.IsToday);
     public bool HasToday => TodayCount > 0;
-    public string TodayPill => Loc.T(P + "medication.today_count", TodayCount);
+    public string TodayPill => Loc.T(KeyPrefix + "medication.today_count", TodayCount);
 
     protected override async Task<string?> FetchAsync()
     {
@@ -64,7 +61,7 @@ public sealed partial class MedicationSectionViewModel : SafeguardingSection
         // The names task is started before this await, so both requests run at the same time.
         var result = await SafeguardingApi.MedicationAsync(ChildId);
         if (result is not ApiResult<List<MedicationRow>>.Ok ok)
-            return result.ErrorMessage ?? Loc.T(P + "medication.load_failed");
+            return result.ErrorMessage ?? Loc.T(KeyPrefix + "medication.load_failed");
 
         // A name that came back in time never has to wait for a repaint.
         if (namesTask is { IsCompletedSuccessfully: true })
@@ -149,14 +146,14 @@ public sealed partial class MedicationItem(
     MedicationRow row,
     IReadOnlyDictionary<string, string> names) : ObservableObject
 {
-    private const string P = "child-sec-safeguarding.";
+    private const string KeyPrefix = "child-sec-safeguarding.";
 
     [ObservableProperty] private bool _isFirst;
 
     public MedicationRow Row { get; } = row;
 
     /// The medication, trimmed for the row.
-    public string Name => string.IsNullOrWhiteSpace(Row.Medication) ? Loc.T(P + "medication.unnamed") : Row.Medication.Trim();
+    public string Name => string.IsNullOrWhiteSpace(Row.Medication) ? Loc.T(KeyPrefix + "medication.unnamed") : Row.Medication.Trim();
 
     /// The dose, as given — beside the name, the figure the reader reaches for first.
     public string? Dose => string.IsNullOrWhiteSpace(Row.Dose) ? null : Row.Dose.Trim();
@@ -194,9 +191,9 @@ public sealed partial class MedicationItem(
         if (!SafeguardingViewer.IsStaffView) return null;
         var giver = SafeguardingNames.NameFor(row.GivenBy, names);
         var witness = SafeguardingNames.NameFor(row.WitnessId, names);
-        return giver is not null && witness is not null ? Loc.T(P + "medication.signed.both", giver, witness)
-            : giver is not null ? Loc.T(P + "medication.signed.giver", giver)
-            : witness is not null ? Loc.T(P + "medication.signed.witness", witness)
+        return giver is not null && witness is not null ? Loc.T(KeyPrefix + "medication.signed.both", giver, witness)
+            : giver is not null ? Loc.T(KeyPrefix + "medication.signed.giver", giver)
+            : witness is not null ? Loc.T(KeyPrefix + "medication.signed.witness", witness)
             : null;
     }
 }

@@ -111,7 +111,7 @@ public sealed class CareDay(DateTime localDate, IReadOnlyList<CareEntry> entries
 /// <summary>One personal-care entry as the tile draws it.</summary>
 public sealed class CareEntry(PersonalCareRow row, PersonalCareRow? previous, IReadOnlyDictionary<string, string> names)
 {
-    private const string P = "child-sec-safeguarding.";
+    private const string KeyPrefix = "child-sec-safeguarding.";
 
     public bool IsFirst { get; set; }
 
@@ -122,7 +122,7 @@ public sealed class CareEntry(PersonalCareRow row, PersonalCareRow? previous, IR
         get
         {
             var raw = (row.CareType ?? "").Trim();
-            var key = P + "care.type." + raw.ToLowerInvariant();
+            var key = KeyPrefix + "care.type." + raw.ToLowerInvariant();
             var word = Loc.T(key);
             return word != key ? word : raw;
         }

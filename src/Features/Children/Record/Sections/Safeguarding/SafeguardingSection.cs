@@ -21,7 +21,7 @@ public abstract partial class SafeguardingSection : ViewModelBase, IChildRecordS
 {
     // Resource keys start with this prefix. `common.*` is used for the words that really are common (`common.load_failed`)
     // so they are not copied into six places.
-    protected const string P = "child-sec-safeguarding.";
+    protected const string KeyPrefix = "child-sec-safeguarding.";
 
     // For the offline/design run only.
     internal static readonly Dictionary<string, string> DesignStaff = new()
@@ -68,7 +68,7 @@ public abstract partial class SafeguardingSection : ViewModelBase, IChildRecordS
     /// finishes, while there are no rows and no error; a reload over existing rows keeps the body
     /// on screen.
     /// </summary>
-    public bool ShowLoading => !HasLoaded && !HasItems && ErrorMessage != null == false;
+    public bool ShowLoading => !HasLoaded && !HasItems && ErrorMessage == null;
 
     public bool ShowEmpty => HasLoaded && !IsLoading && !HasItems && ErrorMessage == null;
 
@@ -148,7 +148,7 @@ public abstract partial class SafeguardingSection : ViewModelBase, IChildRecordS
         {
             // HasLoaded stays false here, which is what keeps ShowLoading true.
             case "loading": IsLoading = true; break;
-            case "error": HasLoaded = true; ErrorMessage = Loc.T(P + "design.offline"); break;
+            case "error": HasLoaded = true; ErrorMessage = Loc.T(KeyPrefix + "design.offline"); break;
             case "empty": HasLoaded = true; break;
             default:
                 // Only fills the names when nothing has set them, so a real name source is not
@@ -158,7 +158,7 @@ public abstract partial class SafeguardingSection : ViewModelBase, IChildRecordS
                 HasLoaded = true;
                 // Stale is the filled tile plus an error, the same pair ReloadAsync leaves after a
                 // failed refresh.
-                if (DesignState == "stale") { ErrorMessage = Loc.T(P + "design.offline"); IsStale = true; }
+                if (DesignState == "stale") { ErrorMessage = Loc.T(KeyPrefix + "design.offline"); IsStale = true; }
                 break;
         }
         ItemsChanged();
@@ -200,7 +200,7 @@ internal static class SafeguardingViewer
 /// <summary>The few words every one of these tiles needs and should not each spell out: recorded words looked up as keys, and when something happened.</summary>
 internal static class SafeguardingText
 {
-    private const string P = "child-sec-safeguarding.";
+    private const string KeyPrefix = "child-sec-safeguarding.";
 
     // Recorded words, each looked up under its own group; a word without a key stays as stored, trimmed.
     public static string Injury(string? raw) => Known("injury", raw);
@@ -213,7 +213,7 @@ internal static class SafeguardingText
     {
         // A blank word gives an empty string, which Join then drops.
         if (string.IsNullOrWhiteSpace(raw)) return "";
-        var key = P + group + "." + Slug(raw);
+        var key = KeyPrefix + group + "." + Slug(raw);
         var word = Loc.T(key);
         // The lookup is taken to have failed when the key itself comes back.
         return word != key ? word : raw.Trim();
@@ -238,39 +238,39 @@ internal static class SafeguardingText
     /// <summary>"Today, 09:14" / "Yesterday, 14:20" / a date further back, always with the time.</summary>
     public static string When(DateTimeOffset? at)
     {
-        if (at is not { } t) return Loc.T(P + "when.unknown");
+        if (at is not { } t) return Loc.T(KeyPrefix + "when.unknown");
         var local = Formats.ToLocal(t);
         var today = Formats.Today;
         // Compared on the local date, so a record from 23:50 yesterday reads as Yesterday, not
         // Today.
-        if (local.Date == today) return Loc.T(P + "when.today", Formats.Time(local));
-        if (local.Date == today.AddDays(-1)) return Loc.T(P + "when.yesterday", Formats.Time(local));
+        if (local.Date == today) return Loc.T(KeyPrefix + "when.today", Formats.Time(local));
+        if (local.Date == today.AddDays(-1)) return Loc.T(KeyPrefix + "when.yesterday", Formats.Time(local));
         return Formats.DateAndTime(local);
     }
 
     /// <summary>The long date with the time, for a single record read on its own, where there is no list around it to say the day.</summary>
     public static string WhenLong(DateTimeOffset? at)
     {
-        if (at is not { } t) return Loc.T(P + "when.unknown");
+        if (at is not { } t) return Loc.T(KeyPrefix + "when.unknown");
         var local = Formats.ToLocal(t);
-        return Loc.T(P + "when.long", Formats.LongDate(local), Formats.Time(local));
+        return Loc.T(KeyPrefix + "when.long", Formats.LongDate(local), Formats.Time(local));
     }
 
     /// <summary>The heading of each day's group: Today / Yesterday / the long date.</summary>
     public static string Day(DateTime localDate)
     {
         var today = Formats.Today;
-        if (localDate == today) return Loc.T(P + "day.today", Formats.LongDate(localDate));
-        if (localDate == today.AddDays(-1)) return Loc.T(P + "day.yesterday", Formats.LongDate(localDate));
+        if (localDate == today) return Loc.T(KeyPrefix + "day.today", Formats.LongDate(localDate));
+        if (localDate == today.AddDays(-1)) return Loc.T(KeyPrefix + "day.yesterday", Formats.LongDate(localDate));
         return Formats.LongDate(localDate);
     }
 
     /// <summary>The singular or plural form of a count key: `one` for exactly one, `many` otherwise.</summary>
-    public static string Count(int n, string key) => Loc.T(P + key + (n == 1 ? ".one" : ".many"), n);
+    public static string Count(int n, string key) => Loc.T(KeyPrefix + key + (n == 1 ? ".one" : ".many"), n);
 
     /// <summary>Non-empty parts joined with the section's separator.</summary>
     public static string Join(IEnumerable<string> parts)
-        => string.Join(Loc.T(P + "sep"), parts.Where(s => !string.IsNullOrWhiteSpace(s)));
+        => string.Join(Loc.T(KeyPrefix + "sep"), parts.Where(s => !string.IsNullOrWhiteSpace(s)));
 }
 
 /// <summary>Tells a section when its view comes on screen and when it leaves, following the view's data context.</summary>
