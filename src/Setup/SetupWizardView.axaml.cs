@@ -581,8 +581,8 @@ public partial class SetupWizardView : UserControl
         var main = new Grid { RowDefinitions = new RowDefinitions("*,Auto,Auto") };
         Grid.SetColumn(main, 1);
 
-        // The step and the completion message share row 0. Which one shows depends only on
-        // IsActive and IsComplete.
+        // The step and the "nothing to set up" message share row 0. Which one shows depends only
+        // on HasSteps and IsEmpty.
         var stage = new TransitioningContentControl();
         Grid.SetRow(stage, 0);
         stage.Bind(ContentControl.ContentProperty, new Binding("Frame"));
@@ -593,15 +593,15 @@ public partial class SetupWizardView : UserControl
         stage.Bind(IsVisibleProperty, new Binding("HasSteps"));
         main.Children.Add(stage);
 
-        var completion = new StackPanel
+        var emptyState = new StackPanel
         {
             MaxWidth = 460,
             Spacing = 10,
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        Grid.SetRow(completion, 0);
-        completion.Bind(IsVisibleProperty, new Binding("IsEmpty"));
+        Grid.SetRow(emptyState, 0);
+        emptyState.Bind(IsVisibleProperty, new Binding("IsEmpty"));
         // A radius of 36, half the 72-pixel size, makes the badge round.
         var badge = new Border
         {
@@ -614,25 +614,25 @@ public partial class SetupWizardView : UserControl
         var badgeIcon = new MaterialIcon { Kind = MaterialIconKind.CheckCircle, Width = 36, Height = 36 };
         BindResource(badgeIcon, TemplatedControl.ForegroundProperty, "OkBrush");
         badge.Child = badgeIcon;
-        completion.Children.Add(badge);
-        var completionTitle = new TextBlock
+        emptyState.Children.Add(badge);
+        var emptyTitle = new TextBlock
         {
             Classes = { "h2" },
             HorizontalAlignment = HorizontalAlignment.Center,
             TextAlignment = TextAlignment.Center,
             Margin = new Thickness(0, 8, 0, 0),
         };
-        completionTitle.Bind(TextBlock.TextProperty, new Binding("EmptyTitle"));
-        completion.Children.Add(completionTitle);
-        var completionBody = new TextBlock
+        emptyTitle.Bind(TextBlock.TextProperty, new Binding("EmptyTitle"));
+        emptyState.Children.Add(emptyTitle);
+        var emptyBody = new TextBlock
         {
             Classes = { "body", "muted" },
             HorizontalAlignment = HorizontalAlignment.Center,
             TextAlignment = TextAlignment.Center,
         };
-        completionBody.Bind(TextBlock.TextProperty, new Binding("EmptyBody"));
-        completion.Children.Add(completionBody);
-        main.Children.Add(completion);
+        emptyBody.Bind(TextBlock.TextProperty, new Binding("EmptyBody"));
+        emptyState.Children.Add(emptyBody);
+        main.Children.Add(emptyState);
 
         var close = new Button
         {
@@ -722,7 +722,7 @@ public partial class SetupWizardView : UserControl
             Spacing = 6,
         };
         Grid.SetColumn(keyHints, 1);
-        // The hint strip as a whole follows ShowKeyHints. Within it, the Esc hint and its label
+        // The hint strip as a whole follows ShowKeyHint. Within it, the Esc hint and its label
         // also follow CanGoBack, so they hide together with the back button.
         keyHints.Bind(IsVisibleProperty, new Binding("ShowKeyHint"));
 
@@ -769,7 +769,7 @@ public partial class SetupWizardView : UserControl
         var primary = new Button { Classes = { "primary", "cta" }, MinWidth = 148 };
         Grid.SetColumn(primary, 3);
         primary.Bind(Button.CommandProperty, new Binding("ContinueCommand"));
-        // The same PrimaryLabel feeds the automation name and the visible text, so both always
+        // The same ContinueLabel feeds the automation name and the visible text, so both always
         // read the same.
         primary.Bind(AutomationProperties.NameProperty, new Binding("ContinueLabel"));
         var primaryContent = new StackPanel

@@ -640,9 +640,8 @@ public sealed partial class SetupWizardViewModel : ViewModelBase, ISetupWizardHo
         };
         FitToScreen(window, owner);
 
-        SetupWizardViewModel? vm = null;
         // Closing the window is the completion action, so both Finish and Close end the dialog.
-        vm = new SetupWizardViewModel(() => window.Close(), SetupWizardMode.Rerun);
+        var vm = new SetupWizardViewModel(() => window.Close(), SetupWizardMode.Rerun);
         window.Content = new ScaleHost { Child = new ContentControl { Content = vm } };
 
         // Detaches however the window gets closed.
@@ -729,8 +728,7 @@ public sealed partial class SetupWizardViewModel : ViewModelBase, ISetupWizardHo
         }
         else
         {
-            var all = DemoSteps.Create(Mode);
-            foreach (var e in all) AddEntry(e);
+            foreach (var e in DemoSteps.Create(Mode)) AddEntry(e);
         }
         shown = _entries.Where(e => e.SafeShouldShow()).ToList();
 
@@ -757,7 +755,7 @@ public sealed partial class SetupWizardViewModel : ViewModelBase, ISetupWizardHo
         for (var i = 0; i < idx; i++)
         {
             var e = shown[i];
-            e.Outcome = e.Id == "demo-region" ? SetupStepOutcome.Skipped : SetupStepOutcome.Completed;
+            e.Outcome = e.Id == DemoSteps.SkippedInDemoId ? SetupStepOutcome.Skipped : SetupStepOutcome.Completed;
             e.IsVisited = true;
             // Pushed in order, so Back from the selected step reaches the one just before it.
             _history.Push(e);

@@ -5,7 +5,7 @@ using ZalvoVo.Desktop.Core.Localization;
 namespace ZalvoVo.Desktop.Setup.Engine;
 
 /// <summary>
-/// "Istnieje ustawienie" demo step: a titled strip of segment buttons (one
+/// "There is a setting" demo step: a titled strip of segment buttons (one
 /// active), optional preview glyphs sized by the choice and optional toggles.
 /// </summary>
 internal sealed class DemoSettingsStepViewModel : DemoStepBase

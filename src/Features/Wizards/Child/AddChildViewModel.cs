@@ -8,7 +8,7 @@ using ZalvoVo.Desktop.Core.Navigation;
 using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
-using MaterialIcons = Material.Icons.MaterialIconKind;
+using Material.Icons;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Child;
 
@@ -45,13 +45,13 @@ public sealed partial class AddChildViewModel : StepperPageViewModel
         Name.LastName = "Bennett";
         if (shot == "initials")
         {
-            Name.NameMode = "initials";
+            Name.NameMode = ChildNameRules.Initials;
             Name.FirstInitials = "Is";
             Name.LastInitials = "Be";
         }
         if (shot == "double")
         {
-            Name.NameMode = "double_barrel";
+            Name.NameMode = ChildNameRules.DoubleBarrel;
             Name.DoubleName = "Okafor";
         }
         // A blank name card is the honest default state — no seeded text. The launch-gate captures
@@ -222,7 +222,7 @@ public sealed partial class AddChildViewModel : StepperPageViewModel
     public string ContinueText => IsLastStep
         ? (IsBusy ? Loc.T("wizard-child.creating", ChildLabel) : Loc.T("wizard-child.create"))
         : CurrentStep.ContinueLabel;
-    public MaterialIcons ContinueIcon => IsLastStep ? MaterialIcons.Check : MaterialIcons.ArrowRight;
+    public MaterialIconKind ContinueIcon => IsLastStep ? MaterialIconKind.Check : MaterialIconKind.ArrowRight;
     public string ChildLabel => Name.ShortName is { Length: > 0 } n ? n : Loc.T("wizard-child.this_child");
     /// <summary>The brand the create is booked under — the chosen one (admin) or the operator's own.</summary>
     public string? BrandId => IsAdmin ? Brand?.Selected?.Id : Svc.Auth.Brand?.Id ?? Svc.Auth.Profile?.BrandId;
@@ -538,28 +538,28 @@ public sealed partial class AddChildViewModel : StepperPageViewModel
     void BuildDoneRows()
     {
         // Read off the snapshot, not the live inputs, and keep it so the card stays on what was sent.
-        var I = _sent ??= TakeSnapshot();
+        var sent = _sent ??= TakeSnapshot();
         DoneRows.Clear();
-        DoneRows.Add(new DoneRow(MaterialIcons.AccountOutline, Loc.T("wizard-child.done.row.name"),
-            Loc.T("wizard-child.done.name_value", DoneName, ChildNameRules.ModeLabel(I.NameMode)), false));
-        if (I.BrandName is { } brand)
-            DoneRows.Add(new DoneRow(MaterialIcons.DomainOff, Loc.T("wizard-child.done.row.brand"), brand, false));
-        DoneRows.Add(I.Location is not null
-            ? new DoneRow(MaterialIcons.MapMarkerOutline, Loc.T("wizard-child.done.row.location"), I.Location.DisplayName, false)
-            : new DoneRow(MaterialIcons.MapMarkerOutline, Loc.T("wizard-child.done.row.location"), Loc.T("wizard-child.done.not_set"), true));
-        var linked = I.Guardians;
-        DoneRows.Add(new DoneRow(MaterialIcons.AccountGroupOutline, Loc.T("wizard-child.done.row.guardians"),
+        DoneRows.Add(new DoneRow(MaterialIconKind.AccountOutline, Loc.T("wizard-child.done.row.name"),
+            Loc.T("wizard-child.done.name_value", DoneName, ChildNameRules.ModeLabel(sent.NameMode)), false));
+        if (sent.BrandName is { } brand)
+            DoneRows.Add(new DoneRow(MaterialIconKind.DomainOff, Loc.T("wizard-child.done.row.brand"), brand, false));
+        DoneRows.Add(sent.Location is not null
+            ? new DoneRow(MaterialIconKind.MapMarkerOutline, Loc.T("wizard-child.done.row.location"), sent.Location.DisplayName, false)
+            : new DoneRow(MaterialIconKind.MapMarkerOutline, Loc.T("wizard-child.done.row.location"), Loc.T("wizard-child.done.not_set"), true));
+        var linked = sent.Guardians;
+        DoneRows.Add(new DoneRow(MaterialIconKind.AccountGroupOutline, Loc.T("wizard-child.done.row.guardians"),
             linked.Count > 0 ? string.Join(", ", linked) : CanLinkGuardians ? Loc.T("wizard-child.done.no_guardians") : Loc.T("wizard-child.done.guardians_later"), linked.Count == 0));
         // About is read live, unlike the other rows, because SaveAboutAsync also sends the live
         // About and a retry must report what it re-sent.
         var about = About.DoneSummary;
-        DoneRows.Add(new DoneRow(MaterialIcons.HeartOutline, Loc.T("wizard-child.done.row.about"),
+        DoneRows.Add(new DoneRow(MaterialIconKind.HeartOutline, Loc.T("wizard-child.done.row.about"),
             about is null ? Loc.T("wizard-child.done.no_about")
                 : AboutError is null ? about
                 : Loc.T("wizard-child.done.about_not_saved", about),
             about is null || AboutError is not null));
-        var week = I.Week;
-        DoneRows.Add(new DoneRow(MaterialIcons.ClockOutline, Loc.T("wizard-child.done.row.timetable"),
+        var week = sent.Week;
+        DoneRows.Add(new DoneRow(MaterialIconKind.ClockOutline, Loc.T("wizard-child.done.row.timetable"),
             week ?? Loc.T("wizard-child.timetable.none"), week is null));
 
         OnPropertyChanged(nameof(DoneSentence));

@@ -10,14 +10,14 @@ public partial class ChildGuardiansStepView : UserControl
     {
         InitializeComponent();
 
-        // Ctrl+F foca la búsqueda de tutores.
+        // Ctrl+F focuses the guardian search.
         KeyBindings.Add(new KeyBinding
         {
             Gesture = new KeyGesture(Key.F, KeyModifiers.Control),
             Command = new CommunityToolkit.Mvvm.Input.RelayCommand(FocusSearch)
         });
 
-        // Enter en la caja = vincular (solo si forzó una coincidencia única). A key binding of the
+        // Enter in the box links (only when the search is down to a single match). A key binding of the
         // box, as key bindings run before any KeyDown and the wizard's own Enter would move on;
         // Enter is taken even without a view model, so the TextBox never receives it.
         SearchBox.KeyBindings.Add(new KeyBinding
@@ -27,7 +27,7 @@ public partial class ChildGuardiansStepView : UserControl
                 (DataContext as ChildGuardiansStepViewModel)?.PickSingleMatch())
         });
 
-        // Autofoco al aparecer el paso.
+        // Focuses the search when the step appears.
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusSearch);
     }
 

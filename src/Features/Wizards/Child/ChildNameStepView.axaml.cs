@@ -20,8 +20,8 @@ public partial class ChildNameStepView : UserControl
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(() =>
             ((DataContext as ChildNameStepViewModel)?.NameMode switch
             {
-                "initials" => InitFirst,
-                "double_barrel" => DblFirst,
+                ChildNameRules.Initials => InitFirst,
+                ChildNameRules.DoubleBarrel => DblFirst,
                 _ => FullFirst
             }).Focus());
     }

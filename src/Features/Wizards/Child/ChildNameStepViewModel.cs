@@ -17,7 +17,7 @@ public sealed partial class ChildNameStepViewModel : ChildStepViewModel
     /// Must stay one of the three strings the Is* properties and WireParts compare against; any
     /// other value matches no mode.
     /// </summary>
-    [ObservableProperty] private string _nameMode = "full"; // full | initials | double_barrel
+    [ObservableProperty] private string _nameMode = ChildNameRules.Full; // full | initials | double_barrel
     [ObservableProperty] private string _firstName = "", _middleName = "", _lastName = "";
     [ObservableProperty] private string _doubleName = "";
     [ObservableProperty] private string _firstInitials = "", _middleInitials = "", _lastInitials = "";
@@ -26,9 +26,21 @@ public sealed partial class ChildNameStepViewModel : ChildStepViewModel
     /// Setters ignore false so that, in a radio group, unchecking the old option cannot undo the
     /// mode the newly checked option just set.
     /// </summary>
-    public bool IsFull { get => NameMode == "full"; set { if (value) NameMode = "full"; } }
-    public bool IsInitials { get => NameMode == "initials"; set { if (value) NameMode = "initials"; } }
-    public bool IsDouble { get => NameMode == "double_barrel"; set { if (value) NameMode = "double_barrel"; } }
+    public bool IsFull
+    {
+        get => NameMode == ChildNameRules.Full;
+        set { if (value) NameMode = ChildNameRules.Full; }
+    }
+    public bool IsInitials
+    {
+        get => NameMode == ChildNameRules.Initials;
+        set { if (value) NameMode = ChildNameRules.Initials; }
+    }
+    public bool IsDouble
+    {
+        get => NameMode == ChildNameRules.DoubleBarrel;
+        set { if (value) NameMode = ChildNameRules.DoubleBarrel; }
+    }
 
     public string Composed => ChildNameRules.Compose(NameMode,
         FirstName, MiddleName, LastName, DoubleName,
@@ -42,7 +54,7 @@ public sealed partial class ChildNameStepViewModel : ChildStepViewModel
 
     /// <summary>First name when present, else the initials block — how the
     /// app addresses them (dashboard greeting, UI copy).</summary>
-    public string ShortName => NameMode == "initials" ? Composed : FirstName.Trim();
+    public string ShortName => NameMode == ChildNameRules.Initials ? Composed : FirstName.Trim();
 
     public string Preview => Composed.Length > 0 ? Composed : "—";
 
@@ -113,9 +125,9 @@ public sealed partial class ChildNameStepViewModel : ChildStepViewModel
         // Fields from other modes survive a mode switch but are dropped here: middle name only in
         // full mode, first and last in full and double-barrelled mode, initials only in initials
         // mode.
-        var initials = NameMode == "initials";
-        var full = NameMode == "full";
-        var dbl = NameMode == "double_barrel";
+        var initials = NameMode == ChildNameRules.Initials;
+        var full = NameMode == ChildNameRules.Full;
+        var dbl = NameMode == ChildNameRules.DoubleBarrel;
         return (initials ? null : ChildNameRules.OrNull(FirstName),
                 full ? ChildNameRules.OrNull(MiddleName) : null,
                 initials ? null : ChildNameRules.OrNull(LastName),
@@ -132,6 +144,6 @@ public sealed partial class ChildNameStepViewModel : ChildStepViewModel
         // still see them.
         FirstName = MiddleName = LastName = DoubleName = "";
         FirstInitials = MiddleInitials = LastInitials = "";
-        NameMode = "full";
+        NameMode = ChildNameRules.Full;
     }
 }

@@ -253,7 +253,7 @@ internal sealed class ChildCreateRequest
     public string firstName { get; init; } = "";
     public string? middleName { get; init; }
     public string lastName { get; init; } = "";
-    public string nameMode { get; init; } = "full";
+    public string nameMode { get; init; } = ChildNameRules.Full;
     public string? firstInitials { get; init; }
     public string? middleInitials { get; init; }
     public string? lastInitials { get; init; }

@@ -11,13 +11,13 @@ using Material.Icons.Avalonia;
 namespace ZalvoVo.Desktop.Features.Wizards.External;
 
 /// <summary>
-/// Stepper vertical clicável do Wizard "External": cada etapa é um botão com bolinha
-/// (número ou check), linha até a próxima etapa e título/legenda. Estilos current/done/jump
-/// são bindados por classe.
+/// Clickable vertical stepper of the "External" wizard: each step is a button with a dot
+/// (number or check), a line to the next step and a title/caption. The current/done/jump
+/// styles are bound by class.
 /// </summary>
 public partial class AddExternalView : UserControl
 {
-    // -- Etapa do stepper -------------------------------------------------------------------
+    // -- Stepper step -----------------------------------------------------------------------
 
     private static Button BuildRailStep()
     {
@@ -35,7 +35,7 @@ public partial class AddExternalView : UserControl
         };
         button.Content = grid;
 
-        // Bolinha: número enquanto a etapa não concluiu, check depois.
+        // Dot: the number while the step is not done, a check after.
         var dot = new Border();
         grid.Children.Add(dot);
         dot.Classes.Add("dot");
@@ -63,7 +63,7 @@ public partial class AddExternalView : UserControl
         // ShowNumber flag.
         check.Bind(Visual.IsVisibleProperty, new Binding("!ShowNumber"));
 
-        // Linha até a próxima etapa.
+        // Line to the next step.
         var line = new Border();
         grid.Children.Add(line);
         Grid.SetRow(line, 1);
@@ -74,7 +74,7 @@ public partial class AddExternalView : UserControl
         line.Margin = new Thickness(0, 4, 0, 0);
         line.VerticalAlignment = VerticalAlignment.Stretch;
 
-        // Título + legenda.
+        // Title + caption.
         var texts = new StackPanel();
         grid.Children.Add(texts);
         Grid.SetColumn(texts, 1);

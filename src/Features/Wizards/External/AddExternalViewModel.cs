@@ -132,7 +132,7 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     public bool NameValid => FullName.Trim().Length >= 2;
     public bool EmailValid => ExternalText.IsEmail(Email);
 
-    /// <summary>W.115.44: the name saved, whatever spacing the input left in it.</summary>
+    /// <summary>The name saved, whatever spacing the input left in it.</summary>
     public string CleanName => string.Join(' ', FullName.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>The address as it will be saved: trimmed and lowercased.</summary>
@@ -309,10 +309,12 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
 
     public bool ShowResults => Results.Count > 0;
 
-    /// <summary>W.115.40: the tip or the over-25 notice, and only when they say something.</summary>
+    /// <summary>The tip or the over-25 notice, and only when they say something.</summary>
     public string? ResultsFootnote =>
         SearchedOnce && Results.Count > 0
-            ? (Results.Count >= 25 ? Loc.T("wizard-external.children.limit", 25) : Loc.T("wizard-external.children.enter_tip"))
+            ? (Results.Count >= ExternalWizardApi.SearchLimit
+                ? Loc.T("wizard-external.children.limit", ExternalWizardApi.SearchLimit)
+                : Loc.T("wizard-external.children.enter_tip"))
             : null;
 
     private void ResultsStateChanged()
@@ -358,17 +360,17 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     /// Enter in the search box is the one key a keyboard user has, so it is the one the page
     /// honours: the top match goes in, as a row tap does. With nothing to pick it does nothing.
     ///
-    /// W.115.44: pressed ahead of the search {300 ms behind the last keystroke} it used to do nothing
+    /// Pressed ahead of the search {300 ms behind the last keystroke} it used to do nothing
     /// at all, so a fast typist got a dead key. It now asks, and `RunSearchAsync` takes that match
     /// the moment the results land.
     /// </summary>
     public bool PickTopMatch()
     {
-        var description = Query.Trim();
-        if (description.Length == 0 || IsBusy || IsFinished) return false;
+        var query = Query.Trim();
+        if (query.Length == 0 || IsBusy || IsFinished) return false;
         // The rows on screen do not yet answer the trimmed text, so the pick is deferred. True
         // means the key was handled, now or later.
-        if (_searchPending || IsSearching || _resultsQuery != description)
+        if (_searchPending || IsSearching || _resultsQuery != query)
         {
             _pickWhenReady = true;
             return true;
@@ -466,20 +468,20 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
         IsSearching = true;
         SearchError = null;
         // Read once. The check below compares it with the box as it stands when the answer lands.
-        var description = Query.Trim();
+        var query = Query.Trim();
 
         List<HubChild> candidates;
         if (DesignMode)
         {
             candidates = (_designChildren ?? [])
                 .Where(c => c.BrandId == SelectedBrand?.Id
-                            && (description.Length == 0 || (c.DisplayName ?? "").Contains(description, StringComparison.CurrentCultureIgnoreCase)))
-                .Take(25)
+                            && (query.Length == 0 || (c.DisplayName ?? "").Contains(query, StringComparison.CurrentCultureIgnoreCase)))
+                .Take(ExternalWizardApi.SearchLimit)
                 .ToList();
         }
         else
         {
-            var result = await ExternalWizardApi.SearchChildren(description, SelectedBrand?.Id, ct);
+            var result = await ExternalWizardApi.SearchChildren(query, SelectedBrand?.Id, ct);
             // A cancel that lands together with the response still drops it, so old rows never
             // replace newer ones.
             if (ct.IsCancellationRequested) return;
@@ -511,14 +513,14 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
         }
         // Recorded only once the rows are in, so PickTopMatch never pairs this text with older
         // rows.
-        _resultsQuery = description;
+        _resultsQuery = query;
         _searchPending = false;
         IsSearching = false;
         SearchedOnce = true;
         ResultsStateChanged();
 
         // A stale answer must never settle a question this step stopped asking.
-        if (_pickWhenReady && description.Length > 0 && description == Query.Trim() && IsChildrenStep && !IsBusy)
+        if (_pickWhenReady && query.Length > 0 && query == Query.Trim() && IsChildrenStep && !IsBusy)
         {
             _pickWhenReady = false;
             var top = Results.FirstOrDefault(r => !r.IsSelected);
@@ -571,12 +573,12 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     /// <summary>Whether there is anyone to link this person to.</summary>
     public bool HasChildrenSummary => Selected.Count > 0;
 
-    /// <summary>W.115.43: the same words on the review and the done step, so the two say one thing with one count.</summary>
+    /// <summary>The same words on the review and the done step, so the two say one thing with one count.</summary>
     public string ChildrenCount => Selected.Count == 1
         ? Loc.T("wizard-external.children.count_one")
         : Loc.T("wizard-external.children.count_many", Selected.Count);
 
-    /// <summary>W.115.43: the review step's reassurance, saying which inbox the invitation goes to.</summary>
+    /// <summary>The review step's reassurance, saying which inbox the invitation goes to.</summary>
     public string ReviewEmailLine => Loc.T("wizard-external.review.next_email", FirstName, CleanEmail);
 
     public string ReviewSeeLine => Selected.Count == 0
@@ -662,7 +664,7 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
 
     // ---------------- the shell ----------------
 
-    /// <summary>W.115.06 §2.2: "change the email" sends the user to the email step with focus in it.</summary>
+    /// <summary>"Change the email" sends the user to the email step with focus in it.</summary>
     [RelayCommand]
     private void ChangeEmail()
     {
@@ -838,7 +840,7 @@ public sealed partial class AddExternalViewModel : StepperPageViewModel
     };
 
     public MaterialIconKind NextIcon => Step == ReviewStep ? MaterialIconKind.Send : MaterialIconKind.ArrowRight;
-    public bool CanStepBack => Step > 0 && ShowForm && !IsBusy;
+    public bool CanStepBack => Step > DetailsStep && ShowForm && !IsBusy;
     public bool NextEnabled => ShowForm && !IsBusy;
 
     [RelayCommand]

@@ -1,6 +1,6 @@
 namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 
 /// <summary>
-/// Fila del panel de resumen del asistente. El <c>Label</c> y el <c>Value</c> viajan por separado.
+/// A row of the wizard's summary panel. The <c>Label</c> and the <c>Value</c> travel separately.
 /// </summary>
 public sealed record ParentSummaryRow(string Label, string Value, bool IsMuted = false);

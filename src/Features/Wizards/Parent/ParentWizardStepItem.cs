@@ -4,7 +4,7 @@ using ZalvoVo.Desktop.Core.Localization;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Parent;
 
-/// <summary>Un paso del Stepper del Módulo Padres. El texto va vinculado a la clave de idioma activa.</summary>
+/// <summary>One step of the Parents module's stepper. The text is bound to the key in the active language.</summary>
 public sealed partial class ParentWizardStepItem : ObservableObject
 {
     private readonly Action<int> _go;

@@ -1,6 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Platform.Storage;      // pentru picker de fișiere/dir
+using Avalonia.Platform.Storage;      // for the file/folder picker
 using Avalonia;
 using Avalonia.Data;
 using Avalonia.Layout;

@@ -19,15 +19,15 @@ public partial class ParentWizardView
         NarrowRail.ItemTemplate = StepRailItemTemplate;
         ResultsList.ItemTemplate = new FuncDataTemplate<ParentChildOption>((_, _) => ItemTemplates.BuildPersonRow());
         LinkedChips.ItemTemplate = new FuncDataTemplate<ParentChildOption>((_, _) => BuildMemberChip());
-        BrandList.ItemTemplate = new FuncDataTemplate<ParentBrandOption>((_, _) => (Control)XamlClosure_70.Build_8(null!));
-        ReviewList.ItemTemplate = new FuncDataTemplate<ParentSummaryRow>((_, _) => (Control)XamlClosure_70.Build_9(null!));
+        BrandList.ItemTemplate = new FuncDataTemplate<ParentBrandOption>((_, _) => (Control)ItemBuilders.BuildBrandCard(null!));
+        ReviewList.ItemTemplate = new FuncDataTemplate<ParentSummaryRow>((_, _) => (Control)ItemBuilders.BuildReviewRow(null!));
         InlineReview.ItemTemplate = ReviewList.ItemTemplate;
         AccountList.ItemTemplate = new FuncDataTemplate<ParentSummaryRow>((_, _) => ItemTemplates.BuildSummaryRow());
         InstructionList.ItemTemplate = new FuncDataTemplate<ParentInstruction>((_, _) => ItemTemplates.BuildStepRow());
-        CodeFirst.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_70.Build_10(null!));
-        CodeFirst.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_70.Build_11(null!));
-        CodeSecond.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_70.Build_12(null!));
-        CodeSecond.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_70.Build_13(null!));
+        CodeFirst.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemBuilders.BuildCodePanel(null!));
+        CodeFirst.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)ItemBuilders.BuildCodeChip(null!));
+        CodeSecond.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ItemBuilders.BuildCodePanel(null!));
+        CodeSecond.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)ItemBuilders.BuildCodeChip(null!));
 
         foreach (var box in new[] { NameBox, EmailBox, PhoneBox })
             box.LostFocus += (s, _) => _vm?.Touch((string)((Control)s!).Tag!);

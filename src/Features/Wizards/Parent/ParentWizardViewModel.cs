@@ -120,7 +120,7 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
         BrandStep => IsBusy ? Loc.T("wizard-parent.creating") : Loc.T("wizard-parent.create"),
         _ => Loc.T("wizard-parent.continue"),
     };
-    public string BackText => Step == 0 ? Loc.T("wizard-parent.cancel") : Loc.T("wizard-parent.back");
+    public string BackText => Step == DetailsStep ? Loc.T("wizard-parent.cancel") : Loc.T("wizard-parent.back");
     public bool ShowContinueArrow => !IsLastStep;
     public bool ShowCreateIcon => IsLastStep && !IsBusy;
 
@@ -466,7 +466,7 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
     public bool ShowNoResults => SearchedOnce && SearchError is null && Results.Count == 0;
     public bool ShowSearchError => SearchError is not null;
     public bool ShowSearchSpinner => IsSearching && SearchedOnce;
-    public bool AtSearchLimit => Results.Count >= 25;
+    public bool AtSearchLimit => Results.Count >= ParentWizardApi.SearchLimit;
 
     public string NoResultsText => string.IsNullOrWhiteSpace(SearchQuery)
         ? Loc.T("wizard-parent.children.empty_all")
@@ -912,7 +912,10 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
     /// The expiry counts 14 days from the snapshot's day, not from the current clock, so it stays
     /// fixed however long the page is open.
     /// </summary>
-    public string ExpiryText => _snapshot is not { } s ? "" : Loc.T("wizard-parent.done.valid_until", Formats.LongDate(s.Today.AddDays(14)));
+    public string ExpiryText => _snapshot is not { } s
+        ? ""
+        : Loc.T("wizard-parent.done.valid_until",
+            Formats.LongDate(s.Today.AddDays(ParentWizardRules.SetupCodeDays)));
 
     public string InstructionsTitle => _snapshot is not { } s ? "" : Loc.T("wizard-parent.done.tell.title", FirstOf(s.Name));
 
@@ -957,7 +960,8 @@ public sealed partial class ParentWizardViewModel : StepperPageViewModel
             lines.AppendLine(Loc.T("wizard-parent.message.3", s.Phone.Display, SetupCode));
             lines.AppendLine(Loc.T("wizard-parent.message.4"));
             lines.AppendLine();
-            lines.Append(Loc.T("wizard-parent.message.expiry", Formats.LongDate(s.Today.AddDays(14))));
+            lines.Append(Loc.T("wizard-parent.message.expiry",
+                Formats.LongDate(s.Today.AddDays(ParentWizardRules.SetupCodeDays))));
             return lines.ToString();
         }
     }

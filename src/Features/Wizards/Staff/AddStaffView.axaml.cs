@@ -77,8 +77,12 @@ public partial class AddStaffView : UserControl
                 : _vm.IsFinished ? this
                 : _vm.Step switch
                 {
-                    0 => NameBox, 1 => EmailBox, 2 => JobBox,
-                    3 => BrandList, 4 => LocationList, _ => (Control)this,
+                    AddStaffViewModel.NameStep => NameBox,
+                    AddStaffViewModel.EmailStep => EmailBox,
+                    AddStaffViewModel.JobStep => JobBox,
+                    AddStaffViewModel.BrandStep => BrandList,
+                    AddStaffViewModel.LocationStep => LocationList,
+                    _ => (Control)this,
                 };
             target.Focus();
             // Caret to the end, so going back to a filled field continues its existing text.

@@ -176,12 +176,12 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
     /// name is the first rule.</summary>
     protected override bool CanAdvance(int step) => step switch
     {
-        0 => CleanName(Name).Length >= 2,
-        1 => IsValidEmail(Email) && !EmailConflict,
-        2 => JobTitle.Trim().Length <= MaxJobTitle,
-        3 => SelectedBrand != null,
-        4 => SelectedLocation != null,
-        5 => true,
+        NameStep => CleanName(Name).Length >= 2,
+        EmailStep => IsValidEmail(Email) && !EmailConflict,
+        JobStep => JobTitle.Trim().Length <= MaxJobTitle,
+        BrandStep => SelectedBrand != null,
+        LocationStep => SelectedLocation != null,
+        ScheduleStep => true,
         _ => false,
     };
 
@@ -284,12 +284,12 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
 
     string? RailSummary(int i) => i switch
     {
-        0 => CleanName(Name) is { Length: > 0 } n ? n : null,
-        1 => Email.Trim() is { Length: > 0 } e ? e.ToLowerInvariant() : null,
-        2 => JobTitle.Trim() is { Length: > 0 } j ? j : _furthest > i ? Loc.T("wizard-staff.rail.not_set") : null,
-        3 => SelectedBrand?.Name,
-        4 => SelectedLocation?.Name,
-        5 => _furthest >= i ? ScheduleSummary : null,
+        NameStep => CleanName(Name) is { Length: > 0 } n ? n : null,
+        EmailStep => Email.Trim() is { Length: > 0 } e ? e.ToLowerInvariant() : null,
+        JobStep => JobTitle.Trim() is { Length: > 0 } j ? j : _furthest > i ? Loc.T("wizard-staff.rail.not_set") : null,
+        BrandStep => SelectedBrand?.Name,
+        LocationStep => SelectedLocation?.Name,
+        ScheduleStep => _furthest >= i ? ScheduleSummary : null,
         _ => null,
     };
 
@@ -973,11 +973,11 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
 
         Locations.Clear();
         // "Not sure — we'll sort it out" is an allowed answer and must be reachable.
-        var word = b.Name;
+        var brandName = b.Name;
         // The "none" entry always sits first. So a count of 1 means no real rooms
         // (ShowNoLocations), and a count of at most 1 means nothing has arrived yet
         // (ShowLocationSkeleton).
-        Locations.Add(new LocationOption(null, word));
+        Locations.Add(new LocationOption(null, brandName));
 
         if (result is ApiResult<LocationsListResponse>.Ok ok)
         {
@@ -986,7 +986,7 @@ public sealed partial class AddStaffViewModel : StepperPageViewModel
                          .Where(l => l.BrandId == null || l.BrandId == brandId)
                          .OrderBy(l => l.Active == false)
                          .ThenBy(l => l.DisplayName, StringComparer.CurrentCultureIgnoreCase))
-                Locations.Add(new LocationOption(l, word));
+                Locations.Add(new LocationOption(l, brandName));
         }
         else
         {

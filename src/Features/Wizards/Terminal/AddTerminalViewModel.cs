@@ -19,7 +19,7 @@ using ZalvoVo.Desktop.Core.Ui;
 using ZalvoVo.Desktop.Models;
 using ZalvoVo.Desktop.ViewModels;
 using ZalvoVo.Desktop.Features.Wizards.Staff;
-using TerminalRow = ZalvoVo.Desktop.Features.Admin.Terminals.TerminalWire;
+using TerminalWire = ZalvoVo.Desktop.Features.Admin.Terminals.TerminalWire;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Terminal;
 
@@ -593,7 +593,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
 
     [ObservableProperty] private string? _createError;
     [ObservableProperty] private bool _createErrorIsNotice;
-    [ObservableProperty] private TerminalRow? _created;
+    [ObservableProperty] private TerminalWire? _created;
 
     protected override async Task<bool> FinishAsync()
     {
@@ -642,7 +642,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
                 _sent = form;
                 // Without a terminal in the reply, a row is built from the sent form. It carries
                 // no Id or UserId.
-                Created = ok.Value.Terminal ?? new TerminalRow
+                Created = ok.Value.Terminal ?? new TerminalWire
                 {
                     Name = form.Name, BrandId = brand.Id, LocationId = location.Id,
                     Email = form.Email, Type = type.Key,
@@ -798,7 +798,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
         // IsFinished goes false before Step is set, so the Done properties and rail refresh even
         // when Step is already 0.
         IsFinished = false;
-        Step = 0;
+        Step = NameStep;
     }
 
     /// <summary>"Close this wizard" on the success screen. Goes back to the People page.</summary>
@@ -1145,7 +1145,7 @@ public sealed partial class AddTerminalViewModel : StepperPageViewModel
     }
 
     /// <summary>The terminal design mode pretends was created.</summary>
-    private TerminalRow DesignCreated() => new()
+    private TerminalWire DesignCreated() => new()
     {
         Id = "d-t1",
         Name = Name.Trim(),

@@ -3,7 +3,7 @@ using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Features.Children.List;
 using ZalvoVo.Desktop.Models;
-using TerminalRow = ZalvoVo.Desktop.Features.Admin.Terminals.TerminalWire;
+using TerminalWire = ZalvoVo.Desktop.Features.Admin.Terminals.TerminalWire;
 
 namespace ZalvoVo.Desktop.Features.Wizards.Terminal;
 
@@ -42,6 +42,6 @@ internal sealed class LocationCreateResponse
 internal sealed class TerminalCreateResponse
 {
     [JsonPropertyName("ok")] public bool Ok { get; set; }
-    [JsonPropertyName("terminal")] public TerminalRow? Terminal { get; set; }
+    [JsonPropertyName("terminal")] public TerminalWire? Terminal { get; set; }
     [JsonPropertyName("error")] public string? Error { get; set; }
 }

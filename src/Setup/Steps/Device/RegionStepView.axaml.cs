@@ -9,14 +9,14 @@ using Avalonia.Threading;
 namespace ZalvoVo.Desktop.Setup.Steps.Device;
 
 /// <summary>
-/// Логика RegionStepView. На узком окне превью показывается полосой, а ряды
-/// настроек уезжают ниже; список дат идёт в одну или две колонки, часы и неделя
-/// встают рядом или друг под другом. Ctrl/⌘+F открывает выбор часового
-/// пояса и ставит курсор в поиск.
+/// Logic of RegionStepView. In a narrow window the preview shows as a strip and the
+/// settings rows move below it; the date list runs in one or two columns, and the clock
+/// and week sit side by side or one under the other. Ctrl/⌘+F opens the time zone
+/// picker and puts the cursor in the search.
 /// </summary>
 public partial class RegionStepView : UserControl
 {
-    // Ниже — столбец под формой, выше — колонка справа.
+    // Below this width, a column under the form; above it, a column on the right.
     private const double StackBelow = 820;
 
     private RegionStepViewModel? _vm;

@@ -9,7 +9,7 @@ using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Setup.Steps.Device;
 
-/// <summary>Pillar B · Region and time.</summary>
+/// <summary>Region and time.</summary>
 ///
 /// <para>
 /// Books: Oxford Design Principles §Operate devices in context - <i>"The technology should help
@@ -93,9 +93,9 @@ public sealed partial class RegionStepViewModel : DeviceStepBase, ISetupStepExit
 
     // ───────────────────────── date and time ─────────────────────────
 
-    /// <summary>Live rather than fed-to-field: Rule 8A wants the person who reads at a glance to
-    /// see a reflection of every change immediately, and a save button between choosing <i>10:09</i>
-    /// and seeing it happen is exactly the kind of gap that rule exists to close.</summary>
+    /// <summary>Live rather than fed-to-field: the person who reads at a glance should see a
+    /// reflection of every change immediately, and a save button between choosing <i>10:09</i>
+    /// and seeing it happen is exactly the kind of gap to avoid.</summary>
     [ObservableProperty]
     private DateFormatOption _selectedDate = null!;
 
@@ -414,7 +414,7 @@ public sealed partial class RegionStepViewModel : DeviceStepBase, ISetupStepExit
         // to the front rather than only labelling what is already there.
         // One NAME per day - Tuesday and Friday share their first two letters and so did their
         // two-letter boxes, which told two different days the same thing. The short name is the
-        // identity: visually distinct, and still a name rather than a bullet (Rule 6).
+        // identity: visually distinct, and still a name rather than a bullet.
         var names = DeviceFormats.DisplayCulture.DateTimeFormat.AbbreviatedDayNames;
 
         PreviewWeek.Clear();

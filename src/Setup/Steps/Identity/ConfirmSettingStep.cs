@@ -15,9 +15,9 @@ using ZalvoVo.Desktop.ViewModels;
 namespace ZalvoVo.Desktop.Setup.Steps.Identity;
 
 /// <summary>
-/// Identity step 4/4 — "You're in the right place." Proves the signed-in account,
+/// "You're in the right place." Proves the signed-in account,
 /// brand and site resolved, offers a sign-out recovery for unrecognised accounts and
-/// contact-support for a site that will not resolve (spec §2.9, §3.4 identity.confirm-setting).
+/// contact-support for a site that will not resolve.
 /// Continuing records the confirmed setting for later steps.
 /// </summary>
 [SetupStep("identity.confirm-setting", Phase = SetupPhase.Identity, Order = 60, Rerunnable = true)]
@@ -60,7 +60,7 @@ public sealed partial class ConfirmSettingStepViewModel : ViewModelBase, ISetupS
 
     /// <summary>
     /// No rail or eyebrow head: the step draws its own stacked badge-and-heading
-    /// header (design line 215).
+    /// header.
     /// </summary>
     public bool ShowsOwnHeader => true;
 
@@ -81,11 +81,11 @@ public sealed partial class ConfirmSettingStepViewModel : ViewModelBase, ISetupS
 
     public string TitleKey => "setup-identity.confirm.rail";
 
-    /// <summary>There is nothing here to skip (design default state).</summary>
+    /// <summary>There is nothing here to skip.</summary>
     public bool IsSkippable => false;
 
     /// <summary>
-    /// Continue is the only action the Ready state has (design — no skip, no back).
+    /// Continue is the only action the Ready state has: no skip, no back.
     /// </summary>
     public bool CanContinue =>
         Mode == ConfirmSettingMode.Ready && !IsBusy && (_designMode || Svc.Auth.State == AuthState.SignedIn);
@@ -173,7 +173,7 @@ public sealed partial class ConfirmSettingStepViewModel : ViewModelBase, ISetupS
         // second click cannot start overlapping work.
         IsBusy = true;
 
-        // An offline→retry re-enters Loading (design line 121); everything else keeps its state.
+        // An offline→retry re-enters Loading; everything else keeps its state.
         if (Mode == ConfirmSettingMode.Offline)
         {
             Mode = ConfirmSettingMode.Loading;
@@ -225,7 +225,7 @@ public sealed partial class ConfirmSettingStepViewModel : ViewModelBase, ISetupS
     }
 
     /// <summary>
-    /// Reflects the shared identity into the step's state. Mode mirrors design §2.9:
+    /// Reflects the shared identity into the step's state. Mode follows the auth state:
     /// SignedOut → SignedOut, Offline → Offline, otherwise (still Unknown) → Loading,
     /// and once verified → Ready or Incomplete by whether both brand and site resolved.
     /// Idempotent — safe to call off any notification.
@@ -351,7 +351,7 @@ public sealed class ConfirmedSetting
 /// <summary>
 /// Shared identity actions for the connect-the-account steps (<c>sign-in</c> and
 /// <c>confirm-setting</c>): load /me/*, change account, and the "contact the office"
-/// escape hatch. One place owns the one restore AuthService is allowed (spec §2.1) so
+/// escape hatch. One place owns the one restore AuthService is allowed so
 /// two steps rendered together cannot start it twice.
 /// </summary>
 internal static class IdentityFlow
@@ -388,19 +388,18 @@ internal static class IdentityFlow
     /// </summary>
     private static Task RestoreAsync()
     {
-        var running = _restore;
         // A restore still running is handed back to every caller, so two steps on screen together
         // share one. A completed task, whether it succeeded or threw, is replaced by a fresh
         // restore, so a retry after going offline really runs again.
-        return running is { IsCompleted: false } ? _restore! : _restore = Svc.Auth.RestoreAsync();
+        return _restore is { IsCompleted: false } ? _restore : _restore = Svc.Auth.RestoreAsync();
     }
 
-    /// <summary>Signs out and clears the session + identity (spec §3.2).</summary>
+    /// <summary>Signs out and clears the session + identity.</summary>
     public static Task SignOutAsync() => Svc.Auth.SignOutAsync();
 
     /// <summary>
     /// Opens the support email with the design's prefilled brand/site/email block.
-    /// A plain mailto — support is an address, not a bundled login (spec §2.2).
+    /// A plain mailto — support is an address, not a bundled login.
     /// </summary>
     public static void EmailSupport()
     {
@@ -474,7 +473,7 @@ public sealed partial class BrandBadge : ObservableObject
 
     public IBrush Ink { get; }
 
-    /// <summary>Badge for a confirmed hub brand (design §3.2 — the brand name appears verbatim).</summary>
+    /// <summary>Badge for a confirmed hub brand; the brand name appears verbatim.</summary>
     public static BrandBadge From(HubBrand b) => new(b.Name, b.BackgroundColour, b.LogoUrl);
 
     /// <summary>

@@ -253,11 +253,11 @@ public partial class ConfirmSettingStepView : UserControl
         var column = DetailColumn(0);
         column.Children.Add(Localized(services, "setup-identity.confirm.organisation", "section"));
 
-        // The logo and the initials share one Panel cell. HasLogo and ShowInitials decide which
+        // The logo and the initials share one Panel cell. HasLogo and ShowInitial decide which
         // one shows, so both can show, overlapping, or neither.
         var logo = new Image { Width = 32, Height = 32, Stretch = Stretch.Uniform };
-        // The fallback values cover a missing Organisation: nothing is drawn, and the found row is
-        // hidden anyway while HasOrganisation is false.
+        // The fallback values cover a missing Brand: nothing is drawn, and the found row is
+        // hidden anyway while HasBrand is false.
         logo.Bind(Image.SourceProperty, new Binding("Brand.Logo") { FallbackValue = null });
         logo.Bind(Visual.IsVisibleProperty, new Binding("Brand.HasLogo") { FallbackValue = false });
 
@@ -289,7 +289,7 @@ public partial class ConfirmSettingStepView : UserControl
         name.Bind(TextBlock.TextProperty, new Binding("Brand.Name") { FallbackValue = "" });
 
         var found = IconRow();
-        // This row and the NotSetRow below bind to HasOrganisation and its negation, so exactly
+        // This row and the NotSetRow below bind to HasBrand and its negation, so exactly
         // one of them shows.
         found.Bind(Visual.IsVisibleProperty, new Binding("HasBrand"));
         found.Children.Add(badge);
@@ -338,7 +338,7 @@ public partial class ConfirmSettingStepView : UserControl
 
     /// <summary>
     /// Footer for a complete setup. "Not right?" toggles the wrong-account help, and the help
-    /// banner and the continue hint bind to IsWrongHelpOpen and its negation, so one always
+    /// banner and the continue hint bind to ShowWrongHelp and its negation, so one always
     /// replaces the other.
     /// </summary>
     private static StackPanel BuildCompleteFooter(IServiceProvider services, INameScope nameScope)

@@ -26,7 +26,7 @@ public partial class ConfirmSettingStepView : UserControl
 
     private void OnVmChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Scrolataan "trouble" laatikko näkyviin, kun se avataan.
+        // Scrolls the "trouble" box into view when it opens.
         if (e.PropertyName == nameof(ConfirmSettingStepViewModel.ShowWrongHelp) && _vm?.ShowWrongHelp == true)
         {
             // Background priority runs after the layout pass, so the newly shown box has bounds to

@@ -4,5 +4,5 @@ namespace ZalvoVo.Desktop.Setup.Steps.Identity;
 /// the offline card.</summary>
 public enum SignInStepMode { Checking, SignedOut, SignedIn, Offline }
 
-/// <summary>What the confirm-setting step shows (design §2.9).</summary>
+/// <summary>What the confirm-setting step shows.</summary>
 public enum ConfirmSettingMode { Loading, Ready, Incomplete, Offline, SignedOut }

@@ -102,8 +102,8 @@ public sealed partial class SummaryStepViewModel : PersonaliseStepBase
         // including a different casing, is shown as dark.
         var theme = s.Theme switch
         {
-            "Light" => Loc.T("setup-personalise.appearance.theme.light"),
-            "System" => Loc.T("setup-personalise.appearance.theme.system"),
+            AppearanceStepViewModel.Light => Loc.T("setup-personalise.appearance.theme.light"),
+            AppearanceStepViewModel.System => Loc.T("setup-personalise.appearance.theme.system"),
             _ => Loc.T("setup-personalise.appearance.theme.dark"),
         };
         Rows.Add(new SummaryRow(
@@ -149,7 +149,7 @@ public sealed partial class SummaryStepViewModel : PersonaliseStepBase
                 ? "setup-personalise.summary.startup.on_min"
                 : "setup-personalise.summary.startup.on");
         var updates = Loc.T("setup-personalise.summary.updates.value",
-            Loc.T(s.Channel == "beta"
+            Loc.T(s.Channel == StartupStepViewModel.Beta
                 ? "setup-personalise.startup.channel.beta"
                 : "setup-personalise.startup.channel.stable"),
             Loc.T(s.AutoCheck
@@ -310,7 +310,9 @@ public sealed partial class SummaryStepViewModel : PersonaliseStepBase
                 LockMinutes: s.AutoLockMinutes,
                 LaunchAtLogin: s.LaunchAtLogin,
                 Minimised: s.MinimiseToTray,
-                Channel: string.Equals(s.UpdateChannel, "beta", StringComparison.OrdinalIgnoreCase) ? "beta" : "stable",
+                Channel: string.Equals(s.UpdateChannel, StartupStepViewModel.Beta, StringComparison.OrdinalIgnoreCase)
+                    ? StartupStepViewModel.Beta
+                    : StartupStepViewModel.Stable,
                 AutoCheck: s.AutoCheckUpdates);
         }
     }

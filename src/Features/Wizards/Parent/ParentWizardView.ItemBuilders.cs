@@ -10,9 +10,9 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
 
     public partial class ParentWizardView: Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_70
+        private partial class ItemBuilders
         {
-            public static object Build_8(System.IServiceProvider serviceProvider)
+            public static object BuildBrandCard(System.IServiceProvider serviceProvider)
             {
                 var button = new Button();
                 button.Classes.Add("pw-brand");
@@ -72,7 +72,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
                 return button;
             }
 
-            public static object Build_9(System.IServiceProvider serviceProvider)
+            public static object BuildReviewRow(System.IServiceProvider serviceProvider)
             {
                 // The fixed 120 label column keeps values aligned across all summary rows.
                 var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("120,*") };
@@ -97,7 +97,7 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
                 return grid;
             }
 
-            public static object Build_10(System.IServiceProvider serviceProvider)
+            public static object BuildCodePanel(System.IServiceProvider serviceProvider)
             {
                 var panel = new StackPanel();
                 // Template priority lets a style or a local value override this orientation.
@@ -105,29 +105,12 @@ namespace ZalvoVo.Desktop.Features.Wizards.Parent {
                 return panel;
             }
 
-            public static object Build_11(System.IServiceProvider serviceProvider)
+            public static object BuildCodeChip(System.IServiceProvider serviceProvider)
             {
                 var border = new Border();
                 border.Classes.Add("pw-code");
                 var text = new TextBlock();
                 // With no path, the item itself is displayed as the chip text.
-                text.Bind(TextBlock.TextProperty, new Binding());
-                border.Child = text;
-                return border;
-            }
-
-            public static object Build_12(System.IServiceProvider serviceProvider)
-            {
-                var panel = new StackPanel();
-                panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-                return panel;
-            }
-
-            public static object Build_13(System.IServiceProvider serviceProvider)
-            {
-                var border = new Border();
-                border.Classes.Add("pw-code");
-                var text = new TextBlock();
                 text.Bind(TextBlock.TextProperty, new Binding());
                 border.Child = text;
                 return border;
