@@ -16,12 +16,12 @@ namespace ZalvoVo.Desktop.Features.Auth;
 
 
 /// <summary>
-/// Recuperación de cuenta en cuatro pasos dentro del login (decisión del
-/// producto: el flujo "olvidaste tu contraseña" de la API es en tres, con el
-/// email pedido en el paso 1; la tarjeta de recuperación tiene CUATRO). El
-/// access_token que devuelve /auth/verify en este flujo NO es un sign-in: se
-/// guarda aparte y solo habilita /auth/password; identidad y perfil llegan en
-/// el paso 4.
+/// Four-step account recovery inside the sign-in screen (a product decision:
+/// the API's "forgot your password" flow has three steps, with the email
+/// asked for in step 1; the recovery card has FOUR). The access_token that
+/// /auth/verify returns in this flow is NOT a sign-in: it is kept separately
+/// and only unlocks /auth/password; identity and profile arrive in
+/// step 4.
 /// </summary>
 public sealed partial class ForgotPasswordViewModel : ViewModelBase
 {
@@ -36,13 +36,13 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         _email = email ?? "";
     }
 
-    // Ordenados según la API: recover (email) → verify (código) → password (nueva).
+    // Ordered as in the API: recover (email) → verify (code) → password (new one).
     [ObservableProperty, NotifyPropertyChangedFor(
         nameof(IsEmailStep), nameof(IsCodeStep), nameof(IsNewPasswordStep), nameof(IsDoneStep),
         nameof(StepText), nameof(ShowBack), nameof(BackText), nameof(Step2Reached), nameof(Step3Reached), nameof(Step4Reached))]
     private ResetStep _step;
 
-    // Checklist de la contraseña nueva — la misma del alta.
+    // Checklist for the new password — the same one as at sign-up.
     public PasswordChecklistViewModel Checklist { get; } = new();
 
     public bool IsEmailStep => Step == ResetStep.Email;
@@ -65,8 +65,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
     /// There is no way back from Done; Continue is the only way out.
     /// </summary>
     public bool ShowBack => Step != ResetStep.Done;
-    // En el paso de la contraseña nueva "Atrás" cancela de verdad (borra el
-    // token de recuperación): el rótulo no debe llamarse "Atrás" entonces.
+    // On the new-password step "Back" really cancels (it deletes the
+    // recovery token), so the label must not say "Back" there.
     public string BackText =>
         Loc.T(Step == ResetStep.NewPassword ? "auth-entry.cancel" : "auth-entry.back");
 
@@ -78,7 +78,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
     [ObservableProperty] private string? _error;
     [ObservableProperty] private string? _info;
 
-    // Paso 1 — email.
+    // Step 1 — email.
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SendCodeCommand))]
     private string _email;
 
@@ -89,13 +89,13 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         if (!IsBusy) Error = null;
     }
 
-    // Paso 2 — código de 6 dígitos que llega al email.
+    // Step 2 — the 6-digit code sent to the email.
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(VerifyCommand))]
     private string _code = "";
 
     partial void OnCodeChanged(string value)
     {
-        // Solo dígitos, como mucho 6.
+        // Digits only, at most 6.
         var digits = new string(value.Where(char.IsAsciiDigit).Take(6).ToArray());
         if (digits != value)
         {
@@ -107,7 +107,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         if (!IsBusy) Error = null;
     }
 
-    // Reenvío: 60s de cuenta atrás local.
+    // Resend: a local 60s countdown.
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ResendCommand)), NotifyPropertyChangedFor(nameof(ResendText))]
     private int _cooldown;
 
@@ -134,21 +134,21 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
             var env = await Api.AuthAsync<bool>(HttpMethod.Post, "recover", new { email });
             if (env is ApiResult<bool>.Error e)
             {
-                // 400 sin email / 415 / 500 → mensaje con salida.
+                // 400 without email / 415 / 500 → a message with a way out.
                 Error = AuthErrors.For<bool>(env, "auth-entry.forgot.send_failed");
                 return false;
             }
             // The trimmed, lower-cased address is written back. CodeBody is derived from Email
             // without automatic notification, so it is raised by hand.
             Email = email;
-            OnPropertyChanged(nameof(CodeBody)); // el cuerpo del paso 2 lleva el email
+            OnPropertyChanged(nameof(CodeBody)); // the step 2 body shows the email
             StartCooldown();
             return true;
         }
         catch (Exception ex)
         {
-            // Catch-all: una excepción fuera del ApiResult dejaría el botón
-            // colgado en "Enviando…" sin rastro.
+            // Catch-all: an exception outside the ApiResult would leave the button
+            // stuck on "Sending…" with no trace.
             Log.Error($"recover failed ({ex.GetType().Name})");
             Error = Loc.T("auth-entry.forgot.send_failed");
             return false;
@@ -158,7 +158,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
 
     public string CodeBody => Loc.T("auth-entry.forgot.code.body", Email.Trim());
 
-    // Paso 2 — verify con purpose "recovery".
+    // Step 2 — verify with purpose "recovery".
     private bool CanVerify() => !IsBusy && Code.Length == 6;
 
     [RelayCommand(CanExecute = nameof(CanVerify))]
@@ -171,8 +171,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         {
             var env = await Api.AuthAsync<Session>(HttpMethod.Post, "verify",
                 new { purpose = "recovery", email = Email.Trim().ToLowerInvariant(), code = Code });
-            // 401 expiró / inválido, 400 ya usado → misma frase amable;
-            // 429 se acabaron los intentos → el mensaje del servidor.
+            // 401 expired / invalid, 400 already used → the same friendly sentence;
+            // 429 no attempts left → the server's message.
             if (env is not ApiResult<Session>.Ok { Value.AccessToken.Length: > 0 } verified)
             {
                 // A failed verify and an Ok reply with an empty access token are both treated as a
@@ -215,17 +215,17 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanResend))]
     private async Task Resend()
     {
-        // Reenviar limpia el código que ya estaba escrito: los anteriores
-        // quedan invalidados y pegar uno viejo solo acumula "intento erróneo"
-        // hasta los 429 (producto).
+        // Resending clears the code already typed: the earlier codes are
+        // invalidated, and pasting an old one only piles up "wrong attempt"
+        // until the 429 (a product decision).
         Code = "";
         // Code is cleared before the request, so it stays empty even if the resend fails. The
         // "resent" note appears only on success.
         if (await RequestCodeAsync()) Info = Loc.T("auth-entry.forgot.resent");
     }
 
-    // Paso 2 → vuelta al email para corregirlo y volver a pedir código. La
-    // cuenta atrás sigue corriendo.
+    // Step 2 → back to the email to correct it and ask for a code again. The
+    // countdown keeps running.
     [RelayCommand]
     private void UseDifferentEmail()
     {
@@ -256,8 +256,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         Cooldown = 0;
     }
 
-    // Paso 3 — nueva contraseña (sin "contraseña actual": en un reset la
-    // identidad la da el código, distinto del cambio autenticado del perfil).
+    // Step 3 — new password (no "current password": in a reset the code
+    // proves the identity, unlike the signed-in change in the profile).
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand))] private string _newPassword = "";
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SaveCommand))] private string _confirmPassword = "";
 
@@ -298,8 +298,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         Error = null;
         try
         {
-            // La clave se cambia con la sesión AISLADA del recovery: la
-            // sesión activa no se toca hasta que el cambio sale bien.
+            // The password is changed with the ISOLATED recovery session: the
+            // active session is not touched until the change succeeds.
             var env = await RecoveryApi.SetPasswordAsync(_recovery.AccessToken, NewPassword);
             if (env is ApiResult<bool>.Error se)
             {
@@ -310,8 +310,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
                 return;
             }
 
-            // Clave nueva válida → adoptamos la sesión de recuperación como
-            // activa.
+            // New password accepted → the recovery session is adopted as the
+            // active one.
             Api.AdoptSession(_recovery);
             Auth.NoteFreshSignIn();
             _recovery = null;
@@ -326,8 +326,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         finally { IsBusy = false; }
     }
 
-    // Paso 4 — entrar: se carga la identidad con la sesión ya adoptada. Si no
-    // entra, se vuelve al formulario normal con un aviso (salvo sin conexión).
+    // Step 4 — sign in: the identity is loaded with the already adopted session. If
+    // that fails, it goes back to the normal form with a notice (unless offline).
     private bool CanContinue() => !IsBusy;
 
     [RelayCommand(CanExecute = nameof(CanContinue))]
@@ -361,8 +361,8 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
 
     private bool CanBack() => !IsBusy;
 
-    // Código → Email borra el código; en el resto se vuelve al inicio — y en
-    // el paso de la contraseña se destruye el token de recuperación.
+    // Code → Email clears the code; from the other steps it goes back to the start — and
+    // on the password step the recovery token is destroyed.
     [RelayCommand(CanExecute = nameof(CanBack))]
     private void Back()
     {
@@ -388,7 +388,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Preview/diseño — los escenarios --design=forgot-*.
+    /// Preview/design — the --design=forgot-* scenarios.
     /// </summary>
     internal void ApplyDesignData(string scenario)
     {
@@ -396,7 +396,7 @@ public sealed partial class ForgotPasswordViewModel : ViewModelBase
         {
             case "forgot-code":
                 OnPropertyChanged(nameof(CodeBody));
-                // En el diseño no hay request que arranque el contador.
+                // In design mode there is no request to start the countdown.
                 Code = "4821";
                 Cooldown = 42;
                 Step = ResetStep.Code;

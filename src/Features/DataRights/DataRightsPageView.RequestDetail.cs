@@ -18,7 +18,7 @@ namespace ZalvoVo.Desktop.Features.DataRights;
 /// </summary>
 public partial class DataRightsPageView : UserControl
 {
-	private const double ScrollGutter = 16;
+	private const double RowTitleFontSize = 16;
 
 	/// <summary>
 	/// Builds the detail card for the selected request.
@@ -123,7 +123,7 @@ public partial class DataRightsPageView : UserControl
 		};
 		copyButton.Classes.Add("icon");
 		copyButton.Click += CopyRef_Click;
-		// Tag holds the raw Reference, while the text block shows ReferenceDisplay.
+		// Tag holds the raw Reference, while the text block shows ReferenceText.
 		copyButton.Bind(Control.TagProperty, new Binding("Reference"));
 		// The copy button is hidden whenever the request has no reference.
 		copyButton.Bind(Visual.IsVisibleProperty, new Binding("HasReference"));
@@ -166,7 +166,7 @@ public partial class DataRightsPageView : UserControl
 		var dueCaption = new TextBlock();
 		dueCaption.Classes.Add("caption");
 		dueCaption.Bind(TextBlock.TextProperty, new Binding("DueHint"));
-		// The caption line only appears when HasDueCaption is true, so an empty caption takes no
+		// The caption line only appears when ShowCountdown is true, so an empty caption takes no
 		// space.
 		dueCaption.Bind(Visual.IsVisibleProperty, new Binding("ShowCountdown"));
 		dueStack.Children.Add(dueCaption);

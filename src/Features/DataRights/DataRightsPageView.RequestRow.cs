@@ -66,7 +66,7 @@ public partial class DataRightsPageView : UserControl
         var title = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
-            FontSize = ScrollGutter,
+            FontSize = RowTitleFontSize,
             TextWrapping = TextWrapping.NoWrap,
             TextTrimming = TextTrimming.CharacterEllipsis
         };

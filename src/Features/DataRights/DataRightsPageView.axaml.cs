@@ -21,7 +21,7 @@ namespace ZalvoVo.Desktop.Features.DataRights
             Detail.ContentTemplate = new FuncDataTemplate<RequestRow>((_, _) => BuildRequestDetail(null!));
         }
 
-        // Копирование текста из Tag кнопки в буфер обмена.
+        // Copies the text from the button's Tag to the clipboard.
         private async void CopyRef_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             if (sender is not Button btn || btn.Tag is not string text) return;
@@ -45,7 +45,7 @@ namespace ZalvoVo.Desktop.Features.DataRights
             }
         }
 
-        // Шаблон: рамка с отступами вокруг содержимого.
+        // Template: a frame with padding around the content.
         private static FuncControlTemplate<ContentControl> CreateFramedContentTemplate() =>
             new FuncControlTemplate<ContentControl>((_, _) =>
             {

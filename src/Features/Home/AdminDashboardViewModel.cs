@@ -130,7 +130,7 @@ namespace ZalvoVo.Desktop.Features.Home
             // Counts booked children with no mark of any status. These are the "unmarked", not
             // children marked absent. In the design data that is c22, c24, c26 and c28, which
             // gives 4. It is always 0 on a closed day or when either list failed.
-            var absent = s.Children != null && s.Marks != null && closed is null
+            var unmarked = s.Children != null && s.Marks != null && closed is null
                 ? s.Children.Count(c => HomeToday.Sessions(c.Schedule, HomeToday.WeekdayKey(today)!) is (true, _) or (_, true)
                                         && s.Marks.All(m => m.ChildId != c.Id))
                 : 0;
@@ -239,9 +239,9 @@ namespace ZalvoVo.Desktop.Features.Home
 
             // The unmarked nudge waits until 10:00 and only fires when the snapshot is for today.
             // A past day's snapshot never nags about registers.
-            if (absent > 0 && HomeToday.Now.Hour >= 10 && today == HomeToday.Date)
+            if (unmarked > 0 && HomeToday.Now.Hour >= 10 && today == HomeToday.Date)
                 items.Add(new AttentionItem(Tone.Teal, MaterialIconKind.AlphaA,
-                    Loc.T(absent == 1 ? "home.attention.unmarked_one" : "home.attention.unmarked", absent),
+                    Loc.T(unmarked == 1 ? "home.attention.unmarked_one" : "home.attention.unmarked", unmarked),
                     HomeRoutes.Register) { Detail = Loc.T("home.attention.unmarked.detail"), Rank = 30 });
 
             if (s.Stats.Totals.Pending > 0)
@@ -305,7 +305,7 @@ namespace ZalvoVo.Desktop.Features.Home
                 TimeSlot = "am",
             }).ToList();
 
-            var s = new AdminSnapshot
+            return new AdminSnapshot
             {
                 Stats = new HomeAdminStats
                 {
@@ -340,7 +340,6 @@ namespace ZalvoVo.Desktop.Features.Home
                     DesignThread("t4", "Daniel Price", "Can I swap my Thursday for Friday next week?", 0, now.AddDays(-1)),
                 ],
             };
-            return s;
         }
 
 

@@ -242,7 +242,7 @@ public sealed class StatTile : Toned
             var lit = (int)Math.Round(Math.Clamp(v, 0, 1) * 12);
             // Init accessors run after the constructor, so Tone is already set when the segments
             // copy it.
-            Segments = Enumerable.Range(0, 12).Select(i => (Segment)new Segment(i < lit, Tone)).ToList();
+            Segments = Enumerable.Range(0, 12).Select(i => new Segment(i < lit, Tone)).ToList();
         }
     }
 

@@ -105,7 +105,7 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
         // This is null when the staff list failed. The staff-in tile then uses the plain caption
         // and shows no progress bar.
         var staffTotal = s.Staff?.Count;
-        var off = Loc.T("home.unavailable.short");
+        var unavailable = Loc.T("home.unavailable.short");
 
         HomeDashboard.Fill(Tiles, new[]
         {
@@ -121,7 +121,7 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
                          inIds == null ? Loc.T("home.value.none") : inIds.Count.ToString(),
                          Material.Icons.MaterialIconKind.Clock, Tone.Teal, HomeRoutes.StaffAttendance)
             {
-                Caption = inIds == null ? off
+                Caption = inIds == null ? unavailable
                     : staffTotal is { } total ? Loc.T("home.tile.staff_in.of", total) : Loc.T("home.tile.staff_in.caption"),
                 Progress = inIds == null || staffTotal is not > 0 ? null : (double)inIds.Count / staffTotal.Value,
                 Tooltip = Loc.T("home.tile.staff_in.tip"),
@@ -131,13 +131,13 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
                          Material.Icons.MaterialIconKind.AlertCircle,
                          lateIds is { Count: > 0 } ? Tone.Warn : Tone.Neutral, HomeRoutes.StaffAttendance)
             {
-                Caption = lateIds == null ? off : Loc.T("home.tile.staff_late.caption"),
+                Caption = lateIds == null ? unavailable : Loc.T("home.tile.staff_late.caption"),
             },
             new StatTile(Loc.T("home.tile.staff_off"),
                          offToday == null ? Loc.T("home.value.none") : offToday.Value.ToString(),
                          Material.Icons.MaterialIconKind.CalendarMonth, Tone.Neutral, HomeRoutes.AbsenceApprovals)
             {
-                Caption = offToday == null ? off : Loc.T("home.tile.staff_off.caption"),
+                Caption = offToday == null ? unavailable : Loc.T("home.tile.staff_off.caption"),
             },
         });
 
@@ -175,9 +175,9 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
     protected override HrSnapshot? DesignSnapshot(string state)
     {
         var day = HomeToday.Date;
-        // This gives the design day shifted by offset as a date string. fin(-1) is yesterday and
-        // fin(0) is today.
-        string fin(int offset) => day.AddDays(offset).ToString("yyyy-MM-dd");
+        // This gives the design day shifted by offset as a date string. DayAt(-1) is yesterday and
+        // DayAt(0) is today.
+        string DayAt(int offset) => day.AddDays(offset).ToString("yyyy-MM-dd");
         // A pinned FixedNow keeps the design timestamps and "ago" texts stable.
         var now = HomeToday.FixedNow ?? DateTimeOffset.UtcNow;
         // This gives 11 arrivals out of 14 staff, with s3 and s8 late, and s12 on holiday covering
@@ -196,7 +196,7 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
             History = new List<HomeAbsenceRequest>
             {
                 new HomeAbsenceRequest { Id = "h1", StaffId = "s12", Status = "approved",
-                                         Type = "holiday", StartDate = fin(-1), EndDate = fin(3) },
+                                         Type = "holiday", StartDate = DayAt(-1), EndDate = DayAt(3) },
             },
             Panics = state == "panic"
                 ? new List<PanicAlertRow> { new() { Id = "p1", StaffName = "Hannah Lewis",
@@ -211,16 +211,16 @@ public sealed partial class HrDashboardViewModel : HomeDashboard<HrSnapshot>
         s.Pending = new List<HomeAbsenceRequest>
         {
             new() { Id = "a1", StaffName = "Daniel Price", Type = "sickness",
-                    Status = "pending", StartDate = fin(-2), EndDate = fin(0), SickDays = 3,
+                    Status = "pending", StartDate = DayAt(-2), EndDate = DayAt(0), SickDays = 3,
                     CreatedAt = now.AddDays(-2).AddHours(-3).ToString("O") },
             new() { Id = "a2", StaffName = "Hannah Lewis", Type = "holiday",
-                    Status = "pending", StartDate = fin(19), EndDate = fin(23),
+                    Status = "pending", StartDate = DayAt(19), EndDate = DayAt(23),
                     CreatedAt = now.AddDays(-1).ToString("O") },
             new() { Id = "a3", StaffName = "Samuel Okoro", Type = "family_emergency",
-                    Status = "pending", StartDate = fin(1), EndDate = fin(1),
+                    Status = "pending", StartDate = DayAt(1), EndDate = DayAt(1),
                     CreatedAt = now.AddHours(-5).ToString("O") },
             new() { Id = "a4", StaffName = "Rachel Byrne", Type = "other",
-                    Status = "pending", StartDate = fin(8), EndDate = fin(8),
+                    Status = "pending", StartDate = DayAt(8), EndDate = DayAt(8),
                     CreatedAt = now.AddMinutes(-40).ToString("O") },
         };
         return s;

@@ -212,14 +212,14 @@ public sealed partial class StaffDashboardViewModel : HomeDashboard<StaffSnapsho
         if (state == "empty") return snap;
 
         var names = new[] { "Ava Thompson", "Oliver Khan", "Isla Morgan", "Leo Adeyemi", "Maya Patel", "Noah Williams", "Freya Clarke", "Arlo Hughes", "Zara Ahmed", "Theo Robinson", "Poppy Evans", "Jude Mensah" };
-        var today = HomeToday.WeekdayKey(HomeToday.Date) ?? "mon";
+        var dayKey = HomeToday.WeekdayKey(HomeToday.Date) ?? "mon";
         // Each entry is the (am, pm) sessions for the name at the same index, so this array and
         // names must stay the same length.
         var rota = new[] { (true, true), (true, false), (true, true), (false, true), (true, false), (true, true), (true, true), (true, true), (false, false), (true, true), (true, false), (true, true) };
         snap.Children = names.Select((name, i) =>
         {
             var (am, pm) = rota[i];
-            var schedule = JsonSerializer.SerializeToElement(new Dictionary<string, object> { [today] = new { am, pm } });
+            var schedule = JsonSerializer.SerializeToElement(new Dictionary<string, object> { [dayKey] = new { am, pm } });
             return new HubChild { Id = $"design-child-{i}", DisplayName = name, Status = "active", Schedule = schedule };
         }).ToList();
 

@@ -23,15 +23,15 @@ public partial class LinksPageView : UserControl
     /// The aside drops below the list on a narrow window — and only then.
     private void Arrange(double width)
     {
-        var single = width >= StackBelow;
+        var wide = width >= StackBelow;
         // Only rebuilds the grid when the width crosses 900, not on every resize.
-        if (_wide == single) return;
-        _wide = single;
+        if (_wide == wide) return;
+        _wide = wide;
 
-        Layout.ColumnDefinitions = single ? new("*,24,320") : new("*");
-        Layout.RowDefinitions = single ? new("Auto") : new("Auto,24,Auto");
+        Layout.ColumnDefinitions = wide ? new("*,24,320") : new("*");
+        Layout.RowDefinitions = wide ? new("Auto") : new("Auto,24,Auto");
 
-        Grid.SetColumn(Aside, single ? 2 : 0);
-        Grid.SetRow(Aside, single ? 0 : 2);
+        Grid.SetColumn(Aside, wide ? 2 : 0);
+        Grid.SetRow(Aside, wide ? 0 : 2);
     }
 }

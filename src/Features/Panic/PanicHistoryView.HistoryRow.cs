@@ -85,13 +85,13 @@ public partial class PanicHistoryView : UserControl
         whenColumn.Children.Add(when);
         when.Bind(TextBlock.TextProperty, new Binding("RaisedDate"));
 
-        var ago = new TextBlock
+        var time = new TextBlock
         {
             Classes = { "cell", "dim" },
             FontSize = 12
         };
-        whenColumn.Children.Add(ago);
-        ago.Bind(TextBlock.TextProperty, new Binding("RaisedTime"));
+        whenColumn.Children.Add(time);
+        time.Bind(TextBlock.TextProperty, new Binding("RaisedTime"));
 
         var openFor = new TextBlock
         {

@@ -272,7 +272,7 @@ public sealed partial class PanicHistoryViewModel : PageViewModel
 
         // A null openFor gives an open alert. Otherwise the alert was resolved openFor after it
         // was raised, so a 2 d 3 h old alert open for 6 min was resolved 2 d 2 h 54 min ago.
-        static PanicHistoryRow Closed(
+        static PanicHistoryRow DesignRow(
             string id, string name, TimeSpan ago, string? note,
             double? lat, double? lng, TimeSpan? openFor, string? by, DateTimeOffset now)
             => new()
@@ -290,25 +290,25 @@ public sealed partial class PanicHistoryViewModel : PageViewModel
 
         var rows = new List<PanicHistoryRow>
         {
-            Closed("d1", "Hannah Lewis", TimeSpan.FromMinutes(4), "Garden gate — need a second adult",
+            DesignRow("d1", "Hannah Lewis", TimeSpan.FromMinutes(4), "Garden gate — need a second adult",
                 51.50135, -0.14189, null, null, now),
-            Closed("d2", "Oliver Khan", TimeSpan.FromDays(2) + TimeSpan.FromHours(3),
+            DesignRow("d2", "Oliver Khan", TimeSpan.FromDays(2) + TimeSpan.FromHours(3),
                 "Child left the group at the park", 51.50731, -0.16574,
                 TimeSpan.FromMinutes(6), "Ava Thompson", now),
-            Closed("d3", "Priya Shah", TimeSpan.FromDays(6) + TimeSpan.FromMinutes(95),
+            DesignRow("d3", "Priya Shah", TimeSpan.FromDays(6) + TimeSpan.FromMinutes(95),
                 null, 51.49890, -0.13510, TimeSpan.FromMinutes(3), "Ava Thompson", now),
-            Closed("d4", "Tom Bennett", TimeSpan.FromDays(9) + TimeSpan.FromHours(5),
+            DesignRow("d4", "Tom Bennett", TimeSpan.FromDays(9) + TimeSpan.FromHours(5),
                 "Visitor refusing to leave reception", null, null,
                 TimeSpan.FromMinutes(14), "Ruth Okafor", now),
-            Closed("d5", "Grace Miller", TimeSpan.FromDays(15) + TimeSpan.FromMinutes(260),
+            DesignRow("d5", "Grace Miller", TimeSpan.FromDays(15) + TimeSpan.FromMinutes(260),
                 "Pressed by mistake", 51.50412, -0.12733,
                 TimeSpan.FromSeconds(50), "Grace Miller", now),
-            Closed("d6", "Daniel Ward", TimeSpan.FromDays(23) + TimeSpan.FromMinutes(47),
+            DesignRow("d6", "Daniel Ward", TimeSpan.FromDays(23) + TimeSpan.FromMinutes(47),
                 "Medical — child with breathing difficulty", 51.51020, -0.13380,
                 TimeSpan.FromMinutes(22), "Ruth Okafor", now),
-            Closed("d7", "Hannah Lewis", TimeSpan.FromDays(38) + TimeSpan.FromMinutes(310),
+            DesignRow("d7", "Hannah Lewis", TimeSpan.FromDays(38) + TimeSpan.FromMinutes(310),
                 null, 51.50135, -0.14189, TimeSpan.FromMinutes(9), "Ava Thompson", now),
-            Closed("d8", "Sophie Clarke", TimeSpan.FromDays(52) + TimeSpan.FromMinutes(130),
+            DesignRow("d8", "Sophie Clarke", TimeSpan.FromDays(52) + TimeSpan.FromMinutes(130),
                 "Forest school — lost sight of two children", 51.52300, -0.15410,
                 TimeSpan.FromMinutes(11), "Oliver Khan", now),
         };

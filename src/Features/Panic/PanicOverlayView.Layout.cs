@@ -537,7 +537,7 @@ namespace ZalvoVo.Desktop.Features.Panic
 			var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8.0 };
 
 			var silenceIcon = CreateIcon(MaterialIconKind.BellOff, 18.0);
-			// Paired with the next icon through opposite IsSilenced bindings, so exactly one of
+			// Paired with the next icon through opposite IsMuted bindings, so exactly one of
 			// the two icons shows.
 			silenceIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsMuted"));
 			content.Children.Add(silenceIcon);

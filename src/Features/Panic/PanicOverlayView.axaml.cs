@@ -16,8 +16,8 @@ using ZalvoVo.Desktop.Core.Ui;
 namespace ZalvoVo.Desktop.Features.Panic
 {
     /// <summary>
-    /// De paniekmelding: in het venster van de gebruiker, en - zodra het scherm vergrendeld is of een
-    /// andere laag het venster bedekt - als kopie in de OverlayLayer erboven.
+    /// The panic alert: in the user's window, and - as soon as the screen is locked or another
+    /// layer covers the window - as a copy in the OverlayLayer above it.
     /// </summary>
     public partial class PanicOverlayView : UserControl
     {
@@ -29,7 +29,7 @@ namespace ZalvoVo.Desktop.Features.Panic
         private bool _attached;
         private bool _canWatch;
 
-        // Wie deze status later wisselt, geeft hem door via deze property.
+        // Whoever changes this state later passes it in through this property.
         public bool CanWatch
         {
             get => _canWatch;
@@ -37,7 +37,7 @@ namespace ZalvoVo.Desktop.Features.Panic
             set { if (_canWatch == value) return; _canWatch = value; Reevaluate(); }
         }
 
-        // false: een kopie zonder eigen watcher - geen Copy-delegate, geen aandachtsverzoek.
+        // false: a copy without its own watcher - no Copy delegate, no attention request.
         public bool Watch { get; set; } = true;
 
         public PanicOverlayView()
@@ -107,12 +107,12 @@ namespace ZalvoVo.Desktop.Features.Panic
             if (_attached) Hook(DataContext as PanicOverlayViewModel);
         }
 
-        // Zolang het alarm actief is, vergrendelt het programma niet vanzelf.
+        // While the alarm is active, the program does not lock by itself.
         private static bool SuppressAutoLock() => PanicWatcher.Current.Overlay.IsActive;
 
         private void OnAuthChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Reevaluate();
 
-        // Start of stopt de watcher naar gelang CanWatch en de huidige gebruiker.
+        // Starts or stops the watcher according to CanWatch and the current user.
         private void Reevaluate()
         {
             if (!Watch || !_attached) return;
@@ -122,7 +122,7 @@ namespace ZalvoVo.Desktop.Features.Panic
             { Avalonia.Threading.Dispatcher.UIThread.Post(Reevaluate); return; }
             var watcher = PanicWatcher.Current;
 
-            // Andere identiteit: de watcher mag niet verder lopen onder de vorige gebruiker - stoppen.
+            // A different identity: the watcher must not keep running under the previous user - stop it.
             if (watcher.IsRunning && watcher.WatchingUserId is { } watchingUser
                 && Svc.Auth?.UserId is { } liveUser && watchingUser != liveUser) watcher.Stop();
             if (CanWatch && PanicWatcher.AppliesToCurrentUser) watcher.Start();
@@ -179,7 +179,7 @@ namespace ZalvoVo.Desktop.Features.Panic
                 var confirming = _vm.IsConfirming;
                 if (confirming != _wasConfirming && Watch)
                 {
-                    // Tijdens de bevestiging staat de focus op annuleren, daarna weer op de stilteknop.
+                    // During the confirmation the focus is on cancel, afterwards back on the silence button.
                     Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
                         var host = FocusHost();
@@ -196,7 +196,7 @@ namespace ZalvoVo.Desktop.Features.Panic
         private void OnBecameActive()
         {
             if (!Watch) return;
-            // Een actief alarm zet de focus op de stilteknop van het venster dat de toetsen draagt.
+            // An active alarm puts the focus on the silence button of the window that takes the keys.
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
                 // Checked again because the alarm may have ended before this posted action runs.
@@ -207,8 +207,8 @@ namespace ZalvoVo.Desktop.Features.Panic
             }, Avalonia.Threading.DispatcherPriority.Loaded);
         }
 
-        // Het venster dat de focus draagt: zonder kopie dit venster zelf; met kopie die kopie,
-        // behalve boven het vergrendelscherm.
+        // The window that holds the focus: without a copy, this window itself; with a copy, that
+        // copy, except above the lock screen.
         private PanicOverlayView? FocusHost() => _topCopy == null ? this : _topCopy is { OverLock: false } top ? top : null;
 
         private void OnAttention()
@@ -218,7 +218,7 @@ namespace ZalvoVo.Desktop.Features.Panic
             _topCopy?.SetFolded(false);
         }
 
-        // Tekst naar het klembord van dit venster; false als dat niet lukt.
+        // Text to this window's clipboard; false if that fails.
         private async Task<bool> CopyAsync(string text)
         {
             try
@@ -238,10 +238,10 @@ namespace ZalvoVo.Desktop.Features.Panic
             base.OnKeyDown(e);
             // When the view is folded into the bar, keys pass through untouched.
             if (e.Handled || _vm?.IsActive != true || !FullHost.IsVisible) return;
-            // Escape tijdens de bevestiging breekt die af.
+            // Escape during the confirmation cancels it.
             if (e.Key == Key.Escape && _vm.IsConfirming)
             { _vm.CancelResolveCommand.Execute(null); e.Handled = true; return; }
-            // Buiten het vergrendelscherm vangt de overlay Enter en Escape af.
+            // Outside the lock screen the overlay catches Enter and Escape.
             if (!OverLock && e.Key is (Key.Enter or Key.Escape)) e.Handled = true;
         }
 
@@ -249,15 +249,15 @@ namespace ZalvoVo.Desktop.Features.Panic
         {
             if (!Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
             { Avalonia.Threading.Dispatcher.UIThread.Post(OnLockChanged); return; }
-            // Vergrendelen breekt een lopende bevestiging af.
+            // Locking cancels a confirmation in progress.
             if (Svc.Reauth.IsLocked && _vm is { IsConfirming: true })
                 _vm.CancelResolveCommand.Execute(null);
             UpdateTopCopy();
         }
 
-        // -------- Wat het vergrendelscherm zien mag --------
+        // -------- What the lock screen may show --------
 
-        // Een kopie van dit venster als laag in de OverlayLayer.
+        // A copy of this window as a layer in the OverlayLayer.
         private const int TopCopyZIndex = int.MaxValue; // above the lock screen's prompt (PromptHost)
         private OverlayLayer? _layer;
         private ScaleHost? _topHost;
@@ -295,8 +295,8 @@ namespace ZalvoVo.Desktop.Features.Panic
         /// </summary>
         private bool LayerIsCovered() => _layer != null && _layer.Children.Any(c => c != _topHost && c.IsVisible);
 
-        // De kopie verschijnt zodra het alarm actief is en het scherm vergrendeld is of de laag
-        // iets anders zichtbaar toont; anders verdwijnt zij.
+        // The copy appears as soon as the alarm is active and the screen is locked or the layer
+        // visibly shows something else; otherwise it disappears.
         private void UpdateTopCopy()
         {
             if (!Watch) return;
@@ -325,7 +325,7 @@ namespace ZalvoVo.Desktop.Features.Panic
             _topHost = new ScaleHost { Child = _topCopy, ZIndex = TopCopyZIndex };
             SizeTopHost();
             _layer.Children.Add(_topHost);
-            // Een alarm dat al liep, zet de focus nu op de kopie.
+            // An alarm that was already running now puts the focus on the copy.
             OnBecameActive();
         }
 
@@ -337,7 +337,7 @@ namespace ZalvoVo.Desktop.Features.Panic
             _layer?.Children.Remove(_topHost);
             _topHost = null;
             _topCopy = null;
-            // Had de kopie de focus, dan neemt dit venster haar terug.
+            // If the copy had the focus, this window takes it back.
             if (hadFocus) OnBecameActive();
         }
 

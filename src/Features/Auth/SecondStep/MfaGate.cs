@@ -1,10 +1,10 @@
-global using GateMe = ZalvoVo.Desktop.Models.MeResponse;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ZalvoVo.Desktop.Core;
 using ZalvoVo.Desktop.Core.Http;
 using ZalvoVo.Desktop.Features.Account;
+using ZalvoVo.Desktop.Models;
 
 namespace ZalvoVo.Desktop.Features.Auth.SecondStep;
 
@@ -59,8 +59,8 @@ public static class MfaGate
         var uid = Svc.Auth.UserId;
         if (uid is not null && _passedUser == uid && _pendingUser != uid) return MfaDecision.Through;
 
-        var result = await Svc.People.CallAsync<GateMe>("me");
-        if (result is not ApiResult<GateMe>.Ok { Value: { } me })
+        var result = await Svc.People.CallAsync<MeResponse>("me");
+        if (result is not ApiResult<MeResponse>.Ok { Value: { } me })
         {
             Log.Warn("second-step check failed: " + result.ErrorMessage);
             return new MfaDecision(MfaRequirement.CheckFailed);

@@ -3,8 +3,8 @@ using Avalonia.Controls;
 namespace ZalvoVo.Desktop.Features.Auth.SecondStep;
 
 /// <summary>
-/// 通常モードの MFA チャレンジ・本体。確認中表示・確認失敗カード・サインアウト確認を持ち、
-/// 各カードを ScrollViewer 内で中央寄せする。
+/// The main body of the normal-mode MFA challenge. It holds the checking view, the check-failed
+/// card and the sign-out confirmation, and centres each card inside the ScrollViewer.
 /// </summary>
 public partial class SecondStepHostView : UserControl
 {

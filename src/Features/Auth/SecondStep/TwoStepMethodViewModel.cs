@@ -217,12 +217,12 @@ public sealed partial class TwoStepMethodViewModel : ViewModelBase
 
         try
         {
-            var result = await People.CallAsync<GateMe>("me", null);
+            var result = await People.CallAsync<MeResponse>("me", null);
             switch (result)
             {
                 // An Ok result with a null value falls through to the next case and is shown as a
                 // load failure.
-                case ApiResult<GateMe>.Ok ok when ok.Value != null:
+                case ApiResult<MeResponse>.Ok ok when ok.Value != null:
                     var me = ok.Value;
                     // Missing roles are treated as no roles.
                     var roles = me.Roles ?? [];
@@ -243,7 +243,7 @@ public sealed partial class TwoStepMethodViewModel : ViewModelBase
                     Loaded = true;
                     break;
 
-                case ApiResult<GateMe> failure:
+                case ApiResult<MeResponse> failure:
                     LoadError = failure.ErrorMessage ?? Loc.T("auth-mfa.method.load_failed");
                     break;
             }

@@ -68,7 +68,7 @@ public partial class ConsentAdminView : UserControl
         counts.Bind(ConsentCountsBar.SignedProperty, new Binding("Signed"));
         counts.Bind(ConsentCountsBar.DeclinedProperty, new Binding("Declined"));
 
-        // Only the middle overdue text sits in a star column, so it is trimmed first while the due
+        // Only the middle declined text sits in a star column, so it is trimmed first while the due
         // date and progress keep their full width.
         var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
         stack.Children.Add(footer);
@@ -82,16 +82,16 @@ public partial class ConsentAdminView : UserControl
         due.Bind(TextBlock.TextProperty, new Binding("MetaRight"));
         due.TextWrapping = TextWrapping.NoWrap;
 
-        var overdue = new TextBlock();
-        footer.Children.Add(overdue);
-        Grid.SetColumn(overdue, 1);
-        overdue.Classes.Add("caption");
-        overdue.Margin = new Thickness(6, 0, 8, 0);
-        overdue.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ErrBrush"));
-        overdue.Bind(TextBlock.TextProperty, new Binding("DeclinedText"));
-        overdue.Bind(Visual.IsVisibleProperty, new Binding("HasDeclined"));
-        overdue.TextWrapping = TextWrapping.NoWrap;
-        overdue.TextTrimming = TextTrimming.CharacterEllipsis;
+        var declined = new TextBlock();
+        footer.Children.Add(declined);
+        Grid.SetColumn(declined, 1);
+        declined.Classes.Add("caption");
+        declined.Margin = new Thickness(6, 0, 8, 0);
+        declined.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("ErrBrush"));
+        declined.Bind(TextBlock.TextProperty, new Binding("DeclinedText"));
+        declined.Bind(Visual.IsVisibleProperty, new Binding("HasDeclined"));
+        declined.TextWrapping = TextWrapping.NoWrap;
+        declined.TextTrimming = TextTrimming.CharacterEllipsis;
 
         var progress = new TextBlock();
         footer.Children.Add(progress);

@@ -82,20 +82,20 @@ namespace ZalvoVo.Desktop.Features.Consent.Mine
             pill.Child = status;
             status.Bind(TextBlock.TextProperty, new Binding("StateLabel"));
 
-            var completion = new TextBlock();
-            content.Children.Add(completion);
-            Grid.SetRow(completion, 1);
-            Grid.SetColumnSpan(completion, 2);
-            completion.Classes.Add("accent");
-            completion.FontSize = 12;
-            completion.FontWeight = FontWeight.SemiBold;
-            completion.Margin = new Thickness(0, 3, 0, 0);
-            completion.Bind(TextBlock.TextProperty, new Binding("ChildLine"));
+            var childLine = new TextBlock();
+            content.Children.Add(childLine);
+            Grid.SetRow(childLine, 1);
+            Grid.SetColumnSpan(childLine, 2);
+            childLine.Classes.Add("accent");
+            childLine.FontSize = 12;
+            childLine.FontWeight = FontWeight.SemiBold;
+            childLine.Margin = new Thickness(0, 3, 0, 0);
+            childLine.Bind(TextBlock.TextProperty, new Binding("ChildLine"));
             // When hidden, the Auto-height row 1 collapses, so items that are not live carry no
             // empty gap.
-            completion.Bind(Visual.IsVisibleProperty, new Binding("HasChild"));
-            completion.TextTrimming = TextTrimming.CharacterEllipsis;
-            completion.TextWrapping = TextWrapping.NoWrap;
+            childLine.Bind(Visual.IsVisibleProperty, new Binding("HasChild"));
+            childLine.TextTrimming = TextTrimming.CharacterEllipsis;
+            childLine.TextWrapping = TextWrapping.NoWrap;
 
             var whenRow = new StackPanel();
             content.Children.Add(whenRow);

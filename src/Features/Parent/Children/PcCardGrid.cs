@@ -34,14 +34,14 @@ public sealed class PcCardGrid : Panel {
         return Math.Clamp(fit, 1, Math.Max(1, Math.Min(MaxColumns, Math.Max(1, Children.Count))));
     }
 
-    readonly List<double> _rows = new();
-    double _rowHeights;
+    readonly List<double> _rowHeights = new();
+    double _totalHeight;
 
     protected override Size MeasureOverride(Size available) {
         int columns = Columns(available.Width);
         double width = double.IsInfinity(available.Width)
             ? MinItemWidth : (available.Width - Spacing * (columns - 1)) / columns;
-        _rows.Clear();
+        _rowHeights.Clear();
         for (int start = 0; start < Children.Count; start += columns) {
             double rowHeight = 0;
             for (int i = start; i < Math.Min(start + columns, Children.Count); i++) {
@@ -50,12 +50,12 @@ public sealed class PcCardGrid : Panel {
             }
             // Row heights are kept for ArrangeOverride, which gives every card in a row that row's
             // height.
-            _rows.Add(rowHeight);
+            _rowHeights.Add(rowHeight);
         }
         // Spacing falls only between rows. Three rows of 200 with spacing 16 give 632.
-        _rowHeights = _rows.Sum() + Spacing * Math.Max(0, _rows.Count - 1);
+        _totalHeight = _rowHeights.Sum() + Spacing * Math.Max(0, _rowHeights.Count - 1);
         return new Size(double.IsInfinity(available.Width) ? width * Math.Min(columns, Children.Count)
-            : available.Width, _rowHeights);
+            : available.Width, _totalHeight);
     }
 
     protected override Size ArrangeOverride(Size final) {
@@ -64,7 +64,7 @@ public sealed class PcCardGrid : Panel {
         double y = 0;
         for (int row = 0; row * columns < Children.Count; row++) {
             // Rows beyond those measured get zero height.
-            double rowHeight = row < _rows.Count ? _rows[row] : 0;
+            double rowHeight = row < _rowHeights.Count ? _rowHeights[row] : 0;
             for (int column = 0; column < columns && row * columns + column < Children.Count; column++)
                 Children[row * columns + column].Arrange(new Rect(column * (width + Spacing), y, width, rowHeight));
             y += rowHeight + Spacing;

@@ -30,17 +30,17 @@ public sealed partial class PcChildCard : ObservableObject {
 
         var (am, pm) = Sessions(child.Schedule, today);
         bool expected = am || pm;
-        var m = marks ?? new List<PcAttendance>();
+        var dayMarks = marks ?? new List<PcAttendance>();
         // With no arrival this stays default(DateTimeOffset), which the texts below treat as "no
         // time known".
-        DateTimeOffset arrived = m.Where(m => m.ArrivedAt != null).Select(m => m.ArrivedAt!.Value).DefaultIfEmpty().Min();
-        var departed = m.Where(m => m.DepartedAt != null).Select(m => m.DepartedAt!.Value).ToList();
+        DateTimeOffset arrived = dayMarks.Where(m => m.ArrivedAt != null).Select(m => m.ArrivedAt!.Value).DefaultIfEmpty().Min();
+        var departed = dayMarks.Where(m => m.DepartedAt != null).Select(m => m.DepartedAt!.Value).ToList();
         // An arrival that has not departed keeps a child from showing as gone home, even if an
         // earlier mark has a departure.
-        bool arrivedOpen = m.Any(m => m.ArrivedAt != null && m.DepartedAt == null
+        bool arrivedOpen = dayMarks.Any(m => m.ArrivedAt != null && m.DepartedAt == null
             && m.Status is "present" or "late");
-        bool isLate = m.Any(m => m.Status == "late");
-        bool isPresent = m.Any(m => m.Status is "present" or "late");
+        bool isLate = dayMarks.Any(m => m.Status == "late");
+        bool isPresent = dayMarks.Any(m => m.Status is "present" or "late");
 
         // The first match wins. Null marks mean attendance could not be read. An empty list
         // instead falls through to expected or not due.
@@ -58,7 +58,7 @@ public sealed partial class PcChildCard : ObservableObject {
             SetStatus(isLate ? PcTone.Warn : PcTone.Ok, MaterialIconKind.PhoneClassic,
                 arrived != default ? Loc.T("parent-children.status.arrived_at", Formats.Time(arrived)) : Loc.T("parent-children.status.arrived"),
                 isLate ? Loc.T("parent-children.status.late_detail") : SessionsText(am, pm));
-        else if (m.Count > 0 && m.All(a => a.Status == "absent"))
+        else if (dayMarks.Count > 0 && dayMarks.All(a => a.Status == "absent"))
             SetStatus(PcTone.Warn, MaterialIconKind.EmailAlert, Loc.T("parent-children.status.absent"),
                 Loc.T("parent-children.status.absent_detail"));
         else if (expected)
