@@ -14,17 +14,17 @@ public static class AccountMfa
     /// <summary>Deletes every TOTP factor of the signed-in user. Returns null on success, else the error message.</summary>
     public static async Task<string?> RemoveAuthenticatorAsync()
     {
-        var users = await Api.AuthAsync<GoTrueUserFactors>(System.Net.Http.HttpMethod.Get, "user");
+        var user = await Api.AuthAsync<GoTrueUserFactors>(System.Net.Http.HttpMethod.Get, "user");
         // A failed user fetch returns its message before any factor is touched.
-        if (users is not ApiResult<GoTrueUserFactors>.Ok okUsers) return users.ErrorMessage;
+        if (user is not ApiResult<GoTrueUserFactors>.Ok okUser) return user.ErrorMessage;
 
         // A missing factor list counts as empty, so nothing is deleted and the call reports
         // success. The type match ignores case, and factors of any status are included.
-        var totPs = (okUsers.Value?.Factors ?? [])
+        var totpFactors = (okUser.Value?.Factors ?? [])
             .Where(f => string.Equals(f.FactorType, "totp", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(f.Id))
             .ToList();
 
-        foreach (var f in totPs)
+        foreach (var f in totpFactors)
         {
             // Stops at the first failed delete. Factors already deleted stay deleted. The id is
             // escaped before going into the path.

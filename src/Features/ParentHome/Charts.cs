@@ -99,7 +99,7 @@ public sealed class RingChart : Control
 /// <summary>A small filled sparkline of progress points.</summary>
 public sealed class Sparkline : Control
 {
-    public static readonly StyledProperty<IReadOnlyList<(int Week, double Stage)>?> PointsProperty =
+    public static readonly StyledProperty<IReadOnlyList<(int Day, double Mood)>?> PointsProperty =
         AvaloniaProperty.Register<Sparkline, IReadOnlyList<(int, double)>?>(nameof(Points));
 
     public static readonly StyledProperty<Color> AccentProperty =
@@ -110,7 +110,7 @@ public sealed class Sparkline : Control
         AffectsRender<Sparkline>(PointsProperty, AccentProperty);
     }
 
-    public IReadOnlyList<(int Week, double Stage)>? Points
+    public IReadOnlyList<(int Day, double Mood)>? Points
     {
         get => GetValue(PointsProperty);
         set => SetValue(PointsProperty, value);
@@ -129,19 +129,19 @@ public sealed class Sparkline : Control
 
         var w = Bounds.Width;
         var h = Bounds.Height;
-        // Weeks 0 to 13 span the width and stages 1 to 5 span the height, with a 4px margin. Stage
-        // 5 sits at y = 4 and stage 1 at y = h - 4.
+        // School days 0 to 13 span the width and mood 1 to 5 spans the height, with a 4px margin.
+        // Mood 5 sits at y = 4 and mood 1 at y = h - 4.
         Point Pt(int i, double s) => new(4 + i / 13.0 * (w - 8), 4 + (1 - (s - 1) / 4.0) * (h - 8));
 
-        var ordered = pts.OrderBy(p => p.Week).ToList();
+        var ordered = pts.OrderBy(p => p.Day).ToList();
 
-        // Split into runs of consecutive weeks so missing weeks break the line.
-        var runs = new List<List<(int Week, double Stage)>>();
+        // Split into runs of consecutive days so missing days break the line.
+        var runs = new List<List<(int Day, double Mood)>>();
         foreach (var p in ordered)
         {
-            // Points arrive sorted by week, so only the previous point needs checking. A repeated
-            // week starts a new run.
-            if (runs.Count > 0 && runs[^1][^1].Week == p.Week - 1)
+            // Points arrive sorted by day, so only the previous point needs checking. A repeated
+            // day starts a new run.
+            if (runs.Count > 0 && runs[^1][^1].Day == p.Day - 1)
                 runs[^1].Add(p);
             else
                 runs.Add([p]);
@@ -161,12 +161,12 @@ public sealed class Sparkline : Control
         {
             LineJoin = PenLineJoin.Round
         };
-        // The filled area drops to the stage-1 line rather than to the control's bottom edge.
+        // The filled area drops to the mood-1 line rather than to the control's bottom edge.
         var baseline = Pt(0, 1).Y;
 
         foreach (var run in runs)
         {
-            var pts2 = run.Select(p => Pt(p.Week, p.Stage)).ToList();
+            var pts2 = run.Select(p => Pt(p.Day, p.Mood)).ToList();
             // A single point cannot form a curve, so it is shown as a dot.
             if (pts2.Count == 1)
             {
@@ -196,8 +196,8 @@ public sealed class Sparkline : Control
             ctx.DrawGeometry(null, line, stroke);
         }
 
-        var last = ordered.OrderBy(p => p.Week).Last();
-        ctx.DrawEllipse(new SolidColorBrush(Accent), null, Pt(last.Week, last.Stage), 3.4, 3.4);
+        var last = ordered[^1];
+        ctx.DrawEllipse(new SolidColorBrush(Accent), null, Pt(last.Day, last.Mood), 3.4, 3.4);
     }
 
     /// <summary>

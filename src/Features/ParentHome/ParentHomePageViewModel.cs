@@ -212,13 +212,12 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
             // Children whose store has not loaded get no status dot until their background load
             // posts a chip rebuild.
             var status = _stores.TryGetValue(c.Id, out var s) && s.Loaded ? s.Day(PDates.Today).Status : null;
-            var child = c;
             var chip = new ChildChip
             {
                 Id = c.Id, FirstName = c.FirstNameOnly, Initials = c.Initials,
                 IsSelected = c.Id == sel?.Id,
                 StatusDot = PBrand.Attendance(status) is { } sc ? PBrand.Solid(sc) : null,
-                SelectCommand = new RelayCommand(() => Select(child.Id)),
+                SelectCommand = new RelayCommand(() => Select(c.Id)),
             };
             Chips.Add(chip);
             // The chip keeps its initials when no avatar resolves.
@@ -255,11 +254,10 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
         Today = BuildToday(child, store);
         WhatsNew = BuildNew(child);
 
-        // The cast makes the list hold PTile?, so builders that return null drop out through
-        // OfType. The list order sets tile positions.
+        // Builders that return null drop out through OfType. The list order sets tile positions.
         var tiles = new List<PTile>
         {
-            (PTile?)BuildAttendance(child, store),
+            BuildAttendance(child, store),
             BuildMood(child, store),
             BuildUpdates(child, store),
             BuildPhoto(child, store),
@@ -790,7 +788,7 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
         var composed = ComposedMoodLine(o)?.ToLowerInvariant();
 
         var kept = new List<string>();
-        var way = new List<string>();
+        var paragraph = new List<string>();
         var lines = (o.Content ?? "").Split('\n');
         for (var i = 0; i < lines.Length; i++)
         {
@@ -798,14 +796,18 @@ public sealed partial class ParentHomePageViewModel : PageViewModel, IDrawsOwnHe
             var lower = line.ToLowerInvariant();
             // A blank line closes the current paragraph, so runs of blank lines never make empty
             // paragraphs.
-            if (line.Length == 0) { if (way.Count > 0) { kept.Add(string.Join("\n", way)); way.Clear(); } continue; }
+            if (line.Length == 0)
+            {
+                if (paragraph.Count > 0) { kept.Add(string.Join("\n", paragraph)); paragraph.Clear(); }
+                continue;
+            }
             // Only the first raw line is compared to the composed mood line, without regard to
             // case.
             if (i == 0 && composed is not null && lower == composed) continue;
             if (FieldPrefixes.Any(lower.StartsWith)) continue;
-            way.Add(line);
+            paragraph.Add(line);
         }
-        if (way.Count > 0) kept.Add(string.Join("\n", way));
+        if (paragraph.Count > 0) kept.Add(string.Join("\n", paragraph));
         var text = string.Join("\n\n", kept).Trim();
         return text.Length == 0 ? null : text;
     }

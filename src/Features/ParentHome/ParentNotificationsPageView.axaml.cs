@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 namespace ZalvoVo.Desktop.Features.ParentHome;
 
 /// <summary>
-/// Bindings expect a ParentNotificationsVm DataContext.
+/// Bindings expect a ParentNotificationsPageViewModel DataContext.
 /// </summary>
 public partial class ParentNotificationsPageView : UserControl
 {

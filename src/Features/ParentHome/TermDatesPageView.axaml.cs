@@ -6,7 +6,7 @@ public partial class TermDatesPageView : UserControl
 {
     public TermDatesPageView()
     {
-        // Loads the XAML layout; its bindings expect a TermDatesPageVm DataContext.
+        // Loads the XAML layout; its bindings expect a TermDatesPageViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -12,7 +12,7 @@ using Material.Icons;
 
 namespace ZalvoVo.Desktop.Features.ParentHome;
 
-/// <summary>View-model for <see cref="TermDatesPage"/> — the display layer over
+/// <summary>View-model for <see cref="TermDatesPageView"/> — the display layer over
 /// the day-classified, year-grouped timeline so the view never needs a
 /// converter. <see cref="LoadAsync"/> builds the sections from the store and
 /// <see cref="ApplyDesignData"/> reproduces the design frame.</summary>

@@ -17,10 +17,10 @@ public static class AppearanceApplier
     public static double TextScale => Accessibility.TextScale;
 
     /// <summary>The lower bound of the text-size scale, so screens can place their three samples.</summary>
-    public static double MinScale => 0.85;
+    public static double MinScale => Accessibility.MinScale;
 
     /// <summary>The upper bound of the text-size scale.</summary>
-    public static double MaxScale => 1.5;
+    public static double MaxScale => Accessibility.MaxScale;
 
     /// <summary>Applies language, theme and accessibility now.</summary>
     public static void Apply(AppSettings settings) => Accessibility.Apply(settings);

@@ -537,7 +537,6 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         Languages.Clear();
         foreach (var (code, native, english) in Loc.Supported)
         {
-            var c = code;   // Capture for the badge delegate.
             // These lists are added without AddPick. Their selection goes through the Selected*
             // properties and their change handlers, not through Picked. The same holds for time
             // zones, date formats, first days and lock options.
@@ -545,7 +544,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
                 // The English gloss earns its place only where it adds something — for every other
                 // language it would just repeat the label above it.
                 () => string.Equals(native, english, StringComparison.Ordinal) ? null : english,
-                () => Loc.Instance.HasTranslations(c) ? null : Loc.T("settings.region.untranslated_tag"),
+                () => Loc.Instance.HasTranslations(code) ? null : Loc.T("settings.region.untranslated_tag"),
                 ""));
         }
 
@@ -565,11 +564,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         foreach (var day in FirstDayChoices)
         {
             // The current culture's name for each day.
-            var d = day;
             // The stored value is the enum name, such as "Monday", whatever the culture. Only the
             // label is localised, and stored values are matched ignoring case.
             FirstDays.Add(new SettingChoice(day.ToString(),
-                () => CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(d), null, null, ""));
+                () => CultureInfo.CurrentCulture.DateTimeFormat.GetDayName(day), null, null, ""));
         }
 
         LockOptions.Clear();
@@ -592,16 +590,15 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// size that matches no step, so it can still be shown as selected.</summary>
     private SettingChoice AddTextSize(double scale)
     {
-        var s = scale;
         // The label rounds to whole percent, so 1.15 reads 115%.
-        var choice = new SettingChoice(s, () => Loc.T("settings.appearance.percent",
-            (int)Math.Round(s * 100)), null, null, "textsize");
+        var choice = new SettingChoice(scale, () => Loc.T("settings.appearance.percent",
+            (int)Math.Round(scale * 100)), null, null, "textsize");
         choice.Picked += OnTextSizePicked;
 
         // Steps stay in ascending order. A new scale goes before the first step not smaller than
         // it.
         var at = 0;
-        while (at < TextSizes.Count && (double)TextSizes[at].Value < s) at++;
+        while (at < TextSizes.Count && (double)TextSizes[at].Value < scale) at++;
         TextSizes.Insert(at, choice);
         return choice;
     }

@@ -8,7 +8,7 @@ using ZalvoVo.Desktop.ViewModels;
 namespace ZalvoVo.Desktop.Features.SystemGates;
 
 /// <summary>
-/// The RoleProblem screen (spec §4.6): signed in, but with no role this app understands — or
+/// The RoleProblem screen: signed in, but with no role this app understands — or
 /// one whose profile hasn't propagated yet. Neither is a dead end: re-fetch identity once
 /// (the common cause is a role granted minutes ago), and let them sign out and in as someone else.
 /// </summary>

@@ -5,7 +5,7 @@ using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Features.SystemGates;
 
-/// <summary>system_announcement (spec §4.4.1): shown once per device, then remembered.</summary>
+/// <summary>system_announcement: shown once per device, then remembered.</summary>
 public sealed record SystemAnnouncementInfo(string Id, string Title, string Message);
 
 public static class SystemAnnouncements
@@ -19,8 +19,9 @@ public static class SystemAnnouncements
     /// <summary>The active announcement if it hasn't been seen on this device, else null.</summary>
     public static async Task<SystemAnnouncementInfo?> CheckAsync(CancellationToken ct = default)
     {
-        var flags = (await SystemSettingsApi.ReadAsync(new[] { "system_announcement" }, ct)).ValueOrDefault;
-        if (flags is null || !flags.TryGetValue("system_announcement", out var a)) return null;
+        var flags = (await SystemSettingsApi.ReadAsync(new[] { SystemSettingsApi.Announcement }, ct))
+            .ValueOrDefault;
+        if (flags is null || !flags.TryGetValue(SystemSettingsApi.Announcement, out var a)) return null;
         if (!SystemSettingsApi.Bool(a, "active")) return null;
         var id = SystemSettingsApi.Str(a, "id");
         var title = SystemSettingsApi.Str(a, "title");

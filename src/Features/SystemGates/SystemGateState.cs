@@ -7,7 +7,7 @@ using ZalvoVo.Desktop.ViewModels;
 
 namespace ZalvoVo.Desktop.Features.SystemGates;
 
-/// <summary>The settings-backed state both gates read. Fail-open everywhere (spec §6.1).</summary>
+/// <summary>The settings-backed state both gates read. Fail-open everywhere.</summary>
 public sealed record SystemGateState(
     bool MaintenanceMode,
     bool LaunchLockEnabled,
@@ -29,11 +29,11 @@ public enum GateKind { None, LaunchLock, Maintenance }
 /// <summary>
 /// Reads both system gates and evaluates them. The single source of truth for every gate
 /// surface: the two full-screen panels, the offline banner, and the three action guards.
-/// Fail-open: an unreadable setting counts as disabled (spec §6.1).
+/// Fail-open: an unreadable setting counts as disabled.
 /// </summary>
 public static class SystemGate
 {
-    /// <summary>Roles that get into the app at all (Steps 0–1). A profile with none of these
+    /// <summary>Roles that get into the app at all. A profile with none of these
     /// ("user", or a fresh signup racing ahead of its profile) is a RoleProblem, not a crash.</summary>
     public static readonly string[] UsableRoles = { "admin", "support", "hr", "staff", "parent", "external" };
 
@@ -61,7 +61,8 @@ public static class SystemGate
     public static async Task<SystemGateState> RefreshAsync(CancellationToken ct = default)
     {
         if (PageViewModel.DesignMode) return Current;                  // figma frames never hit network
-        var result = await SystemSettingsApi.ReadAsync(new[] { "maintenance_mode", "launch_lock" }, ct);
+        var result = await SystemSettingsApi.ReadAsync(
+            new[] { SystemSettingsApi.MaintenanceMode, SystemSettingsApi.LaunchLock }, ct);
         var flags = result.ValueOrDefault;
         if (flags is null)
         {
@@ -72,8 +73,8 @@ public static class SystemGate
 
         // A missing key leaves its variable null, and that null is still handed to the readers
         // below.
-        flags.TryGetValue("maintenance_mode", out var mm);
-        flags.TryGetValue("launch_lock", out var ll);
+        flags.TryGetValue(SystemSettingsApi.MaintenanceMode, out var mm);
+        flags.TryGetValue(SystemSettingsApi.LaunchLock, out var ll);
         var next = new SystemGateState(
             SystemSettingsApi.Bool(mm, "enabled"),
             SystemSettingsApi.Bool(ll, "enabled"),
@@ -98,7 +99,7 @@ public static class SystemGate
     }
 
     /// <summary>
-    /// Which gate, if any, should cover the app — applied at the route level (spec §6, Architecture):
+    /// Which gate, if any, should cover the app — applied at the route level:
     /// launch lock outranks maintenance, and maintenance outranks the workspace.
     /// Staff sign-in is always reachable (it lives on the lock screen too), which is how an
     /// admin gets in to flip the setting back.
@@ -118,13 +119,13 @@ public static class SystemGate
         return GateKind.None;
     }
 
-    // ── watching (spec §6.2) ───────────────────────────────────────────────────────────────
+    // ── watching ───────────────────────────────────────────────────────────────────────────
 
     private static CancellationTokenSource? _watch;
 
     /// <summary>
     /// Re-reads both flags on a timer — the SAME interval as the presence heartbeat (~2 min),
-    /// so watching adds no new load (spec Acceptance criteria). This is what lets an open
+    /// so watching adds no new load. This is what lets an open
     /// client notice a flip without waiting for its operator to notice a problem.
     /// </summary>
     public static void StartWatching(TimeSpan? every = null)

@@ -131,13 +131,13 @@ public sealed partial class SystemGateViewModel : ViewModelBase, IDisposable
     {
         UpdateCountdown();
         // At zero, and at least once a minute: the local clock might be wrong,
-        // and the gate must lift within the minute it opens (SC-009).
+        // and the gate must lift within the minute it opens.
         var due = Kind == GateKind.LaunchLock
             && SystemGate.Current.UnlockAt is { } at && at <= DateTimeOffset.UtcNow;
         if (due || DateTime.UtcNow - _lastPoll > TimeSpan.FromMinutes(1)) _ = RecheckAsync(quiet: true);
     }
 
-    /// The unlock path (R-501 #4). The button's visible state is the feedback
+    /// The unlock path. The button's visible state is the feedback
     /// the design asks for: idle in, then neutral while the check runs, then
     /// back — with a line beside it that says what the check found.
     [RelayCommand]

@@ -7,7 +7,7 @@ namespace ZalvoVo.Desktop.Features.SystemGates;
 
 /// <summary>
 /// Per-device memory for the two client-level behaviours that mustn't repeat or thrash:
-/// which announcements were already shown, and which update prompt was dismissed (spec §4.4.1, §4.3).
+/// which announcements were already shown, and which update prompt was dismissed.
 /// Deliberately NOT the refresh-token file in the same folder — that one is a secret.
 /// </summary>
 public sealed class SystemGatesState
@@ -21,7 +21,7 @@ public sealed class SystemGatesState
 
     public List<string> SeenAnnouncementIds { get; set; } = new();
 
-    /// <summary>The version the user chose "Later" on (spec §4.3: re-nag only for a NEWER one).</summary>
+    /// <summary>The version the user chose "Later" on; only a newer one prompts again.</summary>
     public string? DismissedUpdateVersion { get; set; }
 
     private static string FilePath => Path.Combine(AppPaths.ConfigDir, "system-gates.json");
@@ -47,7 +47,7 @@ public sealed class SystemGatesState
         }
     }
 
-    /// <summary>Atomic write; a failure only ever means a popup can re-appear (spec §4.5.4).</summary>
+    /// <summary>Atomic write; a failure only ever means a popup can re-appear.</summary>
     public void Save()
     {
         if (PageViewModel.DesignMode) return;

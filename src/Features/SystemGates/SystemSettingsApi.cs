@@ -17,7 +17,7 @@ public sealed class SystemSettingRow
     [JsonPropertyName("value")] public JsonElement Value { get; set; }
 }
 
-/// The `system_settings` reads behind the gates.
+/// The `system_settings` reads behind the gates.
 public static class SystemSettingsApi
 {
     public const string MaintenanceMode = "maintenance_mode";

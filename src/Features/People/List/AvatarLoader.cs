@@ -5,7 +5,7 @@ namespace ZalvoVo.Desktop.Features.People.List;
 
 /// <summary>
 /// Loads people avatars for the directory grid — now a thin wrapper over
-/// <see cref="RemoteImages"/>, the app-wide SQLite-cached loader.
+/// <see cref="RemoteImages"/>, the app-wide in-memory-cached loader.
 /// </summary>
 internal static class AvatarLoader
 {

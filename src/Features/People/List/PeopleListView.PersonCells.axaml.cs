@@ -54,7 +54,7 @@ public partial class PeopleListView : UserControl
         };
         photoFrame.Bind(Visual.IsVisibleProperty, new Binding("HasAvatar"));
         // Added after the avatar so the photo draws on top and hides the initials whenever
-        // HasPhoto is true; swapping the order would leave the initials covering the photo.
+        // HasAvatar is true; swapping the order would leave the initials covering the photo.
         avatarHost.Children.Add(photoFrame);
 
         var photo = new Image

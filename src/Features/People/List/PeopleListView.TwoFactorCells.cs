@@ -18,8 +18,8 @@ public partial class PeopleListView : UserControl
     private const MaterialIconKind PendingIconKind = MaterialIconKind.CellphoneMessage;
     private const MaterialIconKind IdleIconKind = MaterialIconKind.ShieldOffOutline;
 
-    /// <summary>Status cell: a stacked state icon followed by the status label.</summary>
-    internal static Control BuildStatusCell()
+    /// <summary>Two-factor cell: a stacked state icon followed by the two-factor label.</summary>
+    internal static Control BuildTwoFactorCell()
     {
         var panel = new StackPanel
         {
@@ -44,8 +44,8 @@ public partial class PeopleListView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.NoWrap,
         };
-        // Both classes are bound to IsIdle and its negation, so exactly one of them applies at any
-        // time.
+        // Both classes are bound to TwoFactorWeak and its negation, so exactly one of them applies
+        // at any time.
         label.BindClass("muted", new Binding("!TwoFactorWeak"), null);
         label.BindClass("faint", new Binding("TwoFactorWeak"), null);
         label.Bind(TextBlock.TextProperty, new Binding("TwoFactorLabel"));

@@ -85,7 +85,7 @@ public partial class PeopleListView : UserControl
 
         var brandBox = new ComboBox
         {
-            Width = NameMin,
+            Width = BrandFilterWidth,
             MinHeight = 40,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(10, 0, 0, 0)
@@ -95,7 +95,7 @@ public partial class PeopleListView : UserControl
         brandBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("BrandOptions"));
         brandBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedBrand"));
         SetLocalized(brandBox, ToolTip.TipProperty, "people-list.brand.tip", serviceProvider);
-        brandBox.ItemTemplate = new FuncDataTemplate<BrandOption>((_, _) => (Control)XamlClosure_54.Build_1(serviceProvider));
+        brandBox.ItemTemplate = new FuncDataTemplate<BrandOption>((_, _) => (Control)GridTemplates.BrandOptionText(serviceProvider));
         header.Children.Add(brandBox);
 
         var addPanel = new StackPanel
@@ -152,8 +152,8 @@ public partial class PeopleListView : UserControl
         Grid.SetRow(roleFilters, 1);
         roleFilters.Bind(ItemsControl.ItemsSourceProperty, new Binding("RoleFilters"));
         roleFilters.Bind(InputElement.IsEnabledProperty, new Binding("HasRows"));
-        roleFilters.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_54.Build_2(serviceProvider));
-        roleFilters.ItemTemplate = new FuncDataTemplate<RoleFilterChip>((_, _) => (Control)XamlClosure_54.Build_3(serviceProvider));
+        roleFilters.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)GridTemplates.ChipPanel(serviceProvider));
+        roleFilters.ItemTemplate = new FuncDataTemplate<RoleFilterChip>((_, _) => (Control)GridTemplates.RoleChip(serviceProvider));
         root.Children.Add(roleFilters);
 
         // Warning banner
@@ -185,7 +185,7 @@ public partial class PeopleListView : UserControl
 
         // A Panel puts every child in the same area, and later children draw over earlier ones:
         // grid, then loading bar, skeleton rows and no-match panel. All four live inside the grid
-        // card, so none of them shows while ShowGrid is false.
+        // card, so none of them shows while ShowTable is false.
         var gridHost = new Panel();
         gridCard.Child = gridHost;
 
@@ -206,20 +206,20 @@ public partial class PeopleListView : UserControl
         // (240+104+172+128+92+122+132+108+18). The person column gets whatever space the grid has
         // beyond that and never shrinks below 200, so all columns fit only from 1316 px up.
         // Reordering is off, so it always stays first.
-        var personColumn = CreateColumn("person", "people-list.col.person", new DataGridLength(1, DataGridLengthUnitType.Star), "SortName", XamlClosure_54.Build_4, serviceProvider);
+        var personColumn = CreateColumn("person", "people-list.col.person", new DataGridLength(1, DataGridLengthUnitType.Star), "SortName", GridTemplates.PersonCell, serviceProvider);
         personColumn.MinWidth = 200;
         personColumn.CanUserReorder = false;
         peopleGrid.Columns.Add(personColumn);
         // Each column sorts on its own key property, not on what its cell template displays. The
         // created column sorts on CreatedAt itself.
-        peopleGrid.Columns.Add(CreateColumn("email", "people-list.col.email", new DataGridLength(240), "SortEmail", XamlClosure_54.Build_5, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("role", "people-list.col.role", new DataGridLength(104), "RoleSortKey", XamlClosure_54.Build_6, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("brand", "people-list.col.brand", new DataGridLength(172), "SortBrand", XamlClosure_54.Build_7, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("location", "people-list.col.location", new DataGridLength(128), "SortLocation", XamlClosure_54.Build_8, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("status", "people-list.col.status", new DataGridLength(92), "StatusSortKey", XamlClosure_54.Build_9, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("setup", "people-list.col.setup", new DataGridLength(122), "SetupSortKey", XamlClosure_54.Build_10, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("twofa", "people-list.col.twofa", new DataGridLength(132), "TwoFactorSortKey", XamlClosure_54.Build_11, serviceProvider));
-        peopleGrid.Columns.Add(CreateColumn("created", "people-list.col.created", new DataGridLength(108), "CreatedAt", XamlClosure_54.Build_12, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("email", "people-list.col.email", new DataGridLength(240), "SortEmail", GridTemplates.EmailCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("role", "people-list.col.role", new DataGridLength(104), "RoleSortKey", GridTemplates.RoleCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("brand", "people-list.col.brand", new DataGridLength(172), "SortBrand", GridTemplates.BrandCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("location", "people-list.col.location", new DataGridLength(128), "SortLocation", GridTemplates.LocationCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("status", "people-list.col.status", new DataGridLength(92), "StatusSortKey", GridTemplates.StatusCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("setup", "people-list.col.setup", new DataGridLength(122), "SetupSortKey", GridTemplates.SetupCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("twofa", "people-list.col.twofa", new DataGridLength(132), "TwoFactorSortKey", GridTemplates.TwoFactorCell, serviceProvider));
+        peopleGrid.Columns.Add(CreateColumn("created", "people-list.col.created", new DataGridLength(108), "CreatedAt", GridTemplates.CreatedCell, serviceProvider));
 
         // A fixed 18 px trailing column that cannot be sorted, resized or moved. Its width is part
         // of the 1116 px fixed total.
@@ -230,7 +230,7 @@ public partial class PeopleListView : UserControl
             CanUserResize = false,
             CanUserSort = false,
             CanUserReorder = false,
-            CellTemplate = new FuncDataTemplate<PersonRow>((_, _) => (Control)XamlClosure_54.Build_13(serviceProvider))
+            CellTemplate = new FuncDataTemplate<PersonRow>((_, _) => (Control)GridTemplates.GutterCell(serviceProvider))
         };
         peopleGrid.Columns.Add(gutterColumn);
         gridHost.Children.Add(peopleGrid);
@@ -260,7 +260,7 @@ public partial class PeopleListView : UserControl
         skeletonRows.ClipToBounds = true;
         // FuncDataTemplate<int> only matches int items, so SkeletonRows must hold ints for this
         // template to render them.
-        skeletonRows.ItemTemplate = new FuncDataTemplate<int>((_, _) => (Control)XamlClosure_54.Build_14(serviceProvider));
+        skeletonRows.ItemTemplate = new FuncDataTemplate<int>((_, _) => (Control)GridTemplates.SkeletonRow(serviceProvider));
         gridHost.Children.Add(skeletonRows);
 
         var noMatchPanel = new StackPanel();
@@ -306,7 +306,7 @@ public partial class PeopleListView : UserControl
 
         // Empty state card
         var emptyCard = new Border();
-        // Shares row 4 with the grid card, and the ShowGrid and ShowEmptyState bindings decide
+        // Shares row 4 with the grid card, and the ShowTable and IsEmpty bindings decide
         // which one is seen. If both are true, this card is drawn on top because it is added
         // later. Top alignment keeps it from stretching to fill the star row.
         Grid.SetRow(emptyCard, 4);

@@ -7,8 +7,8 @@ namespace ZalvoVo.Desktop.Features.Staff.Absence;
 
 /// <summary>
 /// One selectable kind in the absence form. A small class rather than ViewModel properties so
-/// the dialog is a loop over <see cref="AbsenceKind.All"/> — adding a kind to the server enum is
-/// the only step needed to offer it here, and no index-to-kind mapping to keep in step.
+/// the dialog is a loop over <see cref="AbsenceKind.Requestable"/> — adding a kind to that list
+/// is the only step needed to offer it here, and no index-to-kind mapping to keep in step.
 /// </summary>
 public sealed partial class KindOption : ObservableObject
 {

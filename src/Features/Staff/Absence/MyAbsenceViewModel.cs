@@ -153,7 +153,7 @@ public sealed partial class MyAbsenceViewModel : PageViewModel
     {
         foreach (var kind in AbsenceKind.Requestable) Kinds.Add(new KindOption(kind, Choose));
         // The options run from 1 to 5, with 1 highlighted to match SickDays' starting value.
-        foreach (var d in new[] { 1, 2, 3, 4, 5 })
+        foreach (var d in Enumerable.Range(1, MaxSickDays))
             SickDayOptions.Add(new SickDayOption(d, ChooseSickDays) { IsSelected = d == 1 });
         PropertyChanged += (_, e) =>
         {

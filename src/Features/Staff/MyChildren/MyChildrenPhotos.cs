@@ -42,12 +42,12 @@ public static class MyChildrenPhotos
             ];
             // The seed must be zero or more; a negative remainder would index outside the arrays
             // and return null through the catch.
-            SKColor accent = grounds[seed % grounds.Length];
+            SKColor ground = grounds[seed % grounds.Length];
             SKColor ink = inks[seed % inks.Length];
             using var bitmap = new SKBitmap(DecodeWidth, DecodeWidth);
             using (var canvas = new SKCanvas(bitmap))
             {
-                canvas.Clear(accent);
+                canvas.Clear(ground);
                 using var paint = new SKPaint { Color = ink.WithAlpha(200), IsAntialias = true };
                 // Head, then shoulders cut flat where they meet the frame.
                 canvas.DrawCircle(56, 44.8f, 21.28f, paint);

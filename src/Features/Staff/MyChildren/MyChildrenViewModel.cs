@@ -20,8 +20,6 @@ namespace ZalvoVo.Desktop.Features.Staff.MyChildren;
     Section = NavSection.Children, Order = 5, Roles = ["staff"])]
 public sealed partial class MyChildrenViewModel : PageViewModel
 {
-    private const string CacheKey = "staff-my-children.children";
-
     private IReadOnlyList<MyChildMark>? _marks;
     private IDisposable? _liveChildren;
     private IDisposable? _liveAttendance;
@@ -109,7 +107,7 @@ public sealed partial class MyChildrenViewModel : PageViewModel
             _marks = null;
             // Clears the cached snapshot so an offline start with no brand can't show another
             // brand's children.
-            Cache.Save(CacheKey, (MyChildrenSnapshot?)null);
+            Cache.Save(MyChildrenApi.CacheKey, (MyChildrenSnapshot?)null);
             Build([], [], null, Formats.Today);
             return;
         }
@@ -130,7 +128,9 @@ public sealed partial class MyChildrenViewModel : PageViewModel
         {
             // The cache is read only when the failure is offline; any other failure goes to the
             // error message.
-            var stale = childrenTask.Result.IsOffline ? Cache.TryLoad<MyChildrenSnapshot>(CacheKey) : null;
+            var stale = childrenTask.Result.IsOffline
+                ? Cache.TryLoad<MyChildrenSnapshot>(MyChildrenApi.CacheKey)
+                : null;
             // A snapshot holding any child of another brand is not shown.
             if (stale is not null && stale.Children.Any(c => c.BrandId != brand)) stale = null;
             // The cached list is shown only if nothing is on screen yet. A list already loaded
@@ -139,7 +139,7 @@ public sealed partial class MyChildrenViewModel : PageViewModel
             {
                 // Marks are passed as null, so cards get no register state for today.
                 Build(stale.Children, stale.Locations, null, today); // no register lines offline
-                var at = Cache.SavedAt(CacheKey);
+                var at = Cache.SavedAt(MyChildrenApi.CacheKey);
                 StaleNote = at is { } a ? Loc.T("staff-my-children.stale.at", Formats.DateAndTime(a)) : Loc.T("staff-my-children.stale");
             }
             else if (_all.Count > 0 && childrenTask.Result.IsOffline)
@@ -158,7 +158,7 @@ public sealed partial class MyChildrenViewModel : PageViewModel
         _marks = marksTask.Result.ValueOrDefault;
         Build(children, locations, _marks, today);
         // Photo kept only for photo-consented children.
-        Cache.Save(CacheKey, new MyChildrenSnapshot
+        Cache.Save(MyChildrenApi.CacheKey, new MyChildrenSnapshot
         {
             Children = children.Select(c => new HubChild
             {

@@ -168,7 +168,7 @@ public sealed partial class MyChildCard : ObservableObject
         // day. A string "true" does not count.
         return d.ValueKind switch
         {
-            JsonValueKind.Object => JsonY(d, "am") || JsonY(d, "pm"),
+            JsonValueKind.Object => IsTrue(d, "am") || IsTrue(d, "pm"),
             JsonValueKind.True => true,
             _ => false,
         };
@@ -222,7 +222,7 @@ public sealed partial class MyChildCard : ObservableObject
     }
 
     /// <summary>The property is present and literally <c>true</c>.</summary>
-    internal static bool JsonY(JsonElement o, string property) =>
+    internal static bool IsTrue(JsonElement o, string property) =>
         o.TryGetProperty(property, out JsonElement v) && v.ValueKind == JsonValueKind.True;
 }
 

@@ -253,7 +253,7 @@ public partial class MyPayPageView : UserControl
         content.Bind(IsVisibleProperty, new Binding("ShowContent"));
 
         // The warning banner and empty card sit inside the pay content, so they show only while
-        // HasPayData is true.
+        // ShowContent is true.
         content.Children.Add(Banner("warn", MaterialIconKind.AlertOutline, "WarnBrush", "PartialNote"));
         content.Children.Add(BuildEmpty());
 

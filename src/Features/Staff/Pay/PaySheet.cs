@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace ZalvoVo.Desktop.Features.Staff.Pay;
 
 /// <summary>
-/// One <c>pay_settings</c> row — the per-staff pay configuration, read-only here.
+/// One <c>staff_salary_settings</c> row — the per-staff pay configuration, read-only here.
 /// </summary>
 public sealed class PaySettingsRow
 {
@@ -16,7 +16,7 @@ public sealed class PaySettingsRow
     [JsonPropertyName("ssp_enabled")] public bool? SspEnabled { get; set; }
 }
 
-/// <summary>One <c>pay_adjustments</c> row — a bonus or deduction on a given month.</summary>
+/// <summary>One <c>salary_adjustments</c> row — a bonus or deduction on a given month.</summary>
 public sealed class PayAdjustmentRow
 {
     [JsonPropertyName("id")] public string? Id { get; set; }

@@ -10,7 +10,7 @@ namespace ZalvoVo.Desktop.Features.People.List;
 public partial class PeopleListView
 {
     /// <summary>Width of the brand filter.</summary>
-    private const double NameMin = 180;
+    private const double BrandFilterWidth = 180;
 
     private PeopleListViewModel? Vm => DataContext as PeopleListViewModel;
 
@@ -40,14 +40,14 @@ public partial class PeopleListView
     }
 
     /// <summary>The grid's cell, chip and item templates.</summary>
-    private static class XamlClosure_54
+    private static class GridTemplates
     {
-        public static object Build_1(IServiceProvider sp) => Text("Name");
+        public static object BrandOptionText(IServiceProvider sp) => Text("Name");
 
-        public static object Build_2(IServiceProvider sp) => new WrapPanel();
+        public static object ChipPanel(IServiceProvider sp) => new WrapPanel();
 
         /// <summary>A role chip: its label and count; the active one wears the primary style.</summary>
-        public static object Build_3(IServiceProvider sp)
+        public static object RoleChip(IServiceProvider sp)
         {
             var button = new Button { Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(12, 4) };
             button.BindClass("primary", new Binding("IsActive"), null!);
@@ -62,12 +62,12 @@ public partial class PeopleListView
             return button;
         }
 
-        public static object Build_4(IServiceProvider sp) => BuildPersonCell(null, null!);
+        public static object PersonCell(IServiceProvider sp) => BuildPersonCell(null, null!);
 
-        public static object Build_5(IServiceProvider sp) => BuildContactCell(null, null!);
+        public static object EmailCell(IServiceProvider sp) => BuildContactCell(null, null!);
 
         /// <summary>The primary role as a pill, with "+n" for the others.</summary>
-        public static object Build_6(IServiceProvider sp)
+        public static object RoleCell(IServiceProvider sp)
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Margin = new Thickness(14, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
             row.Bind(ToolTip.TipProperty, new Binding("RolesTooltip"));
@@ -82,14 +82,14 @@ public partial class PeopleListView
             return row;
         }
 
-        public static object Build_7(IServiceProvider sp) => Faint(Text("BrandText"), "HasBrand");
+        public static object BrandCell(IServiceProvider sp) => Faint(Text("BrandText"), "HasBrand");
 
-        public static object Build_8(IServiceProvider sp) => Faint(Text("LocationText"), "HasLocation");
+        public static object LocationCell(IServiceProvider sp) => Faint(Text("LocationText"), "HasLocation");
 
-        public static object Build_9(IServiceProvider sp) => BuildStatusCell(sp);
+        public static object StatusCell(IServiceProvider sp) => BuildStatusCell(sp);
 
         /// <summary>Setup: done, awaiting or unknown.</summary>
-        public static object Build_10(IServiceProvider sp)
+        public static object SetupCell(IServiceProvider sp)
         {
             var text = Faint(Text("SetupLabel"), "!SetupUnknown");
             text.BindClass("ok", new Binding("SetupDone"), null!);
@@ -97,18 +97,18 @@ public partial class PeopleListView
             return text;
         }
 
-        public static object Build_11(IServiceProvider sp) => BuildStatusCell();
+        public static object TwoFactorCell(IServiceProvider sp) => BuildTwoFactorCell();
 
-        public static object Build_12(IServiceProvider sp)
+        public static object CreatedCell(IServiceProvider sp)
         {
             var text = Text("CreatedText");
             text.Bind(ToolTip.TipProperty, new Binding("CreatedTooltip"));
             return text;
         }
 
-        public static object Build_13(IServiceProvider sp) => BuildEmptyCell();
+        public static object GutterCell(IServiceProvider sp) => BuildEmptyCell();
 
-        public static object Build_14(IServiceProvider sp) => BuildSkeletonRow();
+        public static object SkeletonRow(IServiceProvider sp) => BuildSkeletonRow();
 
         private static TextBlock Text(string path)
         {
