@@ -106,13 +106,10 @@ namespace ZalvoVo.Desktop.Features.Children.List
             // Replace the custom columns in place, keeping the two fixed ones first
             // (Name, Status).
             var custom = vm.CustomTemplateColumns;
-            // On the first pass, columns are added before ItemsSource is set. With no custom
-            // columns it returns with ItemsSource still null, so the next call takes this branch
-            // again.
+            // On the first pass, any custom columns are added before ItemsSource is set.
             if (CareGrid.ItemsSource == null)
             {
-                if (custom == null || custom.Count == 0) return;
-                foreach (var c in custom) CareGrid.Columns.Add(c);
+                if (custom != null) foreach (var c in custom) CareGrid.Columns.Add(c);
                 CareGrid.ItemsSource = vm.Rows;
                 return;
             }
